@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+using VirtFsService.CapSupport;
+
+namespace VirtFsService.Model
+{
+    /// <summary>
+    /// Printers is private and never set here, so it stays null.
+    /// </summary>
+    public class PrinterInfoModel
+    {
+        private List<PrinterEntry> Printers { get; set; }
+    }
+}

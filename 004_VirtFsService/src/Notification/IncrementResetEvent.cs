@@ -1,0 +1,73 @@
+using System.Threading;
+
+namespace VirtFsService.Notification
+{
+    /// <summary>
+    /// Counts outstanding work: the event is reset when the count leaves zero and set when it
+    /// returns to zero, with the count kept from going negative.
+    /// </summary>
+    internal class IncrementResetEvent
+    {
+        private int _count;
+
+        private readonly ManualResetEvent _manualResetEvent = new ManualResetEvent(false);
+
+        public IncrementResetEvent(bool initialState)
+        {
+            _manualResetEvent = new ManualResetEvent(initialState);
+        }
+
+        public void Increment()
+        {
+            lock (this)
+            {
+                if (_count < 0)
+                {
+                    _count = 0;
+                }
+
+                if (_count == 0)
+                {
+                    _manualResetEvent.Reset();
+                }
+
+                _count++;
+            }
+        }
+
+        public void Set()
+        {
+            lock (this)
+            {
+                // A Set with no matching Increment leaves the count at zero and signals the event.
+                _count--;
+
+                if (_count < 0)
+                {
+                    _count = 0;
+                }
+
+                if (_count == 0)
+                {
+                    _manualResetEvent.Set();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Blocks until the count reaches zero, then resets so the next wait blocks again.
+        /// </summary>
+        public void WaitAll()
+        {
+            _manualResetEvent.WaitOne();
+            _manualResetEvent.Reset();
+        }
+
+        public void WaitAll(int millisecondsTimeout)
+        {
+            // The timeout result is ignored, so a caller cannot tell a timeout from completion.
+            _manualResetEvent.WaitOne(millisecondsTimeout);
+            _manualResetEvent.Reset();
+        }
+    }
+}

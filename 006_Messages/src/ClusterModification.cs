@@ -1,0 +1,20 @@
+using System;
+using System.Collections.Generic;
+using EasyNetQ;
+
+namespace Messages
+{
+    /// <summary>
+    /// Routed through its own named queue and exchange. Add and Remove are separate flags, so
+    /// nothing here stops both being set.
+    /// </summary>
+    [Serializable]    
+    [Queue("ProfileUnity.Q.ClusterModification", ExchangeName = "ProfileUnity.E.ClusterModification")]        
+    public class ClusterModification : ProfileUnityMessage
+    {
+        public bool Add { get; set; }
+        public bool Remove { get; set; }
+        public string Host {get;set;}
+
+    }
+}

@@ -1,0 +1,20 @@
+using System;
+using System.Collections.Generic;
+using EasyNetQ;
+
+namespace Messages
+{
+   /// <summary>
+   /// Has its own queue and exchange, so test traffic stays apart from real messages.
+   /// </summary>
+   [Serializable]    
+   [Queue("ProfileUnity.Q.TestMessage", ExchangeName = "ProfileUnity.E.TestMessage")]
+   public class TestMessage : ProfileUnityMessage
+   {
+        /// <summary>
+        /// Message.
+        /// </summary>
+        public string Message { get; set; }
+        
+    }
+}

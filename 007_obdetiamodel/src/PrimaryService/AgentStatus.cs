@@ -1,0 +1,12 @@
+namespace obdetia_model.PrimaryService
+{
+	/// <summary>
+	/// Agent availability; Incommunicado marks an agent that cannot be reached.
+	/// </summary>
+	public enum AgentStatus
+	{
+		Available = 0,
+		Busy = 1,
+		Incommunicado = 2,
+	}
+}

@@ -1,0 +1,81 @@
+using System.Threading;
+
+namespace ReLauncher
+{
+    /// <summary>
+    /// Counts pending work: the event is reset while the count is above zero and set when it
+    /// returns to zero.
+    /// </summary>
+    class IncrementResetEvent
+    {
+        int _count;
+        readonly ManualResetEvent _manualResetEvent = new ManualResetEvent(false);
+
+        public IncrementResetEvent(bool initialState)
+        {
+            // Replaces the field initializer's handle, so the chosen initial state wins.
+            _manualResetEvent = new ManualResetEvent(initialState);
+        }
+
+        /*
+         * Increment count if called repeatedly, otherwise set to reset 
+         */
+        public void Increment()
+        {
+            lock (this)
+            {
+                // The count never stays negative, so an extra Set cannot leave a debt that later
+                // Increments must pay off.
+                if (_count < 0)
+                {
+                    _count = 0;
+                }
+
+                if (_count == 0)
+                {
+                    _manualResetEvent.Reset();
+                }
+
+                _count++;
+            }
+        }
+
+        /*
+         * Decrement count when called, if decremented to zero set handle
+         */
+        public void Set()
+        {
+            lock (this)
+            {
+                // Clamped at zero, so unmatched calls still set the handle.
+                _count--;
+
+                if (_count < 0)
+                {
+                    _count = 0;
+                }
+
+                if (_count == 0)
+                {
+                    _manualResetEvent.Set();
+                }
+            }
+        }
+
+        public void WaitAll()
+        {
+            _manualResetEvent.WaitOne();
+            // Resetting after the wait makes each WaitAll consume the signal, so the next call
+            // blocks until a new Set.
+            _manualResetEvent.Reset();
+        }
+
+        public void WaitAll(int millisecondsTimeout)
+        {
+            // On timeout the event is still reset, and the caller cannot tell a timeout from a
+            // signal.
+            _manualResetEvent.WaitOne(millisecondsTimeout);
+            _manualResetEvent.Reset();
+        }
+    }
+}

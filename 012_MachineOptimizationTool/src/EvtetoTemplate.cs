@@ -1,0 +1,9 @@
+namespace MachineOptimizationTool
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    class EvtetoTemplate
+    {
+    }
+}

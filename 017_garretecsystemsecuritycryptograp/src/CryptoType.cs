@@ -1,0 +1,14 @@
+namespace garretec.system.security.cryptography;
+
+public enum CryptoType
+{
+	/// <summary>
+	/// use platform specific encryption (only works on windows?)
+	/// </summary>
+	DpApi = 0,     // windows only does not have key, per user/machine
+
+	/// <summary>
+	/// use aes encryption
+	/// </summary>
+	Aes = 1,       // our encryption, has key, cross platform
+}

@@ -1,0 +1,12 @@
+namespace britenex;
+
+/// <summary>
+/// Commands.
+/// </summary>
+internal enum Command
+{
+    Help,
+    Package,
+    ArgFile,
+    Test
+}

@@ -1,0 +1,76 @@
+using garretec.log;
+using garretec.system.security.cryptography;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging;
+
+namespace agent_service.Configuration
+{
+  internal class AppSettingsReader
+  {
+    public static AppSettings Load()
+    {
+      // Two sources are read: the assembly-prefixed file wins, plain appsettings.json is the
+      // fallback for some keys.
+      Log.MethodParams();
+
+      var config1 = new ConfigurationBuilder()
+      .SetBasePath(AppDomain.CurrentDomain.BaseDirectory)
+      .AddJsonFile("appsettings.json", optional: true)
+      .Build();
+
+      var config2 = new ConfigurationBuilder()
+      .SetBasePath(AppDomain.CurrentDomain.BaseDirectory)
+      .AddJsonFile(typeof(AppSettings).Assembly.GetName().Name + ".appsettings.json", optional: true)
+      .Build();
+
+      // When no path is configured the log path falls back to the text of LogLevel.Warning, not a
+      // directory.
+      string logPath = config2["Logging:LogPath"] ?? config1["Logging:LogPath"] ?? Microsoft.Extensions.Logging.LogLevel.Warning.ToString();
+      string? logLevel = config2["Logging:LogLevel:Default"] ?? config1["Logging:LogLevel:Default"];
+
+      // Port, swagger flag and release delay are read only from the assembly-prefixed file;
+      // unparsable values stay null.
+      int? port = null;
+      if (int.TryParse(config2["Port"], out int portValue))
+      {
+        port = portValue;
+      }
+
+      bool? enableSwagger = null;
+      if (bool.TryParse(config2["EnableSwagger"], out bool enableSwaggerValue))
+      {
+        enableSwagger = enableSwaggerValue;
+      }
+
+      int? releaseResourceDelayMs = null;
+      if (int.TryParse(config2["ReleaseResourceDelayMs"], out int releaseResourceDelayMsValue))
+      {
+        releaseResourceDelayMs = releaseResourceDelayMsValue;
+      }
+
+      var authUsername = config2["AuthUsername"] ?? config1["AuthUsername"];
+      var authPassword = config2["AuthPassword"] ?? config1["AuthPassword"];
+      var certificateFile = config2["CertificateFile"] ?? config1["CertificateFile"];
+      var certificateFilePassword = config2["CertificatePassword"] ?? config1["CertificatePassword"];
+
+      var appSettings = new AppSettings
+      {
+        LogPath = logPath,
+        LogLevel = logLevel,
+        Port = port,
+        EnableSwagger = enableSwagger,
+        ReleaseResourceDelayMs = releaseResourceDelayMs,
+        AuthUsername = authUsername,
+        AuthPassword = authPassword,
+        CertificateFile = certificateFile,
+        CertificatePassword = certificateFilePassword
+      };
+
+      // Credential values are stored encrypted in the files, so they are decrypted once here
+      // before use.
+      appSettings.Decrypt();
+
+      return appSettings;
+    }
+  }
+}

@@ -1,0 +1,18 @@
+namespace garretec.cloud.io.AmazonS3
+{
+    /// <summary>
+    /// Defines directory operations.
+    /// </summary>
+    public interface IS3Directory : IDirectory
+    {
+        #region Settings
+        /// <summary>
+        /// Sets the Amazon S3 credential and configuration.
+        /// </summary>
+        /// <param name="credential">S3Credential</param>
+        /// <param name="configuration">S3Configuration</param>
+        public void Credentials(S3Credential credential, S3Configuration? configuration = null);
+
+        #endregion
+    }
+}
