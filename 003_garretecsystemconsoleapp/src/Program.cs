@@ -11,6 +11,8 @@ namespace garretec.system.console_app;
 
 public static class Program
 {
+    private static string DefaultLogPath => OperatingSystem.IsWindows() ? @"%temp%\obdetia" : Path.Combine(Path.GetTempPath(), "obdetia");
+
     /// <summary>
     /// Shared entry point for tools whose command runs from a parsed argument object. Returns the
     /// command's exit code, or 0 when only help is printed. Any exception is logged and rethrown,
@@ -38,7 +40,7 @@ public static class Program
             Log.LogSubName = typeof(TProgram).Assembly.GetName().Name + ".exe.log";
             // A null log path falls back to "%temp%\obdetia". Environment variables in either value
             // are expanded before use.
-            Log.LogPath = Environment.ExpandEnvironmentVariables(getLogPath(arguments) ?? @"%temp%\obdetia");
+            Log.LogPath = Environment.ExpandEnvironmentVariables(getLogPath(arguments) ?? DefaultLogPath);
             // A missing level defaults to Debug, so the banner, user and arguments are logged
             // unless a level is given.
             Log.LogLevel = getLogLevel(arguments) ?? LogLevel.Debug;
@@ -48,7 +50,7 @@ public static class Program
             Log.Info($"command     : " + getCommand(arguments));
             Log.Debug($"application : {typeof(TProgram).Assembly.GetName().Name} v{typeof(TProgram).Assembly.GetName().Version}");
             Log.Debug($"start time  : {DateTime.Now:yyyy-MM-dd HH:mm:ss fff}");
-            Log.Debug($"user        : " + WindowsIdentity.GetCurrent().Name);
+            Log.Debug($"user        : " + (OperatingSystem.IsWindows() ? WindowsIdentity.GetCurrent().Name : Environment.UserName));
             Printer.Print(arguments, Log.DebugWriter);
 
             var result = runCommand(arguments);
@@ -116,7 +118,7 @@ public static class Program
             // Written to stderr, before and after expansion, so the chosen log path can be seen
             // even when the log file cannot be created.
             Console.Error.WriteLine("logPath : " + logPath);
-            if (logPath == null) logPath = @"%temp%\obdetia";
+            if (logPath == null) logPath = DefaultLogPath;
             Log.LogPath = Environment.ExpandEnvironmentVariables(logPath);
             Console.Error.WriteLine("Log.LogPath : " + Log.LogPath);
             Log.LogLevel = getLogLevel(commandArgs) ?? LogLevel.Debug;
@@ -125,7 +127,7 @@ public static class Program
             Log.Debug("---------------------------------------------------------------------");
             Log.Debug($"application : {typeof(TProgram).Assembly.GetName().Name} v{typeof(TProgram).Assembly.GetName().Version}");
             Log.Debug($"start time  : {DateTime.Now:yyyy-MM-dd HH:mm:ss fff}");
-            Log.Debug($"user        : " + WindowsIdentity.GetCurrent().Name);
+            Log.Debug($"user        : " + (OperatingSystem.IsWindows() ? WindowsIdentity.GetCurrent().Name : Environment.UserName));
             Printer.Print(commandArgs, Log.DebugWriter);
             Printer.Print(functionArgs, Log.DebugWriter);
 

@@ -26,7 +26,7 @@ public static class Copier {
         /// <typeparam name="TA">A object</typeparam>
         /// <typeparam name="TB">B object</typeparam>
         /// <returns>The B object</returns>
-        public static object Coalesce(object? a, object? b) {
+        public static object Coalesce(this object? a, object? b) {
             return (CoalesceInternal(a, b, false)!);
         }
 
@@ -38,18 +38,18 @@ public static class Copier {
         /// <typeparam name="TA">A object</typeparam>
         /// <typeparam name="TB">B object</typeparam>
         /// <returns>The B object</returns>
-        public static TB Coalesce<TA, TB>(TA? a, TB? b) where TA : class where TB : class, new() {
+        public static TB Coalesce<TA, TB>(this TA? a, TB? b) where TA : class where TB : class, new() {
             return CoalesceInternal(a, b, false)!;
         }
 
         /// <summary>
         /// Same as Merge, but b itself is never changed; the result is a shallow clone of b.
         /// </summary>
-        public static object MergeNew(object? a, object? b) {
+        public static object MergeNew(this object? a, object? b) {
             return (MergeInternal(a, b, true)!);
         }
 
-        public static TB MergeNew<TA, TB>(TA? a, TB? b) where TA : class where TB : class, new() {
+        public static TB MergeNew<TA, TB>(this TA? a, TB? b) where TA : class where TB : class, new() {
             return MergeInternal(a, b, true)!;
         }
 
@@ -77,7 +77,7 @@ public static class Copier {
             return MergeInternal(a, b, false)!;
         }
 
-        public static List<TA> ShallowClone<TA>(List<TA> a) where TA : class, new() {
+        public static List<TA> ShallowClone<TA>(this List<TA> a) where TA : class, new() {
             if (a == null) {
                 return (null!);
             }
@@ -85,7 +85,7 @@ public static class Copier {
             return (a.Select(x => ShallowCloneInternal(x)).Where(x => x != null)!.ToList())!;
         }
 
-        public static TA ShallowClone<TA>(TA a) where TA : class, new() {
+        public static TA ShallowClone<TA>(this TA a) where TA : class, new() {
             return ShallowCloneInternal(a)!;
         }
 
@@ -108,7 +108,7 @@ public static class Copier {
         /// <typeparam name="TA">A object</typeparam>
         /// <typeparam name="TB">B object</typeparam>
         /// <returns>The B object</returns>
-        public static object Copy(object? a, object? b) {
+        public static object Copy(this object? a, object? b) {
             return (CopyInternal(a, b, false)!);
         }
 
@@ -120,7 +120,7 @@ public static class Copier {
         /// <typeparam name="TA">A object</typeparam>
         /// <typeparam name="TB">B object</typeparam>
         /// <returns>The B object</returns>
-        public static TB Copy<TA, TB>(TA? a, TB? b) where TA : class where TB : class, new() {
+        public static TB Copy<TA, TB>(this TA? a, TB? b) where TA : class where TB : class, new() {
             return CopyInternal(a, b, false)!;
         }
 

@@ -9,7 +9,7 @@ using System.Security;
 
 public static class Printer {
 
-    public static void Print(object obj, TextWriter writer, string? message = null) {
+    public static void Print(this object obj, TextWriter writer, string? message = null) {
         if (obj == null) {
             return;
         }

@@ -56,7 +56,7 @@ public static class Certificate
 		DateTime notAfter = DateTime.UtcNow.AddDays(3650);
 
 		X509Certificate2 cert = request.CreateSelfSigned(notBefore, notAfter);
-		cert.FriendlyName = friendlyName; // this saves on you having to type in a friendlyname every time
+		if (OperatingSystem.IsWindows()) cert.FriendlyName = friendlyName; // this saves on you having to type in a friendlyname every time
 
 		byte[] pfxBytes = cert.Export(X509ContentType.Pfx, password);
 

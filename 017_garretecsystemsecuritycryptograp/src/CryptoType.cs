@@ -11,4 +11,11 @@ public enum CryptoType
 	/// use aes encryption
 	/// </summary>
 	Aes = 1,       // our encryption, has key, cross platform
+
+	// Names the callers use for the same two kinds: the current user's platform protection, which
+	// needs no key, and the keyed encryption.
+	CurrentUser = DpApi,
+	None = DpApi,
+	Fp = Aes,
+	Protected = Aes,
 }

@@ -7,7 +7,7 @@ using System.Security.Cryptography;
 
 namespace garretec.system.security.cryptography;
 
-public class PropertyCryptor
+public static class PropertyCryptor
 {
 	internal const string EncryptedPrefix = "537F6AA867FB405989836E5ED2D2BEE3";
 	internal const string DecryptedPrefix = "0133171FD39141CDA79E73512E057977";
@@ -55,8 +55,8 @@ public class PropertyCryptor
 	public static object? Encrypt(
 		object? obj,
 		Func<string?, string?> encryptor,
-		bool useEncryptPrefix,
-		bool useDecryptPrefix)
+		bool useEncryptPrefix = true,
+		bool useDecryptPrefix = true)
 	{
 		if (obj is IList list)
 		{
@@ -82,8 +82,8 @@ public class PropertyCryptor
 	public static object? Decrypt(
 		object? obj,
 		Func<string?, string?> decryptor,
-		bool useEncryptPrefix,
-		bool useDecryptPrefix)
+		bool useEncryptPrefix = true,
+		bool useDecryptPrefix = true)
 	{
 		if (obj is IList list)
 		{
@@ -102,6 +102,16 @@ public class PropertyCryptor
 
 		return obj;
 	}
+
+	/// <summary>
+	/// encrypts the CryptedAttribute properties for the current user, with both prefixes
+	/// </summary>
+	public static object? Encrypt(this object? obj) => Encrypt(obj, CryptoType.CurrentUser, null, true, true);
+
+	/// <summary>
+	/// decrypts what Encrypt(obj) wrote
+	/// </summary>
+	public static object? Decrypt(this object? obj) => Decrypt(obj, CryptoType.CurrentUser, null, true, true);
 
 	internal static Func<string?, string?> GetEncryptFunc(CryptoType? cryptoType, string? key)
 	{

@@ -53,7 +53,7 @@ namespace garretec.system.file_db
         internal static void Save(T data, string file, CryptoType? cryptoType, string cryptoKey, bool useEncryptPrefix, bool useDecryptPrefix)
         {
             // Encrypts a shallow clone so the caller's object keeps its plain values.
-            T encryptedData = PropertyCryptor.Encrypt(data.ShallowClone(), cryptoType, cryptoKey, useEncryptPrefix, useDecryptPrefix)!;
+            T encryptedData = (T)PropertyCryptor.Encrypt(data.ShallowClone(), cryptoType, cryptoKey, useEncryptPrefix, useDecryptPrefix)!;
             JsonSerializerUtil.SerializeToFile(file, encryptedData);
         }
 

@@ -5,7 +5,7 @@ namespace garretec.system.security;
 
 public static class SecureStringUtil
 {
-    public static SecureString ToSecureString(string value)
+    public static SecureString ToSecureString(this string value)
     {
         if (value != null)
         {

@@ -146,7 +146,7 @@ public class SimpleLog : ILog
         _logName ?? (_logName = string.IsNullOrEmpty(LogPath)
             ? null
             : Environment.ExpandEnvironmentVariables(
-                $"{LogPath}\\{LogPrefix}{DateTime.Now:yyyy-MM-dd_HH-mm-ss-fff}-{LogSubName ?? ".exe.log"}"));
+                Path.Combine(LogPath, $"{LogPrefix}{DateTime.Now:yyyy-MM-dd_HH-mm-ss-fff}-{LogSubName ?? ".exe.log"}")));
 
     public TextWriter LogWriter { get; set; }
     public TextWriter ConsoleWriter { get; set; }
@@ -333,11 +333,12 @@ public class SimpleLog : ILog
                 catch
                 {
                     var filename = Path.GetFileName(file);
-                    _logPath = "c:\\windows\\temp\\obdetia";
+                    var fallbackPath = OperatingSystem.IsWindows() ? "c:\\windows\\temp\\obdetia" : Path.Combine(Path.GetTempPath(), "obdetia");
+                    _logPath = fallbackPath;
 
-                    if (!Directory.Exists(directoryPath)) Directory.CreateDirectory("c:\\windows\\temp\\obdetia");
+                    if (!Directory.Exists(directoryPath)) Directory.CreateDirectory(fallbackPath);
 
-                    file = Path.Combine("c:\\windows\\temp\\obdetia", filename);
+                    file = Path.Combine(fallbackPath, filename);
                 }
 
             _logStream = new StreamWriter(file, append);

@@ -20,5 +20,10 @@ public enum OsVersion
     Win2016,
     Win2019,
     Win11,
-    Win2022
+    Win2022,
+
+    // The longer names some callers use for the same releases.
+    WindowsServer2003 = Win2003,
+    WindowsVista = Vista,
+    WindowsServer2008 = Win2008
 }

@@ -1,0 +1,38 @@
+using System.Globalization;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Text.RegularExpressions;
+
+namespace garretec.system.text.json.Serialization;
+
+/// <summary>
+/// Dates in the form "/Date(milliseconds since 1970)/" that older Microsoft services exchange;
+/// reads that form with an optional +hhmm/-hhmm offset, and ISO 8601.
+/// </summary>
+public class MicrosoftJsonDateFormatConverter : JsonConverter<DateTime>
+{
+    private static readonly Regex DateForm = new(@"^/Date\((-?\d+)([+-]\d{4})?\)/$");
+
+    public override DateTime Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+    {
+        var text = reader.GetString() ?? "";
+        var match = DateForm.Match(text);
+        if (!match.Success)
+            return DateTime.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
+
+        var utc = DateTimeOffset.FromUnixTimeMilliseconds(long.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture));
+        if (!match.Groups[2].Success)
+            return utc.UtcDateTime;
+
+        // The offset only says in which zone the date was written; the instant is the same.
+        var offset = match.Groups[2].Value;
+        var span = new TimeSpan(int.Parse(offset.Substring(1, 2)), int.Parse(offset.Substring(3, 2)), 0);
+        return utc.ToOffset(offset[0] == '-' ? -span : span).DateTime;
+    }
+
+    public override void Write(Utf8JsonWriter writer, DateTime value, JsonSerializerOptions options)
+    {
+        var utc = value.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(value, DateTimeKind.Utc) : value.ToUniversalTime();
+        writer.WriteStringValue($"/Date({new DateTimeOffset(utc).ToUnixTimeMilliseconds()})/");
+    }
+}
