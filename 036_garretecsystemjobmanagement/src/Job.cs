@@ -55,7 +55,7 @@ public class Job
     }
 
     public string Report(int indent,
-        string header)
+        string header = "")
     {
         string indentString = "".PadRight(indent);
 

@@ -263,6 +263,11 @@ public class JobTask<TInputData,TResource>
     }
 }
 
+/// <summary>
+/// The other names callers use stand for the state they mean: Syncing (a job registered before its
+/// task starts) for Pending, Success, Succeeded and Complete for Successful, Error for Failed, Cancel
+/// for Cancelled; so Done holds for each terminal name.
+/// </summary>
 public enum JobStatus
 {
     Pending = 0,
@@ -270,4 +275,10 @@ public enum JobStatus
     Successful = 2,
     Failed = 3,
     Cancelled = 4,
+    Syncing = Pending,
+    Success = Successful,
+    Succeeded = Successful,
+    Complete = Successful,
+    Error = Failed,
+    Cancel = Cancelled,
 }
