@@ -367,7 +367,7 @@ namespace garretec.cloud.io.AmazonS3
         /// </summary>
         /// <param name="key">The key.</param>
         /// <returns>Amazon S3 formatted path.</returns>
-        public static string? ToAmazonPath(string key)
+        public static string? ToAmazonPath(this string key)
         {
             if (key == null) return null;
 

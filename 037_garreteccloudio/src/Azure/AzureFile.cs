@@ -88,7 +88,7 @@ namespace garretec.cloud.io.Azure
             // download
             using (FileStream fsWrite = new FileStream(destFileName, overwrite ? FileMode.Create : FileMode.CreateNew, FileAccess.Write))
             {
-                BlobDownloadToOptions options = new BlobDownloadToOptions { TransferValidation = new global::Azure.Storage.DownloadTransferValidationOptions { ChecksumAlgorithm = global::Azure.Storage.StorageChecksumAlgorithm.Md5 } };
+                BlobDownloadToOptions options = new BlobDownloadToOptions { TransferValidation = new global::Azure.Storage.DownloadTransferValidationOptions { ChecksumAlgorithm = global::Azure.Storage.StorageChecksumAlgorithm.MD5 } };
                 options.TransferOptions = new global::Azure.Storage.StorageTransferOptions
                 {
                     // A setting of zero or below becomes null, which leaves that value to the SDK
@@ -128,7 +128,7 @@ namespace garretec.cloud.io.Azure
             // FileMode.Open throws FileNotFoundException if the local source file is missing.
             using (FileStream fsRead = new FileStream(sourceFileName, FileMode.Open, FileAccess.Read))
             {
-                BlobUploadOptions options = new BlobUploadOptions { TransferValidation = new global::Azure.Storage.UploadTransferValidationOptions { ChecksumAlgorithm = global::Azure.Storage.StorageChecksumAlgorithm.Md5 } };
+                BlobUploadOptions options = new BlobUploadOptions { TransferValidation = new global::Azure.Storage.UploadTransferValidationOptions { ChecksumAlgorithm = global::Azure.Storage.StorageChecksumAlgorithm.MD5 } };
                 options.TransferOptions = new global::Azure.Storage.StorageTransferOptions
                 {
                     MaximumConcurrency = this._configuration.MaximumConcurrency > 0 ? this._configuration.MaximumConcurrency : null,
@@ -160,7 +160,7 @@ namespace garretec.cloud.io.Azure
             containerName = string.IsNullOrEmpty(containerName) ? this._defaultContainer : containerName;
             BlobClient blobClient = new BlobContainerClient(connectionString, containerName).GetBlobClient(subkey);
 
-            return new AzureWriteStream(blobClient, global::Azure.Storage.StorageChecksumAlgorithm.Md5);
+            return new AzureWriteStream(blobClient, global::Azure.Storage.StorageChecksumAlgorithm.MD5);
         }
 
         public virtual Stream OpenReadFileStream(string path)
@@ -179,7 +179,7 @@ namespace garretec.cloud.io.Azure
             // current when it opened. If the blob is changed while the stream is being read, reads
             // fail instead of mixing old and new content. The caller owns the returned stream and
             // must dispose it.
-            BlobOpenReadOptions options = new BlobOpenReadOptions(false) { TransferValidation = new global::Azure.Storage.DownloadTransferValidationOptions { ChecksumAlgorithm = global::Azure.Storage.StorageChecksumAlgorithm.Md5 } };
+            BlobOpenReadOptions options = new BlobOpenReadOptions(false) { TransferValidation = new global::Azure.Storage.DownloadTransferValidationOptions { ChecksumAlgorithm = global::Azure.Storage.StorageChecksumAlgorithm.MD5 } };
             return blobClient.OpenRead(options);
         }
 
@@ -266,7 +266,7 @@ namespace garretec.cloud.io.Azure
             // grows with blob size.
             using (MemoryStream ms = new MemoryStream())
             {
-                BlobDownloadToOptions options = new BlobDownloadToOptions { TransferValidation = new global::Azure.Storage.DownloadTransferValidationOptions { ChecksumAlgorithm = global::Azure.Storage.StorageChecksumAlgorithm.Md5 } };
+                BlobDownloadToOptions options = new BlobDownloadToOptions { TransferValidation = new global::Azure.Storage.DownloadTransferValidationOptions { ChecksumAlgorithm = global::Azure.Storage.StorageChecksumAlgorithm.MD5 } };
                 options.TransferOptions = new global::Azure.Storage.StorageTransferOptions
                 {
                     MaximumConcurrency = this._configuration.MaximumConcurrency > 0 ? this._configuration.MaximumConcurrency : null,
@@ -306,7 +306,7 @@ namespace garretec.cloud.io.Azure
             BlobClient blobClient = new BlobContainerClient(connectionString, containerName).GetBlobClient(subkey);
             using (MemoryStream ms = new MemoryStream())
             {
-                BlobDownloadToOptions options = new BlobDownloadToOptions { TransferValidation = new global::Azure.Storage.DownloadTransferValidationOptions { ChecksumAlgorithm = global::Azure.Storage.StorageChecksumAlgorithm.Md5 } };
+                BlobDownloadToOptions options = new BlobDownloadToOptions { TransferValidation = new global::Azure.Storage.DownloadTransferValidationOptions { ChecksumAlgorithm = global::Azure.Storage.StorageChecksumAlgorithm.MD5 } };
                 options.TransferOptions = new global::Azure.Storage.StorageTransferOptions
                 {
                     MaximumConcurrency = this._configuration.MaximumConcurrency > 0 ? this._configuration.MaximumConcurrency : null,
@@ -356,7 +356,7 @@ namespace garretec.cloud.io.Azure
             containerName = string.IsNullOrEmpty(containerName) ? defaultContainer : containerName;
             BlobClient blobClient = new BlobContainerClient(connectionString, containerName).GetBlobClient(subkey);
 
-            BlobUploadOptions options = new BlobUploadOptions { TransferValidation = new global::Azure.Storage.UploadTransferValidationOptions { ChecksumAlgorithm = global::Azure.Storage.StorageChecksumAlgorithm.Md5 } };
+            BlobUploadOptions options = new BlobUploadOptions { TransferValidation = new global::Azure.Storage.UploadTransferValidationOptions { ChecksumAlgorithm = global::Azure.Storage.StorageChecksumAlgorithm.MD5 } };
             options.TransferOptions = new global::Azure.Storage.StorageTransferOptions
             {
                 MaximumConcurrency = configuration.MaximumConcurrency > 0 ? configuration.MaximumConcurrency : null,
@@ -432,7 +432,7 @@ namespace garretec.cloud.io.Azure
 
             Stopwatch swTotal = Stopwatch.StartNew();
             Stopwatch swGen = Stopwatch.StartNew();
-            string tempDir = Path.Combine(@"c:\windows\temp", this.GetType().Name);
+            string tempDir = Path.Combine(OperatingSystem.IsWindows() ? @"c:\windows\temp" : Path.GetTempPath(), this.GetType().Name);
             // The temp folder is wiped recursively before use and again during cleanup, so nothing
             // else should be kept there.
             if (Directory.Exists(tempDir)) Directory.Delete(tempDir, true);
@@ -572,7 +572,7 @@ namespace garretec.cloud.io.Azure
 
             Stopwatch swTotal = Stopwatch.StartNew();
             Stopwatch swGen = Stopwatch.StartNew();
-            string tempDir = Path.Combine(@"c:\windows\temp", this.GetType().Name);
+            string tempDir = Path.Combine(OperatingSystem.IsWindows() ? @"c:\windows\temp" : Path.GetTempPath(), this.GetType().Name);
             if (Directory.Exists(tempDir)) Directory.Delete(tempDir, true);
             Directory.CreateDirectory(tempDir);
             string fileName = $"temp_{fileSize}.txt";

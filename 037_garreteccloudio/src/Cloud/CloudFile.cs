@@ -188,7 +188,7 @@ namespace garretec.cloud.io.Cloud {
 
             // The folder name comes from the runtime type name, so two runs of the same type at
             // once share it and delete each other's files.
-            string seed       = Path.Combine(@"c:\windows\temp", this.GetType().Name);
+            string seed       = Path.Combine(OperatingSystem.IsWindows() ? @"c:\windows\temp" : Path.GetTempPath(), this.GetType().Name);
             string tempFolder = seed;
 
             // The folder is removed first so leftovers from an interrupted run cannot mix with
@@ -286,7 +286,7 @@ namespace garretec.cloud.io.Cloud {
 
             var imageSizes = sizes.Split(',').Select(z => int.Parse(z)).ToList();
 
-            string seed       = Path.Combine(@"c:\windows\temp", this.GetType().Name);
+            string seed       = Path.Combine(OperatingSystem.IsWindows() ? @"c:\windows\temp" : Path.GetTempPath(), this.GetType().Name);
             string tempFolder = seed;
 
             if (Directory.Exists(tempFolder)) {

@@ -86,8 +86,10 @@ public class Arguments
             return;
         }
 
-        if (command == Command.Help)
+        // Help and Version take no subcommand.
+        if (command == Command.Help || command == Command.Version)
         {
+            Command = command;
             return;
         }
 

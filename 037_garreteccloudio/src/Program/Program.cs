@@ -26,9 +26,7 @@ namespace garretec.cloud.io.Program
                 var arguments = new Arguments(args);
                 Log.Debug("application : Renvetor Cloud IO v" + GetVersion());
                 Log.Debug($"start time  : {DateTime.Now:yyyy-MM-dd HH:mm:ss fff}");
-                // WindowsIdentity is available only on Windows; elsewhere this throws, and the
-                // catch turns that into -1.
-                Log.Debug("user        : " + WindowsIdentity.GetCurrent().Name);
+                Log.Debug("user        : " + (OperatingSystem.IsWindows() ? WindowsIdentity.GetCurrent().Name : Environment.UserName));
                 arguments.Print(Log.DebugWriter);
                 var ret = RunCommand(arguments);
                 stopwatch.Stop();
