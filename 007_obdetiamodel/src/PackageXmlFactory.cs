@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using System.Security.Principal;
-using lw;
 using garretec.log;
 using garretec.cloud.io;
 

@@ -4,9 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Xml;
 using System.Xml.Serialization;
-using lw;
 using garretec.log;
-using garretec.cloud.io;
 
 namespace obdetia_model
 {
@@ -138,6 +136,7 @@ namespace obdetia_model
 			// others use the StreamReader default. An empty file makes First throw.
 			if (File.ReadLines(file).First().Contains("encoding=\"Windows-1252\"?>"))
 			{
+				Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 				using var reader = new StreamReader(file, Encoding.GetEncoding(1252));
 				result = (T?)serializer.Deserialize(reader);
 			}

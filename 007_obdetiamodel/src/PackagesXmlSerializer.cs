@@ -146,8 +146,8 @@ public static class PackagesXmlSerializer
         // quotes and "?>". An empty file makes First() throw InvalidOperationException.
         if (File.ReadLines(file).First().Contains("encoding=\"Windows-1252\"?>"))
         {
-            // Code page 1252 on .NET needs CodePagesEncodingProvider registered, or GetEncoding
-            // throws.
+            // Code page 1252 on .NET needs CodePagesEncodingProvider registered.
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             using var reader = new StreamReader(file, Encoding.GetEncoding(1252));
             return (T)xmlSerializer.Deserialize(reader);
         }
