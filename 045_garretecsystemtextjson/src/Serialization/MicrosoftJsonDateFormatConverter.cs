@@ -20,14 +20,8 @@ public class MicrosoftJsonDateFormatConverter : JsonConverter<DateTime>
         if (!match.Success)
             return DateTime.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
 
-        var utc = DateTimeOffset.FromUnixTimeMilliseconds(long.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture));
-        if (!match.Groups[2].Success)
-            return utc.UtcDateTime;
-
-        // The offset only says in which zone the date was written; the instant is the same.
-        var offset = match.Groups[2].Value;
-        var span = new TimeSpan(int.Parse(offset.Substring(1, 2)), int.Parse(offset.Substring(3, 2)), 0);
-        return utc.ToOffset(offset[0] == '-' ? -span : span).DateTime;
+        // An offset only says in which zone the date was written; the milliseconds are UTC either way.
+        return DateTimeOffset.FromUnixTimeMilliseconds(long.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture)).UtcDateTime;
     }
 
     public override void Write(Utf8JsonWriter writer, DateTime value, JsonSerializerOptions options)
