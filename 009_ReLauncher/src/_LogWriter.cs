@@ -17,7 +17,7 @@ namespace ReLauncher
         /// and the periodic check never runs.
         /// </summary>
         private static int queueSize = 0; // write each entry to log when it is logged.
-        private String logDir = Environment.GetEnvironmentVariable("TEMP") + @"\ProfileUnity\";
+        private String logDir = Path.Combine(Path.GetTempPath(), "ProfileUnity") + Path.DirectorySeparatorChar;
         private static Queue<Log> logQueue;
         private static DateTime LastFlushed = DateTime.Now;
 
@@ -91,11 +91,11 @@ namespace ReLauncher
 
         private void FlushLog()
         {
+            Directory.CreateDirectory(logDir);
             while (logQueue.Count > 0)
             {
                 Log entry = logQueue.Dequeue();
-                // The file is reopened per entry in append mode, so a missing logDir folder makes
-                // this throw to the caller.
+                // The file is reopened per entry in append mode.
                 using (FileStream fs = File.Open(logDir + entry.LogDate + "_" + logFile, FileMode.Append, FileAccess.Write))
                 using (StreamWriter log = new StreamWriter(fs))
                 {

@@ -7,7 +7,7 @@ namespace ReLauncher
     internal class Monitor
     {
         //For checking the commandline for flexapp paths
-        static readonly Regex CapRegex = new Regex(@".*\d{4}-\d{2}-\d{2}UTC.*-\d*\\Volumes\\\w\\", RegexOptions.Compiled);
+        internal static readonly Regex CapRegex = new Regex(@".*\d{4}-\d{2}-\d{2}UTC.*-\d*\\Volumes\\\w\\", RegexOptions.Compiled);
 
         static LogWriter LogWriter = LogWriter.Instance;
         
@@ -18,8 +18,7 @@ namespace ReLauncher
 
             var pmm = new ProcessMonitorManager();
 
-            // The out value is used only for comparison; a failed call is not checked.
-            ProcessMonitorManager.ProcessIdToSessionId((uint)System.Diagnostics.Process.GetCurrentProcess().Id, out uint mySessionId);
+            var mySessionId = (uint)System.Diagnostics.Process.GetCurrentProcess().SessionId;
 
             LogWriter.WriteDebug(string.Format("Relauncher is running in session: {0}", mySessionId));
 
@@ -43,12 +42,12 @@ namespace ReLauncher
                             LogWriter.WriteToLog($"Got a very interesting process for hook: {change.Name} - {change.FullPath}");
                             // Arguments are: hooked PID, log folder, this process's PID, then the
                             // literal "0 redirect" flags.
-                            var cmdArgs = $@"{change.Id} {Environment.GetEnvironmentVariable("TEMP")}\ProfileUnity {System.Diagnostics.Process.GetCurrentProcess().Id} 0 redirect";
+                            var cmdArgs = $@"{change.Id} {System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ProfileUnity")} {System.Diagnostics.Process.GetCurrentProcess().Id} 0 redirect";
                             LogWriter.WriteToLog($"Running command line: {cmdArgs}");
                             var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo()
                             {
                                 CreateNoWindow = true,
-                                FileName = System.IO.Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName) + "\\" + "msiexec_monitor.exe",
+                                FileName = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName), "msiexec_monitor.exe"),
                                 Arguments = cmdArgs,
                                 UseShellExecute = false
                             });
@@ -92,34 +91,7 @@ namespace ReLauncher
                             // program not running at all.
                             myProcess.Kill();
 
-                            // Splits on spaces followed by an even number of quotes, keeping
-                            // quoted paths with spaces whole; the first piece is the exe.
-                            var exeWithArgs = Regex.Split(myProcCmdLine, " +(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)");
-
-                            LogWriter.WriteToLog("First part: " + exeWithArgs[0]);
-
-                            //Pull the param and exe path apart
-                            var retargetedExe = exeWithArgs[0].Replace(m.Value, System.IO.Path.GetPathRoot(Environment.SystemDirectory)).TrimEnd('"');
-
-                            LogWriter.WriteToLog("Retargeted path: " + retargetedExe);
-
-                            //concatenate the rest of the args
-                            var parameters = string.Empty;
-
-                            for (int i = 1; i < exeWithArgs.Length; i++)
-                            {
-                                parameters += exeWithArgs[i] + " ";
-                            }
-
-                            // Removes the separator added after the last piece; pieces keep their
-                            // own quotes.
-                            parameters = parameters.TrimEnd(' ');
-
-                            LogWriter.WriteToLog("Command Line Arguments: " + parameters);
-
-                            var startInfo = new System.Diagnostics.ProcessStartInfo();
-                            startInfo.FileName = retargetedExe;
-                            startInfo.Arguments = parameters;
+                            var startInfo = Retarget(myProcCmdLine, m);
 
                             LogWriter.WriteToLog($"Launching updated process.");
                             System.Diagnostics.Process.Start(startInfo);
@@ -139,5 +111,45 @@ namespace ReLauncher
             AppDomain.CurrentDomain.ProcessExit += (sender, args) => { LogWriter.WriteToLog("Got process exit event. Shutting down."); pmm.Stop(); };
         }
 
+        // The system drive's root, which a layer path is retargeted to ("/" where there are no drives).
+        static string SystemRoot => Environment.OSVersion.Platform == PlatformID.Win32NT ? System.IO.Path.GetPathRoot(Environment.SystemDirectory) : "/";
+
+        /// <summary>
+        /// Splits a command line that CapRegex matched into the exe, retargeted from the layer path
+        /// to the real one, and its arguments.
+        /// </summary>
+        internal static System.Diagnostics.ProcessStartInfo Retarget(string myProcCmdLine, Match m)
+        {
+            // Splits on spaces followed by an even number of quotes, keeping
+            // quoted paths with spaces whole; the first piece is the exe.
+            var exeWithArgs = Regex.Split(myProcCmdLine, " +(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)");
+
+            LogWriter.WriteToLog("First part: " + exeWithArgs[0]);
+
+            //Pull the param and exe path apart
+            var retargetedExe = exeWithArgs[0].Replace(m.Value, SystemRoot).TrimEnd('"');
+
+            LogWriter.WriteToLog("Retargeted path: " + retargetedExe);
+
+            //concatenate the rest of the args
+            var parameters = string.Empty;
+
+            for (int i = 1; i < exeWithArgs.Length; i++)
+            {
+                parameters += exeWithArgs[i] + " ";
+            }
+
+            // Removes the separator added after the last piece; pieces keep their
+            // own quotes.
+            parameters = parameters.TrimEnd(' ');
+
+            LogWriter.WriteToLog("Command Line Arguments: " + parameters);
+
+            var startInfo = new System.Diagnostics.ProcessStartInfo();
+            startInfo.FileName = retargetedExe;
+            startInfo.Arguments = parameters;
+
+            return startInfo;
+        }
     }
 }
