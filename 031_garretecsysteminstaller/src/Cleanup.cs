@@ -27,8 +27,8 @@ namespace garretec.system.installer
         throw new ArgumentException($"{nameof(path)} cannot be null or empty");
       }
 
-      // With no temp variable set, the combined path is relative to the current directory.
-      var tempFolderPath = Environment.GetEnvironmentVariable("temp") ?? "";
+      // On Windows, with no temp variable set, the combined path is relative to the current directory.
+      var tempFolderPath = OperatingSystem.IsWindows() ? Environment.GetEnvironmentVariable("temp") ?? "" : Path.GetTempPath();
       var tempBatFilePath = Path.Combine(tempFolderPath, (programName ?? "uninstall") + "-cleanup.bat");
 
       // A leftover script from an earlier run is replaced rather than appended to.
