@@ -69,3 +69,27 @@ public class ModelTests
         Assert.Equal(2, PackagesXmlSerializer.LoadFromString(PackagesXmlSerializer.SaveToString(PackagesXmlSerializer.Load(file))).Count);
     }
 }
+
+public class FactoryTests
+{
+    [Fact]
+    public void NewRecordsTheTypeNameAndSizeByTheRules()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var disk = Path.Combine(dir, "app.vhdx");
+        File.WriteAllBytes(disk, new byte[10]);
+        File.WriteAllBytes(Path.Combine(dir, "app.exe"), new byte[5]);
+        PackageXml New(PackageType type, string final) => PackageXmlFactory.New("app", type, disk, final,
+            ["/x/setup.exe", null], ["/q", null], "me", null, null, 20, false, null, "2.x.5", null, null, null);
+
+        var one = New(PackageType.VhdxO, disk);
+        Assert.Equal("app.fa1", one.FileName);
+        Assert.Equal(15, one.ActualSizeInBytes);
+        Assert.Equal(["setup.exe /q"], one.Installers);
+        Assert.Equal((2, 0, 5, 0), (one.VersionMajor, one.VersionMinor, one.VersionBuild, one.VersionRevision));
+        Assert.Equal(PackageType.Vhd, New(PackageType.Vhdx, disk).PackageType);
+        Assert.Equal(PackageType.Cloud, New(PackageType.Vhdx, "s3://bucket/app.vhdx").PackageType);
+        Assert.Throws<ArgumentException>(() => PackageXmlFactory.New("app", PackageType.Vhd, disk + ".missing", disk,
+            [], [], "me", null, null, 20, false, null, "", null, null, null));
+    }
+}
