@@ -22,7 +22,7 @@ namespace agent_client
 		/// </summary>
 		public CommandArgs()
 		{
-			Command = Command.Help;
+			Command = agent_client.Command.Help;
 		}
 
 		[ArgCommand]

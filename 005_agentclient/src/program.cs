@@ -4,6 +4,7 @@ using obdetia_model;
 
 using garretec.log;
 using garretec.system.console_app;
+using garretec.system.job_management;
 using garretec.system.reflection;
 using garretec.system.security;
 using garretec.system.security.cryptography;
@@ -26,9 +27,9 @@ namespace agent_client
 		{
 			return garretec.system.console_app.Program.Main<CommandArgs, Program>(
 				args,
-				canWriteHelp: a => a.Command == Command.Help || (a.Help ?? false),
-				logLevel: a => a.LogLevel,
-				logPath: a => a.LogPath,
+				getHelp: a => a.Command == Command.Help || (a.Help ?? false),
+				getLogLevel: a => a.LogLevel,
+				getLogPath: a => a.LogPath,
 				Parse);
 		}
 

@@ -91,8 +91,7 @@ public static class PackageCreator
             Copier.Merge(argumentsFile, createPackage);
         });
 
-        // Uses the Windows identity, so this path runs only on Windows.
-        var username = System.Security.Principal.WindowsIdentity.GetCurrent().Name;
+        var username = OperatingSystem.IsWindows() ? System.Security.Principal.WindowsIdentity.GetCurrent().Name : Environment.UserName;
         list.ForEach(delegate (CreatePackage createPackage)
         {
             createPackage.InitiatingUsername = username;

@@ -38,6 +38,10 @@ namespace primary_client
         Agent,
         PackagesFile,
         DefaultsJson,
-        Certificate
+        Certificate,
+
+        // The names the integration test uses for Create DefaultsJson and Create Packages.
+        CreateArgsFile = DefaultsJson,
+        Default = Packages
     }
 }

@@ -40,9 +40,9 @@ internal class Program
     /// </summary>
     private static void Parse(string[] args, out CommandArgs commandArgs, out object functionArgs, out Func<int> function)
     {
-        // throwIfUnknown makes an unrecognised switch fail here rather than be silently ignored.
-        // This first pass therefore has to accept every switch that any subcommand accepts.
-        commandArgs = Args.Parse<CommandArgs>(args, throwIfUnknown: true);
+        // Each pass reads only the switches its own type holds and lets the others through, since
+        // the shared options and the command's own switches stand on one command line.
+        commandArgs = Args.Parse<CommandArgs>(args, allowInvalidFlags: true);
         if (commandArgs.Command == Command.Help)
         {
             // The help branch has no argument type of its own, so the parsed CommandArgs double as
@@ -54,25 +54,25 @@ internal class Program
         {
             // The lambdas capture funcArgs, so parsing errors surface here, before the host runs
             // the chosen function.
-            var funcArgs = Args.Parse<AddAgentArgs>(args, throwIfUnknown: true);
+            var funcArgs = Args.Parse<AddAgentArgs>(args, allowInvalidFlags: true);
             functionArgs = funcArgs;
             function = () => { return AddAgent(funcArgs); };
         }
         else if (commandArgs.SubCommand == Subcommand.Agent && commandArgs.Command == Command.Remove)
         {
-            var funcArgs = Args.Parse<RemoveAgentArgs>(args, throwIfUnknown: true);
+            var funcArgs = Args.Parse<RemoveAgentArgs>(args, allowInvalidFlags: true);
             functionArgs = funcArgs;
             function = () => { return RemoveAgent(funcArgs); };
         }
         else if (commandArgs.SubCommand == Subcommand.Agent && commandArgs.Command == Command.List)
         {
-            var funcArgs = Args.Parse<ListAgentArgs>(args, throwIfUnknown: true);
+            var funcArgs = Args.Parse<ListAgentArgs>(args, allowInvalidFlags: true);
             functionArgs = funcArgs;
             function = () => { return ListAgent(funcArgs); };
         }
         else if (commandArgs.SubCommand == Subcommand.Agent && commandArgs.Command == Command.Clear)
         {
-            var funcArgs = Args.Parse<ClearAgentArgs>(args, throwIfUnknown: true);
+            var funcArgs = Args.Parse<ClearAgentArgs>(args, allowInvalidFlags: true);
             functionArgs = funcArgs;
             function = () => { return ClearAgent(funcArgs); };
         }
@@ -80,67 +80,67 @@ internal class Program
         {
             // "Create PackagesFile" and "Add PackagesFile" both map to AddPackagesFile with the
             // same argument type. The two commands behave identically.
-            var funcArgs = Args.Parse<AddPackagesFileArgs>(args, throwIfUnknown: true);
+            var funcArgs = Args.Parse<AddPackagesFileArgs>(args, allowInvalidFlags: true);
             functionArgs = funcArgs;
             function = () => { return AddPackagesFile(funcArgs); };
         }
         else if (commandArgs.SubCommand == Subcommand.PackagesFile && commandArgs.Command == Command.Add)
         {
-            var funcArgs = Args.Parse<AddPackagesFileArgs>(args, throwIfUnknown: true);
+            var funcArgs = Args.Parse<AddPackagesFileArgs>(args, allowInvalidFlags: true);
             functionArgs = funcArgs;
             function = () => { return AddPackagesFile(funcArgs); };
         }
         else if (commandArgs.SubCommand == Subcommand.PackagesFile && commandArgs.Command == Command.Remove)
         {
-            var funcArgs = Args.Parse<RemovePackagesFileArgs>(args, throwIfUnknown: true);
+            var funcArgs = Args.Parse<RemovePackagesFileArgs>(args, allowInvalidFlags: true);
             functionArgs = funcArgs;
             function = () => { return RemovePackagesFile(funcArgs); };
         }
         else if (commandArgs.SubCommand == Subcommand.PackagesFile && commandArgs.Command == Command.List)
         {
-            var funcArgs = Args.Parse<ListPackagesFileArgs>(args, throwIfUnknown: true);
+            var funcArgs = Args.Parse<ListPackagesFileArgs>(args, allowInvalidFlags: true);
             functionArgs = funcArgs;
             function = () => { return ListPackagesFile(funcArgs); };
         }
         else if (commandArgs.SubCommand == Subcommand.PackagesFile && commandArgs.Command == Command.Clear)
         {
-            var funcArgs = Args.Parse<ClearPackagesFileArgs>(args, throwIfUnknown: true);
+            var funcArgs = Args.Parse<ClearPackagesFileArgs>(args, allowInvalidFlags: true);
             functionArgs = funcArgs;
             function = () => { return ClearPackagesFile(funcArgs); };
         }
         else if (commandArgs.SubCommand == Subcommand.DefaultsJson && commandArgs.Command == Command.Create)
         {
-            var funcArgs = Args.Parse<CreateDefaultsJsonArgs>(args, throwIfUnknown: true);
+            var funcArgs = Args.Parse<CreateDefaultsJsonArgs>(args, allowInvalidFlags: true);
             functionArgs = funcArgs;
             function = () => { return CreateDefaultsJson(funcArgs); };
         }
         else if (commandArgs.SubCommand == Subcommand.DefaultsJson && commandArgs.Command == Command.List)
         {
-            var funcArgs = Args.Parse<ListDefaultsJsonArgs>(args, throwIfUnknown: true);
+            var funcArgs = Args.Parse<ListDefaultsJsonArgs>(args, allowInvalidFlags: true);
             functionArgs = funcArgs;
             function = () => { return ListDefaultsJson(funcArgs); };
         }
         else if (commandArgs.SubCommand == Subcommand.Packages && commandArgs.Command == Command.Create)
         {
-            var funcArgs = Args.Parse<CreatePackagesArgs>(args, throwIfUnknown: true);
+            var funcArgs = Args.Parse<CreatePackagesArgs>(args, allowInvalidFlags: true);
             functionArgs = funcArgs;
             function = () => { return CreatePackages(funcArgs); };
         }
         else if (commandArgs.SubCommand == Subcommand.Packages && commandArgs.Command == Command.Status)
         {
-            var funcArgs = Args.Parse<StatusPackagesArgs>(args, throwIfUnknown: true);
+            var funcArgs = Args.Parse<StatusPackagesArgs>(args, allowInvalidFlags: true);
             functionArgs = funcArgs;
             function = () => { return StatusPackages(funcArgs); };
         }
         else if (commandArgs.SubCommand == Subcommand.Packages && commandArgs.Command == Command.Wait)
         {
-            var funcArgs = Args.Parse<WaitPackagesArgs>(args, throwIfUnknown: true);
+            var funcArgs = Args.Parse<WaitPackagesArgs>(args, allowInvalidFlags: true);
             functionArgs = funcArgs;
             function = () => { return WaitPackages(funcArgs); };
         }
         else if (commandArgs.SubCommand == Subcommand.Certificate && commandArgs.Command == Command.Create)
         {
-            var funcArgs = Args.Parse<CreateCertificateArgs>(args, throwIfUnknown: true);
+            var funcArgs = Args.Parse<CreateCertificateArgs>(args, allowInvalidFlags: true);
             functionArgs = funcArgs;
             function = () => { return CreateCertificate(funcArgs); };
         }

@@ -1,13 +1,7 @@
 using obdetia_model;
-using obdetia_model.AgentService.Validation;
-using obdetia_model.ObdetiaPrimaryService;
 using obdetia_model.PrimaryService;
-using obdetia_model.PrimaryServicesShared;
-using obdetia_model.PrimaryServicesShared.Validation;
-using obdetia_model.RestShared;
 using garretec.log;
 using garretec.system.console_app;
-using garretec.system.exception;
 using garretec.system.file_db;
 using garretec.system.reflection;
 using garretec.system.security.cryptography;
