@@ -29,13 +29,13 @@ namespace ZenroRio {
             Logger.InfoFormat("{0} {1}", "User:".PadRight(10, ' '), Environment.UserName);
             Logger.InfoFormat("{0} {1}", "Domain:".PadRight(10, ' '), Environment.UserDomainName);
             Logger.InfoFormat("{0} {1}", "Machine:".PadRight(10, ' '), Environment.MachineName);
-            var identity = WindowsIdentity.GetCurrent();
-            // Without an identity, the admin, OS, version and block size lines are skipped.
-            if (identity == null) {
+            var identity = OperatingSystem.IsWindows() ? WindowsIdentity.GetCurrent() : null;
+            // Without an identity on Windows, the admin, OS, version and block size lines are skipped.
+            if (identity == null && OperatingSystem.IsWindows()) {
                 return;
             }
 
-            var isAdmin = new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
+            var isAdmin = identity != null ? new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator) : Environment.IsPrivilegedProcess;
             Logger.InfoFormat("{0} {1}", "UAC+Admin:".PadRight(10, ' '), isAdmin);
             var osDescription = string.Format("OS: {0} - Version: {1}", OsInfo.Name, OsInfo.Version);
             Logger.InfoFormat("{0} {1}", "Os:".PadRight(10, ' '), osDescription);
@@ -49,6 +49,8 @@ namespace ZenroRio {
             // configured appenders.
             XmlConfigurator.Configure();
             LogHeader();
+            // VirtFsService speaks gRPC to this process on the pipe named after its process id.
+            Grpc.SentinelHost.Start(ShadowManager, CacheManager);
 
             // The stdin reader gets a 16384-byte buffer because JSON spec lines can be long.
             Console.SetIn(new StreamReader(Console.OpenStandardInput(16384)));
@@ -162,10 +164,10 @@ namespace ZenroRio {
                     Console.WriteLine("Remote path read was: " + spec.RemotePath + ".");
                 } catch (Exception e) {
                     // The "error:" prefix lets the caller tell a failure reply from the success
-                    // line.
+                    // line; the reply is one line, as every other reply.
                     var errMessage = $"error:Unexpected error in creation of disk shadow. Error: {e}";
                     Logger.Error(errMessage);
-                    Console.WriteLine(errMessage);
+                    Console.WriteLine(errMessage.ReplaceLineEndings(" "));
                 }
             }
         }

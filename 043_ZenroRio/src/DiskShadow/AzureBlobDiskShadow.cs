@@ -25,6 +25,7 @@ namespace ZenroRio.DiskShadow {
         private string _lastCacheKey = string.Empty;
 
         public DiskShadowKinds Kind { get; } = DiskShadowKinds.AzureBlob;
+        public VirtFsService.Common.Caching.LFUCache MemCache { get; } = new(0);
 
         public AzureBlobDiskShadow(IFileCacheManager cacheManager, string azureCredential, string containerName, string localPath,
             string remotePath, long lastModifiedTicks) {
@@ -87,8 +88,8 @@ namespace ZenroRio.DiskShadow {
                     // A full block of DiskShadowBlockSizeBytes (2097152 by default) is requested
                     // from rangeStart; rangeEnd is not used.
                     var data = new byte[Settings.Default.DiskShadowBlockSizeBytes];
-                    blob.DownloadRangeToByteArray(data, 0, rangeStart, Settings.Default.DiskShadowBlockSizeBytes,
-                        null, new BlobRequestOptions { DisableContentMD5Validation = true });
+                    blob.DownloadRangeToByteArrayAsync(data, 0, rangeStart, Settings.Default.DiskShadowBlockSizeBytes,
+                        null, new BlobRequestOptions { DisableContentMD5Validation = true }, null).GetAwaiter().GetResult();
 
                     return data;
                 }, HashKey, RemoteSize, position, bytesToRead);
@@ -103,8 +104,8 @@ namespace ZenroRio.DiskShadow {
                         var blob = _container.GetBlockBlobReference(RemotePath);
 
                         var data = new byte[Settings.Default.DiskShadowBlockSizeBytes];
-                        blob.DownloadRangeToByteArray(data, 0, rangeStart, Settings.Default.DiskShadowBlockSizeBytes,
-                            null,new BlobRequestOptions {DisableContentMD5Validation = true });
+                        blob.DownloadRangeToByteArrayAsync(data, 0, rangeStart, Settings.Default.DiskShadowBlockSizeBytes,
+                            null,new BlobRequestOptions {DisableContentMD5Validation = true }, null).GetAwaiter().GetResult();
 
                         return data;
                     }, HashKey, RemoteSize, position, bytesToRead);
@@ -137,7 +138,7 @@ namespace ZenroRio.DiskShadow {
 
             var blob = _container.GetBlockBlobReference(RemotePath);
             // Blob properties, including Length, are only filled in by FetchAttributes.
-            blob.FetchAttributes();
+            blob.FetchAttributesAsync().GetAwaiter().GetResult();
 
             var length = blob.Properties.Length;
             Logger.Debug(String.Format("Remote Azure blob: {0} is {1} bytes in size.", RemotePath, length));

@@ -29,6 +29,7 @@ namespace ZenroRio.DiskShadow
         public long RemoteSize { get; }
         public long LastModifiedTicks { get; }
         public DiskShadowKinds Kind { get; } = DiskShadowKinds.Cifs;
+        public VirtFsService.Common.Caching.LFUCache MemCache { get; } = new(0);
 
         public CifsDiskShadow(IFileCacheManager cacheManager, string remotePath, string localPath, long lastModifiedTicks = 0)
         {

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Reflection;
 using System.Runtime.Caching;
 using ZenroRio.Properties;
@@ -10,7 +11,7 @@ namespace ZenroRio.DiskShadow
     /// Decides whether the local block cache for a shadow can be reused, clearing it when the
     /// stored last-modified ticks differ from the shadow's current value.
     /// </summary>
-    public class FileCacheManager : IFileCacheManager
+    public partial class FileCacheManager : IFileCacheManager
     {
         public bool CheckShadowCache(IDiskShadow inputShadow)
         {
@@ -117,7 +118,9 @@ namespace ZenroRio.DiskShadow
             }
         }
 
-        public FileCache Cache { get; set; } = new FileCache(Settings.Default.DiskShadowCachePath, false,
+        // The default path (c:\DiskShadowData) names a Windows drive; elsewhere the cache goes to the temp folder.
+        public FileCache Cache { get; set; } = new FileCache(Path.IsPathFullyQualified(Settings.Default.DiskShadowCachePath)
+            ? Settings.Default.DiskShadowCachePath : Path.Combine(Path.GetTempPath(), "DiskShadowData"), false,
             TimeSpan.FromMinutes(Settings.Default.DiskShadowCacheCleanIntervalMinutes));
         static readonly ILog Logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
     }

@@ -45,6 +45,7 @@ namespace ZenroRio.DiskShadow
         public string RemotePath { get; }
         public long RemoteSize { get; }
         public long LastModifiedTicks { get; }
+        public VirtFsService.Common.Caching.LFUCache MemCache { get; } = new(0);
         readonly string _bucket;
 
         readonly GoogleStorage.StorageClient _client;

@@ -120,9 +120,8 @@ namespace ZenroRio.DiskShadow
                                      $"Range size: {blockSize}. Read start: {readStart}. Read end: {readEnd}. ReadSize: {readSize}.");
                     }
 
-                    // readEnd is an offset inside the block, not in the object, so it is compared
-                    // here against the object size.
-                    if (readEnd >= remoteSizeBytes ||
+                    // Stops once the position in the object reaches its end.
+                    if (currentBufferPosition >= remoteSizeBytes ||
                         readStart == readEnd)
                     {
                         Logger.Debug($"EOF: {readEnd}");
