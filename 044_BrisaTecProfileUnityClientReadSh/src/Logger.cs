@@ -192,10 +192,8 @@ namespace BrisaTec.ProfileUnity.Client.ReadShadow
             WriteInfo(@"Domain:".PadRight(10, ' ') + @" " + Environment.UserDomainName);
             WriteInfo(@"Machine:".PadRight(10, ' ') + @" " + Environment.MachineName);
 
-            var wi = WindowsIdentity.GetCurrent();
-            var wp = new WindowsPrincipal(wi);
-
-            var hasAdmin = wp.IsInRole(WindowsBuiltInRole.Administrator);
+            // Off Windows the question is whether the process runs as root.
+            var hasAdmin = OperatingSystem.IsWindows() ? new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator) : Environment.IsPrivilegedProcess;
             WriteInfo(string.Format("{0} {1}","UAC+Admin:".PadRight(10, ' '),hasAdmin));
 
             // First throws if the assembly has no informational version attribute.

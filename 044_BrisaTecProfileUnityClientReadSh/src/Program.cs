@@ -39,7 +39,7 @@ namespace BrisaTec.ProfileUnity.Client.ReadShadow
                 catch
                 {
                     //that's rough
-                    File.WriteAllText(Path.Combine(Environment.GetEnvironmentVariable("temp") ?? "", "prou.net.readshadow.error.log"), ex.ToString());
+                    File.WriteAllText(Path.Combine(Environment.GetEnvironmentVariable("temp") ?? Path.GetTempPath(), "prou.net.readshadow.error.log"), ex.ToString());
                 }
             }
         }
@@ -141,7 +141,9 @@ namespace BrisaTec.ProfileUnity.Client.ReadShadow
         {
             // maxCount only takes effect when the semaphore is first created; a later process with
             // a different setting joins the existing one.
-            var s = new Semaphore(maxCount, maxCount, name);
+            // Named semaphores are Windows-only; elsewhere a locked file per slot holds the same limit.
+            var s = OperatingSystem.IsWindows() ? new Semaphore(maxCount, maxCount, name) : null;
+            FileStream slot = null;
             var acquired = false;
             try
             {
@@ -149,7 +151,7 @@ namespace BrisaTec.ProfileUnity.Client.ReadShadow
 
                 // Timeout is in milliseconds; a setting over about 2,147,483 seconds overflows the
                 // int multiplication.
-                if (!s.WaitOne(timeoutInMs))
+                if (s != null ? !s.WaitOne(timeoutInMs) : (slot = WaitForSlotFile(name, maxCount, timeoutInMs)) == null)
                 {
                     Logger.WriteDebug($"TIMEOUT {timeoutInMs} while waiting for semaphore '{name}', blowing up");
 
@@ -170,8 +172,28 @@ namespace BrisaTec.ProfileUnity.Client.ReadShadow
                 // throw.
                 if (acquired)
                 {
-                    s.Release();
+                    s?.Release();
+                    slot?.Dispose();
                 }
+            }
+        }
+
+        /// <summary>
+        /// Takes the first free of maxCount lock files in the temp folder, retrying until the timeout; null on timeout.
+        /// </summary>
+        private static FileStream WaitForSlotFile(string name, int maxCount, int timeoutInMs)
+        {
+            var deadline = DateTime.UtcNow.AddMilliseconds(timeoutInMs);
+            var prefix = Path.Combine(Path.GetTempPath(), name.Replace('\\', '_'));
+            while (true)
+            {
+                for (var i = 0; i < maxCount; i++)
+                {
+                    try { return new FileStream($"{prefix}.{i}.lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
+                    catch (IOException) { }
+                }
+                if (DateTime.UtcNow >= deadline) return null;
+                Thread.Sleep(50);
             }
         }
     }
