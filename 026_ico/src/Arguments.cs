@@ -7,7 +7,7 @@ class Arguments
    public Arguments()
    {
       // default command is help
-      Command = Command.Help;
+      Command = ico.Command.Help;
    }
    
    /// <summary>

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 
-using lw.console_app;
 using garretec.log;
 
 namespace ico;

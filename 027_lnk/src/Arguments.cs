@@ -10,7 +10,7 @@ namespace lnk
         /// Defaults to Help, so a run that names no command prints usage instead of failing on a
         /// null command.
         /// </summary>
-        public Arguments() { Command = Command.Help; }
+        public Arguments() { Command = lnk.Command.Help; }
 
         [ArgCommand] public Command? Command { get; set; }
         public string? File { get; set; }

@@ -18,7 +18,7 @@ internal static class Test
         Log.MethodParams(testFolder);
         if (string.IsNullOrEmpty(testFolder))
         {
-            testFolder = @"%UserProfile%\Desktop\test-lnk";
+            testFolder = OperatingSystem.IsWindows() ? @"%UserProfile%\Desktop\test-lnk" : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "test-lnk");
         }
         testFolder = Environment.ExpandEnvironmentVariables(testFolder);
         var lnkFile = Path.Combine(testFolder, "test link.lnk");

@@ -15,7 +15,7 @@ internal static class ExtractEmbed
 		Log.Debug( $"   {nameof(destination)} : " + destination );
 		// Icons go to a unique temp folder so every file in it can be embedded and then removed
 		// together.
-		var temp = Environment.ExpandEnvironmentVariables( Path.Combine( "%temp%", Guid.NewGuid().ToString() ) );
+		var temp = OperatingSystem.IsWindows() ? Environment.ExpandEnvironmentVariables( Path.Combine( "%temp%", Guid.NewGuid().ToString() ) ) : Path.Combine( Path.GetTempPath(), Guid.NewGuid().ToString() );
 		try
 		{
 			Extract.ToIcos( sourceFiles, temp );

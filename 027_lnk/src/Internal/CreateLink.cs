@@ -30,7 +30,7 @@ internal static class CreateLink
         {
             System.IO.Directory.CreateDirectory(directory);
         }
-        var wshShell = (WshShell)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8"))!)!;
+        var wshShell = new WshShell();
         IWshShortcut shortcut = (IWshShortcut)wshShell.CreateShortcut(lnkFile);
 
         shortcut.TargetPath = targetFile;
