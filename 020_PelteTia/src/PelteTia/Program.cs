@@ -169,7 +169,7 @@ namespace PelteTia
             Logger.Info($"{"Domain:".PadRight(10, ' ')} {Environment.UserDomainName}");
             Logger.Info($"{"Machine:".PadRight(10, ' ')} {Environment.MachineName}");
 
-            WindowsIdentity identity = WindowsIdentity.GetCurrent();
+            WindowsIdentity identity = OperatingSystem.IsWindows() ? WindowsIdentity.GetCurrent() : null;
             // Without an identity, the admin, OS and version lines are all skipped, not just the
             // admin check.
             if (identity is null)

@@ -4,7 +4,7 @@ namespace PelteTia.Extensions
 {
     using System.Collections.Generic;
 
-    using MsixProcessor;
+    using static PelteTia.Processor.MsixProcessor;
 
     public static class DictionaryExtensions
     {

@@ -2,7 +2,7 @@ using DiscUtils.Ntfs;
 using PelteTia.Processor.Model;
 using PelteTia.Processor.Util;
 using PelteTia.Util;
-using MsixProcessor;
+using static PelteTia.Processor.MsixProcessor;
 using log4net;
 using Registry;
 using Registry.Abstractions;
@@ -112,7 +112,7 @@ internal class AppVolumesProcessor : IProcessor
         {
             Logger.Info($"Processing AppVolumes package at path: {_args.InputPath}.");
             _args.Validate();
-            Stopwatch stopwatch = new ();
+            Stopwatch stopwatch = Stopwatch.StartNew();
 
             try
             {
@@ -162,7 +162,9 @@ internal class AppVolumesProcessor : IProcessor
 
                 // A fresh GUID folder under Documents\TEMP gives every run its own mount point, so
                 // concurrent or repeated imports do not collide.
-                var mountPoint = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),$"TEMP\\{Guid.NewGuid()}");
+                var mountPoint = OperatingSystem.IsWindows()
+                    ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "TEMP", Guid.NewGuid().ToString())
+                    : Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
 
                 if (!VhdUtil.MountVhd(vhdFileName, mountPoint))
                 {
@@ -172,7 +174,7 @@ internal class AppVolumesProcessor : IProcessor
 
                 // The millisecond UTC timestamp keeps the capture root name unique within the
                 // disk; the trailing -1 is part of the name the package layout expects.
-                var caprootDir = $"{mountPoint}\\{DateTime.UtcNow:yyyy-MM-ddUTCHH-mm-ss-fff}-{FileNameUtil.GetSafeFilename(displayName)}-1";
+                var caprootDir = Path.Combine(mountPoint, $"{DateTime.UtcNow:yyyy-MM-ddUTCHH-mm-ss-fff}-{FileNameUtil.GetSafeFilename(displayName)}-1");
                 Logger.Debug($"CAP directory path: {caprootDir}.");
 
                 using var builder = new VhdBuilder(vhdFileName);
@@ -194,7 +196,7 @@ internal class AppVolumesProcessor : IProcessor
                 // Update the package.xml with the current size in bytes
                 packageXml.XPathSelectElement("Package/ActualSizeInBytes").SetValue(packageSize);
 
-                var outputFile = RedirectUtil.GetParentPath(vhdFileName) + "\\" + Path.GetFileNameWithoutExtension(vhdFileName) + ".package.xml";
+                var outputFile = Path.Combine(RedirectUtil.GetParentPath(vhdFileName), Path.GetFileNameWithoutExtension(vhdFileName) + ".package.xml");
 
                 // Read the lnk file data          
                 var lnkList = new List<Lnk>();
@@ -269,7 +271,7 @@ internal class AppVolumesProcessor : IProcessor
 
                     // Also write the icon to a .ico file in the output directory
                     Logger.Debug("Creating package Icon file.");
-                    var icoFile = RedirectUtil.GetParentPath(vhdFileName) + "\\" + Path.GetFileNameWithoutExtension(vhdFileName) + ".package.ico";
+                    var icoFile = Path.Combine(RedirectUtil.GetParentPath(vhdFileName), Path.GetFileNameWithoutExtension(vhdFileName) + ".package.ico");
                     // The .ico sidecar is written only when at least one icon is found. When none
                     // is found, the placeholder icon set in GetPackageFromMetadata stays in
                     // package.xml unless UpdatePackageIcon replaced it.
@@ -479,8 +481,6 @@ internal class AppVolumesProcessor : IProcessor
         private List<MapEntry> AddFilesRecursively(AddFilesArgs args)
         {
             var mapEntries = new List<MapEntry>();
-            var printerDriverDir64 = PrinterUtil.GetDriverDirectory(PrinterUtil.Environment64);
-            var printerDriverDir32 = PrinterUtil.GetDriverDirectory(PrinterUtil.Environment32);
             var spoolDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "spool");
 
             foreach(var file in Directory.GetFiles(args.SourceDir))
@@ -498,6 +498,10 @@ internal class AppVolumesProcessor : IProcessor
                 {
                     isSpool = true;
                     Logger.Debug($"Handling spool file: {origPath}.");
+                    // The driver folders are asked of the print spooler only when a spool file is
+                    // met.
+                    var printerDriverDir64 = PrinterUtil.GetDriverDirectory(PrinterUtil.Environment64);
+                    var printerDriverDir32 = PrinterUtil.GetDriverDirectory(PrinterUtil.Environment32);
                     // Any path containing "x64" anywhere, case-insensitive, is treated as 64-bit;
                     // every other spool file goes to the 32-bit driver directory.
                     if (origPath.ToLower().Contains("x64"))

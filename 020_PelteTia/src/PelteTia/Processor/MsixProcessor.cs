@@ -379,8 +379,9 @@ namespace PelteTia.Processor
                 }
 
                 // Mount the VHD so that it can be written to.
-                var vhdMountPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows),
-                    $@"TEMP\{Guid.NewGuid()}");
+                var vhdMountPath = OperatingSystem.IsWindows()
+                    ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), $@"TEMP\{Guid.NewGuid()}")
+                    : Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
                 if (!VhdUtil.MountVhd(vhdFileName, vhdMountPath))
                 {
                     Logger.Error("Failed to mount VHD. Unable to proceed with import.");
@@ -393,8 +394,8 @@ namespace PelteTia.Processor
                     // The container directory name joins a UTC timestamp, the sanitised display
                     // name and a "-1" suffix. The C volume, Data and Volumes directories are
                     // created beneath it.
-                    var containerPath =
-                        $@"{vhdMountPath}\{DateTime.UtcNow:yyyy-MM-ddUTCHH-mm-ss-fff}-{GetSafeFilename(packageDisplayName)}-1";
+                    var containerPath = Path.Combine(vhdMountPath,
+                        $@"{DateTime.UtcNow:yyyy-MM-ddUTCHH-mm-ss-fff}-{GetSafeFilename(packageDisplayName)}-1");
 
                     // Create the parent directory structure.
                     Directory.CreateDirectory(containerPath);
@@ -482,7 +483,11 @@ namespace PelteTia.Processor
 
                     // We can't write to Program Files directly, it will cause an exception the moment we try. So, ignore all writes to program files
                     // using resourceMonitor.
-                    var targetBasePath = _args.OutputPath.StartsWith(@"\\") || _args.OutputPath.Substring(1, 2).Equals(@":\")
+                    // Elsewhere than on Windows the disk is mounted in the temp folder, which then
+                    // plays the part of C:\Windows\Temp.
+                    var targetBasePath = !OperatingSystem.IsWindows()
+                        ? Path.GetDirectoryName(vhdMountPath)
+                        : _args.OutputPath.StartsWith(@"\\") || _args.OutputPath.Substring(1, 2).Equals(@":\")
                         ? @"C:\Windows\Temp"
                         : _args.OutputPath;
                     foreach (var entry in archive.Entries)
@@ -744,9 +749,9 @@ namespace PelteTia.Processor
                     package.XPathSelectElement("Package/ActualSizeInBytes").SetValue(vhdFileInfo.Length);
                     
                     // Save the package XML to the disk.
-                    using (var stream = new FileStream(RedirectUtil.GetParentPath(vhdFileName) + @"\" +
+                    using (var stream = new FileStream(Path.Combine(RedirectUtil.GetParentPath(vhdFileName),
                                                        Path.GetFileNameWithoutExtension(vhdFileName) +
-                                                       ".package.xml", FileMode.OpenOrCreate, FileAccess.Write))
+                                                       ".package.xml"), FileMode.OpenOrCreate, FileAccess.Write))
                     {
                         package.Save(stream);
                     }

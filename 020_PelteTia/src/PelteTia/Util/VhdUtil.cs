@@ -1,7 +1,7 @@
 using DiscUtils.Ntfs;
 using DiscUtils.Partitions;
 using DiscUtils.Streams;
-using DiscUtils.Vhdx;
+using DiscUtils.Vhd;
 using DiscUtils;
 using System;
 using System.Diagnostics;
@@ -40,7 +40,7 @@ namespace PelteTia.Util
                 var vhdx = Disk.InitializeDynamic(stream, Ownership.None, diskSizeBytes);
                 var partitionTable = GuidPartitionTable.Initialize(vhdx);
                 var volumeManager = new VolumeManager(vhdx);
-                var numOfSectors = diskSizeBytes / vhdx.Geometry.BytesPerSector;
+                var numOfSectors = diskSizeBytes / vhdx.SectorSize;
                 var startBlock = (long)1024 * 1024;
 
                 var partitionIndex =
@@ -49,7 +49,7 @@ namespace PelteTia.Util
                         numOfSectors - startBlock,
                         GuidPartitionTypes.WindowsBasicData,
                         attributes: 0x0800000000000000L,
-                        volumeLabel: volumeName.Length > 32 ? volumeName.Substring(0, 32) : volumeName
+                        name: volumeName.Length > 32 ? volumeName.Substring(0, 32) : volumeName
                     );
 
                 // The empty block only formats and disposes the file system, so NTFS is written to
@@ -75,7 +75,7 @@ namespace PelteTia.Util
             diskPath = QuotePath(diskPath);
             // Path.Combine throws if the "temp" variable is unset, because GetEnvironmentVariable
             // then returns null.
-            var logPath = Path.Combine(Environment.GetEnvironmentVariable("temp"), "ProfileUnity");
+            var logPath = Path.Combine(OperatingSystem.IsWindows() ? Environment.GetEnvironmentVariable("temp") : Path.GetTempPath(), "ProfileUnity");
 
             Directory.CreateDirectory(logPath);
             logPath = QuotePath(logPath);
@@ -179,7 +179,7 @@ namespace PelteTia.Util
         /// </summary>
         private static string GetLogPath()
         {
-            var logPath = Path.Combine(Environment.GetEnvironmentVariable("temp"), "ProfileUnity");
+            var logPath = Path.Combine(OperatingSystem.IsWindows() ? Environment.GetEnvironmentVariable("temp") : Path.GetTempPath(), "ProfileUnity");
 
             return logPath;
         }

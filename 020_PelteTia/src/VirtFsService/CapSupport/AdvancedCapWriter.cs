@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using Newtonsoft.Json;
 using VirtFsService.Extensions;
+using static VirtFsService.CapSupport.CapFileStream;
 
 namespace VirtFsService.CapSupport
 {
@@ -259,7 +260,7 @@ namespace VirtFsService.CapSupport
                 EntryHeader header = new EntryHeader()
                 {
                     EntryType = (uint)VirtKinds.PrinterDriverEntry,
-                    DataSize = (ulong)((Marshal.SizeOf(typeof(uint)) * 15) + Marshal.SizeOf(typeof(System.Runtime.InteropServices.FILETIME)) + Marshal.SizeOf(typeof(ulong))) + entry.name_size +
+                    DataSize = (ulong)((Marshal.SizeOf(typeof(uint)) * 15) + Marshal.SizeOf(typeof(System.Runtime.InteropServices.ComTypes.FILETIME)) + Marshal.SizeOf(typeof(ulong))) + entry.name_size +
                         entry.environment_size +
                         entry.driver_path_size +
                         entry.data_file_size +

@@ -1,5 +1,3 @@
-using VirtFsService.FileSystem;
-
 namespace VirtFsService.CapSupport
 {
     /// <summary>

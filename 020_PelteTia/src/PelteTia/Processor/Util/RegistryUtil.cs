@@ -77,10 +77,9 @@ namespace PelteTia.Processor.Util
             printerDriverEntries = new List<PrinterDriverEntry>();
             
             // Both lookups search recursively and return the first match at any depth, not a
-            // direct child. If no "Windows NT" key exists, winNtKey is null, and the next call
-            // would throw before the null check below.
+            // direct child. Without a "Windows NT" key there is no printers key either.
             var winNtKey = GetSubkeyByName(rootKey, "Windows NT");
-            var printerKey = GetSubkeyByName(winNtKey, "Printers");
+            var printerKey = winNtKey == null ? null : GetSubkeyByName(winNtKey, "Printers");
 
             if (printerKey == null)
             {

@@ -5,7 +5,7 @@ namespace PelteTia.Processor.Util
 
     using PelteTia.Extensions;
 
-    using MsixProcessor;
+    using static PelteTia.Processor.MsixProcessor;
 
     using VirtFsService.CapSupport;
 

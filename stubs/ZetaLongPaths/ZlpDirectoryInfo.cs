@@ -1,0 +1,25 @@
+// Stand-in for the ZetaLongPaths package (not served by any registry here): a folder path whose
+// work System.IO does (.NET handles long paths itself).
+using System.IO;
+
+namespace ZetaLongPaths;
+
+public class ZlpDirectoryInfo
+{
+    public ZlpDirectoryInfo(string path)
+    {
+        FullName = path;
+    }
+
+    public string FullName { get; }
+
+    public string Name => Path.GetFileName(FullName.TrimEnd(Path.DirectorySeparatorChar));
+
+    public bool Exists => Directory.Exists(FullName);
+
+    public void Create() => Directory.CreateDirectory(FullName);
+
+    public ZlpDirectoryInfo GetFullPath() => new ZlpDirectoryInfo(Path.GetFullPath(FullName));
+
+    public override string ToString() => FullName;
+}
