@@ -9,7 +9,8 @@ namespace Messages
     /// nothing here stops both being set.
     /// </summary>
     [Serializable]    
-    [Queue("ProfileUnity.Q.ClusterModification", ExchangeName = "ProfileUnity.E.ClusterModification")]        
+    [Queue(Name = "ProfileUnity.Q.ClusterModification")]
+    [Exchange(Name = "ProfileUnity.E.ClusterModification")]        
     public class ClusterModification : ProfileUnityMessage
     {
         public bool Add { get; set; }

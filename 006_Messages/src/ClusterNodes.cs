@@ -5,7 +5,8 @@ using EasyNetQ;
 namespace Messages
 {
     [Serializable]  
-    [Queue("ProfileUnity.Q.ClusterNodes", ExchangeName = "ProfileUnity.E.ClusterNodes")]    
+    [Queue(Name = "ProfileUnity.Q.ClusterNodes")]
+    [Exchange(Name = "ProfileUnity.E.ClusterNodes")]    
     public class ClusterNodes : ProfileUnityMessage
     {
         /// <summary>

@@ -9,7 +9,8 @@ namespace Messages
     /// inside the message.
     /// </summary>
     [Serializable]
-    [Queue("ProfileUnity.Q.ConnectionStrings", ExchangeName = "ProfileUnity.E.ConnectionStrings")]
+    [Queue(Name = "ProfileUnity.Q.ConnectionStrings")]
+    [Exchange(Name = "ProfileUnity.E.ConnectionStrings")]
     public class ConnectionStrings : ProfileUnityMessage
     {
         public string MongoDbConnectionString { get; set; }

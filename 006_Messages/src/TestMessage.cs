@@ -8,7 +8,8 @@ namespace Messages
    /// Has its own queue and exchange, so test traffic stays apart from real messages.
    /// </summary>
    [Serializable]    
-   [Queue("ProfileUnity.Q.TestMessage", ExchangeName = "ProfileUnity.E.TestMessage")]
+   [Queue(Name = "ProfileUnity.Q.TestMessage")]
+   [Exchange(Name = "ProfileUnity.E.TestMessage")]
    public class TestMessage : ProfileUnityMessage
    {
         /// <summary>
