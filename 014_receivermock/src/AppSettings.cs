@@ -30,8 +30,8 @@ internal class AppSettings
 
         // The assembly-named file (for example "receiver-mock.appsettings.json") is checked first,
         // so it overrides appsettings.json. A missing file or key yields null and falls through to
-        // the next source.
-        string? logPath  = machineConfig["Logging:LogPath"]        ?? defaultConfig["Logging:LogPath"]       ?? Microsoft.Extensions.Logging.LogLevel.Warning.ToString();
+        // the next source; with neither, the console app's default log folder applies.
+        string? logPath  = machineConfig["Logging:LogPath"]        ?? defaultConfig["Logging:LogPath"];
         string? logLevel = machineConfig["Logging:LogLevel:Default"] ?? defaultConfig["Logging:LogLevel:Default"];
 
         return new AppSettings {LogPath = logPath, LogLevel = logLevel};

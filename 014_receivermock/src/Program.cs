@@ -31,7 +31,7 @@ public class Program
         return garretec.system.console_app.Program.Main<Arguments, Program>
         (
             args:       args,
-            printHelp:  a => a.Command == Command.Help || (a.Help ?? false),
+            getHelp:    a => a.Command == Command.Help || (a.Help ?? false),
             getLogLevel:a => (a.LogLevel ?? AppSettings.Translate(AppSettings.LogLevel))!,
             getLogPath: a => a.LogPath ?? AppSettings.LogPath,
             getCommand: a => a.Command?.ToString(),
@@ -47,7 +47,7 @@ public class Program
         writer.WriteLine("Descr    : a tool to mock the renvetor labs profileunity receiver service rest api for testing purposes");
         writer.WriteLine("Commands :");
         writer.WriteLine("(none)");
-        writer.WriteLine("   starts a web service on http://localhost:9000");
+        writer.WriteLine("   starts a web service on https://localhost");
         writer.WriteLine("   Usage: receiver-mock");
         writer.WriteLine("Help");
         writer.WriteLine("   Display help");
@@ -92,7 +92,8 @@ public class Startup
     public void ConfigureServices(IServiceCollection services)
     {
         // Endpoint routing must be off for the UseMvc call in Configure.
-        services.AddMvc(option => option.EnableEndpointRouting = false)
+        // The models' strings are non-nullable in their own files but optional on the wire.
+        services.AddMvc(option => { option.EnableEndpointRouting = false; option.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true; })
             .SetCompatibilityVersion(Microsoft.AspNetCore.Mvc.CompatibilityVersion.Version_3_0);
 
         services.AddSwaggerGen(c => 

@@ -20,7 +20,7 @@ public static class Test
         // start, so any existing content is lost.
         if (string.IsNullOrEmpty(testFolder))
         {
-            testFolder = $"%UserProfile%\\Desktop\\test-pu-client";
+            testFolder = OperatingSystem.IsWindows() ? $"%UserProfile%\\Desktop\\test-pu-client" : Path.Combine(Path.GetTempPath(), "test-pu-client");
         }
         testFolder = Environment.ExpandEnvironmentVariables(testFolder);
         var inputFolder  = Path.Combine(testFolder, "input");
@@ -149,7 +149,7 @@ public static class Test
 
     /// <summary>
     /// Redirects Console.Out while the action runs and always restores it, even if the action
-    /// throws. One trailing CRLF is trimmed, so "abc\r\n" returns "abc".
+    /// throws. One trailing line end is trimmed, so "abc\r\n" (on Linux "abc\n") returns "abc".
     /// </summary>
     private static string CaptureStdOut(Action action)
     {
@@ -162,9 +162,9 @@ public static class Test
 
             action.Invoke();
             var stdOut = sb.ToString();
-            if (stdOut.EndsWith("\r\n"))
+            if (stdOut.EndsWith(Environment.NewLine))
             {
-                stdOut = stdOut[..^2];
+                stdOut = stdOut[..^Environment.NewLine.Length];
             }
 
             return stdOut;

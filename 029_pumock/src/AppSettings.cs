@@ -27,9 +27,8 @@ namespace pu_mock
             // Assembly-specific file; its values win over the generic file.
             IConfigurationRoot _iConfigurationRoot = new ConfigurationBuilder().SetBasePath(AppDomain.CurrentDomain.BaseDirectory).AddJsonFile(typeof(AppSettings).Assembly.GetName().Name + ".appsettings.json", optional: true).Build();
 
-            // With neither file setting a path, this falls back to the text of LogLevel.Warning,
-            // so the log path becomes that word.
-            string logPath = _iConfigurationRoot["Logging:LogPath"] ?? _sysIConfigurationRoot["Logging:LogPath"] ?? Microsoft.Extensions.Logging.LogLevel.Warning.ToString();
+            // Stays null when neither file sets it; the console app's default log folder applies.
+            string logPath = _iConfigurationRoot["Logging:LogPath"] ?? _sysIConfigurationRoot["Logging:LogPath"];
             // Stays null when neither file sets it; Translate then maps null to FatalErrorX.
             string logLevel = _iConfigurationRoot["Logging:LogLevel:Default"] ?? _sysIConfigurationRoot["Logging:LogLevel:Default"];
 

@@ -118,7 +118,8 @@ namespace pu_mock
         {
             // Endpoint routing is turned off because the pipeline uses UseMvc, which requires it
             // off.
-            services.AddMvc(option => option.EnableEndpointRouting = false).SetCompatibilityVersion(CompatibilityVersion.Version_3_0);
+            // The models' strings are non-nullable in their own files but optional on the wire.
+            services.AddMvc(option => { option.EnableEndpointRouting = false; option.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true; }).SetCompatibilityVersion(CompatibilityVersion.Version_3_0);
 
             services.AddSwaggerGen(c =>
             {

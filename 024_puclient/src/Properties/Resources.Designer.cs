@@ -51,7 +51,7 @@ namespace pu_client.Properties {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to <FlexAppPackageConfig xmlns:xsd="http://www.w3.org/2001/XMLSchema" xmlns:xsi="http://www.w3.org/2001/XMLSchema-instance" xmlns="http://profileunity.com/schema/flexapp/package/config"><PackageName>sample-package-1.0.1</PackageName><TemplateName /><PackageDescription>I am de sample!</PackageDescription><Layers><Layer><Name>Initial</Name><Settings><LayerSetting xsi:type="RemoteDesktopServicesSettings"><Enabled>false</Enabled><IsTemplate>false</IsTemplate><ConsiderTemplateDefaults>false</ConsiderTemplateDefaults><Status>Ignore</Status><Description>Windows Remote Desktop Services Settings</Description><Action>Set</Action><Execution>Run the Setting Immediately</Execution><CompatibilityType>AllPlatforms</CompatibilityType><Target>AllConnections</Target><TargetType>Ulid</TargetType [rest of string was truncated]&quot;;.
+        ///   Looks up a localized string similar to &lt;?xml version=&quot;1.0&quot; encoding=&quot;utf-8&quot;?&gt;&lt;Package Version=&quot;2&quot;&gt;&lt;Id&gt;sample-package-1.0.1&lt;/Id&gt; [rest of string was truncated]&quot;;.
         /// </summary>
         public static string sample_package_xml_xml {
             get {

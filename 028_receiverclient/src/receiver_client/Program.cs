@@ -38,7 +38,7 @@ namespace receiver_client
          writer.WriteLine("      /MaxUsers <int>");
          writer.WriteLine("      /ConcurrentLicense <lic>");
          writer.WriteLine("      /LicenseVersion <ver>");
-         writer.WriteLine("      /SupportExpires <mm\\dd\\yyyy>");
+         writer.WriteLine("      /SupportExpires <mm/dd/yyyy>");
          writer.WriteLine("      /DetailName1 <name>");
          writer.WriteLine("      /DetailValue1 <val>");
          writer.WriteLine("      /DetailName2 <name>");
