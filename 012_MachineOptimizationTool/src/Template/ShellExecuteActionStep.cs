@@ -22,9 +22,11 @@ namespace MachineOptimizationTool.Template
             {
                 var actionNode = node.SelectSingleNode("action");
 
-                // The whole command, arguments included, is upper-cased, which alters
-                // case-sensitive arguments.
-                _commandString = actionNode.SelectSingleNode("command").InnerText.ToUpper();
+                // On Windows the whole command, arguments included, is upper-cased, which alters
+                // case-sensitive arguments; elsewhere program names are case-sensitive, so it is
+                // taken as written.
+                var command = actionNode.SelectSingleNode("command").InnerText;
+                _commandString = OperatingSystem.IsWindows() ? command.ToUpper() : command;
 
             }
             catch (Exception ex)
