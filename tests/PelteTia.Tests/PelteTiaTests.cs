@@ -100,6 +100,42 @@ public class PelteTiaTests : IDisposable
     }
 
     [Fact]
+    public void AppV_PutsFilesOutsideVfsUnderTheAppPathAndWritesShortcuts()
+    {
+        var hive = HiveWriter.Write(new Key("ROOT", [], new Key("REGISTRY", [],
+            new Key("MACHINE", [], new Key("SOFTWARE", [], new Key("DemoV", [("Dir", 1, Sz(@"[{ProgramFilesX86}]\DemoV"))]))),
+            new Key("USER", [], new Key("[{AppVCurrentUserSID}]", [], new Key("Software", [], new Key("DemoV", [("User", 4, Dword(1))])))))));
+        var appv = Path.Combine(_dir, "demo.appv");
+        using (var zip = ZipFile.Open(appv, ZipArchiveMode.Create))
+        {
+            void Add(string name, string text) { using var s = zip.CreateEntry(name).Open(); s.Write(Encoding.UTF8.GetBytes(text)); }
+            Add("AppxManifest.xml", "<Package xmlns=\"http://schemas.microsoft.com/appx/2010/manifest\" xmlns:appv=\"http://schemas.microsoft.com/appv/2010/manifest\">"
+                + "<Properties><DisplayName>Demo V</DisplayName></Properties><appv:Extensions><appv:Extension Category=\"AppV.AppPath\"><appv:AppPath>"
+                + "<appv:ApplicationPath>[{ProgramFilesX86}]\\DemoV\\demo.exe</appv:ApplicationPath></appv:AppPath></appv:Extension></appv:Extensions></Package>");
+            using (var s = zip.CreateEntry("Registry.dat").Open()) { s.Write(hive); }
+            Add("Root/VFS/ProgramFilesX86/DemoV/demo.exe", "MZ v");
+            Add("Root/readme.txt", "outside VFS");
+        }
+
+        File.WriteAllText(Path.Combine(_dir, "demo_UserConfig.xml"),
+            "<UserConfiguration xmlns=\"http://schemas.microsoft.com/appv/2010/userconfiguration\"><Subsystems><Shortcuts><Extensions>"
+            + "<Extension Category=\"AppV.Shortcut\"><Shortcut><File>[{Common Desktop}]\\Demo V.lnk</File><Target>[{ProgramFilesX86}]\\DemoV\\demo.exe</Target>"
+            + "<Icon>[{ProgramFilesX86}]\\DemoV\\demo.exe</Icon><WorkingDirectory>[{ProgramFilesX86}]\\DemoV</WorkingDirectory><Arguments>-x</Arguments><ShowCommand>1</ShowCommand></Shortcut></Extension></Extensions></Shortcuts></Subsystems></UserConfiguration>");
+
+        var (code, output) = Run("-i", appv, "-o", Path.Combine(_dir, "out"), "-v", "1");
+
+        Assert.True(code == 0, output);
+        var (files, cap, _) = ReadOutput(Path.Combine(_dir, "out"));
+        Assert.Contains(files.Keys, f => f.EndsWith(@"\Volumes\C\Program Files (x86)\DemoV\readme.txt"));
+        Assert.Contains(cap.Registry, r => r.Key == @"hkcu\Software\DemoV" && r.Value == "User");
+        var lnk = files.Single(f => f.Key.EndsWith(@"\Volumes\C\Users\Public\Desktop\Demo V.lnk")).Value;
+        Assert.Equal(0x4C, lnk[0]);
+        Assert.Equal(0b00110110, lnk[22] & 0b00110110);
+        Assert.Contains(@"C:\Program Files (x86)\DemoV\demo.exe", Encoding.Latin1.GetString(lnk));
+        Assert.Contains("-x", Encoding.Unicode.GetString(lnk));
+    }
+
+    [Fact]
     public void AppVolumes_BecomesPackageFolderWithCapAndPackageXml()
     {
         var package = Directory.CreateDirectory(Path.Combine(_dir, "av", "{AEC0EA3D-A403-4E64-BD7D-58269C312C80}")).FullName;
@@ -223,5 +259,6 @@ public class PelteTiaTests : IDisposable
         Assert.Equal(@"D:\plain", RedirectUtil.GetOriginalPath(@"D:\plain"));
         Assert.Equal(["C:", "", "/tmp/x"], new[] { @"C:\App", "C:", "/tmp/x/y.vhdx" }.Select(RedirectUtil.GetParentPath));
         Assert.Equal(Path.Combine("R", @"Volumes\C\App\a.dll"), RedirectUtil.GetRedirectPath("R", @"C:\App\a.dll"));
+        Assert.Equal([@"C:\", "", @"\\srv\share"], new[] { @"C:\App\a.lnk", @"[{ProgramFilesX86}]\App", @"\\srv\share\a" }.Select(RedirectUtil.GetPathRoot));
     }
 }

@@ -223,8 +223,8 @@ namespace PelteTia.Processor
                         // stripped. The greedy pattern turns "[{ProgramFilesX86}]\App" into
                         // "VFS\ProgramFilesX86\App", and ReplaceFsPaths then maps that onto the
                         // configured folder names.
-                        appPathString = Path.GetDirectoryName(appPathString);
-                        appPathString = appPathString.Substring(Path.GetPathRoot(appPathString).Length);
+                        appPathString = OperatingSystem.IsWindows() ? Path.GetDirectoryName(appPathString) : RedirectUtil.GetParentPath(appPathString);
+                        appPathString = appPathString.Substring((OperatingSystem.IsWindows() ? Path.GetPathRoot(appPathString) : RedirectUtil.GetPathRoot(appPathString)).Length);
                         appPathString = Regex.Replace(appPathString, @"\[\{(.*)\}\]", @"VFS\$1");
                         _rootDirTarget = ReplaceFsPaths(new StringBuilder(appPathString)).ToString();
                         Logger.Debug($"Resolved App-V application path to be: {_rootDirTarget}.");
@@ -680,7 +680,7 @@ namespace PelteTia.Processor
                                 //    certain structures are present or not.
                                 b[22] = (byte)(b[22] | 0b00110110);
                                 
-                                string targetVhdPath = parsedLink.Location.Substring(Path.GetPathRoot(parsedLink.Location).Length);
+                                string targetVhdPath = parsedLink.Location.Substring((OperatingSystem.IsWindows() ? Path.GetPathRoot(parsedLink.Location) : RedirectUtil.GetPathRoot(parsedLink.Location)).Length);
                                 var mapEntry = GetMapEntryFromTargetPath(targetBasePath, rootLetterMountPath, ref targetVhdPath);
                                 Directory.CreateDirectory(RedirectUtil.GetParentPath(targetVhdPath));
                                 vhdWriter.AddFile(b, targetVhdPath);
@@ -1076,7 +1076,9 @@ namespace PelteTia.Processor
                         var fileName = Path.GetFileName(s.Target);
                         // Each shortcut is built in the temp folder under the file name of its
                         // Location. Two shortcuts with the same file name share that temp path.
-                        var tempLinkFileLocation = tempLinkFolder + Path.GetFileName(s.Location);
+                        var tempLinkFileLocation = tempLinkFolder + (OperatingSystem.IsWindows()
+                            ? Path.GetFileName(s.Location)
+                            : s.Location.Substring(s.Location.LastIndexOf('\\') + 1));
                         Util.ShortcutUtil.CreateShortcut(tempLinkFileLocation, s.WorkingDirectory, rootFolder, fileName, s.Arguments, s.IconLocation, s.IconIndex);
                         lnks.Add(new Tuple<string, Lnk>(tempLinkFileLocation, s));
                     }

@@ -26,6 +26,15 @@ namespace PelteTia.Util
         }
 
         /// <summary>
+        /// The root of a Windows path, as Path.GetPathRoot gives it on Windows: "C:\" for
+        /// "C:\App", "\\server\share" for a share, empty for a relative path.
+        /// </summary>
+        public static string GetPathRoot(string path)
+        {
+            return System.Text.RegularExpressions.Regex.Match(path ?? string.Empty, @"^([A-Za-z]:\\?|\\\\[^\\]+\\[^\\]+|\\)").Value;
+        }
+
+        /// <summary>
         /// The original path of a redirected one: "R\Volumes\C\App" gives "C:\App". A path without
         /// "\Volumes\" comes back unchanged.
         /// </summary>
