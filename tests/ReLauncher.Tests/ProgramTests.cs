@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace ReLauncher.Tests
@@ -16,28 +17,37 @@ namespace ReLauncher.Tests
         }
 
         [Fact]
-        public void Starts_hidden_and_logs_its_start_and_the_monitor_start()
+        public void Starts_hidden_logs_its_start_and_the_monitor_start_and_ends_when_killed()
         {
             var temp = Path.Combine(Path.GetTempPath(), "relauncher-test-" + Guid.NewGuid().ToString("N"));
+            var logDir = Path.Combine(temp, "ProfileUnity");
+            var pidFile = Path.Combine(temp, "pid");
             Directory.CreateDirectory(temp);
-            var start = new ProcessStartInfo("xvfb-run", $"-a timeout 8 mono \"{Path.Combine(Root(), "bin", "ReLauncher.exe")}\"")
+            var exe = Path.Combine(Root(), "bin", "ReLauncher.exe");
+            var start = new ProcessStartInfo("xvfb-run", $"-a sh -c 'mono \"$0\" & echo $! > \"$1\"; wait $!' \"{exe}\" \"{pidFile}\"")
             {
                 UseShellExecute = false,
                 RedirectStandardError = true,
             };
             start.EnvironmentVariables["TMPDIR"] = temp;
-            using (var process = Process.Start(start))
+            using (var xvfb = Process.Start(start))
             {
-                var stderr = process.StandardError.ReadToEnd();
-                process.WaitForExit();
-                // timeout ends the still running program with 124; a crash gives another code.
-                Assert.True(process.ExitCode == 124, $"exit {process.ExitCode}: {stderr}");
-            }
+                string log = "";
+                for (var i = 0; i < 600 && !log.Contains("ProcessMonitorManager.Start") && !xvfb.HasExited; i++)
+                {
+                    Thread.Sleep(100);
+                    var file = Directory.Exists(logDir) ? Directory.GetFiles(logDir, "*_Relauncher.txt").FirstOrDefault() : null;
+                    if (file != null) log = File.ReadAllText(file);
+                }
+                Assert.False(xvfb.HasExited, xvfb.HasExited ? xvfb.StandardError.ReadToEnd() : "");
 
-            var log = File.ReadAllText(Directory.GetFiles(Path.Combine(temp, "ProfileUnity"), "*_Relauncher.txt").Single());
-            Assert.Contains("Relauncher starting", log);
-            Assert.Contains("Relauncher is running in session:", log);
-            Assert.Contains("ProcessMonitorManager.Start", log);
+                Process.GetProcessById(int.Parse(File.ReadAllText(pidFile).Trim())).Kill();
+                Assert.True(xvfb.WaitForExit(30000));
+
+                Assert.Contains("Relauncher starting", log);
+                Assert.Contains("Relauncher is running in session:", log);
+                Assert.Contains("ProcessMonitorManager.Start", log);
+            }
             Directory.Delete(temp, true);
         }
     }
