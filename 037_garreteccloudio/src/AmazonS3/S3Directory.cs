@@ -447,7 +447,7 @@ public class S3Directory : IS3Directory
   internal void LogCreds()
   {
     // Only the last five characters of the access key are logged, and the secret key never is.
-    _log?.Debug("AccessKey  : " + (string.IsNullOrEmpty(_credential.AccessKey) ? "<null>" : "xxxxx" + _credential.AccessKey.TakeLast(5)));
+    _log?.Debug("AccessKey  : " + (string.IsNullOrEmpty(_credential.AccessKey) ? "<null>" : "xxxxx" + string.Concat(_credential.AccessKey.TakeLast(5))));
     _log?.Debug("SecretKey  : " + (string.IsNullOrEmpty(_credential.SecretKey) ? "<null>" : "xxxxx"));
     _log?.Debug("ServiceUrl : " + _configuration.ServiceUrl);
 

@@ -540,8 +540,8 @@ public class S3File : IS3File
   /// Key values are logged only behind a masking prefix. An empty key is logged as "&lt;null&gt;".
   /// </summary>
   internal void LogCreds() {
-    _log?.Debug("AccessKey  : " + (string.IsNullOrEmpty(_credential.AccessKey) ? "<null>" : ("xxxxx" + _credential.AccessKey.TakeLast(5))));
-    _log?.Debug("SecretKey  : " + (string.IsNullOrEmpty(_credential.SecretKey) ? "<null>" : ("xxxxx" + _credential.SecretKey.TakeLast(5))));
+    _log?.Debug("AccessKey  : " + (string.IsNullOrEmpty(_credential.AccessKey) ? "<null>" : ("xxxxx" + string.Concat(_credential.AccessKey.TakeLast(5)))));
+    _log?.Debug("SecretKey  : " + (string.IsNullOrEmpty(_credential.SecretKey) ? "<null>" : ("xxxxx" + string.Concat(_credential.SecretKey.TakeLast(5)))));
     _log?.Debug("ServiceUrl : " + _configuration.ServiceUrl);
     // This check runs on every public operation before any request is made, so every call fails
     // while no network is available. In Exists and Delete it comes before the null-path check, so

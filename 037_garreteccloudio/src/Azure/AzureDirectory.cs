@@ -70,8 +70,8 @@ namespace garretec.cloud.io.Azure
 
 			foreach (var file in GetFiles(sourcePath, "*", SearchOption.AllDirectories))
 			{
-				// Blob keys use "/", so they are switched to backslashes for the local file path.
-				var newFilePath = file.ReplaceFirstOccurrence(sourcePath, destPath).Replace("/", "\\");
+				// Blob keys use "/", so they are switched to the local separator for the local file path.
+				var newFilePath = file.ReplaceFirstOccurrence(sourcePath, destPath).Replace('/', Path.DirectorySeparatorChar);
 				AzureFile.Download(file, newFilePath, true, _defaultContainer, _credential, _configuration);
 			}
 
@@ -409,14 +409,16 @@ namespace garretec.cloud.io.Azure
 			// case-insensitively. For example, with initialPath "a" and folder "a\b\c" on Windows,
 			// it adds "a\b" and stops at "a". It returns nothing if the requested folder is never
 			// reached before the root.
-			var thisFolder = Path.GetDirectoryName(folder);
+			// The folders are joined with '\', which only Windows reads as a separator.
+			string Parent(string x) => OperatingSystem.IsWindows() ? Path.GetDirectoryName(x) : Path.GetDirectoryName(x.Replace('\\', '/'))?.Replace('/', '\\');
+			var thisFolder = Parent(folder);
 			while (!string.IsNullOrEmpty(thisFolder))
 			{
 				if (initialPath.Equals(thisFolder, StringComparison.OrdinalIgnoreCase))
 					break;
 
 				subFolders.Add(thisFolder);
-				thisFolder = Path.GetDirectoryName(thisFolder);
+				thisFolder = Parent(thisFolder);
 			}
 
 			return subFolders;

@@ -340,7 +340,8 @@ namespace garretec.cloud.io.Azure
             else if (searchPattern.StartsWith("*"))
                 outQuery = inQuery.Where(x => x.EndsWith(strippedSearchPattern));
             else if (searchPattern.EndsWith("*"))
-                outQuery = inQuery.Where(x => (System.IO.Path.GetFileName(x) ?? "").StartsWith(strippedSearchPattern));
+                // The paths are joined with '\', which only Windows reads as a separator.
+                outQuery = inQuery.Where(x => ((OperatingSystem.IsWindows() ? System.IO.Path.GetFileName(x) : x.Substring(x.LastIndexOf('\\') + 1)) ?? "").StartsWith(strippedSearchPattern));
             else if (searchPattern.Contains("*") == false)
                 outQuery = new string[] { };
             else
@@ -460,11 +461,11 @@ namespace garretec.cloud.io.Azure
                 log?.Debug("AccountName      : " +
                            (string.IsNullOrEmpty(credential.AccountName)
                                ? "<null>"
-                               : "xxxxx" + credential.AccountName.TakeLast(5)));
+                               : "xxxxx" + string.Concat(credential.AccountName.TakeLast(5))));
                 log?.Debug("AccountKey       : " +
                            (string.IsNullOrEmpty(credential.AccountKey)
                                ? "<null>"
-                               : "xxxxx" + credential.AccountKey.TakeLast(5)));
+                               : "xxxxx" + string.Concat(credential.AccountKey.TakeLast(5))));
                 log?.Debug("EndpointSuffix   : " + configuration.EndpointSuffix);
                 log?.Debug("DefaultContainer : " + credential.DefaultContainer);
             }

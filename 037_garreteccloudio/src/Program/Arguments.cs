@@ -392,9 +392,7 @@ public class Arguments
 
         if (!(String.IsNullOrEmpty(S3SecretKey)))
         {
-            // TakeLast yields a character sequence, so string concatenation prints the sequence's
-            // type name rather than the last five characters.
-            writer.WriteLine($"s3secretkey  : xxxxx" + S3SecretKey.TakeLast(5));
+            writer.WriteLine($"s3secretkey  : xxxxx" + string.Concat(S3SecretKey.TakeLast(5)));
         }
 
         if (!(String.IsNullOrEmpty(S3ServiceUrl)))
@@ -409,7 +407,7 @@ public class Arguments
 
         if (!(String.IsNullOrEmpty(AzAccountKey)))
         {
-            writer.WriteLine($"azacctkey   : xxxxx" + AzAccountKey.TakeLast(5));
+            writer.WriteLine($"azacctkey   : xxxxx" + string.Concat(AzAccountKey.TakeLast(5)));
         }
 
         if (!(String.IsNullOrEmpty(AzSasUri)))
