@@ -29,9 +29,9 @@ namespace cs_mock
 				.AddJsonFile(typeof(AppSettings).Assembly.GetName().Name + ".appsettings.json", optional: true)
 				.Build();
 
+			// Null when neither file sets it; the console app's default log folder applies.
 			var logPath = localConfig["Logging:LogPath"]
-				?? config["Logging:LogPath"]
-				?? Microsoft.Extensions.Logging.LogLevel.Warning.ToString();
+				?? config["Logging:LogPath"];
 
 			// Null when neither file sets a default level; Translate then maps it to Off.
 			var logLevel = localConfig["Logging:LogLevel:Default"]

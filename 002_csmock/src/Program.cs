@@ -33,10 +33,10 @@ namespace cs_mock
 			return garretec.system.console_app.Program.Main<Arguments, Program>
 			(
 				args: args,
-				isHelp: IsHelp,
-				logLevel: a => a.LogLevel ?? AppSettings.Translate(appSettings.LogLevel),
-				logPath: a => a.LogPath ?? appSettings.LogPath,
-				command: a => a.Command?.ToString(),
+				getHelp: IsHelp,
+				getLogLevel: a => a.LogLevel ?? AppSettings.Translate(appSettings.LogLevel),
+				getLogPath: a => a.LogPath ?? appSettings.LogPath,
+				getCommand: a => a.Command?.ToString(),
 				printHelp: PrintHelp,
 				runCommand: RunCommand
 			);

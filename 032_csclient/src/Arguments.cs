@@ -11,7 +11,7 @@ using garretec.log;
 class Arguments
 {
     [ArgCommand]
-    public Command? Command { set; get; } = Command.Help;
+    public Command? Command { set; get; } = cs_client.Command.Help;
     public string? Folder { get; set; }
     public string? Path { get; set; }
     public string? File { get; set; }
@@ -33,7 +33,7 @@ class Arguments
     public string? TestFolder { get; set; }
 
     public string? LogPath { get; set; }
-    [Arg(LogLevel.Info)]
+    [Arg(garretec.log.LogLevel.Info)]
     public LogLevel? LogLevel { get; set; }
 
 }

@@ -155,7 +155,7 @@ public static class CsWinClient
         Log.Debug($"   skipIco : {skipIco}");
         // The icon is written to a unique file under %temp%, so parallel runs do not collide. The
         // finally block deletes it whether or not bundling succeeds.
-        var icoFile = skipIco ? null : Environment.ExpandEnvironmentVariables($"%temp%\\{Guid.NewGuid()}-temp.ico");
+        var icoFile = skipIco ? null : Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid()}-temp.ico");
 
         try
         {

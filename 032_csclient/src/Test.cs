@@ -12,7 +12,7 @@ internal static class Test
         garretec.log.Log.MethodParams(testFolder);
         if (string.IsNullOrEmpty(testFolder))
         {
-            testFolder = System.Environment.ExpandEnvironmentVariables("%UserProfile%\\Desktop\\cs-client-test");
+            testFolder = System.OperatingSystem.IsWindows() ? System.Environment.ExpandEnvironmentVariables("%UserProfile%\\Desktop\\cs-client-test") : System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.DesktopDirectory), "cs-client-test");
         }
 
         // Starts true so that any exception before the end of the try block leaves the cleanup and

@@ -73,8 +73,7 @@ namespace cs_client.Internal
 
         private static string ServiceAbsolutePath()
         {
-            return Environment.ExpandEnvironmentVariables(
-                @"%programfiles%\Renvetor Labs\FlexApp Packaging Automation\" + ServiceRelativePath());
+            return Path.Combine(Environment.ExpandEnvironmentVariables("%programfiles%"), "Renvetor Labs", "FlexApp Packaging Automation", ServiceRelativePath());
         }
         
         private static int ProcessRun(string file, string args)

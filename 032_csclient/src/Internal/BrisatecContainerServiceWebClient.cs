@@ -15,9 +15,10 @@ namespace cs_client.Internal
     internal class BrisatecContainerServiceWebClient : JsonAwareWebClient
     {
         /// <summary>
-        /// The default 10 s timeout applies to every call except capture-mode changes.
+        /// The default 10 s timeout applies to every call except capture-mode changes. The address
+        /// is the service's SiteUrl from its settings file when one is found, else its default.
         /// </summary>
-        public BrisatecContainerServiceWebClient() : base("http://localhost:9072")
+        public BrisatecContainerServiceWebClient() : base(VirtFsServiceExeConfig.GetSiteUrl(VirtFsServiceExeConfig.GetConfigFile()) ?? "http://localhost:9072")
         {
             Timeout = 10 * 1000;
         }

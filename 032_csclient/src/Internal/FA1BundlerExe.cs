@@ -18,7 +18,7 @@ namespace cs_client.Internal
             Log.MethodParams(packagePath, Log.Redact(flexAppOneCliOverride), tempIcoFile, currentPackageXmlName,shortFileNameWoExt);
             // A new GUID under %temp% keeps concurrent or repeated runs from sharing an output
             // folder.
-            var tempBundlerOutputPath = Environment.ExpandEnvironmentVariables($"%temp%\\{Guid.NewGuid()}");
+            var tempBundlerOutputPath = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid()}");
             if (Directory.Exists(tempBundlerOutputPath))
             {
                 Directory.Delete(tempBundlerOutputPath, true);
@@ -134,7 +134,7 @@ namespace cs_client.Internal
                 Log.Warn("unable to find bundle.exe, will not create v2 fa1 bundle");
                 return;
             }
-            var tempBundlerOutputPath = Environment.ExpandEnvironmentVariables($"%temp%\\{Guid.NewGuid()}");
+            var tempBundlerOutputPath = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid()}");
             if (Directory.Exists(tempBundlerOutputPath))
             {
                 Directory.Delete(tempBundlerOutputPath, true);
@@ -218,8 +218,7 @@ namespace cs_client.Internal
 
         private static string ServiceAbsolutePath()
         {
-            return Environment.ExpandEnvironmentVariables(
-                @"%programfiles%\Renvetor Labs\FlexApp Packaging Automation\" + ServiceRelativePath());
+            return Path.Combine(Environment.ExpandEnvironmentVariables("%programfiles%"), "Renvetor Labs", "FlexApp Packaging Automation", ServiceRelativePath());
         }
         
         private static int ProcessRun(string file, string args)

@@ -406,6 +406,21 @@ namespace cs_client.Internal
         }
 
 
+        /// <summary>
+        /// The address the service serves its REST API on (SiteUrl, userSettings); null without a
+        /// settings file or without the setting.
+        /// </summary>
+        public static string? GetSiteUrl(string? configFile)
+        {
+            if (configFile == null)
+                return null;
+
+            var xmlVirtFsProps = XDocument.Load(configFile).Descendants("userSettings").FirstOrDefault()?.Descendants("VirtFsService.Properties.Settings").FirstOrDefault();
+            var xmlSiteUrl = xmlVirtFsProps?.Descendants("setting").FirstOrDefault(x => x.Attribute("name")?.Value == "SiteUrl");
+            return xmlSiteUrl?.Descendants("value").FirstOrDefault()?.Value;
+        }
+
+
         public static string? GetConfigFile()
         {
             // The .dll.config name is tried before .exe.config. All four folders are searched for
@@ -444,16 +459,16 @@ namespace cs_client.Internal
             // The architecture is taken from the operating system, not from this process, so a
             // 32-bit client on 64-bit Windows still picks x64.
             if (!Environment.Is64BitOperatingSystem)
-                return @"FlexApp\ContainerService\x86";
+                return Path.Combine("FlexApp", "ContainerService", "x86");
             else
-                return @"FlexApp\ContainerService\x64";
+                return Path.Combine("FlexApp", "ContainerService", "x64");
         }
 
         private static string ServiceAbsolutePath()
         {
             // %programfiles% expands for the current process. A 32-bit process on 64-bit Windows
             // may get the x86 Program Files folder.
-            return Environment.ExpandEnvironmentVariables(@"%programfiles%\Renvetor Labs\FlexApp Packaging Automation\" + ServiceRelativePath());
+            return Path.Combine(Environment.ExpandEnvironmentVariables("%programfiles%"), "Renvetor Labs", "FlexApp Packaging Automation", ServiceRelativePath());
         }
     }
 }

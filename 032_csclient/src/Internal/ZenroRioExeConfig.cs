@@ -61,15 +61,14 @@ namespace cs_client.Internal
             // Chooses by the operating system's bitness, not by this process's bitness.
             if (Environment.Is64BitOperatingSystem)
             {
-                return @"FlexApp\ContainerService\x64\Sentinel";
+                return Path.Combine("FlexApp", "ContainerService", "x64", "Sentinel");
             }
-            return @"FlexApp\ContainerService\x86\Sentinel";
+            return Path.Combine("FlexApp", "ContainerService", "x86", "Sentinel");
         }
 
         private static string ServiceAbsolutePath()
         {
-            return Environment.ExpandEnvironmentVariables(
-                @"%programfiles%\Renvetor Labs\FlexApp Packaging Automation\" + ServiceRelativePath());
+            return Path.Combine(Environment.ExpandEnvironmentVariables("%programfiles%"), "Renvetor Labs", "FlexApp Packaging Automation", ServiceRelativePath());
         }
     }
 }
