@@ -12,7 +12,7 @@ public class CommandArgs {
     public CommandArgs() {
         // Defaults to Help, so a run with no command prints usage and skips the administrator
         // check.
-        Command = Command.Help;
+        Command = system_restore.Command.Help;
     }
 
     [ArgCommand] public Command? Command { get; set; }

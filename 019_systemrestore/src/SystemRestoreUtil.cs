@@ -4,35 +4,6 @@ using System.Collections.Generic;
 
 namespace system_restore;
 
-/// <summary>
-/// Values are passed to the WMI restore point call, so they must keep these numbers.
-/// </summary>
-public enum EventType {
-    Checkpoint               = 12,
-    BeginSystemChange        = 100,
-    EndSystemChange          = 102,
-}
-
-/// <summary>
-/// Ordinal order matters: members take 0 through 12 and are passed as numbers, so inserting or
-/// reordering changes what is sent.
-/// </summary>
-public enum RestoreType {
-    CancelledOperation,
-    BackupRecovery,
-    DecodeDriverPackage,
-    DeviceDriverUninstall,
-    DeviceDriverInstall,
-    FirstRun,
-    ModifySettings,
-    Installation,
-    Unsigned,
-    Checkpoint,
-    WindowsUpdate,
-    WindowsXp,
-    Uninstallation,
-}
-
 static class SystemRestoreUtil {
     public static List<RestorePoint> ListRestorePoints() {
         return MsManagementInfraSystemRestoreUtil.ListRestorePoints();
