@@ -7,6 +7,9 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using primary_service.Internal;
 using primary_service.Internal.Proxy;
+// The controller calls the static stores; the Proxy namespace holds their instance wrappers.
+using AgentDb = primary_service.Internal.AgentDb;
+using AgentLocker = primary_service.Internal.AgentLocker;
 using obdetia_model.PrimaryService;
 
 namespace primary_service;

@@ -14,3 +14,10 @@ internal enum Command
     Update,     // Update the service
     Reset       // Reset the service
 }
+
+/// <summary>
+/// The service's commands take no subcommand: every command runs only when none is given.
+/// </summary>
+internal enum Subcommand
+{
+}

@@ -73,8 +73,7 @@ internal static class PrimaryService
 
             garretec.system.installer.Firewall.OpenPort(
                 FirewallRuleName,
-                port: port ?? 9075,
-                includeProfiles: true
+                port: port ?? 9075
             );
 
             // With no service user given, no account is configured and the service is installed
@@ -275,7 +274,7 @@ public class Program
     #region cli constants and properties
 
     internal const int DefaultPort = 9075;
-    internal const string DefaultLogPath = @"%temp%\obdetia";
+    internal static readonly string DefaultLogPath = OperatingSystem.IsWindows() ? @"%temp%\obdetia" : Path.Combine(Path.GetTempPath(), "obdetia");
     internal const LogLevel DefaultLogLevel = LogLevel.Debug;
     internal const bool DefaultEnableSwagger = false;
     internal const int DefaultReleaseResourceDelayMs = 20000;
@@ -302,14 +301,14 @@ public class Program
         AppSettings = AppSettingsReader.Load();
         return global::garretec.system.console_app.Program.Main<CommandArgs, Program>(
             args,
-            isHelpCommandFunc: (CommandArgs a) => { return a.Command == Command.Help || a.Help == true; },
-            getLogLevelFunc: (CommandArgs a) =>
+            getHelp: (CommandArgs a) => { return a.Command == Command.Help || a.Help == true; },
+            getLogLevel: (CommandArgs a) =>
             {
                 // A command-line log level takes precedence over the level from the settings file.
                 return a.LogLevel ?? LogLevelTranslator.ConvertToBrisatec(AppSettings!.LogLevel);
             },
-            getLogPathFunc: (CommandArgs a) => a.LogPath ?? AppSettings!.LogPath,
-            parseFunc: Parse
+            getLogPath: (CommandArgs a) => a.LogPath ?? AppSettings!.LogPath,
+            parse: Parse
         );
     }
 
@@ -366,7 +365,7 @@ public class Program
 
     private static void Parse(string[] args, out CommandArgs commandArgs, out object? functionArgs, out Func<int>? function)
     {
-        commandArgs = Args.Parse<CommandArgs>(args)!;
+        commandArgs = Args.Parse<CommandArgs>(args, true)!;
 
         // Help is handled before the administrator check, so it works without elevation.
         if (commandArgs.Command == Command.Help)
@@ -397,7 +396,7 @@ public class Program
         // the ArgumentException at the end.
         if (commandArgs.Command == Command.Run && commandArgs.SubCommand == null)
         {
-            var funcArgs = Args.Parse<RunArgs>(args);
+            var funcArgs = Args.Parse<RunArgs>(args, true);
             functionArgs = funcArgs;
             function = () => Run(funcArgs, AppSettings!, rawArgs: args);
             return;
@@ -405,7 +404,7 @@ public class Program
 
         if (commandArgs.Command == Command.Install && commandArgs.SubCommand == null)
         {
-            var funcArgs = Args.Parse<InstallArgs>(args);
+            var funcArgs = Args.Parse<InstallArgs>(args, true);
             functionArgs = funcArgs;
             function = () => Install(funcArgs, AppSettings!);
             return;
@@ -413,7 +412,7 @@ public class Program
 
         if (commandArgs.Command == Command.Uninstall && commandArgs.SubCommand == null)
         {
-            var funcArgs = Args.Parse<UninstallArgs>(args);
+            var funcArgs = Args.Parse<UninstallArgs>(args, true);
             functionArgs = funcArgs;
             function = () => Uninstall(AppSettings!);
             return;
@@ -421,7 +420,7 @@ public class Program
 
         if (commandArgs.Command == Command.Start && commandArgs.SubCommand == null)
         {
-            var funcArgs = Args.Parse<StartArgs>(args);
+            var funcArgs = Args.Parse<StartArgs>(args, true);
             functionArgs = funcArgs;
             function = () => Start();
             return;
@@ -429,7 +428,7 @@ public class Program
 
         if (commandArgs.Command == Command.Stop && commandArgs.SubCommand == null)
         {
-            var funcArgs = Args.Parse<StopArgs>(args);
+            var funcArgs = Args.Parse<StopArgs>(args, true);
             functionArgs = funcArgs;
             function = () => Stop();
             return;
@@ -437,7 +436,7 @@ public class Program
 
         if (commandArgs.Command == Command.Update && commandArgs.SubCommand == null)
         {
-            var funcArgs = Args.Parse<UpdateArgs>(args);
+            var funcArgs = Args.Parse<UpdateArgs>(args, true);
             functionArgs = funcArgs;
             function = () => Update(funcArgs, AppSettings!);
             return;
@@ -445,7 +444,7 @@ public class Program
 
         if (commandArgs.Command == Command.Reset && commandArgs.SubCommand == null)
         {
-            var funcArgs = Args.Parse<ResetArgs>(args);
+            var funcArgs = Args.Parse<ResetArgs>(args, true);
             functionArgs = funcArgs;
             function = () => Reset(funcArgs, AppSettings!);
             return;

@@ -14,4 +14,11 @@ namespace agent_service
     Update,
     Reset
   }
+
+  /// <summary>
+  /// The service's commands take no subcommand: every command runs only when none is given.
+  /// </summary>
+  public enum Subcommand
+  {
+  }
 }

@@ -26,7 +26,7 @@ public class Program
 {
     public const int DefaultPort = 9074;
     internal const int DefaultReleaseResourceDelayMs = 15_000;
-    internal const string DefaultLogPath = @"%temp%\obdetia";
+    internal static readonly string DefaultLogPath = OperatingSystem.IsWindows() ? @"%temp%\obdetia" : Path.Combine(Path.GetTempPath(), "obdetia");
     internal const garretec.log.LogLevel DefaultLogLevel = garretec.log.LogLevel.Info;
     internal const bool DefaultEnableSwagger = false;
     /// <summary>
@@ -115,8 +115,9 @@ public class Program
         out Func<int> function)
     {
         // Only the command and subcommand are read here. Each branch then parses the full argument
-        // list again into its own argument type.
-        commandArgs = Args.Parse<CommandArgs>(args);
+        // list again into its own argument type; each pass lets through the switches of the other
+        // (the shared /LogPath and /LogLevel stand beside the command's own).
+        commandArgs = Args.Parse<CommandArgs>(args, true);
         if (commandArgs.Command == Command.Help)
         {
             functionArgs = commandArgs;
@@ -135,43 +136,43 @@ public class Program
         }
         else if (commandArgs.SubCommand == null && commandArgs.Command == Command.Run)
         {
-            var funcArgs = Args.Parse<RunArgs>(args);
+            var funcArgs = Args.Parse<RunArgs>(args, true);
             functionArgs = funcArgs;
             function = () => Run(funcArgs, AppSettings, args);  
         }
         else if (commandArgs.SubCommand == null && commandArgs.Command == Command.Install)
         {
-            var funcArgs = Args.Parse<InstallArgs>(args);
+            var funcArgs = Args.Parse<InstallArgs>(args, true);
             functionArgs = funcArgs;
             function = () => Install(funcArgs, AppSettings);  
         }
         else if (commandArgs.SubCommand == null && commandArgs.Command == Command.Uninstall)
         {
-            var funcArgs = Args.Parse<UninstallArgs>(args);
+            var funcArgs = Args.Parse<UninstallArgs>(args, true);
             functionArgs = funcArgs;
             function = () => Uninstall(funcArgs, AppSettings);  
         }
         else if (commandArgs.SubCommand == null && commandArgs.Command == Command.Start)
         {
-            var funcArgs = Args.Parse<StartArgs>(args);
+            var funcArgs = Args.Parse<StartArgs>(args, true);
             functionArgs = funcArgs;
             function = Start;  
         }
         else if (commandArgs.SubCommand == null && commandArgs.Command == Command.Stop)
         {
-            var funcArgs = Args.Parse<StopArgs>(args);
+            var funcArgs = Args.Parse<StopArgs>(args, true);
             functionArgs = funcArgs;
             function = Stop;
         }
         else if (commandArgs.SubCommand == null && commandArgs.Command == Command.Update)
         {
-            var funcArgs = Args.Parse<UpdateArgs>(args);
+            var funcArgs = Args.Parse<UpdateArgs>(args, true);
             functionArgs = funcArgs;
             function = () => Update(funcArgs, AppSettings);  
         }
         else if (commandArgs.SubCommand == null && commandArgs.Command == Command.Reset)
         {
-            var funcArgs = Args.Parse<ResetArgs>(args);
+            var funcArgs = Args.Parse<ResetArgs>(args, true);
             functionArgs = funcArgs;
             function = () => Reset(funcArgs, AppSettings);  
         }
@@ -216,8 +217,8 @@ public class Program
     {
         AgentService.Install(serviceUsername: arguments.ServiceUsername,
             servicePassword: arguments.ServicePassword,
-            logLevel: arguments.ServiceLogLevel,
-            logPath: arguments.ServiceLogPath,
+            serviceLogLevel: arguments.ServiceLogLevel,
+            serviceLogPath: arguments.ServiceLogPath,
             port: arguments.Port ?? appSettings.Port ?? DefaultPort,
             authUsername: arguments.AgentUsername ?? appSettings.AuthUsername,
             authPassword: arguments.AgentPassword ?? appSettings.AuthPassword,
@@ -240,6 +241,8 @@ public class Program
         // Uninstall takes no port argument. It uses the port from app settings, or the default
         // port when the settings have none.
         AgentService.Uninstall(
+            sleepTimeInMs: 250,
+            timeoutInMs: 1000 * 60,
             port: appSettings.Port ?? DefaultPort,
             primaryAddress: arguments.PrimaryAddress,
             primaryUsername: arguments.PrimaryUsername,
@@ -264,8 +267,8 @@ public class Program
     {
         AgentService.Update(port: arguments.Port ?? appSettings.Port ?? DefaultPort,
             enableSwagger: arguments.EnableSwagger ?? appSettings.EnableSwagger ?? false,
-            logLevel: arguments.ServiceLogLevel,
-            logPath: arguments.ServiceLogPath,
+            serviceLogLevel: arguments.ServiceLogLevel,
+            serviceLogPath: arguments.ServiceLogPath,
             authUsername: arguments.AgentUsername,
             authPassword: arguments.AgentPassword,
             releaseResourceDelayMs: arguments.ReleaseResourceDelayMs ?? appSettings.ReleaseResourceDelayMs ?? DefaultReleaseResourceDelayMs,

@@ -58,9 +58,9 @@ internal class AppSettingsReader
             .AddJsonFile($"{typeof(AppSettings).Assembly.GetName().Name}.appsettings.json", optional: true)
             .Build();
 
-        // When neither file sets a log path, the fallback is the text of a log level ("Warning"),
-        // not a path.
-        string? logPath = appSettingsFromExeDir["Logging:LogPath"] ?? appSettingsFromParentDir["Logging:LogPath"] ?? Microsoft.Extensions.Logging.LogLevel.Warning.ToString();
+        // When neither file sets a log path it stays null, and the console host's default folder is
+        // used.
+        string? logPath = appSettingsFromExeDir["Logging:LogPath"] ?? appSettingsFromParentDir["Logging:LogPath"];
         // Unlike the log path, the log level stays null when neither file sets it.
         string? logLevel = appSettingsFromExeDir["Logging:LogLevel:Default"] ?? appSettingsFromParentDir["Logging:LogLevel:Default"];
 

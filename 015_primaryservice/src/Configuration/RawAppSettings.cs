@@ -63,7 +63,7 @@ internal class RawAppSettings
 internal static class RawAppSettingsSerializer
 {
     /// <summary>Load app settings from a file</summary>
-    public static RawAppSettings Load(string? file, bool decrypt)
+    public static RawAppSettings Load(string? file = null, bool decrypt = false)
     {
         // Null means the default file in the executable's folder.
         file ??= File();
@@ -79,7 +79,7 @@ internal static class RawAppSettingsSerializer
     }
 
     /// <summary>Save app settings to a file</summary>
-    public static void Save(RawAppSettings data, string? file, bool encrypt)
+    public static void Save(RawAppSettings data, string? file = null, bool encrypt = true)
     {
         file ??= File();
         Log.MethodParams(data, file, encrypt);

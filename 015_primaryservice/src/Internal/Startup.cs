@@ -44,7 +44,7 @@ internal class Startup
     // Scoped so each request gets its own user service instance.
     services.AddScoped<IUserService, UserService>();
 
-    services.AddMvc(option => option.EnableEndpointRouting = false)
+    services.AddMvc(option => { option.EnableEndpointRouting = false; option.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true; })
       .SetCompatibilityVersion(CompatibilityVersion.Version_3_0);
 
     // Basic authentication is the only scheme registered and is used as the default.

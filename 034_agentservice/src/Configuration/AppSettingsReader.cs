@@ -23,9 +23,8 @@ namespace agent_service.Configuration
       .AddJsonFile(typeof(AppSettings).Assembly.GetName().Name + ".appsettings.json", optional: true)
       .Build();
 
-      // When no path is configured the log path falls back to the text of LogLevel.Warning, not a
-      // directory.
-      string logPath = config2["Logging:LogPath"] ?? config1["Logging:LogPath"] ?? Microsoft.Extensions.Logging.LogLevel.Warning.ToString();
+      // When no path is configured it stays null, and the console host's default folder is used.
+      string? logPath = config2["Logging:LogPath"] ?? config1["Logging:LogPath"];
       string? logLevel = config2["Logging:LogLevel:Default"] ?? config1["Logging:LogLevel:Default"];
 
       // Port, swagger flag and release delay are read only from the assembly-prefixed file;

@@ -7,7 +7,7 @@ namespace agent_service.Configuration
 {
   internal static class RawAppSettingsSerializer
   {
-    public static RawAppSettings Load(string? file, bool decrypt)
+    public static RawAppSettings Load(string? file = null, bool decrypt = false)
     {
       // A null file means the default settings file beside the executable.
       file ??= File();
@@ -26,7 +26,7 @@ namespace agent_service.Configuration
       return rawAppSettings;
     }
 
-    public static void Save(RawAppSettings data, string? file, bool encrypt)
+    public static void Save(RawAppSettings data, string? file = null, bool encrypt = true)
     {
       file ??= File();
 

@@ -39,11 +39,11 @@ namespace agent_service.Internal
             // changed in place, the caller sees these values afterwards.
             packageCreateArgs.LogLevel ??= Log.LogLevel;
             packageCreateArgs.LogPath ??= Log.LogPath;
-            var args = Args.UnparseToStringList(packageCreateArgs, shortForm: false);
+            var args = Args.UnparseToStringList(packageCreateArgs, mask: false);
             args.Insert(0, "package");
-            // The short-form list exists only for the debug log line below. The long-form list is
-            // the one actually passed to the process.
-            var argsShort = Args.UnparseToStringList(packageCreateArgs, shortForm: true);
+            // The masked list exists only for the debug log line below. The unmasked list is the
+            // one actually passed to the process.
+            var argsShort = Args.UnparseToStringList(packageCreateArgs, mask: true);
             argsShort.Insert(0, "package");
 
             Log.Info("agent_service.Internal.PackageCreateExe.Run");

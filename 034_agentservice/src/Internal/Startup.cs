@@ -37,6 +37,7 @@ namespace agent_service.Internal
             services.AddMvc(option =>
             {
                 option.EnableEndpointRouting = false;
+                option.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true;
             }).SetCompatibilityVersion(Microsoft.AspNetCore.Mvc.CompatibilityVersion.Version_3_0);
 
             // Configure Basic Authentication

@@ -53,7 +53,7 @@ namespace agent_service.Internal
                 }
 
                 var status = SystemRestoreUtil.GetLastStatus();
-                if (status == RestoreStatus.CompletedSuccessfully)
+                if (status == RestoreStatus.Successful)
                 {
                     Log.Debug($"   get last restore status is '{status}', done");
                     return false;
@@ -110,7 +110,7 @@ namespace agent_service.Internal
                 }
 
                 var status = SystemRestoreUtil.GetLastStatus();
-                if (status == RestoreStatus.CompletedSuccessfully)
+                if (status == RestoreStatus.Successful)
                 {
                     Log.Debug($"   get last restore status is '{status}', done");
                     return false;
