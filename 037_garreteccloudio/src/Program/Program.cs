@@ -124,7 +124,7 @@ namespace garretec.cloud.io.Program
             writer.WriteLine("File Subcommands:");
             writer.WriteLine("   File Copy");
             writer.WriteLine("      Copy a cloud file to another cloud location (intra cloud not supported)");
-            writer.WriteLine("      Usage: garretec-cloud-io File Move /Source <cloudfile1> /Destination <cloudfile2> [/Overwrite]");
+            writer.WriteLine("      Usage: garretec-cloud-io File Copy /Source <cloudfile1> /Destination <cloudfile2> [/Overwrite]");
 
             writer.WriteLine("   File Download");
             writer.WriteLine("      Download a cloud file");
@@ -182,7 +182,7 @@ namespace garretec.cloud.io.Program
             writer.WriteLine("      Runs multiple uploads with different tuning settings (only azure is currently supported)");
             writer.WriteLine("      Usage: garretec-cloud-io File TuneUpload /Path <cloudpath>");
             writer.WriteLine("             [/Runs <int>] (number of times to test against a given set of tuning parameters, default 3)");
-            writer.WriteLine("             [/FileSize <x> (size of file to test in MB, default 64)]");
+            writer.WriteLine("             [/Size <x> (size of file to test in MB, default 64)]");
             writer.WriteLine("             [/Concurrencies <x,y,z> (max number of parrallel threads that may be used, default \"1,2,4,8,16,32\")]");
             writer.WriteLine("             [/TransferSizes <x,y,z> (max size of a transfer in MB, default \"1,2,4,8,16,32\")]");
 
@@ -190,7 +190,7 @@ namespace garretec.cloud.io.Program
             writer.WriteLine("      Runs multiple downloads with different tuning settings (only azure is currently supported)");
             writer.WriteLine("      Usage: garretec-cloud-io File TuneDownload /Path <cloudpath>");
             writer.WriteLine("             [/Runs <int>] (number of times to test against a given set of tuning parameters, default 3)");
-            writer.WriteLine("             [/FileSize <x> (size of file to test in MB, default 64)]");
+            writer.WriteLine("             [/Size <x> (size of file to test in MB, default 64)]");
             writer.WriteLine("             [/Concurrencies <x,y,z> (max number of parrallel threads that may be used, default \"1,2,4,8,16,32\")]");
             writer.WriteLine("             [/TransferSizes <x,y,z> (max size of a transfer in MB, default \"1,2,4,8,16,32\")]");
 
