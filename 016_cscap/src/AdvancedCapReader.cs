@@ -259,7 +259,7 @@ namespace cs_cap
             CapHeader header;
             try
             {
-                var buffer = new byte[Marshal.SizeOf(typeof(CapFileStream.CapHeader))];
+                var buffer = new byte[Marshal.SizeOf(typeof(CapHeader))];
                 sourceStream.Read(buffer, 0, buffer.Length);
                 header = GetStruct<CapHeader>(buffer);
             }

@@ -430,7 +430,7 @@ namespace cs_cap
                                          printer.data_type_size + 
                                          printer.parameters_size + // end sizes of name fields
                                          (ulong)Marshal.SizeOf(typeof(PrinterPortEntry)) + // port data
-                                         (ulong)Marshal.SizeOf(typeof(CapFileStream.Acl)) + // ACL data
+                                         (ulong)Marshal.SizeOf(typeof(Acl)) + // ACL data
                                          (ulong)Marshal.SizeOf(typeof(DEVMODE)); // The DEVMODE struct
                 header.Offset = (ulong) writer.BaseStream.Position;
 

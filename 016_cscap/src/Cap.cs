@@ -10,10 +10,7 @@ using Microsoft.Win32;
 using Newtonsoft.Json;
 using System.Text.RegularExpressions;
 using System.Text;
-using cs_cap.Package.Models;
-using cs_cap.Package;
 using garretec.log;
-using cs_cap.Xml;
 using obdetia_model;
 
 #pragma warning disable CA1416
@@ -290,7 +287,7 @@ namespace cs_cap
             // The trailing backslash is trimmed so that the remaining text keeps its leading '\'.
             // If USERPROFILE is unset, the prefix is "", which every string starts with, so every
             // HKCU REG_SZ value would get the placeholder put in front of it.
-            string profilePath = Environment.GetEnvironmentVariable("USERPROFILE")?.TrimEnd('\\') ?? "";
+            string profilePath = (OperatingSystem.IsWindows() ? Environment.GetEnvironmentVariable("USERPROFILE") : Environment.GetFolderPath(Environment.SpecialFolder.UserProfile))?.TrimEnd('\\') ?? "";
             UnicodeEncoding unicodeEncoding = new UnicodeEncoding();
 
             for (int i = 0; i < regEntries.Count(); i++)
