@@ -80,8 +80,31 @@ public class RulesTests
         Assert.Equal(TimeSpan.Zero, cacheManager.RateLimitDelay(2000, TimeSpan.FromSeconds(3)));
     }
 
+    [Fact]
+    public void Composite_drops_copies_that_fail_the_speed_test_and_fails_over_on_read_errors()
+    {
+        var cacheManager = NewCacheManager();
+        var dead = new Shadow("A", 1) { Fails = true };
+        var flaky = new Shadow("B", 1);
+        var good = new Shadow("C", 1);
+        // The speed test reads block 0 from each copy, not from the cache.
+        var cachedBlock = $"B-{"0".PadLeft(20, '0')}-{Block.ToString().PadLeft(10, '0')}";
+        cacheManager.Cache[cachedBlock] = new byte[] { 1 };
+        var composite = new CompositeDiskShadow(cacheManager, "/shadows/c.vhd", [dead, flaky, good]);
+
+        Assert.Equal("A,B,C", composite.HashKey);
+        Assert.DoesNotContain(dead, composite.Backings);
+        Assert.Null(cacheManager.Cache[cachedBlock]);
+        flaky.Fails = true;
+        Assert.Equal((byte)'C', composite.Read(0, 10).Data[0]);
+        good.Fails = true;
+        Assert.Throws<ZenroRio.Exceptions.ZenroRioException>(() => composite.Read(0, 10));
+        Assert.Throws<ZenroRio.Exceptions.ZenroRioException>(() => new CompositeDiskShadow(cacheManager, "x", [new Shadow("D", 1), new Shadow("E", 2)]));
+    }
+
     private sealed class Shadow(string hashKey, long ticks) : IDiskShadow
     {
+        public bool Fails { get; set; }
         public string LocalPath => "x";
         public string RemotePath => "x";
         public string BucketName => "x";
@@ -90,8 +113,9 @@ public class RulesTests
         public long LastModifiedTicks => ticks;
         public DiskShadowKinds Kind => DiskShadowKinds.Cifs;
         public LFUCache MemCache { get; } = new(0);
-        public ShadowIoResults Read(long position, int bytesToRead) => throw new NotSupportedException();
-        public Task<ShadowIoResults> ReadAsync(long position, int bytesToRead) => throw new NotSupportedException();
+        public ShadowIoResults Read(long position, int bytesToRead) =>
+            Fails ? throw new IOException(hashKey) : new ShadowIoResults { Data = new byte[] { (byte)hashKey[0] }, ReadCount = 1 };
+        public Task<ShadowIoResults> ReadAsync(long position, int bytesToRead) => Task.Run(() => Read(position, bytesToRead));
         public void ClearCache() { }
     }
 }

@@ -162,10 +162,8 @@ namespace ZenroRio.DiskShadow
 
                     Logger.Debug($"Testing remote latency for backing: [{backing.Kind}] [{backing.BucketName}] [{backing.RemotePath}].");
                     var blocksize = Properties.Settings.Default.DiskShadowBlockSizeBytes;
-                    // {0} is an interpolated literal zero, so the key is HashKey + "0" + block
-                    // size, for example "ab12…04096" for 4096-byte blocks. This has to match the
-                    // key the block fetcher uses for block 0.
-                    var key = $"{backing.HashKey}{0}{blocksize}";
+                    // The key the block fetcher uses for block 0.
+                    var key = CacheKey.GetKey(backing.HashKey, 0, blocksize);
                     var currentCacheValue = _cacheManager.Cache.Get(key);
                     if (currentCacheValue != null)
                     {
