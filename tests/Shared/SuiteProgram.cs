@@ -38,10 +38,62 @@ public static class SuiteProgram
         return (process.ExitCode, stdout + stderr.Result);
     }
 
+    /// <summary>
+    /// Starts a long-running program (a service) and keeps what it prints; disposing ends it.
+    /// </summary>
+    public static RunningProgram Start(string program, string workingDirectory, params string[] args)
+    {
+        var psi = new ProcessStartInfo(Path.Combine(Bin, program))
+        {
+            WorkingDirectory = workingDirectory,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        foreach (var arg in args) psi.ArgumentList.Add(arg);
+        return new RunningProgram(Process.Start(psi)!);
+    }
+
+    /// <summary>
+    /// A free loopback port, for a service under test.
+    /// </summary>
+    public static int FreePort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
     public static string NewTempFolder()
     {
         var dir = Path.Combine(Path.GetTempPath(), "suite-tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         return dir;
+    }
+}
+
+public sealed class RunningProgram : IDisposable
+{
+    private readonly System.Text.StringBuilder _output = new();
+
+    public RunningProgram(Process process)
+    {
+        Process = process;
+        process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
+        process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+    }
+
+    public Process Process { get; }
+
+    public string Output { get { lock (_output) return _output.ToString(); } }
+
+    public void Dispose()
+    {
+        if (!Process.HasExited) Process.Kill(true);
+        Process.WaitForExit();
+        Process.Dispose();
     }
 }

@@ -19,7 +19,7 @@ namespace primary_service.Internal;
 internal class AgentDb
 {
   internal const string JsonFile = "primary-service.agents.json";
-  internal static readonly string Folder = OperatingSystem.IsWindows() ? @"%ProgramData%\Renvetor Labs\FlexApp Packaging Automation" : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Renvetor Labs", "FlexApp Packaging Automation");
+  internal static readonly string Folder = OperatingSystem.IsWindows() ? @"%ProgramData%\Renvetor Labs\FlexApp Packaging Automation" : Path.Combine(Environment.GetEnvironmentVariable("ProgramData") ?? Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Renvetor Labs", "FlexApp Packaging Automation");
   private static List<Agent> _agents;
 
   /// <summary>

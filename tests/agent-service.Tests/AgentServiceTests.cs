@@ -1,0 +1,66 @@
+using System.Text;
+using suite.tests;
+using Xunit;
+
+namespace agent_service.Tests;
+
+public class AgentServiceTests
+{
+    [Fact]
+    public async Task Run_Mock_ServesPackageJobStatusLogAndVersion()
+    {
+        var dir = SuiteProgram.NewTempFolder();
+        var port = SuiteProgram.FreePort();
+        var address = $"https://localhost:{port}";
+        using var service = SuiteProgram.Start("agent-service", dir, "Run", "/Mock", "/Port", port.ToString(),
+            "/CertificateFile", LocalhostCertificate.PfxPath, "/CertificatePassword", LocalhostCertificate.Password,
+            "/ReleaseResourceDelayMs", "100", "/LogPath", dir, "/LogLevel", "Info");
+        await LocalhostCertificate.WaitForPing(address, service);
+
+        var status = SuiteProgram.Run("agent-client", dir, "Get", "Status", "/AgentAddress", address, "/LogPath", dir);
+        Assert.Equal(0, status.ExitCode);
+        Assert.Contains("Available", status.Output);
+
+        var create = SuiteProgram.Run("agent-client", dir, "Create", "Package", "/AgentAddress", address, "/Name", "app1", "/Installer", "/tmp/setup.exe", "/LogPath", dir);
+        Assert.Equal(0, create.ExitCode);
+        var id = System.Text.RegularExpressions.Regex.Match(create.Output, "\"Id\": \"([0-9a-f-]+)\"").Groups[1].Value;
+        Assert.NotEmpty(id);
+
+        // The mock job sleeps a second, then succeeds.
+        string job = "";
+        for (var i = 0; i < 30 && !job.Contains("\"JobStatus\": \"Successful\""); i++)
+        {
+            await Task.Delay(500);
+            job = SuiteProgram.Run("agent-client", dir, "Get", "Job", "/Id", id, "/AgentAddress", address, "/LogPath", dir).Output;
+        }
+        Assert.Contains("\"JobStatus\": \"Successful\"", job);
+
+        using var client = LocalhostCertificate.Client();
+        Assert.True((await client.GetAsync($"{address}/api/log/{id}")).IsSuccessStatusCode);
+        Assert.False(string.IsNullOrWhiteSpace(await client.GetStringAsync($"{address}/api/version")));
+    }
+
+    [Fact]
+    public async Task Status_BusyAgentAnswersOne()
+    {
+        var dir = SuiteProgram.NewTempFolder();
+        var port = SuiteProgram.FreePort();
+        var address = $"https://localhost:{port}";
+        using var service = SuiteProgram.Start("agent-service", dir, "Run", "/Mock", "/Port", port.ToString(),
+            "/CertificateFile", LocalhostCertificate.PfxPath, "/CertificatePassword", LocalhostCertificate.Password, "/LogPath", dir);
+        await LocalhostCertificate.WaitForPing(address, service);
+
+        using var client = LocalhostCertificate.Client();
+        var put = await client.PutAsync($"{address}/api/status", new StringContent("true", Encoding.UTF8, "application/json"));
+        Assert.True(put.IsSuccessStatusCode);
+        Assert.Equal(1, SuiteProgram.Run("agent-client", dir, "Get", "Status", "/AgentAddress", address, "/LogPath", dir).ExitCode);
+    }
+
+    [Fact]
+    public void Help_PrintsUsage()
+    {
+        var (code, output) = SuiteProgram.Run("agent-service", SuiteProgram.NewTempFolder(), "Help");
+        Assert.Equal(0, code);
+        Assert.Contains("Install", output);
+    }
+}
