@@ -63,4 +63,26 @@ public class AgentServiceTests
         Assert.Equal(0, code);
         Assert.Contains("Install", output);
     }
+
+    [Fact]
+    public void UpdateThenReset_ChangeAndRestoreTheSettingsFile()
+    {
+        var dir = SuiteProgram.NewTempFolder();
+        var file = Path.Combine(SuiteProgram.Bin, "agent-service.appsettings.json");
+        var original = File.ReadAllText(file);
+        try
+        {
+            Assert.Equal(0, SuiteProgram.Run("agent-service", dir, "Update", "/Port", "19999", "/ReleaseResourceDelayMs", "7", "/LogPath", dir).ExitCode);
+            var updated = File.ReadAllText(file);
+            Assert.Contains("\"Port\": 19999", updated);
+            Assert.Contains("\"ReleaseResourceDelayMs\": 7", updated);
+
+            Assert.Equal(0, SuiteProgram.Run("agent-service", dir, "Reset", "/LogPath", dir).ExitCode);
+            Assert.Contains("\"Port\": 9074", File.ReadAllText(file));
+        }
+        finally
+        {
+            File.WriteAllText(file, original);
+        }
+    }
 }

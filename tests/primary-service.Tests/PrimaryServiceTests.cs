@@ -96,4 +96,26 @@ public class PrimaryServiceTests
             Assert.Equal(3, System.Text.RegularExpressions.Regex.Matches(agent.Output, @"Info - agent_service\.PackageController\.Post\s*$", System.Text.RegularExpressions.RegexOptions.Multiline).Count);
         }
     }
+
+    [Fact]
+    public void UpdateThenReset_ChangeAndRestoreTheSettingsFile()
+    {
+        var dir = SuiteProgram.NewTempFolder();
+        var file = Path.Combine(SuiteProgram.Bin, "primary-service.appsettings.json");
+        var original = File.ReadAllText(file);
+        try
+        {
+            Assert.Equal(0, SuiteProgram.Run("primary-service", dir, "Update", "/Port", "19999", "/ReleaseResourceDelayMs", "7", "/LogPath", dir).ExitCode);
+            var updated = File.ReadAllText(file);
+            Assert.Contains("\"Port\": 19999", updated);
+            Assert.Contains("\"ReleaseResourceDelayMs\": 7", updated);
+
+            Assert.Equal(0, SuiteProgram.Run("primary-service", dir, "Reset", "/LogPath", dir).ExitCode);
+            Assert.Contains("\"Port\": 9075", File.ReadAllText(file));
+        }
+        finally
+        {
+            File.WriteAllText(file, original);
+        }
+    }
 }
