@@ -18,9 +18,9 @@ internal static class Installer
 
 		if (string.IsNullOrEmpty(path))
 		{
-			// %programfiles% is left unexpanded here and expanded below along with any variables
-			// in a caller's path.
-			path = System.IO.Path.Combine("%programfiles%", "sample-app");
+			// %programfiles% (off Windows: /opt) is left unexpanded here and expanded below along
+			// with any variables in a caller's path.
+			path = System.IO.Path.Combine(OperatingSystem.IsWindows() ? "%programfiles%" : "/opt", "sample-app");
 		}
 
 		path = Environment.ExpandEnvironmentVariables(path);
@@ -89,7 +89,7 @@ internal static class Installer
 
 		if (string.IsNullOrEmpty(path))
 		{
-			path = System.IO.Path.Combine("%programfiles%", "sample-app");
+			path = System.IO.Path.Combine(OperatingSystem.IsWindows() ? "%programfiles%" : "/opt", "sample-app");
 		}
 
 		path = Environment.ExpandEnvironmentVariables(path);

@@ -133,10 +133,9 @@ internal static class FileSystemContent
 		, string? iconLocation = null
 		)
 	{
-		// Late-bound shell COM object whose CreateShortcut returns an IWshShortcut that Save
-		// writes to disk.
-		var fType = Type.GetTypeFromCLSID(new Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8"));
-		dynamic shell = Activator.CreateInstance(fType)!;
+		// The shell object (CLSID 72C24DD5-D70A-438B-8A42-98424B88AFB8, WshShell) whose
+		// CreateShortcut returns an IWshShortcut that Save writes to disk.
+		dynamic shell = new IWshRuntimeLibrary.WshShell();
 		IWshRuntimeLibrary.IWshShortcut link = (IWshRuntimeLibrary.IWshShortcut)shell.CreateShortcut(lnkFile);
 		link.TargetPath = targetFile;
 		if (iconLocation != null)
