@@ -21,5 +21,19 @@ public class ZlpDirectoryInfo
 
     public ZlpDirectoryInfo GetFullPath() => new ZlpDirectoryInfo(Path.GetFullPath(FullName));
 
+    public ZlpDirectoryInfo Parent => new ZlpDirectoryInfo(Path.GetDirectoryName(FullName.TrimEnd(Path.DirectorySeparatorChar)) ?? FullName);
+
+    public bool IsEmpty => !Directory.EnumerateFileSystemEntries(FullName).Any();
+
+    public void Delete(bool recursive) => Directory.Delete(FullName, recursive);
+
+    public ZlpDirectoryInfo[] GetDirectories() =>
+        Directory.GetDirectories(FullName).Select(d => new ZlpDirectoryInfo(d)).ToArray();
+
+    public ZlpFileInfo[] GetFiles() => GetFiles(SearchOption.TopDirectoryOnly);
+
+    public ZlpFileInfo[] GetFiles(SearchOption searchOption) =>
+        Directory.GetFiles(FullName, "*", searchOption).Select(f => new ZlpFileInfo(f)).ToArray();
+
     public override string ToString() => FullName;
 }

@@ -1,6 +1,7 @@
 using VirtFsService.CapSupport;
 using VirtFsService.Model;
 using VirtFsService.Util;
+using static VirtFsService.CapSupport.CapFileStream;
 
 namespace VirtFsService.Api;
 

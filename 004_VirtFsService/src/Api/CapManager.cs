@@ -5,6 +5,7 @@ using VirtFsService.CapSupport;
 using VirtFsService.Model;
 using VirtFsService.Util;
 using VirtFsService.VirtualFs;
+using static VirtFsService.CapSupport.CapFileStream;
 
 namespace VirtFsService.Api;
 

@@ -16,6 +16,7 @@ using VirtFsService.Util;
 using VirtFsService.Util.Native;
 using VirtFsService.VirtualFs;
 using VirtFsService.VirtualReg;
+using static VirtFsService.CapSupport.CapFileStream;
 
 namespace VirtFsService.CapSupport;
 

@@ -9,7 +9,9 @@ using Newtonsoft.Json;
 using VirtFsService.ErrorHandling;
 using VirtFsService.Extensions;
 using VirtFsService.Util.Native;
+using Win32FindFile = VirtFsService.Util.Native.Win32FindFile;
 using VirtFsService.VirtualReg;
+using static VirtFsService.CapSupport.CapFileStream;
 
 namespace VirtFsService.CapSupport
 {

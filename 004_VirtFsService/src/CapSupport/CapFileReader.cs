@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using System.ServiceProcess;
 using System.Text;
 using VirtFsService.Util;
+using static VirtFsService.CapSupport.CapFileStream;
 
 namespace VirtFsService.CapSupport
 {

@@ -4,6 +4,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using Microsoft.Win32.SafeHandles;
 using ZetaLongPaths;
+using Win32FindFile = VirtFsService.Util.Native.Win32FindFile;
 
 namespace VirtFsService.CapSupport
 {
@@ -74,9 +75,22 @@ namespace VirtFsService.CapSupport
 
         public struct EntryHeader
         {
-            public readonly uint EntryType; // type of entry (registry, file, etc)
-            public readonly ulong DataSize; // size of data
-            public readonly ulong Offset;   // offset of entry from beginning of file
+            public uint EntryType; // type of entry (registry, file, etc)
+            public ulong DataSize; // size of data
+            public ulong Offset;   // offset of entry from beginning of file
+        }
+
+        // The entry type numbers the writer puts in each entry header (the order of EntryKind).
+        public enum EntryType : uint
+        {
+            EntryType_Registry,
+            EntryType_Mapping,
+            EntryType_Com,
+            EntryType_Fork,
+            EntryType_Service,
+            EntryType_PrinterDriver,
+            EntryType_PrinterPort,
+            EntryType_Printer
         }
 
         public enum EntryKind
@@ -132,6 +146,8 @@ namespace VirtFsService.CapSupport
             // If there are more strings, they follow in the 
             // order of key_name_size, value_name_size as above
             public ulong data_size; // Size of data after the strings, may be 0
+            // Set where the data was rewritten; the writer then writes this size instead.
+            public ulong? original_data_size;
             // If there a data, it is of size data_size and is directly
             // written after this structure.
             public byte[] data;
@@ -213,6 +229,10 @@ namespace VirtFsService.CapSupport
             public string service_start_name;
             [MarshalAs(UnmanagedType.LPWStr)]
             public string password;
+            // Written after the display name as "[[sddl]]"; the record has no field of its own.
+            public string service_security_sddl;
+
+            public ServiceEntry Clone() => this;
         }
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
@@ -272,6 +292,70 @@ namespace VirtFsService.CapSupport
             public PrinterPortEntry port;
             public Acl dacl;
             public DEVMODE dev_mode;
+        }
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
+        public struct PrinterDriverEntry
+        {
+            public uint name_size;
+            public uint environment_size;
+            public uint driver_path_size;
+            public uint data_file_size;
+            public uint config_file_size;
+            public uint help_file_size;
+            public uint dependent_files_size;
+            public uint monitor_name_size;
+            public uint default_data_size;
+            public uint previous_names_size;
+            public uint mfg_name_size;
+            public uint oem_url_size;
+            public uint hardware_id_size;
+            public uint provider_size;
+            public uint version;
+            public Win32FindFile.FILETIME driver_date;
+            public ulong driver_version;
+
+            [MarshalAs(UnmanagedType.LPWStr)]
+            public string name;
+
+            [MarshalAs(UnmanagedType.LPWStr)]
+            public string environment;
+
+            [MarshalAs(UnmanagedType.LPWStr)]
+            public string driver_path;
+
+            [MarshalAs(UnmanagedType.LPWStr)]
+            public string data_file;
+
+            [MarshalAs(UnmanagedType.LPWStr)]
+            public string config_file;
+
+            [MarshalAs(UnmanagedType.LPWStr)]
+            public string help_file;
+
+            [MarshalAs(UnmanagedType.LPWStr)]
+            public string dependent_files;
+
+            [MarshalAs(UnmanagedType.LPWStr)]
+            public string monitor_name;
+
+            [MarshalAs(UnmanagedType.LPWStr)]
+            public string default_data;
+
+            [MarshalAs(UnmanagedType.LPWStr)]
+            public string previous_names;
+
+            [MarshalAs(UnmanagedType.LPWStr)]
+            public string mfg_name;
+
+            [MarshalAs(UnmanagedType.LPWStr)]
+            public string oem_url;
+
+            [MarshalAs(UnmanagedType.LPWStr)]
+            public string hardware_id;
+
+            [MarshalAs(UnmanagedType.LPWStr)]
+            public string provider;
         }
 
         // Fixed-length strings

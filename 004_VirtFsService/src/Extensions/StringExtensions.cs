@@ -65,6 +65,14 @@ namespace VirtFsService.Extensions
                 result.Append(bytes[i].ToString(upperCase ? "X2" : "x2"));
 
             return result.ToString();
-        }        
+        }
+
+        /// <summary>
+        /// Whether the text holds the value, ignoring case.
+        /// </summary>
+        public static bool ContainsNoCase(this string text, string value)
+        {
+            return text.IndexOf(value, StringComparison.OrdinalIgnoreCase) >= 0;
+        }
     }
 }

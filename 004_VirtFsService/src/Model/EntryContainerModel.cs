@@ -6,6 +6,7 @@ using VirtFsService.CapSupport;
 using VirtFsService.Properties;
 using VirtFsService.Util.Native;
 using VirtFsService.VirtualReg;
+using static VirtFsService.CapSupport.CapFileStream;
 
 namespace VirtFsService.Model;
 

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using VirtFsService.CapSupport;
+using static VirtFsService.CapSupport.CapFileStream;
 
 namespace VirtFsService.Model
 {

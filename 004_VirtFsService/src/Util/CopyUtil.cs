@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Threading.Tasks;
 using ZetaLongPaths;
 using log4net;
-using VirtFsService.Exceptions;
 
 namespace VirtFsService.Util
 {

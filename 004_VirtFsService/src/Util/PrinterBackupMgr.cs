@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using VirtFsService.Extensions;
 using VirtFsService.Util.Native;
 using ZetaLongPaths;
 

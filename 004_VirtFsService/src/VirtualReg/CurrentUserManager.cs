@@ -9,6 +9,7 @@ using VirtFsService.Model;
 using VirtFsService.Util;
 using VirtFsService.Util.Native;
 using VirtFsService.VirtualFs;
+using static VirtFsService.CapSupport.CapFileStream;
 
 
 namespace VirtFsService.VirtualReg

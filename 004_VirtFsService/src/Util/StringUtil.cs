@@ -1,0 +1,36 @@
+// Same class as 016_cscap/src/Util/StringUtil.cs.
+using System.Text;
+
+namespace VirtFsService.Util;
+
+public class StringUtil
+{
+    /// <summary>
+    /// Strips at most one trailing '\0', so "ab\0\0" becomes "ab\0". Null or empty input returns an
+    /// empty string.
+    /// </summary>
+    public static string RemoveTrailingNull(string inputString)
+    {
+       if (string.IsNullOrEmpty(inputString))
+       {
+          return string.Empty;
+       }
+       string workingString = inputString;
+       if (workingString.Length > 0 && workingString[^1] == '\0')
+       {
+          workingString = workingString.Remove(workingString.Length - 1, 1);
+       }
+
+       return workingString;
+    }
+    /// <summary>
+    /// Decodes UTF-16LE bytes. Fewer than two bytes cannot hold a character, so they give an empty
+    /// string, as does null.
+    /// </summary>
+    public static string StringFromBytes(byte [] inputBytes)
+    {
+       if (inputBytes == null || inputBytes.Length < 2)
+          return string.Empty;
+       return RemoveTrailingNull(Encoding.Unicode.GetString(inputBytes));
+    }
+}

@@ -1,0 +1,35 @@
+using System.Collections.Generic;
+using System.Text;
+
+namespace VirtFsService.VirtualReg
+{
+    /// <summary>
+    /// The multi-string helper the cap reader calls (016_cscap/src/Model/VirtualRegManager.cs holds
+    /// the same method).
+    /// </summary>
+    public partial class VirtualRegManager
+    {
+        /// <summary>
+        /// Each string gets its own null terminator. With the trailing flag set, ["a","b"] becomes
+        /// "a\0b\0\0". A null collection gives an empty string.
+        /// </summary>
+        public static string StringArrayToMultiString(ICollection<string> stringArray, bool addTrailingNullToFinalString = false)
+        {
+            var stringToReturn = new StringBuilder();
+            if (stringArray == null)
+            {
+                return stringToReturn.ToString();
+            }
+            foreach (var stringToAdd in stringArray)
+            {
+                stringToReturn.Append(stringToAdd);
+                stringToReturn.Append('\0');
+            }
+            if (addTrailingNullToFinalString)
+            {
+                stringToReturn.Append('\0');
+            }
+            return stringToReturn.ToString();
+        }
+    }
+}
