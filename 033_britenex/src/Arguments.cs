@@ -65,6 +65,12 @@ namespace britenex
         public bool? NoTestCleanup { get; set; }
 
         /// <summary>
+        /// The statistics receiver the package's installers are reported to (call to home); its
+        /// public address when not given.
+        /// </summary>
+        public string ReceiverAddress { get; set; }
+
+        /// <summary>
         /// Parses the command line arguments and default argument file if not specified.
         /// </summary>
         public static Arguments Parse(string[] args)
@@ -92,10 +98,11 @@ namespace britenex
                         throw new Exception($"input arguments cannot be null");
                     }
 
-                    // Picks how values read from the file are turned back into plain text: None
-                    // still goes through Unprotect and Aes decrypts with CryptoKey. Any other
-                    // value, including an unset Crypto, yields null.
-                    return arguments.Crypto switch
+                    // Picks how values read from the file are turned back into plain text, by the
+                    // same rule Save uses to pick how they were written: a key with no crypto type
+                    // means Aes, neither means None. None still goes through Unprotect and Aes
+                    // decrypts with CryptoKey.
+                    return ((!arguments.Crypto.HasValue && arguments.CryptoKey != null) ? CryptoType.Aes : arguments.Crypto ?? CryptoType.None) switch
                     {
                         CryptoType.None => Unprotect,
                         CryptoType.Aes => input => Decrypt(input, arguments.CryptoKey),

@@ -360,7 +360,8 @@ public static class Packager
     {
         Log.MethodParams();
 
-        var osVersion = OperatingSystem.Version();
+        // The version is read from the Windows registry; no other system is one of the versions below.
+        var osVersion = System.OperatingSystem.IsWindows() ? OperatingSystem.Version() : (OsVersion?)null;
 
         Log.Debug($"   osVersion : {osVersion}");
 
@@ -1426,7 +1427,8 @@ public static class Packager
                 newArgs[i],
                 args.PuAddress,
                 args.PuUsername,
-                args.PuPassword
+                args.PuPassword,
+                (args as Arguments)?.ReceiverAddress
             );
         }
     }
@@ -1599,7 +1601,7 @@ public static class Packager
         cfs = FileSystemFactory.Cloud(new NullS3Credential(), new S3Configuration(), new NullAzureCredential(),
             new AzureConfiguration(), new NullGoogleCredential(), new GoogleConfiguration(), new LogAdapter());
 
-        Program.Credential.Assign
+        garretec.cloud.io.Program.Credential.Assign
         (
             path, username, password, customStorageUrl,
             username, password, null, customStorageUrl,

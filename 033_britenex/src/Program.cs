@@ -27,29 +27,29 @@ namespace britenex
         {
             return garretec.system.console_app.Program.Main<Arguments, Program>(
                 args: args,
-                printHelp: (a) =>
+                getHelp: (a) =>
                 {
                     // Help is shown either for the Help command or for the /Help flag on any other
                     // command.
                     return a.Command == Command.Help || a.Help == true;
                 },
-                loglevel: (a) =>
+                getLogLevel: (a) =>
                 {
                     return a.LogLevel;
                 },
-                logpath: (a) =>
+                getLogPath: (a) =>
                 {
                     return a.LogPath;
                 },
-                logprefix: (a) =>
+                getCommand: (a) =>
                 {
                     // When no command was parsed, the prefix is null and the host uses its default
                     // log name.
                     return a.Command?.ToString();
                 },
-                printHelpAction: PrintHelp,
-                run: RunCommand,
-                parseArgs: Arguments.Parse);
+                printHelp: PrintHelp,
+                runCommand: RunCommand,
+                parse: Arguments.Parse);
         }
         /// <summary>
         /// The writer is a parameter so the Help command can send the same text through the log's
@@ -111,6 +111,7 @@ namespace britenex
             writer.WriteLine($"          [/PreActivationScript <path\\file>] [/PostActivationScript <path\\file>]");
             writer.WriteLine($"          [/PreDeactivationScript <path\\file>] [/PostDeactivationScript <path\\file>]");
             writer.WriteLine($"          [/NoCallToHome] (Don't send installer and installer args data to Renvetor)");
+            writer.WriteLine($"          [/ReceiverAddress <https://host:port>] (where to send it.  default the public receiver)");
             writer.WriteLine($"          [/PackageVersion <major.minor.build.revision>] (User specified version to help track package changes)");
             writer.WriteLine($"          [/DontCreateFlexAppOne] (Don't automatically create a flexappone (of type v1 or v2)");
             writer.WriteLine($"          [/DontCreateFlexAppOneV1] (Don't automatically create a flexappone v1 (classic) package too)");
@@ -211,12 +212,12 @@ namespace britenex
                                 arguments.Path.EndsWith(".fa1",  StringComparison.InvariantCultureIgnoreCase))
                             {
                                 //extend existing package
-                                exitCode = Packager.Create(arguments: arguments, extend: true, out packageXml);
+                                exitCode = Packager.Create(args: arguments, extend: true, out packageXml);
                             }
                             else
                             {
                                 //create new package
-                                exitCode = Packager.Create(arguments:arguments, extend: false, out packageXml);
+                                exitCode = Packager.Create(args: arguments, extend: false, out packageXml);
                             }
                             // Package info is written to standard output as well as the debug log,
                             // so a calling script can read it. Nothing is printed when no package
@@ -274,7 +275,7 @@ namespace britenex
             {
                 // The environment variable is expanded on the next line, so both this default and
                 // a caller-supplied folder may contain variables.
-                testFolder = @"%UserProfile%\Desktop\obdetia-packager-test";
+                testFolder = OperatingSystem.IsWindows() ? @"%UserProfile%\Desktop\obdetia-packager-test" : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Desktop", "obdetia-packager-test");
             }
             testFolder = Environment.ExpandEnvironmentVariables(testFolder);
 

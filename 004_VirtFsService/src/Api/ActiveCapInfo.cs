@@ -2,7 +2,6 @@ using VirtFsService.CapSupport;
 using VirtFsService.Model;
 using VirtFsService.Util;
 using static VirtFsService.CapSupport.CapFileStream;
-using ProductRegistryInfo = Sentinel.Proto.ProductRegistryInfo;
 
 namespace VirtFsService.Api;
 

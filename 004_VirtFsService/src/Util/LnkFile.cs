@@ -5,7 +5,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using Shell32;
 using System.Security.AccessControl;
-using VirtFsService.Model;
 
 namespace VirtFsService.Util
 {
@@ -322,8 +321,8 @@ namespace VirtFsService.Util
                 WindowsInstaller.Record record = installer.GetShortcutTarget(file);
                 // Fields 1 and 3 of the returned record are used as the product code and the
                 // feature ID.
-                string productCode = record[1];
-                string featureID = record[3];
+                string productCode = record.StringData[1];
+                string featureID = record.StringData[3];
 
                 return installer.ComponentPath[productCode, featureID];
             }

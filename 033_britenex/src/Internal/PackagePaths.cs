@@ -42,7 +42,7 @@ internal class PackagePaths
 	public bool FinalPackageTypeIsFa1 { get; set; }
 	public bool GatherPrePlayBlocks { get; set; }
 
-	internal static PackagePaths CalcPackagePaths(PackageCreateArgs args, Cloud.ICloudFileSystem cfs, bool extend)
+	internal static PackagePaths CalcPackagePaths(PackageCreateArgs args, garretec.cloud.io.Cloud.ICloudFileSystem cfs, bool extend)
 	{
 		Log.MethodParams();
 		var paths = new PackagePaths();
@@ -90,7 +90,7 @@ internal class PackagePaths
 		paths.FinalFA1ExeV1File = cfs.Path.Combine(paths.FinalSubPath, cfs.Path.GetFileName(paths.StagingFA1ExeV1File));
 		paths.FinalFA1V2File = cfs.Path.Combine(paths.FinalSubPath, cfs.Path.GetFileName(paths.StagingFA1V2File));
 		paths.FinalFA1ExeV2File = cfs.Path.Combine(paths.FinalSubPath, cfs.Path.GetFileName(paths.StagingFA1ExeV2File));
-		paths.MountFolder = "c:\\obdetia\\";
+		paths.MountFolder = OperatingSystem.IsWindows() ? "c:\\obdetia\\" : Path.Combine(Path.GetTempPath(), "obdetia");
 		paths.MountFolder = cfs.Path.Combine(paths.MountFolder, ShortSha1Hash(paths.StagingVhdFile));
 		paths.PackageFolder = GeneratePackageDir(paths.MountFolder, args.Name ?? "app");
 		paths.CapFile = cfs.Path.Combine(cfs.Path.Combine(paths.PackageFolder, "Data"), "appinstall.cap");

@@ -1,5 +1,4 @@
 using garretec.log;
-using garretec.system.io.File;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Trinet.Core.IO.Ntfs;

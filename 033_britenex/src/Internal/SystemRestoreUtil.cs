@@ -1,6 +1,4 @@
 using garretec.log;
-using garretec.system.io.Directory;
-using garretec.system.io.File;
 using System.Diagnostics;
 using system_restore;
 
@@ -41,13 +39,13 @@ internal static class SystemRestoreUtil
         if (noSystemRestore) { Log.Debug("   noSystemRestore is true, done"); return; }
         // allow for system restore
         SystemRestore.SetDisableSr(false);
-        SystemRestore.Enable();
+        SystemRestore.Enable("", true);
         SystemRestore.SetFrequency();
         // replace an old restore point, if exists
         if (SystemRestore.GetRestorePoint(description) != null)
             SystemRestore.DeleteRestorePoint(description);
         // create a new restore point
-        SystemRestore.AddRestorePoint(description);
+        SystemRestore.AddRestorePoint(description, EventType.BeginSystemChange, RestoreType.Checkpoint);
     }
 
     public static void SysRestore(bool noSystemRestore, string description, int waitSec)
