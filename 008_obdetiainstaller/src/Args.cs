@@ -16,7 +16,7 @@ namespace obdetia_installer
     {
         public CommandArgs()
         {
-            Command = Command.Help;
+            Command = obdetia_installer.Command.Help;
         }
 
 

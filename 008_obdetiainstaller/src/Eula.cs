@@ -19,7 +19,7 @@ public static class Eula
         //
         if (path is null)
         {
-            path = @"%userprofile%\desktop";
+            path = OperatingSystem.IsWindows() ? @"%userprofile%\desktop" : Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory, Environment.SpecialFolderOption.DoNotVerify);
         }
 
         //

@@ -15,7 +15,7 @@ namespace obdetia_installer;
 public static class Installer
 {
     internal const string AppName = "FlexApp Packaging Automation";
-    private const string DefaultFolder = "Renvetor Labs\\FlexApp Packaging Automation";
+    private static readonly string DefaultFolder = Path.Combine("Renvetor Labs", "FlexApp Packaging Automation");
 
     /// <summary>
     /// Unpacks the bundled files and both runtime packages into path, defaulting to the working
@@ -227,7 +227,7 @@ public static class Installer
                 // if the executable is still in use via task list / running processes
                 // therefore use "wrench" delay here to  make sure if self is in install
                 // folder, that it moves on before cleanup.bat tries to remove files
-                typeof(Program).Assembly.GetName().Name!, uninstallPath, wrenchDelay: 2000));
+                typeof(Program).Assembly.GetName().Name!, uninstallPath, waitInMs: 2000));
         }
 
         // Runs last because removing files earlier would fail while the services above still held
@@ -545,7 +545,7 @@ public static class Installer
         // default
         //
         var result = path ?? Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), DefaultFolder);
+            ProgramFiles(Environment.SpecialFolder.ProgramFiles), DefaultFolder);
 
         //
         // expand environment
@@ -579,14 +579,14 @@ public static class Installer
 
         // program files
         var valueSystem32 = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), DefaultFolder
+                ProgramFiles(Environment.SpecialFolder.ProgramFiles), DefaultFolder
             );
         valueSystem32 = Environment.ExpandEnvironmentVariables(valueSystem32);
         var existsSystem32 = Directory.Exists(valueSystem32);
 
         // program files (x86)
         var valueSysWow64 = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), DefaultFolder
+                ProgramFiles(Environment.SpecialFolder.ProgramFilesX86), DefaultFolder
             );
         valueSysWow64 = Environment.ExpandEnvironmentVariables(valueSysWow64);
         var existsSysWow64 = Directory.Exists(valueSysWow64);
@@ -635,7 +635,7 @@ public static class Installer
         //
         // default
         //
-        var result = temp ?? Path.Combine(@"%temp%", $@"{DefaultFolder}-install");
+        var result = temp ?? Path.Combine(OperatingSystem.IsWindows() ? @"%temp%" : Path.GetTempPath(), $@"{DefaultFolder}-install");
 
         //
         // expand environment
@@ -651,6 +651,14 @@ public static class Installer
         Log.Debug("   result : " + result);
 
         return result;
+    }
+
+    /// <summary>
+    /// Program Files (or its x86 twin) on Windows; /opt elsewhere, which has neither.
+    /// </summary>
+    private static string ProgramFiles(Environment.SpecialFolder folder)
+    {
+        return OperatingSystem.IsWindows() ? Environment.GetFolderPath(folder) : "/opt";
     }
 
     /// <summary>
