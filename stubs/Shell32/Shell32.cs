@@ -46,3 +46,19 @@ public interface ShellLinkObject
     [DispId(0x6002000e)]
     int GetIconLocation([MarshalAs(UnmanagedType.BStr)] out string pbs);
 }
+
+[ComImport, Guid("317EE249-F12E-11D2-B1E4-00C04F8EEB3E"), InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+public interface IShellLinkDual2
+{
+    [DispId(0x60020000)]
+    string Path { [return: MarshalAs(UnmanagedType.BStr)] get; [param: MarshalAs(UnmanagedType.BStr)] set; }
+
+    [DispId(0x60020004)]
+    string WorkingDirectory { [return: MarshalAs(UnmanagedType.BStr)] get; [param: MarshalAs(UnmanagedType.BStr)] set; }
+
+    [DispId(0x60020006)]
+    string Arguments { [return: MarshalAs(UnmanagedType.BStr)] get; [param: MarshalAs(UnmanagedType.BStr)] set; }
+
+    [DispId(0x60020010)]
+    void Save([MarshalAs(UnmanagedType.Struct)] object vWhere);
+}

@@ -2,6 +2,7 @@ using VirtFsService.CapSupport;
 using VirtFsService.Model;
 using VirtFsService.Util;
 using static VirtFsService.CapSupport.CapFileStream;
+using ProductRegistryInfo = Sentinel.Proto.ProductRegistryInfo;
 
 namespace VirtFsService.Api;
 

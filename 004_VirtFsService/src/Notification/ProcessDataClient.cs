@@ -72,7 +72,7 @@ namespace VirtFsService.Notification
             try
             {
                 //Pick a connection string at random when sending the process Dtos.
-                var connectionString = _connectionStrings.Shuffle().FirstOrDefault();
+                var connectionString = EnumerableExtensions.Shuffle(_connectionStrings).FirstOrDefault();
                 if (connectionString == null)
                 {
                     Logger.Error("Failed to get a connection string to use to send process Dtos.");

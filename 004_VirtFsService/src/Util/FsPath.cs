@@ -89,5 +89,21 @@ namespace VirtFsService.Util {
             Logger.Error("Unexpected error getting short path for path after buffer correction: " + longPath + ". Error: " + Marshal.GetLastWin32Error());
             return string.Empty;
         }
+
+        /// <summary>
+        /// A path as a driver reports it, made usable: the "\??\" and "\\?\" prefixes are taken
+        /// off, so "\??\C:\Apps\a.exe" gives "C:\Apps\a.exe". Other paths are returned as given.
+        /// </summary>
+        public static string GetCleanedDriverPath(string driverPath) {
+            if (string.IsNullOrEmpty(driverPath)) {
+                return driverPath;
+            }
+            foreach (var prefix in new[] { @"\??\", @"\\?\" }) {
+                if (driverPath.StartsWith(prefix, StringComparison.Ordinal)) {
+                    return driverPath.Substring(prefix.Length);
+                }
+            }
+            return driverPath;
+        }
     }
 }

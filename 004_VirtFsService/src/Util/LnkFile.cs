@@ -5,6 +5,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using Shell32;
 using System.Security.AccessControl;
+using VirtFsService.Model;
 
 namespace VirtFsService.Util
 {
@@ -321,8 +322,8 @@ namespace VirtFsService.Util
                 WindowsInstaller.Record record = installer.GetShortcutTarget(file);
                 // Fields 1 and 3 of the returned record are used as the product code and the
                 // feature ID.
-                string productCode = record.StringData[1];
-                string featureID = record.StringData[3];
+                string productCode = record[1];
+                string featureID = record[3];
 
                 return installer.ComponentPath[productCode, featureID];
             }

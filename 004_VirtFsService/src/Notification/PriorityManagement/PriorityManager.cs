@@ -361,7 +361,7 @@ public class PriorityManager: IPriorityManager
                 // Check to see if the process is a process that should be removed from management.
                 // Processes should never be created or terminated more than one time with the same process ID.
                 // No need for type enforcement here while that is the case.
-                if (p.Type != ProcessChangedEventType.Created)
+                if (p.Type != ProcessChangeType.Created)
                 {
                     ManagedProcess? process;
                     _managedProcesses.TryGetValue(p.Id, out process);

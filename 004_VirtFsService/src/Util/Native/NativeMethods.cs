@@ -1,4 +1,5 @@
 // Same calls as 043_ZenroRio/src/Util/Native/NativeMethods.cs.
+using System;
 using System.Runtime.InteropServices;
 using System.Text;
 
@@ -12,5 +13,24 @@ namespace VirtFsService.Util.Native
 
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         public static extern uint GetShortPathName(string lpszLongPath, StringBuilder lpszShortPath, uint cchBuffer);
+
+        /// <summary>
+        /// The session a process runs in (kernel32's ProcessIdToSessionId, which .NET's
+        /// Process.SessionId gives on every system); false, with 0, once the process is gone.
+        /// </summary>
+        public static bool ProcessIdToSessionId(uint processId, out uint sessionId)
+        {
+            try
+            {
+                using var process = System.Diagnostics.Process.GetProcessById((int)processId);
+                sessionId = (uint)process.SessionId;
+                return true;
+            }
+            catch (Exception)
+            {
+                sessionId = 0;
+                return false;
+            }
+        }
     }
 }

@@ -1,0 +1,180 @@
+// Stand-in for CBFS Filter's CBProcess (a kernel driver's .NET class, served by no registry): the
+// process creation and termination events. With no driver here, the processes are read from /proc:
+// once the filter is started and a process filter is added, /proc is polled and each new or gone
+// process id raises OnProcessCreation or OnProcessTermination. The driver calls (status, install,
+// version) answer for this stand-in itself: it is always installed and running.
+using System.Collections.Concurrent;
+
+namespace callback.CBFSFilter;
+
+public class CBProcessProcessCreationEventArgs : EventArgs
+{
+    public CBProcessProcessCreationEventArgs(int processId, string processName, string imageFileName)
+    {
+        ProcessId = processId;
+        ProcessName = processName;
+        ImageFileName = imageFileName;
+    }
+
+    public int ProcessId { get; }
+    public string ProcessName { get; }
+    public string ImageFileName { get; }
+}
+
+public class CBProcessProcessTerminationEventArgs : EventArgs
+{
+    public CBProcessProcessTerminationEventArgs(int processId, string processName)
+    {
+        ProcessId = processId;
+        ProcessName = processName;
+    }
+
+    public int ProcessId { get; }
+    public string ProcessName { get; }
+}
+
+public class CBProcess : IDisposable
+{
+    /// <summary>Module status of a running driver, as GetDriverStatus reports it.</summary>
+    public const int ModuleStatusRunning = 4;
+
+    private readonly ConcurrentDictionary<string, string> _config = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<int> _filteredProcesses = new();
+    private CancellationTokenSource? _polling;
+    private Dictionary<int, string> _known = new();
+
+    public event EventHandler<CBProcessProcessCreationEventArgs>? OnProcessCreation;
+    public event EventHandler<CBProcessProcessTerminationEventArgs>? OnProcessTermination;
+
+    public string RuntimeLicense { get; set; } = string.Empty;
+
+    /// <summary>True while the filter runs.</summary>
+    public bool Active => _polling != null;
+
+    public string ProductName { get; private set; } = string.Empty;
+
+    public int GetDriverStatus(string productName) => ModuleStatusRunning;
+
+    /// <summary>The version of this stand-in, packed as the driver packs it (1.0.0.0).</summary>
+    public long GetDriverVersion(string productName) => 1L << 48;
+
+    public bool Install(string cabFileName, string productName, string pathToInstall, int flags, string allowedProcesses) => true;
+
+    public void Initialize(string productName) => ProductName = productName;
+
+    public string Config(string configurationString)
+    {
+        var parts = configurationString.Split('=', 2);
+        if (parts.Length == 2)
+        {
+            _config[parts[0].Trim()] = parts[1].Trim();
+            return string.Empty;
+        }
+        return _config.TryGetValue(parts[0].Trim(), out var value) ? value : string.Empty;
+    }
+
+    /// <summary>Starts the filter; events flow for the processes added by AddFilteredProcessById.</summary>
+    public void StartFilter(int timeout, int? flags = null)
+    {
+        if (_polling != null)
+        {
+            return;
+        }
+        _known = ReadProcesses();
+        _polling = new CancellationTokenSource();
+        var token = _polling.Token;
+        Task.Run(async () =>
+        {
+            while (!token.IsCancellationRequested)
+            {
+                Poll();
+                try
+                {
+                    await Task.Delay(50, token);
+                }
+                catch (OperationCanceledException)
+                {
+                }
+            }
+        });
+    }
+
+    /// <summary>-1 stands for every process.</summary>
+    public void AddFilteredProcessById(int processId, bool includeChildren)
+    {
+        lock (_filteredProcesses)
+        {
+            _filteredProcesses.Add(processId);
+        }
+    }
+
+    public void StopFilter()
+    {
+        _polling?.Cancel();
+        _polling = null;
+    }
+
+    public void Dispose() => StopFilter();
+
+    private bool IsFiltered(int processId)
+    {
+        lock (_filteredProcesses)
+        {
+            return _filteredProcesses.Contains(-1) || _filteredProcesses.Contains(processId);
+        }
+    }
+
+    private void Poll()
+    {
+        var now = ReadProcesses();
+        foreach (var (pid, path) in now)
+        {
+            if (!_known.ContainsKey(pid) && IsFiltered(pid))
+            {
+                OnProcessCreation?.Invoke(this, new CBProcessProcessCreationEventArgs(pid, path, path));
+            }
+        }
+        foreach (var (pid, path) in _known)
+        {
+            if (!now.ContainsKey(pid) && IsFiltered(pid))
+            {
+                OnProcessTermination?.Invoke(this, new CBProcessProcessTerminationEventArgs(pid, path));
+            }
+        }
+        _known = now;
+    }
+
+    /// <summary>Process id to executable path (the command's name where /proc hides the path).</summary>
+    private static Dictionary<int, string> ReadProcesses()
+    {
+        var processes = new Dictionary<int, string>();
+        foreach (var dir in Directory.EnumerateDirectories("/proc"))
+        {
+            if (!int.TryParse(Path.GetFileName(dir), out var pid))
+            {
+                continue;
+            }
+            string? path = null;
+            try
+            {
+                path = new FileInfo(Path.Combine(dir, "exe")).LinkTarget;
+            }
+            catch (Exception)
+            {
+            }
+            if (path == null)
+            {
+                try
+                {
+                    path = File.ReadAllText(Path.Combine(dir, "comm")).Trim();
+                }
+                catch (Exception)
+                {
+                    continue;
+                }
+            }
+            processes[pid] = path;
+        }
+        return processes;
+    }
+}
