@@ -31,7 +31,7 @@ public class CloudShadowTests
     private static Process Store(string program, string arguments, int port)
     {
         var store = Process.Start(new ProcessStartInfo(program, arguments) { RedirectStandardOutput = true, UseShellExecute = false })!;
-        for (var i = 0; i < 100; i++)
+        for (var i = 0; i < 600; i++)
         {
             try
             {
