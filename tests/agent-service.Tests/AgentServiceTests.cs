@@ -41,6 +41,31 @@ public class AgentServiceTests
     }
 
     [Fact]
+    public async Task Run_PackagesThroughThePackager()
+    {
+        var dir = SuiteProgram.NewTempFolder();
+        var port = SuiteProgram.FreePort();
+        var address = $"https://localhost:{port}";
+        using var service = SuiteProgram.Start("agent-service", dir, "Run", "/Port", port.ToString(),
+            "/CertificateFile", LocalhostCertificate.PfxPath, "/CertificatePassword", LocalhostCertificate.Password, "/LogPath", dir);
+        await LocalhostCertificate.WaitForPing(address, service);
+
+        // The packager runs sample-installer without capturing; the job succeeds on the exit code it expects.
+        var create = SuiteProgram.Run("agent-client", dir, "Create", "Package", "/AgentAddress", address, "/Name", "app2",
+            "/Installer", Path.Combine(SuiteProgram.Bin, "sample-installer.exe"), "/InstallerArgs", "install /DoNothing /WaitMs 0 /ExitCode 3",
+            "/InstallerExitCode", "3", "/DontCapture", "/DontCopyInstallerLocal", "/Path", dir, "/LogPath", dir);
+        var id = System.Text.RegularExpressions.Regex.Match(create.Output, "\"Id\": \"([0-9a-f-]+)\"").Groups[1].Value;
+        string job = "";
+        for (var i = 0; i < 120 && !job.Contains("\"JobStatus\": \"Successful\"") && !job.Contains("\"JobStatus\": \"Failed\""); i++)
+        {
+            await Task.Delay(1000);
+            job = SuiteProgram.Run("agent-client", dir, "Get", "Job", "/Id", id, "/AgentAddress", address, "/LogPath", dir).Output;
+        }
+        Assert.Contains("\"JobStatus\": \"Successful\"", job);
+        Assert.Contains("\"ExitCode\": 3", job);
+    }
+
+    [Fact]
     public async Task Status_BusyAgentAnswersOne()
     {
         var dir = SuiteProgram.NewTempFolder();
