@@ -29,9 +29,6 @@ namespace VirtFsService.IoC
             Bind<ICapManager>().To<CapManager>().InSingletonScope();
             Bind<IProcessMonitorManager>().To<CallbackProcessMonitorManager>().InSingletonScope();
             Bind<IProcessDataClient>().To<ProcessDataClient>().InSingletonScope();
-            Bind<IProcessTracker>().To<ProcessTracker>().InSingletonScope();
-            Bind<IRegistryManager>().To<RegistryManager>().InSingletonScope();
-            Bind<IProcessTrackingController>().To<ProcessTrackingController>().InSingletonScope();
 
             // Checked once at load time; the result is fixed into the configuration model and the
             // configuration manager for the kernel's lifetime.

@@ -33,4 +33,15 @@ public class StringUtil
           return string.Empty;
        return RemoveTrailingNull(Encoding.Unicode.GetString(inputBytes));
     }
+
+    /// <summary>
+    /// A kernel device path made openable from user mode: "\Device\HarddiskVolume3\a.exe" gives
+    /// "\\?\GLOBALROOT\Device\HarddiskVolume3\a.exe". Other paths are returned as given.
+    /// </summary>
+    public static string ReplaceDeviceWithSystemPrefix(string path)
+    {
+        return path != null && path.StartsWith(@"\Device\", StringComparison.OrdinalIgnoreCase)
+            ? @"\\?\GLOBALROOT" + path
+            : path;
+    }
 }

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Management;
 
-namespace VirtFsService.Util
+namespace VirtFsService.IoC
 {
     public static class IocHelper
     {
