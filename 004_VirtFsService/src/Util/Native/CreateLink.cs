@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO;
 using IWshRuntimeLibrary;
+using TranslateWindowStyle = lnk.TranslateWindowStyle;
 
 namespace VirtFsService.Util.Native
 {
