@@ -10,7 +10,7 @@ public static class IntegrationTest
     /// Expanded through Environment.ExpandEnvironmentVariables in Run, so the user profile token
     /// resolves per machine.
     /// </summary>
-    internal const string RootTestFolder = @"%UserProfile%\Desktop\fp-integration-test";
+    internal static readonly string RootTestFolder = OperatingSystem.IsWindows() ? @"%UserProfile%\Desktop\fp-integration-test" : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Desktop", "fp-integration-test");
     private const LogLevel LogLevel = garretec.log.LogLevel.Trace;
     private const string PrimaryAddress = "https://localhost:9075";
     private const string AgentAddress = "https://localhost:9074";

@@ -1,5 +1,3 @@
-using Raltaren.FileSystemProtection.Client;
-using Raltaren.FileSystemProtection.Model;
 using garretec.log;
 using garretec.system.console_app;
 using garretec.system.security.principal;
@@ -71,13 +69,14 @@ namespace obdetia_integration_test
                 // is still null and the default desktop folder is used.
                 if ( File.Exists(Log.LogName) )
                 {
-                    var localTestFolder = Environment.ExpandEnvironmentVariables(_arguments?.TestFolder ?? @"%UserProfile%\Desktop\fp-integration-test");
+                    var localTestFolder = Environment.ExpandEnvironmentVariables(_arguments?.TestFolder ?? IntegrationTest.RootTestFolder);
 
                     var logName = Log.LogName ?? "";
 
                     // File.Copy does not overwrite, so it throws if a log with the same name is
-                    // already in the test folder. It also throws if the folder does not exist, and
-                    // that exception replaces the original result.
+                    // already in the test folder. The folder is made again, since Cleanup deletes
+                    // it unless /NoTestCleanup is given.
+                    Directory.CreateDirectory(localTestFolder);
                     File.Copy(logName, Path.Combine(localTestFolder, Path.GetFileName(logName)));
                 }
             }

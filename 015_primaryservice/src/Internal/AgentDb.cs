@@ -110,7 +110,8 @@ internal class AgentDb
     // missing file as empty.
     if (Agents.Count == 0)
     {
-      File.Delete(dbFile);
+      if (File.Exists(dbFile))
+        File.Delete(dbFile);
       return;
     }
 
