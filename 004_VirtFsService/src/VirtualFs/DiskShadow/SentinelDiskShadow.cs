@@ -277,7 +277,7 @@ public partial class SentinelDiskShadow : IDiskShadow
             UseShellExecute = false,
             WindowStyle = ProcessWindowStyle.Hidden,
             FileName =
-                Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + $"\\Sentinel\\{fileName}",
+                Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), "Sentinel", fileName),
             Arguments = $"[{Kind}] [{Region}] [{RemotePath}] " +
                                     $"[AdvancedStreamContextHandling={_advancedStreamContextHandling}]",
             RedirectStandardInput = true,
