@@ -1,0 +1,6 @@
+namespace VirtFsService.Api.Associations.Models;
+
+public class AssociationModel
+{
+    public string UserSID { get; set; }
+}

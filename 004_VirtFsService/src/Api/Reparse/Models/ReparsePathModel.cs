@@ -1,0 +1,6 @@
+namespace VirtFsService.Api.Reparse.Models;
+
+public class ReparsePathModel
+{
+    public string Path { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace VirtFsService.Licensing;
+
+public enum LicenseModeType
+{
+    Legacy
+}

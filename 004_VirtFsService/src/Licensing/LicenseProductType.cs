@@ -1,0 +1,9 @@
+namespace VirtFsService.Licensing;
+
+public enum LicenseProductType
+{
+    FlexApp,
+    ProU,
+    ProUFlexApp,
+    FlexappOne
+}
