@@ -54,8 +54,8 @@ public class EntryContainerModel
             mapEntry.orig_path_size = (uint) System.Text.Encoding.Unicode.GetByteCount(mapEntry.orig_path);
             mapEntry.target_path = entry.TargetPath;
             mapEntry.target_size = (uint) System.Text.Encoding.Unicode.GetByteCount(mapEntry.target_path);
-            mapEntry.link_kind = (uint) FILE_LINK_INFORMATION.LinkKind.System;
-            mapEntry.kind = entry.Directory ? (uint) DirectoryKind.Directory : (uint) DirectoryKind.File;
+            mapEntry.link_kind = (uint) LinkKind.Soft;
+            mapEntry.kind = entry.Directory ? (uint) MapKind.Directory : (uint) MapKind.File;
             mapEntries.Add(mapEntry);
         }
     }
@@ -81,7 +81,7 @@ public class EntryContainerModel
                         var regEntry = new RegistryEntry();
                         regEntry.data_size = 0;
                         regEntry.data_type = 0;
-                        regEntry.operation = (uint) WRITE_OPERATION.SecureKey;
+                        regEntry.operation = (uint) RegOperationKind.SetKeySecurity;
                         regEntry.key_name = key.GetUserRegPath();
                         regEntry.key_name_size = (uint) System.Text.Encoding.Unicode.GetByteCount(regEntry.key_name);
                         var tempBytes = key.GetRegistryKey().GetRegKeyDaclBytes();
@@ -105,7 +105,7 @@ public class EntryContainerModel
                 var regEntry = new RegistryEntry();
                 regEntry.data_size = 0;
                 regEntry.data_type = 0;
-                regEntry.operation = (uint) WRITE_OPERATION.AddKey;
+                regEntry.operation = (uint) RegOperationKind.Create;
                 regEntry.key_name = key.GetUserRegPath();
                 regEntry.key_name_size = (uint) System.Text.Encoding.Unicode.GetByteCount(regEntry.key_name);
                 regEntries.Add(regEntry);
@@ -122,7 +122,7 @@ public class EntryContainerModel
                 var regEntry = new RegistryEntry();
                 regEntry.data_size = 0;
                 regEntry.data_type = (uint) val.Kind;
-                regEntry.operation = (uint) WRITE_OPERATION.AddValue;
+                regEntry.operation = (uint) RegOperationKind.SetValue;
                 regEntry.key_name = key.GetUserRegPath();
                 regEntry.value_name = val.Name;
                 regEntry.key_name_size = (uint) System.Text.Encoding.Unicode.GetByteCount(regEntry.key_name);
