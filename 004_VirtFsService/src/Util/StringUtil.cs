@@ -44,4 +44,21 @@ public class StringUtil
             ? @"\\?\GLOBALROOT" + path
             : path;
     }
+
+    /// <summary>
+    /// A path without its trailing file spec and separator: "C:\Data\*.*" and "C:\Data\" give
+    /// "C:\Data".
+    /// </summary>
+    public static string CleanTrailingSpecAndSlash(string path)
+    {
+        foreach (var spec in new[] { "*.*", "*" })
+        {
+            if (path.EndsWith(spec, StringComparison.Ordinal))
+            {
+                path = path.Substring(0, path.Length - spec.Length);
+                break;
+            }
+        }
+        return path.TrimEnd('\\');
+    }
 }
