@@ -42,6 +42,7 @@ public class CBProcess : IDisposable
     private readonly HashSet<int> _filteredProcesses = new();
     private CancellationTokenSource? _polling;
     private Dictionary<int, string> _known = new();
+    private Dictionary<int, string> _pending = new();
 
     public event EventHandler<CBProcessProcessCreationEventArgs>? OnProcessCreation;
     public event EventHandler<CBProcessProcessTerminationEventArgs>? OnProcessTermination;
@@ -81,6 +82,7 @@ public class CBProcess : IDisposable
             return;
         }
         _known = ReadProcesses();
+        _pending = new();
         _polling = new CancellationTokenSource();
         var token = _polling.Token;
         Task.Run(async () =>
@@ -124,14 +126,19 @@ public class CBProcess : IDisposable
         }
     }
 
+    /// <summary>
+    /// A process is told of one poll after it is first seen, by the path it runs by then: at its
+    /// first sight it may not have replaced the forked image yet.
+    /// </summary>
     private void Poll()
     {
         var now = ReadProcesses();
-        foreach (var (pid, path) in now)
+        foreach (var (pid, path) in _pending)
         {
-            if (!_known.ContainsKey(pid) && IsFiltered(pid))
+            if (IsFiltered(pid))
             {
-                OnProcessCreation?.Invoke(this, new CBProcessProcessCreationEventArgs(pid, path, path));
+                var current = now.GetValueOrDefault(pid, path);
+                OnProcessCreation?.Invoke(this, new CBProcessProcessCreationEventArgs(pid, current, current));
             }
         }
         foreach (var (pid, path) in _known)
@@ -141,6 +148,7 @@ public class CBProcess : IDisposable
                 OnProcessTermination?.Invoke(this, new CBProcessProcessTerminationEventArgs(pid, path));
             }
         }
+        _pending = now.Where(p => !_known.ContainsKey(p.Key)).ToDictionary(p => p.Key, p => p.Value);
         _known = now;
     }
 
