@@ -1,7 +1,7 @@
 // The service's sign-in check. A client proves it knows the service's secret key by sending its own
 // process id encrypted with it: AES-256-CBC with PKCS#7 padding, the key being the 32 bytes that the
-// file VirtFsService.key beside the program holds in Base64 (the service writes a random one there
-// when the file is missing); EncryptedPid is the Base64 of a random 16-byte IV followed by the
+// file VirtFsService.key beside the program holds in Base64 (the service writes a random one there at
+// start when the file is missing); EncryptedPid is the Base64 of a random 16-byte IV followed by the
 // cipher text of the pid's decimal digits. The tokens' signing key is random for each run.
 using System;
 using System.Diagnostics;

@@ -18,6 +18,7 @@ namespace VirtFsService.Api.Login.Handlers
         {
             Post("/api/login");
             AllowAnonymous();
+            AuthService.GetSecretKey(); // at start: writes the secret key file clients read when missing
         }
 
         public override async Task HandleAsync(LoginRequest req, CancellationToken ct)
