@@ -7,7 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using log4net;
-using BrisaTec.FlexApp.PackageEditor.Framework;
+using IconExtractor = ico.Internal.Extract;
 using Newtonsoft.Json;
 using Polly;
 using Polly.Retry;
@@ -107,7 +107,7 @@ namespace VirtFsService.Appstream
 					var extractionSource = string.IsNullOrEmpty(lnkInfo.IconLocation) ? lnkInfo.Target : lnkInfo.IconLocation;
 					Logger.Debug($"Extracting ICON from source: {extractionSource}");
 					// Requests a 48x48 icon, packed as low and high values by FromLoHi.
-					var sizeUnion = IconExtractor.Shell32.FromLoHi(48, 48);
+					var sizeUnion = ico.Internal.Shell32.FromLoHi(48, 48);
 					iconBytes = IconExtractor.ExtractSizeIcon(extractionSource, lnkInfo.IconIndex, sizeUnion.Number);
 					Logger.Debug($"Icon data gotten. Size: {iconBytes?.Length} bytes.");
 				}
@@ -613,7 +613,7 @@ namespace VirtFsService.Appstream
 			Logger.Debug("Determining if there are any active sessions on the system because Appstream does not support machine-level assignments.");
 			var sessionList = SessionUtil.ListSessions();
 			// Keeps only active sessions. Session 0 and IDs above 6553 are also excluded.
-			sessionList.RemoveAll(s => s.State != SessionUtil.WtsConnectStateClass.WtsActive);
+			sessionList.RemoveAll(s => s.State != SessionUtil.WTS_CONNECTSTATE_CLASS.WTSActive);
 			sessionList.RemoveAll(s => s.SessionId == 0 || s.SessionId > 6553);
 			var resultString = Newtonsoft.Json.JsonConvert.SerializeObject(sessionList);
 			Logger.Debug($"Final session list after trimming: {resultString}");

@@ -3,7 +3,6 @@ using System.Drawing.Imaging;
 using AppStream.ApplicationCatalogService.Model;
 using log4net;
 using Thrift.Transport;
-using VirtFsService.AppStream;
 using VirtFsService.EventSource;
 
 namespace VirtFsService.Appstream;

@@ -69,6 +69,31 @@ internal static class Extract
 		BmpIco.Save( destinationIco, icon );
 	}
 
+	/// <summary>
+	/// The icon at iconIndex of a file (.exe, .dll, .ico, .lnk) at the size iconSize packs
+	/// (Shell32.FromLoHi: large in the low word, small in the high word), as PNG bytes; null when
+	/// the file gives none. Shell32's SHDefExtractIcon: Windows only.
+	/// </summary>
+	public static byte[]? ExtractSizeIcon( string path, int iconIndex, uint iconSize )
+	{
+		var large = IntPtr.Zero;
+		var small = IntPtr.Zero;
+		try
+		{
+			if( Shell32.SHDefExtractIcon( path, iconIndex, 0, ref large, ref small, iconSize ) != 0 || large == IntPtr.Zero )
+			{
+				return null;
+			}
+			using var icon = Icon.FromHandle( large );
+			return icon.ToBitmap().ToBytes();
+		}
+		finally
+		{
+			if( large != IntPtr.Zero ) _ = Shell32.DestroyIcon( large );
+			if( small != IntPtr.Zero ) _ = Shell32.DestroyIcon( small );
+		}
+	}
+
 	private static byte[] FromXmlToBmp( string sourceXml, string? destinationBmp = null )
 	{
 		Log.Info( $"ico.{nameof(Extract)}.{nameof(FromXmlToBmp)}" );

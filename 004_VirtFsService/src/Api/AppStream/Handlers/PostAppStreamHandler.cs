@@ -1,6 +1,6 @@
 using System.IO;
 using FastEndpoints;
-using BrisaTec.FlexApp.PackageEditor.Framework;
+using IconExtractor = ico.Internal.Extract;
 using VirtFsService.Api.AppStream.Models;
 using VirtFsService.Appstream;
 
@@ -88,7 +88,7 @@ public class PostAppStreamHandler : Endpoint<AppStreamInfo>
             _logger.Debug($"Getting ICON data for path: {iconFilePath}. Icon index: {iconIndex}");
 
             // Get ICON data
-            var iconSize = IconExtractor.Shell32.FromLoHi(48, 48);
+            var iconSize = ico.Internal.Shell32.FromLoHi(48, 48);
 			iconData = IconExtractor.ExtractSizeIcon(iconFilePath, iconIndex, iconSize.Number);
 
 			_logger.Debug($"Icon data gotten. Size: {iconData?.Length} bytes.");
