@@ -1,0 +1,81 @@
+using System.IO.Pipes;
+using AppStream.ApplicationCatalogService.Model;
+using suite.tests;
+using VirtFsService.Appstream;
+using Xunit;
+
+namespace VirtFsService.Tests;
+
+/// <summary>
+/// AppstreamManager through the real AppstreamClient, to the catalog agent stand-in
+/// (bin/appstream-catalog-agent) on the agent's pipe. Whether the user has an active session is
+/// Windows' (terminal sessions): the tests say it through the manager's ActiveSessionResolver.
+/// </summary>
+public sealed class AppstreamTests : IDisposable
+{
+    private readonly RunningProgram _agent = SuiteProgram.Start("appstream-catalog-agent.exe", Path.GetTempPath());
+    private readonly AppstreamClient _client = new();
+    private readonly string _sid = $"S-1-5-21-{Random.Shared.Next()}-1001";
+
+    public AppstreamTests()
+    {
+        AppstreamManager.ResetForTests();
+        using var pipe = new NamedPipeClientStream(".", "D56C0258-2173-48D5-B0E6-1EC85AC67893");
+        pipe.Connect(30_000);
+    }
+
+    public void Dispose()
+    {
+        AppstreamManager.ResetForTests();
+        _agent.Dispose();
+    }
+
+    [Fact]
+    public void AnApplicationIsSentOnceAndRemovedFromTheAgent()
+    {
+        AppstreamManager.ActiveSessionResolver = _ => true;
+
+        AppstreamManager.AddApplication(_client, _sid, "app-1", "Notepad", @"C:\Windows\notepad.exe", "", @"C:\Windows", "");
+        // The same launch path (other case and slashes), parameters and folder under another id is the same application.
+        AppstreamManager.AddApplication(_client, _sid, "app-2", "Notepad 2", "c:/windows/NOTEPAD.EXE", " ", @"C:\Windows", "");
+
+        var sent = Assert.Single(Published()).Item2;
+        Assert.Equal("app-1", sent.Id);
+        Assert.NotEmpty(sent.IconData); // the default icon
+        AgentPrinted($"AddApplications {_sid}: app-1 'Notepad' C:\\Windows\\notepad.exe; the user has 1");
+
+        Assert.True(AppstreamManager.RemoveApps(_client, _sid, new List<Application> { sent }));
+        Assert.Empty(Published());
+        AgentPrinted($"RemoveApplications {_sid}: app-1; 1 removed, the user has 0");
+        Assert.Single(_agent.Output.Split('\n'), line => line.StartsWith($"AddApplications {_sid}"));
+    }
+
+    [Fact]
+    public void WithoutAnActiveSessionAnApplicationWaitsForTheLogonAndStopRemovesWhatWasSent()
+    {
+        AppstreamManager.ActiveSessionResolver = _ => false;
+        AppstreamManager.AddApplication(_client, _sid, "app-1", "Calc", @"C:\calc.exe", "", "", "");
+        Assert.Empty(Published());
+
+        // At the user's logon the service replays what waited, once.
+        Assert.True(AppstreamManager.SubmitPendingApplications(_client, _sid));
+        Assert.Equal("app-1", Assert.Single(Published()).Item2.Id);
+        Assert.False(AppstreamManager.SubmitPendingApplications(_client, _sid));
+
+        // At stop: the sent one is removed from the agent, one still waiting is dropped.
+        AppstreamManager.AddApplication(_client, _sid, "app-2", "Paint", @"C:\paint.exe", "", "", "");
+        Assert.True(AppstreamManager.ClearTrackedApplications(_client));
+        Assert.Empty(Published());
+        AgentPrinted($"RemoveApplications {_sid}: app-1; 1 removed, the user has 0");
+        Assert.False(AppstreamManager.SubmitPendingApplications(_client, _sid));
+    }
+
+    private List<Tuple<string, Application>> Published() =>
+        _client.GetCurrentApplications().Where(a => a.Item1 == _sid).ToList();
+
+    private void AgentPrinted(string line)
+    {
+        for (var i = 0; i < 100 && !_agent.Output.Contains(line); i++) Thread.Sleep(100);
+        Assert.Contains(line, _agent.Output);
+    }
+}
