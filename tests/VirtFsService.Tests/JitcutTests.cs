@@ -19,7 +19,7 @@ namespace VirtFsService.Tests;
 public class JitcutTests
 {
     private readonly string _root = SuiteProgram.NewTempFolder();
-    private readonly RemovedEntries _fs = new();
+    private readonly VirtualFsManager _fs = new(new Log4NetLoggerFactory().GetLogger("test"));
 
     [Fact]
     public async Task CleanRequestRemovesShortcutsAndTheirFoldersButKeepsNoCleanupOnes()
@@ -30,11 +30,11 @@ public class JitcutTests
         await handler.HandleAsync(new JitCut { PackagePath = jitcut.PackagePath.ToUpperInvariant() }, default);
 
         Assert.Equal(200, handler.HttpContext.Response.StatusCode);
-        Assert.Equal(new[] { app.ShortcutLocation }, _fs.Paths);
+        Assert.False(File.Exists(app.ShortcutLocation));
         Assert.False(Directory.Exists(Path.Combine(_root, "Company")));
         Assert.True(app.Cleaned);
         Assert.False(kept.Cleaned);
-        Assert.True(Directory.Exists(kept.CleanupDirs[0]));
+        Assert.True(File.Exists(kept.ShortcutLocation));
         Assert.Same(jitcut, JitcutManager.TryGet(jitcut.PackagePath)); // cleaning keeps the jitcut
 
         var unknown = Create<PostJitcutCleanRequestHandler>(new Log4NetLoggerFactory().GetLogger("test"), _fs);
@@ -53,9 +53,9 @@ public class JitcutTests
         await handler.HandleAsync(new JitCut { PackagePath = jitcut.PackagePath }, default);
 
         Assert.Equal(200, handler.HttpContext.Response.StatusCode);
-        Assert.Equal(new[] { kept.ShortcutLocation }, _fs.Paths);
+        Assert.False(File.Exists(kept.ShortcutLocation));
         Assert.False(Directory.Exists(kept.CleanupDirs[0]));
-        Assert.True(Directory.Exists(app.CleanupDirs[0]));
+        Assert.True(File.Exists(app.ShortcutLocation));
         Assert.Null(JitcutManager.TryGet(jitcut.PackagePath));
         Assert.DoesNotContain(jitcut, JitcutManager.Get());
 
@@ -73,7 +73,7 @@ public class JitcutTests
         Factory.Create<T>(ctx => ctx.AddTestServices(s => s.AddHttpContextAccessor()), dependencies);
 
     /// <summary>
-    /// A jitcut with a shortcut in Company/App (its folders, innermost first) and a NoCleanup one.
+    /// A jitcut with a shortcut whose folders are Company/App and Company (innermost first) and a NoCleanup one.
     /// </summary>
     private (JitCut, ShortCutInfo, ShortCutInfo) AddJitcut()
     {
@@ -81,25 +81,14 @@ public class JitcutTests
         var keptDir = Directory.CreateDirectory(Path.Combine(_root, "Kept")).FullName;
         var app = new ShortCutInfo
         {
-            ShortcutLocation = Path.Combine(appDir, "App.lnk"),
+            ShortcutLocation = Path.Combine(_root, "App.lnk"),
             CleanupDirs = { appDir, Path.Combine(_root, "Company") }
         };
+        File.WriteAllText(app.ShortcutLocation, "");
         var kept = new ShortCutInfo { ShortcutLocation = Path.Combine(keptDir, "Kept.lnk"), CleanupDirs = { keptDir }, NoCleanup = true };
+        File.WriteAllText(kept.ShortcutLocation, "");
         var jitcut = new JitCut { PackagePath = Path.Combine(_root, "app.vhdx"), UserSid = "S-1-5-21-1-1001", Shortcuts = { kept, app } };
         Assert.True(JitcutManager.TryAdd(jitcut));
         return (jitcut, app, kept);
-    }
-
-    /// <summary>The virtual file-system entries the handlers remove (the driver's side).</summary>
-    private class RemovedEntries : IVirtualFsManager
-    {
-        public List<string> Paths { get; } = new();
-        public void RemoveEntry(VirtualFsEntry entry) => Paths.Add(entry.Path);
-        public void HandleLogon(int sessionId) => throw new NotSupportedException();
-        public void RemoveAllowedSession(int sessionId) => throw new NotSupportedException();
-        public void DeleteReparseDirectory(string userSid, string profilePath) => throw new NotSupportedException();
-        public void Stop(bool waitForCompletion) => throw new NotSupportedException();
-        public IList<VirtualFsEntry> GetMicroIsolationEntries() => throw new NotSupportedException();
-        public void HandleProfileItem(VirtualFsEntry item, string userName) => throw new NotSupportedException();
     }
 }
