@@ -397,7 +397,7 @@ namespace VirtFsService
     public VirtFsServiceConsole(IHostEnvironment environment, IHostApplicationLifetime applicationLifetime, Microsoft.Extensions.Logging.ILoggerFactory loggerFactory, IOptions<ConsoleLifetimeOptions> options, IOptions<HostOptions> optionsAccessor, ILogger logger, IVirtualFsManager fsManager, IVirtualRegManager regManager, ICapManager capManager, IDiskShadowManager diskShadowManager, IBundleManager bundleManager)
         : base(options, environment, applicationLifetime, optionsAccessor)
     {
-      EnableQuickEditMode();
+      if (OperatingSystem.IsWindows()) EnableQuickEditMode();
       _logger = logger;
       _fsManager = fsManager;
       _regManager = regManager;

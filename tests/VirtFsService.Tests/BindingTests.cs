@@ -1,4 +1,9 @@
 using Ninject;
+using VirtFsService.Appstream;
+using VirtFsService.Bundle;
+using VirtFsService.VirtualFs;
+using VirtFsService.VirtualFs.DiskShadow;
+using VirtFsService.VirtualReg;
 using VirtFsService.Api;
 using VirtFsService.Configuration;
 using VirtFsService.IoC;
@@ -33,5 +38,24 @@ public class BindingTests
         Assert.IsType<ProcessDataClient>(kernel.Get<IProcessDataClient>());
         Assert.IsType<Common.Win32.ServiceManager>(kernel.Get<IServiceManager>());
         monitor.Stop();
+    }
+
+    [Fact]
+    public void FullModeResolvesTheManagersWithTheSettingsTheModuleHandsThem()
+    {
+        using var kernel = new StandardKernel(new VirtFsServiceModule());
+
+        var regManager = Assert.IsType<VirtualRegManager>(kernel.Get<IVirtualRegManager>());
+        // Property values by name, from the settings (IgnoredRegPaths has a default list).
+        Assert.Equal(Properties.Settings.Default.IgnoredRegPaths.Cast<string>(), regManager.IgnoredRegPaths);
+        Assert.Same(regManager, kernel.Get<IVirtualRegManager>());
+        var fsManager = Assert.IsType<VirtualFsManager>(kernel.Get<IVirtualFsManager>());
+        Assert.NotNull(fsManager.IgnoredDifferentialDirectories);
+        var shadows = Assert.IsType<SentinelDiskShadowManager>(kernel.Get<IDiskShadowManager>());
+        Assert.Equal(Properties.Settings.Default.PreCacheRateLimitKbps, shadows.RateLimitKbps);
+        Assert.IsType<AppstreamClient>(kernel.Get<IAppstreamClient>());
+        Assert.IsType<CurrentUserManager>(kernel.Get<ICurrentUserManager>());
+        Assert.IsType<BundleManager>(kernel.Get<IBundleManager>());
+        Assert.IsType<RegistryCaptureManager>(kernel.Get<IRegistryCaptureManager>());
     }
 }

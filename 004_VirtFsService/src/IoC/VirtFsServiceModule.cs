@@ -10,24 +10,19 @@ using System.Reflection;
 using VirtFsService.Api;
 using VirtFsService.Appstream;
 using VirtFsService.Bundle;
-using VirtFsService.Cloaking;
-using VirtFsService.Cloaking.Flexapp;
 using VirtFsService.Common.Win32;
 using VirtFsService.Configuration;
 using VirtFsService.CapSupport;
-using VirtFsService.Crypto;
 using VirtFsService.Extensions;
 using VirtFsService.Model;
 using VirtFsService.Notification;
 using VirtFsService.Notification.PriorityManagement;
 using VirtFsService.Properties;
-using VirtFsService.Tasks;
 using VirtFsService.Util;
 using VirtFsService.Volume;
 using VirtFsService.VirtualFs;
 using VirtFsService.VirtualFs.DiskShadow;
 using VirtFsService.VirtualReg;
-using VirtFsService.VirtualReg.Association;
 
 namespace VirtFsService.IoC
 {
@@ -139,10 +134,6 @@ namespace VirtFsService.IoC
                 .WithConstructorArgument("configModel", configModel)
                 .WithConstructorArgument("isTerminalServer", isTerminalServer);
 
-            Bind<ICertMgr>().To<CertMgr>().InSingletonScope();
-
-            Bind<ICapStreamManager>().To<CapStreamManager>().InSingletonScope();
-
             Bind<ICapManager>().To<CapManager>().InSingletonScope();
 
             // The constructor argument names must match SentinelDiskShadowManager's parameters; a
@@ -155,18 +146,6 @@ namespace VirtFsService.IoC
                 
             Bind<IBundleManager>().To<BundleManager>().InSingletonScope();
 
-            Bind<IScheduledTaskManager>().To<ScheduledTaskManager>().InSingletonScope();
-
-            Bind<IRegCloakManager>().To<RegCloakManager>().InSingletonScope();
-
-            Bind<IFSCloakManager>().To<FSCloakManager>().InSingletonScope();
-
-            Bind<ICloakManager>().To<CloakManager>().InSingletonScope();
-
-            Bind<IFlexappCloakManager>().To<FlexappCloakManager>().InSingletonScope();
-
-            Bind<IAssociationManager>().To<AssociationManager>().InSingletonScope();
-
             Bind<ICurrentUserManager>().To<CurrentUserManager>().InSingletonScope();
 
             Bind<IProcessMonitorManager>().To<ProcessMonitorManager>().InSingletonScope();
@@ -176,15 +155,7 @@ namespace VirtFsService.IoC
             Bind<IVolumeMgr>().To<VolumeMgr>()
                 .InSingletonScope();
 
-            Bind<IRegistryManager>().To<RegistryManager>().InSingletonScope();
-            
-            Bind<IProcessTracker>().To<ProcessTracker>().InSingletonScope();
-
-            Bind<IProcessTrackingClient>().To<ProcessTrackingClient>().InSingletonScope();
-
             Bind<IAppstreamClient>().To<AppstreamClient>().InSingletonScope();
-            
-            Bind<IPriorityClient>().To<PriorityClient>().InSingletonScope();
             
             // Ninject injects these property values after construction, so the constructor cannot
             // rely on them; names must match public settable properties.
@@ -213,8 +184,6 @@ namespace VirtFsService.IoC
                 .WithPropertyValue("IgnoredPlaybackRegKeys", ignoredPlaybackRegKeys);
 
             Bind<IRegistryCaptureManager>().To<RegistryCaptureManager>().InSingletonScope();
-
-            Bind<IRegistryRedirector>().To<RegistryRedirector>().InSingletonScope();
  
             Logger.Info($"HandleUserData value: {Settings.Default.HandleUserData}.");
 
