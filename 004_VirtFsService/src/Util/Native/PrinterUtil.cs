@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
+using VirtFsService.Common.Util.Native;
 using VirtFsService.Model;
 
 namespace VirtFsService.Util.Native

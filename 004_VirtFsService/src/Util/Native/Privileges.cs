@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
 using System.Runtime.InteropServices;
+using VirtFsService.Common.Util.Native;
 
 namespace VirtFsService.Util.Native
 {

@@ -1,4 +1,4 @@
-namespace ZenroRio.Util.Native
+namespace VirtFsService.Common.Util.Native
 {
     /// <summary>
     /// Windows privilege names in declaration order; the numeric values are only positions, not
