@@ -2,6 +2,8 @@ namespace cs_client;
 
 using cs_client.Internal;
 
+using VirtFsService.Common.Model;
+
 using garretec.log;
 using garretec.system.validation;
 

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using garretec.log;
 using garretec.system.net;
+using VirtFsService.Common.Model;
 
 namespace cs_client.Internal
 {

@@ -1,4 +1,3 @@
-// Same class as 032_csclient/src/DiskShadowSpec.cs (the fullest copy; 002 and 043 hold it too).
 namespace VirtFsService.Common.Model;
 
 using System.Collections.Generic;
