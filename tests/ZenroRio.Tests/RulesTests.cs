@@ -1,5 +1,6 @@
 using System.Runtime.Caching;
 using VirtFsService.Common.Caching;
+using VirtFsService.Common.Model;
 using ZenroRio.DiskShadow;
 using Xunit;
 

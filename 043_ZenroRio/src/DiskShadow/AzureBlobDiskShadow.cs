@@ -5,6 +5,7 @@ namespace ZenroRio.DiskShadow {
     using log4net;
     using Microsoft.WindowsAzure.Storage;
     using Microsoft.WindowsAzure.Storage.Blob;
+    using VirtFsService.Common.Model;
 
     using ZenroRio.Extensions;
     using ZenroRio.Properties;

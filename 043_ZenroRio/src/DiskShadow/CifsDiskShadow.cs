@@ -4,6 +4,7 @@ using System.IO;
 using System.Reflection;
 using System.Runtime.Caching;
 using System.Threading.Tasks;
+using VirtFsService.Common.Model;
 
 namespace ZenroRio.DiskShadow
 {

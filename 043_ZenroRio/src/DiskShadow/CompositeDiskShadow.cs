@@ -7,6 +7,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
+using VirtFsService.Common.Model;
 
 namespace ZenroRio.DiskShadow
 {

@@ -6,6 +6,7 @@ using System.Runtime.Caching;
 using System.Threading.Tasks;
 using Google.Apis.Auth.OAuth2;
 using GoogleStorage = Google.Cloud.Storage.V1;
+using VirtFsService.Common.Model;
 using ZenroRio.Properties;
 using log4net;
 

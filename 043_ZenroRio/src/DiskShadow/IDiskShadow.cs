@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using VirtFsService.Common.Caching;
+using VirtFsService.Common.Model;
 
 namespace ZenroRio.DiskShadow
 {

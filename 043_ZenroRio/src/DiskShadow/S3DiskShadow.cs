@@ -8,6 +8,7 @@ using Amazon.S3;
 using Amazon.S3.Model;
 using log4net;
 using VirtFsService.Common.Caching;
+using VirtFsService.Common.Model;
 using ZenroRio.Properties;
 
 namespace ZenroRio.DiskShadow

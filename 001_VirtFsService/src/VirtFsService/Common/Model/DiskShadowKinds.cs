@@ -1,7 +1,7 @@
 namespace VirtFsService.Common.Model
 {
     /// <summary>
-    /// Where a disk shadow's blocks come from (the same enum as ZenroRio's, 043).
+    /// Backend kinds; Composite covers shadows whose hash key lists several parts split by commas.
     /// </summary>
     public enum DiskShadowKinds
     {
