@@ -1,4 +1,5 @@
 using System.IO.Pipes;
+using System.Runtime.CompilerServices;
 using AppStream.ApplicationCatalogService.Model;
 using suite.tests;
 using VirtFsService.Appstream;
@@ -76,6 +77,22 @@ public sealed class AppstreamTests : IDisposable
     private void AgentPrinted(string line)
     {
         for (var i = 0; i < 100 && !_agent.Output.Contains(line); i++) Thread.Sleep(100);
-        Assert.Contains(line, _agent.Output);
+        Assert.True(_agent.Output.Contains(line), $"The agent did not print: {line}\nIt printed:\n{_agent.Output}");
+    }
+}
+
+/// <summary>
+/// The agent's pipe has one fixed name, a Unix socket in the temp folder here: this test run takes
+/// a temp folder of its own (for the agents it starts too), so that another run's agent on the
+/// machine is not the one it speaks to.
+/// </summary>
+internal static class OwnTempFolder
+{
+    [ModuleInitializer]
+    internal static void Take()
+    {
+        var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), $"VirtFsService.Tests-{Environment.ProcessId}")).FullName;
+        Environment.SetEnvironmentVariable("TMPDIR", dir + "/");
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(dir, true);
     }
 }

@@ -1,8 +1,9 @@
 // Stand-in for the AppStream 2.0 agent's application catalog service, an outside server (the agent
 // software on a streaming instance): a Thrift server (binary protocol) on the agent's named pipe
 // (on Linux .NET puts a named pipe on the Unix socket <temp>/CoreFxPipe_<name>) that keeps the
-// applications of each user SID in memory and prints each request. Stops on Ctrl+C.
+// applications of each user SID in memory and prints each request. Stops on Ctrl+C or SIGTERM.
 // Usage: appstream-catalog-agent [pipe name]
+using System.Runtime.InteropServices;
 using AppStream.ApplicationCatalogService.Model;
 using Microsoft.Extensions.Logging.Abstractions;
 using Thrift;
@@ -20,11 +21,14 @@ public static class Program
     {
         var pipeName = args.Length > 0 ? args[0] : PipeName;
         using var stop = new CancellationTokenSource();
-        Console.CancelKeyPress += (_, e) =>
+        void Stop(PosixSignalContext signal)
         {
-            e.Cancel = true;
+            signal.Cancel = true;
             stop.Cancel();
-        };
+        }
+
+        using var sigint = PosixSignalRegistration.Create(PosixSignal.SIGINT, Stop);
+        using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, Stop);
 
         var server = new TSimpleAsyncServer(
             new ApplicationCatalogService.AsyncProcessor(new Catalog()),
