@@ -42,7 +42,7 @@ public class CBProcess : IDisposable
     private readonly HashSet<int> _filteredProcesses = new();
     private CancellationTokenSource? _polling;
     private Dictionary<int, string> _known = new();
-    private Dictionary<int, string> _pending = new();
+    private readonly Dictionary<int, DateTime> _pending = new();
 
     public event EventHandler<CBProcessProcessCreationEventArgs>? OnProcessCreation;
     public event EventHandler<CBProcessProcessTerminationEventArgs>? OnProcessTermination;
@@ -82,7 +82,7 @@ public class CBProcess : IDisposable
             return;
         }
         _known = ReadProcesses();
-        _pending = new();
+        _pending.Clear();
         _polling = new CancellationTokenSource();
         var token = _polling.Token;
         Task.Run(async () =>
@@ -127,18 +127,28 @@ public class CBProcess : IDisposable
     }
 
     /// <summary>
-    /// A process is told of one poll after it is first seen, by the path it runs by then: at its
-    /// first sight it may not have replaced the forked image yet.
+    /// A new process is told of once it runs its own program: a forked child runs its parent's
+    /// image until it executes one (told of after a second all the same, or when it ends first).
     /// </summary>
     private void Poll()
     {
         var now = ReadProcesses();
-        foreach (var (pid, path) in _pending)
+        foreach (var pid in now.Keys.Where(pid => !_known.ContainsKey(pid)))
         {
+            _pending[pid] = DateTime.UtcNow;
+        }
+        foreach (var (pid, firstSeen) in _pending.ToList())
+        {
+            var alive = now.TryGetValue(pid, out var path);
+            if (alive && path == now.GetValueOrDefault(ParentId(pid)) && DateTime.UtcNow - firstSeen < TimeSpan.FromSeconds(1))
+            {
+                continue;
+            }
+            _pending.Remove(pid);
+            path = alive ? path! : _known[pid];
             if (IsFiltered(pid))
             {
-                var current = now.GetValueOrDefault(pid, path);
-                OnProcessCreation?.Invoke(this, new CBProcessProcessCreationEventArgs(pid, current, current));
+                OnProcessCreation?.Invoke(this, new CBProcessProcessCreationEventArgs(pid, path, path));
             }
         }
         foreach (var (pid, path) in _known)
@@ -148,8 +158,20 @@ public class CBProcess : IDisposable
                 OnProcessTermination?.Invoke(this, new CBProcessProcessTerminationEventArgs(pid, path));
             }
         }
-        _pending = now.Where(p => !_known.ContainsKey(p.Key)).ToDictionary(p => p.Key, p => p.Value);
         _known = now;
+    }
+
+    private static int ParentId(int pid)
+    {
+        try
+        {
+            var stat = File.ReadAllText($"/proc/{pid}/stat");
+            return int.Parse(stat[(stat.LastIndexOf(')') + 2)..].Split(' ')[1]);
+        }
+        catch (Exception)
+        {
+            return 0;
+        }
     }
 
     /// <summary>Process id to executable path (the command's name where /proc hides the path).</summary>
