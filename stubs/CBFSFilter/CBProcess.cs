@@ -129,9 +129,17 @@ public class CBProcess : IDisposable
     /// <summary>
     /// A new process is told of once it runs its own program: a forked child runs its parent's
     /// image until it executes one (told of after a second all the same, or when it ends first).
+    /// Until a process is filtered nothing is told, and what started meanwhile is told after.
     /// </summary>
     private void Poll()
     {
+        lock (_filteredProcesses)
+        {
+            if (_filteredProcesses.Count == 0)
+            {
+                return;
+            }
+        }
         var now = ReadProcesses();
         foreach (var pid in now.Keys.Where(pid => !_known.ContainsKey(pid)))
         {
