@@ -6,6 +6,7 @@ using System.Reflection;
 using log4net;
 using Microsoft.Win32.SafeHandles;
 using Newtonsoft.Json;
+using VirtFsService.Common.Util;
 using VirtFsService.Util;
 using ZetaLongPaths;
 

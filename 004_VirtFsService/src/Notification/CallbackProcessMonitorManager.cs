@@ -8,6 +8,8 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using VirtFsService.Api;
 using VirtFsService.Util;
+using VirtFsService.Common.Util;
+using VirtFsService.Common.Util.Native;
 using VirtFsService.Util.Native;
 
 namespace VirtFsService.Notification

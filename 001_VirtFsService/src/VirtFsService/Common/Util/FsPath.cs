@@ -1,13 +1,12 @@
-// Same class as 043_ZenroRio/src/Util/FsPath.cs.
 using System;
-using VirtFsService.Util.Native;
+using VirtFsService.Common.Util.Native;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using log4net;
 using System.Collections.Concurrent;
 
-namespace VirtFsService.Util {
+namespace VirtFsService.Common.Util {
     /// <summary>
     /// Converts between long and short Windows path forms, caching results by lowercased path.
     /// Failed lookups are not cached, so they are retried on the next call.

@@ -1,12 +1,11 @@
-// Same calls as 043_ZenroRio/src/Util/Native/NativeMethods.cs.
 using System;
 using System.Runtime.InteropServices;
 using System.Text;
 
-namespace VirtFsService.Util.Native
+namespace VirtFsService.Common.Util.Native
 {
-    /// <summary>The kernel32 calls of FsPath and the Util classes (Windows-only).</summary>
-    internal static class NativeMethods
+    /// <summary>The kernel32 calls of FsPath and VirtFsService's Util classes (Windows-only).</summary>
+    public static class NativeMethods
     {
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         public static extern int GetLongPathName(string lpszShortPath, StringBuilder lpszLongPath, int cchBuffer);
