@@ -10,6 +10,8 @@ using static cs_cap.CapFileStream;
 using cs_cap.Util;
 using cs_cap.Extensions;
 using cs_cap.Model;
+using VirtFsService.Common.Util;
+using VirtFsService.Common.VirtualReg;
 using LZ4Sharp;
 using System.Text.RegularExpressions;
 

@@ -17,6 +17,8 @@ using VirtFsService.Util.Native;
 using VirtFsService.VirtualFs;
 using VirtFsService.VirtualReg;
 using static VirtFsService.CapSupport.CapFileStream;
+using VirtFsService.Common.VirtualReg;
+using VirtFsService.Common.Util;
 
 namespace VirtFsService.CapSupport;
 

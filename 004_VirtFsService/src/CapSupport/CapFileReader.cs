@@ -7,6 +7,7 @@ using System.ServiceProcess;
 using System.Text;
 using VirtFsService.Util;
 using static VirtFsService.CapSupport.CapFileStream;
+using VirtFsService.Common.Util;
 
 namespace VirtFsService.CapSupport
 {

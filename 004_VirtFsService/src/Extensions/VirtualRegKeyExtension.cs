@@ -5,6 +5,7 @@ using System.Text.RegularExpressions;
 using log4net;
 using NonBlocking;
 using VirtFsService.VirtualReg;
+using VirtFsService.Common.VirtualReg;
 
 namespace VirtFsService.Extensions
 {

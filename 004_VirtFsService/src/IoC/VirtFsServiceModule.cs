@@ -23,6 +23,7 @@ using VirtFsService.Volume;
 using VirtFsService.VirtualFs;
 using VirtFsService.VirtualFs.DiskShadow;
 using VirtFsService.VirtualReg;
+using VirtFsService.Common.Util;
 
 namespace VirtFsService.IoC
 {

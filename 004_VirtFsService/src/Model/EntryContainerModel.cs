@@ -7,6 +7,7 @@ using VirtFsService.Properties;
 using VirtFsService.Util.Native;
 using VirtFsService.VirtualReg;
 using static VirtFsService.CapSupport.CapFileStream;
+using VirtFsService.Common.VirtualReg;
 
 namespace VirtFsService.Model;
 

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using static VirtFsService.CapSupport.CapFileStream;
+using VirtFsService.Common.VirtualReg;
 
 namespace VirtFsService.VirtualReg
 {

@@ -6,6 +6,7 @@ using System.Text;
 using Microsoft.Win32;
 using Ninject.Extensions.Logging;
 using static VirtFsService.CapSupport.CapFileStream;
+using VirtFsService.Common.VirtualReg;
 
 namespace VirtFsService.VirtualReg
 {

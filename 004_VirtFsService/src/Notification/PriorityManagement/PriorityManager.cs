@@ -8,6 +8,7 @@ using VirtFsService.Util;
 using VirtFsService.Util.Native;
 using Settings = VirtFsService.Properties.Settings;
 using Task = System.Threading.Tasks.Task;
+using VirtFsService.Common.Util;
 
 namespace VirtFsService.Notification.PriorityManagement;
 

@@ -1,6 +1,6 @@
 using System.Text;
 
-namespace cs_cap.Util;
+namespace VirtFsService.Common.Util;
 
 public class StringUtil
 {
@@ -31,5 +31,33 @@ public class StringUtil
        if (inputBytes == null || inputBytes.Length < 2)
           return string.Empty;
        return RemoveTrailingNull(Encoding.Unicode.GetString(inputBytes));
+    }
+
+    /// <summary>
+    /// A kernel device path made openable from user mode: "\Device\HarddiskVolume3\a.exe" gives
+    /// "\\?\GLOBALROOT\Device\HarddiskVolume3\a.exe". Other paths are returned as given.
+    /// </summary>
+    public static string ReplaceDeviceWithSystemPrefix(string path)
+    {
+        return path != null && path.StartsWith(@"\Device\", StringComparison.OrdinalIgnoreCase)
+            ? @"\\?\GLOBALROOT" + path
+            : path;
+    }
+
+    /// <summary>
+    /// A path without its trailing file spec and separator: "C:\Data\*.*" and "C:\Data\" give
+    /// "C:\Data".
+    /// </summary>
+    public static string CleanTrailingSpecAndSlash(string path)
+    {
+        foreach (var spec in new[] { "*.*", "*" })
+        {
+            if (path.EndsWith(spec, StringComparison.Ordinal))
+            {
+                path = path.Substring(0, path.Length - spec.Length);
+                break;
+            }
+        }
+        return path.TrimEnd('\\');
     }
 }

@@ -4,7 +4,7 @@ using Microsoft.Win32.SafeHandles;
 using System.Security.AccessControl;
 using System.Text.Json.Serialization;
 
-namespace cs_cap.Model;
+namespace VirtFsService.Common.VirtualReg;
 
 /// <summary>
 /// A registry key as seen in the capture. Values and subkeys are created lazily and looked up

@@ -1,4 +1,4 @@
-namespace cs_cap.Model;
+namespace VirtFsService.Common.VirtualReg;
 
 /// <summary>
 /// The Windows registry value types, by their numbers in the registry and in cap files.

@@ -1,11 +1,15 @@
 using System.Text;
 using System.Text.Json.Serialization;
-using cs_cap.Util;
+using VirtFsService.Common.Util;
 
-namespace cs_cap.Model;
+namespace VirtFsService.Common.VirtualReg;
 
 public class VirtualRegValue
 {
+    public const int REG_SZ = DataTypes.REG_SZ;
+    public const int REG_EXPAND_SZ = DataTypes.REG_EXPAND_SZ;
+    public const int REG_MULTI_SZ = DataTypes.REG_MULTI_SZ;
+
     /// <summary>
     /// New values count as already loaded, so Data is used as-is.
     /// </summary>
