@@ -16,9 +16,9 @@ public class IntegrationTestTests
     /// <summary>
     /// The run as a user starts it: the services take their certificate from the settings file
     /// beside them and the clients trust it through SSL_CERT_FILE; the packager finds cs-mock through
-    /// VirtFsService's settings file. It runs from a copy of bin/, so
-    /// that settings file is this test's own, and in a network namespace of its own where one can
-    /// be made, since the run uses the services' default ports.
+    /// VirtFsService's shipped settings file. It runs from a copy of bin/, so the settings files are
+    /// this test's own, and in a network namespace of its own where one can be made, since the run
+    /// uses the services' default ports.
     /// </summary>
     [Fact]
     public void CreatePackage_ReportsTheBatchAndEndsEveryProgramItStarted()
@@ -31,12 +31,6 @@ public class IntegrationTestTests
             File.Copy(file, file.Replace(SuiteProgram.Bin, bin));
         File.WriteAllText(Path.Combine(bin, "appsettings.json"),
             $"{{ \"CertificateFile\": \"{LocalhostCertificate.PfxPath}\", \"CertificatePassword\": \"{LocalhostCertificate.Password}\" }}");
-        File.WriteAllText(Path.Combine(bin, "VirtFsService.dll.config"), """
-            <?xml version="1.0" encoding="utf-8"?>
-            <configuration><userSettings><VirtFsService.Properties.Settings>
-              <setting name="SiteUrl" serializeAs="String"><value>http://localhost:9072</value></setting>
-            </VirtFsService.Properties.Settings></userSettings></configuration>
-            """);
         Environment.SetEnvironmentVariable("ProgramData", dir);
         var testFolder = Path.Combine(dir, "test");
 
