@@ -188,7 +188,7 @@ namespace agent_client
 				argsFile.Print(Log.DebugWriter, $"{nameof(ArgumentsFile)}");
 
 				// Fills properties the command line left unset with values from the file.
-				argsFile.Coalesce(createPackageArgs);
+				Copier.Merge(argsFile, createPackageArgs);
 				createPackageArgs.Print(Log.DebugWriter, $"{nameof(createPackageArgs)}");
 			}
 

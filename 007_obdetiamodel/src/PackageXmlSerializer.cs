@@ -52,7 +52,7 @@ namespace obdetia_model
 			// write leaves the .old copy. An existing .old file makes File.Move throw.
 			if (File.Exists(xmlFile)) File.Move(xmlFile, xmlFile + ".old");
 			var localDir = Path.GetDirectoryName(xmlFile) ?? "";
-			if (!Directory.Exists(localDir)) Directory.CreateDirectory(localDir);
+			if (localDir != "" && !Directory.Exists(localDir)) Directory.CreateDirectory(localDir);
 			Serialize(packageXml, xmlFile);
 			if (!File.Exists(xmlFile)) {
                 throw new FileNotFoundException("xmlFile: '" + xmlFile + "' was not found");

@@ -327,7 +327,7 @@ public class Program
         writer.WriteLine($"          [/Port <port>] (defaults to port -> appsettings.port -> {DefaultPort})");
         writer.WriteLine("          [/EnableSwagger]");
         writer.WriteLine("          [/ReleaseResourceDelayMs <ms>]");
-        writer.WriteLine("          [/CertificateFile <path\\whatever.pfx>] [/CertPassword <pass>] (enables HTTPS)");
+        writer.WriteLine("          [/CertificateFile <path\\whatever.pfx>] [/CertificatePassword <pass>] (enables HTTPS)");
         writer.WriteLine("Install");
         writer.WriteLine("   Installs this program as a windows service");
         writer.WriteLine("   Usage: primary-service Install");
@@ -336,7 +336,7 @@ public class Program
         writer.WriteLine("          [/ServiceLogPath <folder>] [/ServiceLogLevel <level>]");
         writer.WriteLine($"          [/Port <port>] (defaults to port -> appsettings.port -> {DefaultPort})");
         writer.WriteLine("          [/ReleaseResourceDelayMs <ms>]");
-        writer.WriteLine("          [/CertificateFile <path\\whatever.pfx>] [/CertPassword <pass>] (enables HTTPS)");
+        writer.WriteLine("          [/CertificateFile <path\\whatever.pfx>] [/CertificatePassword <pass>] (enables HTTPS)");
         writer.WriteLine("Uninstall");
         writer.WriteLine("   Uninstalls this program from windows services");
         writer.WriteLine("   Usage: primary-service Uninstall");
@@ -354,7 +354,7 @@ public class Program
         writer.WriteLine($"          [/Port <port>] (defaults to port -> appsettings.port -> {DefaultPort})");
         writer.WriteLine("          [/EnableSwagger]");
         writer.WriteLine("          [/ReleaseResourceDelayMs <ms>]");
-        writer.WriteLine("          [/CertificateFile <path\\whatever.pfx>] [/CertPassword <pass>] (enables HTTPS)");
+        writer.WriteLine("          [/CertificateFile <path\\whatever.pfx>] [/CertificatePassword <pass>] (enables HTTPS)");
         writer.WriteLine("Reset");
         writer.WriteLine("   Resets this programs configuration to default");
         writer.WriteLine("   Usage: primary-service Reset");

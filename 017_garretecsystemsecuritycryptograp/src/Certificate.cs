@@ -62,7 +62,7 @@ public static class Certificate
 
 		string? dir = Path.GetDirectoryName(pfxFile);
 
-		if (dir != null)
+		if (!string.IsNullOrEmpty(dir))
 		{
 			if (!Directory.Exists(dir))
 			{

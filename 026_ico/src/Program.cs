@@ -38,7 +38,7 @@ internal class Program
       writer.WriteLine("   Usage: ico CreateDll /Sources <file1,file2> /Destination <file>");
       writer.WriteLine("Test");
       writer.WriteLine("   Puts this program thru its paces");
-      writer.WriteLine("   Usage: lnk Test [/TestFolder <testfolder>] [/NoTestCleanup]");
+      writer.WriteLine("   Usage: ico Test [/TestFolder <testfolder>] [/NoTestCleanup]");
    }
 
    //----------------------------------------------------------------------------------------

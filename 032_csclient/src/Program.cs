@@ -53,6 +53,9 @@ internal class Program
         writer.WriteLine($"GetDiskShadows");
         writer.WriteLine($"   Gets a list of disk shadows on the machine");
         writer.WriteLine($"   Usage: cs-client GetDiskShadows");
+        writer.WriteLine($"DeleteDiskShadow");
+        writer.WriteLine($"   Deletes the shadow of a (remote) vhdx");
+        writer.WriteLine($"   Usage: cs-client DeleteDiskShadow /LocalPath <vhdx>");
         writer.WriteLine($"GetSentinelBlockSize");
         writer.WriteLine($"   Getis the sentinel block size");
         writer.WriteLine($"   Usage: cs-client GetSentinelBlockSize");

@@ -67,7 +67,7 @@ public class Program
         writer.WriteLine($"          [/Port <port>] (defaults to port -> appsettings.port -> {DefaultPort})");
         writer.WriteLine("          [/EnableSwagger]");
         writer.WriteLine("          [/ReleaseResourceDelayMs <ms>]");
-        writer.WriteLine("          [/CertificateFile <path\\whatever.pfx>] [/CertPassword <pass>] (enables HTTPS)");
+        writer.WriteLine("          [/CertificateFile <path\\whatever.pfx>] [/CertificatePassword <pass>] (enables HTTPS)");
         writer.WriteLine("Install");
         writer.WriteLine("   Installs this program as a windows service");
         writer.WriteLine("   Usage: agent-service Install");
@@ -77,7 +77,7 @@ public class Program
         writer.WriteLine("          [/ServiceLogPath <folder>] [/ServiceLogLevel <level>]");
         writer.WriteLine($"          [/Port <port>] (defaults to port -> appsettings.port -> {DefaultPort})");
         writer.WriteLine("          [/ReleaseResourceDelayMs <ms>]");
-        writer.WriteLine("          [/CertificateFile <path\\whatever.pfx>] [/CertPassword <pass>] (enables HTTPS)");
+        writer.WriteLine("          [/CertificateFile <path\\whatever.pfx>] [/CertificatePassword <pass>] (enables HTTPS)");
         writer.WriteLine("          [/PrimaryAddress <https://server:9075>] /PrimaryUsername <user> /PrimaryPassword \"<pass>\" (auto add agent to primary)");
         writer.WriteLine("          [/SkipOptimizations] (skip os optimizations)");
         writer.WriteLine("          [/SkipRuntimes] (skip installing runtimes)");
@@ -100,7 +100,7 @@ public class Program
         writer.WriteLine($"          [/Port <port>] (defaults to port -> appsettings.port -> {DefaultPort})");
         writer.WriteLine("          [/EnableSwagger]");
         writer.WriteLine("          [/ReleaseResourceDelayMs <ms>]");
-        writer.WriteLine("          [/CertificateFile <path\\whatever.pfx>] [/CertPassword <pass>] (enables HTTPS)");
+        writer.WriteLine("          [/CertificateFile <path\\whatever.pfx>] [/CertificatePassword <pass>] (enables HTTPS)");
         writer.WriteLine("Reset");
         writer.WriteLine("   Resets this programs configuration to default");
         writer.WriteLine("   Usage: agent-service Reset");

@@ -251,7 +251,7 @@ internal class Program
         writer.WriteLine("Create DefaultsJson");
         writer.WriteLine("   Create an DefaultsJson file that contains default values (using a DefaultsJson is optional)");
         writer.WriteLine("   Use a DefaultsJson file to avoid have to include the same parameters over and over in a command line or in a packagesfile.json (or .csv)");
-        writer.WriteLine("   Usage: primary-client DefaultsJson");
+        writer.WriteLine("   Usage: primary-client Create DefaultsJson");
         writer.WriteLine("          /DefaultsJson <path\\defaults.json>");
         writer.WriteLine("          [/CryptoKey \"<my-aes-secret-key>\"]");
         writer.WriteLine("          [/MailServer <smtp.something.com> /MailFrom <x@y.com> /MailTo <a@b.com>");
@@ -305,7 +305,7 @@ internal class Program
         writer.WriteLine("          /AgentAddress <https://server:9074> /AgentUsername <user> /AgentPassword <pass>");
         writer.WriteLine("Remove Agent");
         writer.WriteLine("   Removes a Packaging Capture Agent from the Primary Packaging Manager");
-        writer.WriteLine("   Usage: primary-client Delete Agent");
+        writer.WriteLine("   Usage: primary-client Remove Agent");
         writer.WriteLine("          [/PrimaryAddress <https://server:9075>] /PrimaryUsername <user> /PrimaryPassword \"<pass>\"");
         writer.WriteLine("          [/DefaultsJson <path\\defaults.json>]");
         writer.WriteLine("          [/CryptoKey \"<my-aes-secret-key>\"]");
@@ -322,6 +322,11 @@ internal class Program
         writer.WriteLine("          [/PrimaryAddress <https://server:9075>] /PrimaryUsername <user> /PrimaryPassword \"<pass>\"");
         writer.WriteLine("          [/DefaultsJson <path\\defaults.json>]");
         writer.WriteLine("          [/CryptoKey \"<my-aes-secret-key>\"]");
+        writer.WriteLine("");
+        writer.WriteLine("Create Certificate");
+        writer.WriteLine("   Creates a self-signed certificate (valid 10 years) in a .pfx file");
+        writer.WriteLine("   Usage: primary-client Create Certificate");
+        writer.WriteLine("          /CertificateFile <path\\whatever.pfx> [/CertificatePassword \"<pass>\"]");
         writer.WriteLine("");
     }
 

@@ -26,4 +26,22 @@ public class AgentClientTests
         Assert.Contains("\"app\"", text);
         Assert.DoesNotContain("pp1", text);
     }
+
+    [Fact]
+    public async Task CreatePackage_CommandLineWinsOverTheArgFile()
+    {
+        var dir = SuiteProgram.NewTempFolder();
+        var port = SuiteProgram.FreePort();
+        var address = $"https://localhost:{port}";
+        using var service = SuiteProgram.Start("agent-service", dir, "Run", "/Mock", "/Port", port.ToString(),
+            "/CertificateFile", LocalhostCertificate.PfxPath, "/CertificatePassword", LocalhostCertificate.Password, "/LogPath", dir);
+        await LocalhostCertificate.WaitForPing(address, service);
+        var file = Path.Combine(dir, "f.json");
+        Assert.Equal(0, Run(dir, "Create", "ArgFile", "/ArgFile", file, "/Name", "fromfile", "/Installer", "/tmp/setup.exe", "/AgentAddress", "https://localhost:1").ExitCode);
+
+        // The file's agent refuses connections, so the job is only made if the command line's address is used.
+        var create = Run(dir, "Create", "Package", "/ArgFile", file, "/Name", "app1", "/AgentAddress", address);
+        Assert.Equal(0, create.ExitCode);
+        Assert.Contains("\"Name\": \"app1\"", create.Output);
+    }
 }

@@ -3,6 +3,7 @@ using AsmResolver;
 using AsmResolver.PE;
 using AsmResolver.PE.Win32Resources.Icon;
 using ico;
+using suite.tests;
 using Xunit;
 
 namespace ico.Tests;
@@ -52,6 +53,17 @@ public class IcoTests
         Assert.Equal(png, File.ReadAllBytes(bmp));
         // An existing destination is refused, not overwritten.
         Assert.NotEqual(0, Run("ExtractBmp", "/Source", xml, "/Destination", bmp).ExitCode);
+    }
+
+    [Fact]
+    public void ExtractBmpWritesABareFileNameInTheCurrentFolder()
+    {
+        var png = Png(8, 200);
+        var dir = SuiteProgram.NewTempFolder();
+        File.WriteAllText(Path.Combine(dir, "demo.package.xml"), $"<Package><Icon>{Convert.ToBase64String(png)}</Icon></Package>");
+
+        Assert.Equal(0, SuiteProgram.Run("ico", dir, "ExtractBmp", "/Source", "demo.package.xml", "/Destination", "icon.png").ExitCode);
+        Assert.Equal(png, File.ReadAllBytes(Path.Combine(dir, "icon.png")));
     }
 
     [Fact]

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Text.Json;
 using lnk;
+using suite.tests;
 using Xunit;
 
 namespace lnk.Tests;
@@ -52,6 +53,14 @@ public class LnkTests
         Assert.Equal("%SystemRoot%\\System32\\SHELL32.dll", link.IconLocation);
         Assert.Equal(ProcessWindowStyle.Minimized, link.WindowStyle);
         Assert.Equal("/tmp", link.WorkingDirectory);
+    }
+
+    [Fact]
+    public void CreateWritesABareFileNameInTheCurrentFolder()
+    {
+        var dir = SuiteProgram.NewTempFolder();
+        Assert.Equal(0, SuiteProgram.Run("lnk", dir, "Create", "/File", "bare.lnk", "/Target", "/bin/a").ExitCode);
+        Assert.True(File.Exists(Path.Combine(dir, "bare.lnk")));
     }
 
     [Fact]

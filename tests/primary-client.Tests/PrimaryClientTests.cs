@@ -85,4 +85,12 @@ public class PrimaryClientTests
 
         Assert.Equal(99, Run(dir, "Create", "Certificate").ExitCode);
     }
+
+    [Fact]
+    public void Certificate_CreateWritesABareFileNameInTheCurrentFolder()
+    {
+        var dir = SuiteProgram.NewTempFolder();
+        Assert.Equal(0, Run(dir, "Create", "Certificate", "/CertificateFile", "f.pfx").ExitCode);
+        Assert.True(File.Exists(Path.Combine(dir, "f.pfx")));
+    }
 }

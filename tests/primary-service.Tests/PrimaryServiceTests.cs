@@ -112,6 +112,7 @@ public class PrimaryServiceTests
 
             Assert.Equal(0, SuiteProgram.Run("primary-service", dir, "Reset", "/LogPath", dir).ExitCode);
             Assert.Contains("\"Port\": 9075", File.ReadAllText(file));
+            Assert.Contains("\"Default\": \"Debug\"", File.ReadAllText(file));
         }
         finally
         {

@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json;
+using suite.tests;
 using Xunit;
 
 public class PuClientTests(PuMock mock) : IClassFixture<PuMock>
@@ -50,6 +51,17 @@ public class PuClientTests(PuMock mock) : IClassFixture<PuMock>
 
         Assert.Equal(0, PuClient(["RemovePackage", "/Id", id, .. Login()]).Code);
         Assert.Equal(255, PuClient(["GetPackage", "/Id", id, .. Login()]).Code);
+    }
+
+    [Fact]
+    public void GetPackageWritesABareFileNameInTheCurrentFolder()
+    {
+        var dir = SuiteProgram.NewTempFolder();
+        File.WriteAllText(Path.Combine(dir, "in.xml"), SampleXml);
+        var id = PuClient(["AddPackage", "/File", Path.Combine(dir, "in.xml"), .. Login()]).Out.Trim();
+
+        Assert.Equal(0, SuiteProgram.Run("pu-client", dir, ["GetPackage", "/Id", id, "/File", "out.xml", .. Login()]).ExitCode);
+        Assert.Contains("<DisplayName>notepad-1.0</DisplayName>", File.ReadAllText(Path.Combine(dir, "out.xml")));
     }
 
     [Fact]

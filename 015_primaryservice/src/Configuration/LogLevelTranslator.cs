@@ -22,11 +22,15 @@ public class LogLevelTranslator
             // An enum value with no case here gives null, the same as a null input.
             switch (brisatecLogLevel)
             {
-                // Finest and Detailed both become Debug, so converting back gives Finest, not
-                // Detailed.
+                // Finest, Trace, Detailed and Debug all become Debug, so converting back gives
+                // Finest.
                 case garretec.log.LogLevel.Finest:
                     return Microsoft.Extensions.Logging.LogLevel.Debug;
                 case garretec.log.LogLevel.Detailed:
+                    return Microsoft.Extensions.Logging.LogLevel.Debug;
+                case garretec.log.LogLevel.Trace:
+                    return Microsoft.Extensions.Logging.LogLevel.Debug;
+                case garretec.log.LogLevel.Debug:
                     return Microsoft.Extensions.Logging.LogLevel.Debug;
                 case garretec.log.LogLevel.Info:
                     return Microsoft.Extensions.Logging.LogLevel.Information;

@@ -33,7 +33,7 @@ internal static class Extract
 		if( destinationBmp != null )
 		{
 			var destination = Path.GetDirectoryName( destinationBmp );
-			if( ! Directory.Exists( destination ) && destination != null )
+			if( ! string.IsNullOrEmpty( destination ) && ! Directory.Exists( destination ) )
 			{
 				Directory.CreateDirectory( destination );
 			}
@@ -106,7 +106,7 @@ internal static class Extract
 		if( destinationBmp != null )
 		{
 			var destination = Path.GetDirectoryName( destinationBmp );
-			if( ! Directory.Exists( destination ) && destination != null )
+			if( ! string.IsNullOrEmpty( destination ) && ! Directory.Exists( destination ) )
 			{
 				Directory.CreateDirectory( destination );
 			}

@@ -26,7 +26,7 @@ internal static class CreateLink
         }
         // A bare file name gives an empty directory string, which is then not checked or created.
         var directory = System.IO.Path.GetDirectoryName(lnkFile) ?? "";
-        if (!System.IO.Directory.Exists(directory))
+        if (directory != "" && !System.IO.Directory.Exists(directory))
         {
             System.IO.Directory.CreateDirectory(directory);
         }
