@@ -66,7 +66,7 @@ public static class CsWebClient
         Log.MethodParams(capFile);
 
         capFile = Validate.IsNotNullOrEmpty(System.Environment.ExpandEnvironmentVariables(capFile), nameof(capFile));
-        string folder = Path.GetDirectoryName(capFile) ?? "";
+        string folder = Path.GetDirectoryName(Path.GetFullPath(capFile)) ?? "";
         if (!Directory.Exists(folder))
         {
             Directory.CreateDirectory(folder);

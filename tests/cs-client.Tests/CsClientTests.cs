@@ -46,9 +46,11 @@ public class CsClientTests : IClassFixture<MockFixture>
             File.WriteAllText(Path.Combine(folder, name), "old");
         }
 
-        Assert.Equal(0, mock.Client("DownloadCap", "/File", Path.Combine(folder, "new.cap")).ExitCode);
+        // A bare name is a file in the current folder, where the settings file names the mock.
+        File.Copy(Path.Combine(mock.Folder, "VirtFsService.dll.config"), Path.Combine(folder, "VirtFsService.dll.config"));
+        Assert.Equal(0, Programs.Run("cs-client", folder, "DownloadCap", "/File", "new.cap").ExitCode);
 
-        Assert.Equal(["keep.capx", "new.cap"], Directory.GetFiles(folder).Select(Path.GetFileName).Order());
+        Assert.Equal(["keep.capx", "new.cap", "VirtFsService.dll.config"], Directory.GetFiles(folder).Select(Path.GetFileName).Order());
         Assert.Equal("test", File.ReadAllText(Path.Combine(folder, "new.cap")));
     }
 
