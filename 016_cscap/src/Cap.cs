@@ -12,6 +12,8 @@ using System.Text.RegularExpressions;
 using System.Text;
 using garretec.log;
 using obdetia_model;
+using VirtFsService.CapSupport;
+using static VirtFsService.CapSupport.CapFileStream;
 
 #pragma warning disable CA1416
 

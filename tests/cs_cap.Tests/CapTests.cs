@@ -1,7 +1,8 @@
 using Xunit;
 using System.Text;
 using cs_cap;
-using cs_cap.Util.Native;
+using VirtFsService.CapSupport;
+using static VirtFsService.CapSupport.CapFileStream;
 using K4os.Compression.LZ4;
 
 namespace cs_cap.Tests;
@@ -99,7 +100,7 @@ public class CapTests
             (service.service_name, service.display_name, service.service_security_sddl, service.binary_path, service.dependencies, service.start_type));
 
         var driver = drivers.Single();
-        Assert.Equal(("Drv", @"C:\d\drv.dll", @"C:\d\a.dll", "Maker", 7u, 9u, 42ul),
+        Assert.Equal(("Drv", @"C:\d\drv.dll", @"C:\d\a.dll", "Maker", 7, 9, 42ul),
             (driver.name, driver.driver_path, driver.dependent_files, driver.mfg_name, driver.driver_date.dwHighDateTime, driver.driver_date.dwLowDateTime, driver.driver_version));
 
         var printer = printers.Single();

@@ -3,8 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
-using Microsoft.Win32.SafeHandles;
 using Ninject.Extensions.Logging;
 using VirtFsService.Model;
 
@@ -12,8 +10,7 @@ namespace VirtFsService.VirtualFs
 {
     /// <summary>
     /// The file-system entries the service keeps (profile items handed to logged-on users) and the
-    /// sessions allowed to see them; the redirects on disk are removed through it. CreateFile is the
-    /// native file open the cap reader falls back to (kernel32 CreateFileW: Windows-only).
+    /// sessions allowed to see them; the redirects on disk are removed through it.
     /// </summary>
     public class VirtualFsManager : IVirtualFsManager
     {
@@ -31,10 +28,6 @@ namespace VirtFsService.VirtualFs
         public List<string> DifferentialDirectories { get; set; } = new List<string>();
         public List<string> IgnoredDifferentialDirectories { get; set; } = new List<string>();
         public List<string> UserMoveHandlingPaths { get; set; } = new List<string>();
-
-        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true, EntryPoint = "CreateFileW")]
-        public static extern SafeFileHandle CreateFile(string fileName, FileAccess fileAccess, FileShare fileShare,
-            IntPtr securityAttributes, FileMode creationDisposition, FileAttributes flags, IntPtr template);
 
         public VirtualFsManager(ILogger logger)
         {

@@ -13,8 +13,6 @@ namespace VirtFsService.VirtualReg
     /// <summary>
     /// The registry keys the service has written (a cap's entries added to a user's hive, under
     /// CurrentUserSid) and the sessions allowed to see them. The registry is Windows-only.
-    /// StringArrayToMultiString is the multi-string helper the cap reader calls
-    /// (016_cscap/src/Model/VirtualRegManager.cs holds the same method).
     /// </summary>
     public class VirtualRegManager : IVirtualRegManager
     {
@@ -171,29 +169,6 @@ namespace VirtFsService.VirtualReg
                 default:
                     return data;
             }
-        }
-
-        /// <summary>
-        /// Each string gets its own null terminator. With the trailing flag set, ["a","b"] becomes
-        /// "a\0b\0\0". A null collection gives an empty string.
-        /// </summary>
-        public static string StringArrayToMultiString(ICollection<string> stringArray, bool addTrailingNullToFinalString = false)
-        {
-            var stringToReturn = new StringBuilder();
-            if (stringArray == null)
-            {
-                return stringToReturn.ToString();
-            }
-            foreach (var stringToAdd in stringArray)
-            {
-                stringToReturn.Append(stringToAdd);
-                stringToReturn.Append('\0');
-            }
-            if (addTrailingNullToFinalString)
-            {
-                stringToReturn.Append('\0');
-            }
-            return stringToReturn.ToString();
         }
     }
 }

@@ -19,6 +19,7 @@ using System.Xml.Linq;
 using System.Xml.XPath;
 using VirtFsService;
 using VirtFsService.CapSupport;
+using static VirtFsService.CapSupport.CapFileStream;
 using VirtFsService.Extensions;
 using ZetaLongPaths;
 

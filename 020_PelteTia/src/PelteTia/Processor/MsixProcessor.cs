@@ -20,6 +20,7 @@ using log4net;
 using ZetaLongPaths;
 using System.Xml;
 using VirtFsService.CapSupport;
+using static VirtFsService.CapSupport.CapFileStream;
 
 namespace PelteTia.Processor
 {

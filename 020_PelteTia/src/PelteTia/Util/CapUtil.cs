@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using VirtFsService.CapSupport;
+using static VirtFsService.CapSupport.CapFileStream;
 
 namespace PelteTia.Util
 {

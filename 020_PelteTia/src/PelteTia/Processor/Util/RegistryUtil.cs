@@ -9,6 +9,7 @@ using System.Text.RegularExpressions;
 using PelteTia.Extensions;
 using Registry.Abstractions;
 using VirtFsService.CapSupport;
+using static VirtFsService.CapSupport.CapFileStream;
 using VirtFsService.Extensions;
 
 namespace PelteTia.Processor.Util
@@ -184,7 +185,7 @@ namespace PelteTia.Processor.Util
 
                 // A DEVMODE of all zeros means no "Default DevMode" value was found, so
                 // devmode_present stays 0.
-                if (devMode.dmFields != CapFileStream.DevModeFields.NonePresent)
+                if (devMode.dmFields != CapFileStream.DM.NonePresent)
                 {
                     printerEntry.dev_mode = devMode;
                     printerEntry.devmode_present = 1;
@@ -357,7 +358,7 @@ namespace PelteTia.Processor.Util
             var fileTime = now.ToFileTimeUtc();
             var fileTimeHigh = (int)(fileTime >> 32);
             var fileTimeLow = (int)(fileTime & uint.MaxValue);
-            driverEntry.driver_date = new System.Runtime.InteropServices.ComTypes.FILETIME
+            driverEntry.driver_date = new VirtFsService.Util.Native.Win32FindFile.FILETIME
             {
                 dwHighDateTime = fileTimeHigh,
                 dwLowDateTime = fileTimeLow

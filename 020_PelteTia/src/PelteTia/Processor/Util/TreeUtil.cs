@@ -8,6 +8,7 @@ namespace PelteTia.Processor.Util
     using static PelteTia.Processor.MsixProcessor;
 
     using VirtFsService.CapSupport;
+    using static VirtFsService.CapSupport.CapFileStream;
 
     /// <summary>
     /// Nodes are keyed by Id and linked through ParentId; a duplicate Id keeps only the first

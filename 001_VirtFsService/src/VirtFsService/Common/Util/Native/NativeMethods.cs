@@ -1,12 +1,18 @@
 using System;
+using System.IO;
 using System.Runtime.InteropServices;
+using Microsoft.Win32.SafeHandles;
 using System.Text;
 
 namespace VirtFsService.Common.Util.Native
 {
-    /// <summary>The kernel32 calls of FsPath and VirtFsService's Util classes (Windows-only).</summary>
+    /// <summary>The kernel32 calls of FsPath, the cap reader and VirtFsService's Util classes (Windows-only).</summary>
     public static class NativeMethods
     {
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true, EntryPoint = "CreateFileW")]
+        public static extern SafeFileHandle CreateFile(string fileName, FileAccess fileAccess, FileShare fileShare,
+            IntPtr securityAttributes, FileMode creationDisposition, FileAttributes flags, IntPtr template);
+
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         public static extern int GetLongPathName(string lpszShortPath, StringBuilder lpszLongPath, int cchBuffer);
 

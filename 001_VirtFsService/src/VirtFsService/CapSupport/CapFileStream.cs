@@ -123,6 +123,15 @@ namespace VirtFsService.CapSupport
             Link = 6, // Symbolic Link (Unicode)
         }
 
+        // The registry value type cs_cap's Cap compares with.
+        public static class RegFlag
+        {
+            public enum reg_type : uint
+            {
+                REG_SZ = 1
+            }
+        }
+
         public enum RegOperationKind
         {
             Create,
@@ -181,6 +190,10 @@ namespace VirtFsService.CapSupport
 
             [MarshalAs(UnmanagedType.LPWStr)]
             public string orig_path;    // String path of original source
+
+            // PelteTia's tree links (the original path and its parent); not written to the file.
+            public string Id { get; set; }
+            public string ParentId { get; set; }
         }
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
@@ -395,6 +408,7 @@ namespace VirtFsService.CapSupport
         [Flags]
         public enum DM
         {
+            NonePresent = 0, // no DEVMODE was read
             Orientation = 0x1,
             PaperSize = 0x2,
             PaperLength = 0x4,

@@ -1,10 +1,10 @@
-// PrinterUtil.GetProcessorDirectory joined from VirtFsService's Util.Native.PrinterUtil: the
-// print processor folder comes from the Windows print spooler (winspool.drv), Windows only.
+// The cap reader's PrinterUtil.GetProcessorDirectory, as in VirtFsService's Util.Native.PrinterUtil:
+// the print processor folder comes from the Windows print spooler (winspool.drv), Windows only.
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Text;
 
-namespace cs_cap.Util;
+namespace VirtFsService.Common.Util.Native;
 
 public static class PrinterUtil
 {

@@ -10,7 +10,7 @@ using VirtFsService.ErrorHandling;
 using VirtFsService.Extensions;
 using VirtFsService.Util.Native;
 using Win32FindFile = VirtFsService.Util.Native.Win32FindFile;
-using VirtFsService.VirtualReg;
+using VirtFsService.Common.Util;
 using static VirtFsService.CapSupport.CapFileStream;
 
 namespace VirtFsService.CapSupport

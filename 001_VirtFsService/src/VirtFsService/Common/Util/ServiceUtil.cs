@@ -1,9 +1,12 @@
-using garretec.log;
+using log4net;
+using static VirtFsService.CapSupport.CapFileStream;
 
-namespace cs_cap.Util;
+namespace VirtFsService.Common.Util;
 
 public static class ServiceUtil
 {
+    private static readonly ILog Log = LogManager.GetLogger(typeof(ServiceUtil));
+
     /// <summary>
     /// Writes every field of a service entry to the debug log on one line, each field separated by
     /// " - ". The password itself is never logged, only its size.

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Management;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -14,11 +13,10 @@ using VirtFsService.Extensions;
 using VirtFsService.Model;
 using VirtFsService.Util;
 using VirtFsService.Util.Native;
-using VirtFsService.VirtualFs;
-using VirtFsService.VirtualReg;
 using static VirtFsService.CapSupport.CapFileStream;
 using VirtFsService.Common.VirtualReg;
 using VirtFsService.Common.Util;
+using VirtFsService.Common.Util.Native;
 
 namespace VirtFsService.CapSupport;
 
@@ -283,8 +281,8 @@ public class AdvancedCapReader
 
     /// <summary>
     /// Reads the whole file, or returns null on failure. When managed access is denied, it falls
-    /// back to a native handle opened through VirtualFsManager. The buffer must hold the full file
-    /// length, and a short read counts as a failure.
+    /// back to a native handle opened through NativeMethods.CreateFile. The buffer must hold the
+    /// full file length, and a short read counts as a failure.
     /// </summary>
     protected byte[] GetFileBuffer()
     {
@@ -301,7 +299,7 @@ public class AdvancedCapReader
             Logger.Info("Falling back to native file operations.");
             // The native handle is opened with FileShare.None, so other openers are shut out until
             // the read finishes.
-            using (SafeFileHandle fileHandle = VirtualFsManager.CreateFile(_filePath, FileAccess.Read, FileShare.None, IntPtr.Zero,
+            using (SafeFileHandle fileHandle = NativeMethods.CreateFile(_filePath, FileAccess.Read, FileShare.None, IntPtr.Zero,
                        FileMode.Open, FileAttributes.None, IntPtr.Zero))
             {
                 if (fileHandle.IsInvalid)
@@ -517,10 +515,12 @@ public class AdvancedCapReader
         }
         
         // If both roots are empty or equal, the target path is left unchanged. Otherwise, every
-        // occurrence of the old root in the path is replaced with the new one.
+        // occurrence of the old root in the path is replaced with the new one, and target_size
+        // follows the new path.
         if(_sourceMatch != _targetMatch)
         {
             me.target_path = me.target_path.Replace(_targetMatch, _sourceMatch);
+            me.target_size = (uint)Encoding.Unicode.GetByteCount(me.target_path);
         }
         else
         {

@@ -74,5 +74,17 @@ namespace VirtFsService.Extensions
         {
             return text.IndexOf(value, StringComparison.OrdinalIgnoreCase) >= 0;
         }
+
+        /// <summary>"a.b.c.d" as one number, 16 bits a part; any other part count gives 0.</summary>
+        public static ulong ToUInt64(this string strInput)
+        {
+            var segments = strInput.Split('.');
+            if (segments.Length != 4)
+            {
+                return 0;
+            }
+            return ((UInt64)Int32.Parse(segments[0]) << 48) | ((UInt64)Int32.Parse(segments[1]) << 32) |
+                   ((UInt64)Int32.Parse(segments[2]) << 16) | (UInt64)Int32.Parse(segments[3]);
+        }
     }
 }

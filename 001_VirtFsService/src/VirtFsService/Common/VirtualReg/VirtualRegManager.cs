@@ -1,6 +1,6 @@
 using System.Text;
 
-namespace cs_cap.Model;
+namespace VirtFsService.Common.VirtualReg;
 
 public class VirtualRegManager
 {
