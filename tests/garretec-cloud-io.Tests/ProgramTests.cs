@@ -44,6 +44,10 @@ public class ProgramTests
     [Fact]
     public void Directory_commands_on_Google() => DirectoryCommands("GS://gb/dirs", new[] { "gb", "gb2" }, _stores.GoogleArgs);
 
+    [Fact]
+    public void Directory_GetRegion_on_S3() =>
+        Assert.Equal((0, "us-east-1"), Run(_stores.S3Args, "Directory", "GetRegion", "/Folder", "S3://bkt/dir"));
+
     private (int Code, string Output) Run(string[] credentials, params string[] args) => _stores.Run(args.Concat(credentials).ToArray());
 
     private void FileCommands(string folder, string otherFolder, string[] credentials)

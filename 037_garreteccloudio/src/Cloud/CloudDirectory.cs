@@ -35,9 +35,7 @@ namespace garretec.cloud.io.Cloud {
         public string GetRegion(string path) {
 
             if (S3Util.IsS3(path)) {
-                // The bucket is the only part of the parsed key that the region lookup uses.
-                S3Util.ParseKey(path, out _, out string bucket, out _);
-                return _s3Directory.GetRegion(bucket);
+                return _s3Directory.GetRegion(path);
             }
 
             return null;
