@@ -94,6 +94,18 @@ public class CsClientLocalTests
     }
 
     [Fact]
+    public void ConfigureEditsTheSettingsFileTheBuildShips()
+    {
+        var file = Path.Combine(folder, "VirtFsService.dll.config");
+        File.Copy(Path.Combine(Programs.Bin, "VirtFsService.dll.config"), file);
+
+        Assert.Equal(0, Programs.Run("cs-client", folder, "Configure", "/File", file, "/IgnoredRegPaths", @"Software\Test", "/EnableDynamicPriorityManagement", "false").ExitCode);
+        var xml = XDocument.Load(file);
+        Assert.Equal(@"Software\Test", Strings(xml, "userSettings", "IgnoredRegPaths").Last());
+        Assert.Equal("False", Value(xml, "EnableDynamicPriorityManagement"));
+    }
+
+    [Fact]
     public void GetSentinelBlockSizeReadsZenroRiosSettings()
     {
         File.WriteAllText(Path.Combine(folder, "ZenroRio.dll.config"), """
