@@ -171,6 +171,8 @@ public class PelteTiaTests : IDisposable
         Assert.Contains(files.Keys, f => f.EndsWith(@"\Volumes\C\Program Files\DemoAV\app.exe"));
         // Only the top entries of what the conversion machine lacks are mapped (here: no C: drive).
         Assert.Equal([(@"C:\Program Files\DemoAV", 1u), (@"C:\Windows\System32", 1u)], cap.Maps.Select(m => (m.Orig, m.Kind)).Order());
+        // Their targets are their places on the mounted disk, which is mounted in the temp folder here.
+        Assert.All(cap.Maps, m => Assert.StartsWith($"{_dir}/tmp/", m.Target));
         Assert.Contains(cap.Registry, r => r.Key == @"hklm\SOFTWARE\DemoAV" && r.Value == "Level");
         Assert.Contains(cap.Registry, r => r.Key == @"hklm\SYSTEM\CurrentControlSet\Services\DemoAVSvc" && r.Value == "ImagePath");
         Assert.Equal("DemoAVSvc", Assert.Single(cap.Services).Name);

@@ -424,7 +424,9 @@ internal class AppVolumesProcessor : IProcessor
             Logger.Info($"Processing file system entries. SVROOT path: {svRootDir}. Output path base: {outputDir.FullName}.");
 
             // Use C:\Windows\Temp as the target base for UNC and drive-rooted output paths.
-            string targetBasePath = outputDir.FullName.StartsWith("\\\\") || outputDir.FullName.Substring(1,2).Equals(":\\") ? "C:\\Windows\\Temp" : outputDir.FullName;
+            // Elsewhere than on Windows the disk is mounted in the temp folder, which then plays
+            // the part of C:\Windows\Temp.
+            string targetBasePath = !OperatingSystem.IsWindows() ? Path.GetDirectoryName(mountPoint) : outputDir.FullName.StartsWith("\\\\") || outputDir.FullName.Substring(1,2).Equals(":\\") ? "C:\\Windows\\Temp" : outputDir.FullName;
 
             Logger.Info($"VHD mounted at path: {mountPoint}. Starting file processing operation.");
             Logger.Info("VHD builder created. Processing AppVolumes package. Creating Flexapp directories.");
