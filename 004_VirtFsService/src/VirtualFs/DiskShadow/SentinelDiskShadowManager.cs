@@ -307,11 +307,18 @@ public class SentinelDiskShadowManager : IDiskShadowManager, IDisposable
         }
     }
 
+    // Off Windows a process is named after the file it was started from, so a sentinel started as
+    // ZenroRio.exe (as RunSentinel starts it) is named ZenroRio.exe there; and its pipe is the socket
+    // CoreFxPipe_ZenroRio_<pid> in its own temp folder, so only those whose pipe is in ours can be
+    // reached (a connection to a pipe that isn't there waits for it).
+    private static Process[] RunningSentinels() => Process.GetProcessesByName("ZenroRio").Concat(Process.GetProcessesByName("ZenroRio.exe"))
+        .Where(p => OperatingSystem.IsWindows() || File.Exists(Path.Combine(Path.GetTempPath(), $"CoreFxPipe_ZenroRio_{p.Id}"))).ToArray();
+
     public async Task<List<PreCacheJobInfoReply>> GetCacheJobs()
     {
         // Every process named ZenroRio on the machine is queried, including ones this manager did
         // not start. Each is reached on the pipe named after its PID.
-        var runningSentinels = Process.GetProcessesByName("ZenroRio").ToList();
+        var runningSentinels = RunningSentinels().ToList();
         var ret = new List<PreCacheJobInfoReply>();
         
         foreach (var proc in runningSentinels)
@@ -326,7 +333,7 @@ public class SentinelDiskShadowManager : IDiskShadowManager, IDisposable
 
     public async Task<List<ShadowCacheInfo>> GetCacheInfo()
     {
-        var runningSentinels = Process.GetProcessesByName("ZenroRio").ToList();
+        var runningSentinels = RunningSentinels().ToList();
         var ret = new List<ShadowCacheInfo>();
 
         foreach (var proc in runningSentinels)
@@ -537,7 +544,7 @@ public class SentinelDiskShadowManager : IDiskShadowManager, IDisposable
     protected void UpdateSentinelRateLimits(ulong newRateLimitKbps)
     {
         Logger.Debug($"Updating sentinel rate limit to {newRateLimitKbps} Kbps for all running sentinel processes.");
-        var runningSentinels = Process.GetProcessesByName("ZenroRio");
+        var runningSentinels = RunningSentinels();
         Logger.Debug($"Found: {runningSentinels.Length} sentinel processes.");
 
         foreach (var sentinelProc in runningSentinels)
