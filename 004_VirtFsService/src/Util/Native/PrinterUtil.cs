@@ -697,19 +697,10 @@ namespace VirtFsService.Util.Native
         }
 
         /// <summary>
-        /// The buffer holds 1048 characters. A longer path makes the call fail, and that failure is
-        /// raised as a Win32Exception.
+        /// The cap reader's lookup in VirtFsService.Common, which holds the one copy.
         /// </summary>
-        public static string GetProcessorDirectory(string environment)
-        {
-            int bytes = 0;
-            StringBuilder sb = new StringBuilder(1048);
-            if (!GetPrintProcessorDirectory(IntPtr.Zero, environment, 1, sb, 1048, ref bytes))
-            {
-                throw new Win32Exception(Marshal.GetLastWin32Error());
-            }
-            return sb.ToString();
-        }
+        public static string GetProcessorDirectory(string environment) =>
+            global::VirtFsService.Common.Util.Native.PrinterUtil.GetProcessorDirectory(environment);
 
         /// <summary>
         /// Reads the "Driver" value, the DLL file name, for a print processor under the given

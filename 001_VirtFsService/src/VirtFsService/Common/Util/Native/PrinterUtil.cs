@@ -1,5 +1,5 @@
-// The cap reader's PrinterUtil.GetProcessorDirectory, as in VirtFsService's Util.Native.PrinterUtil:
-// the print processor folder comes from the Windows print spooler (winspool.drv), Windows only.
+// The cap reader's PrinterUtil.GetProcessorDirectory, which VirtFsService's Util.Native.PrinterUtil
+// hands on to: the print processor folder comes from the Windows print spooler (winspool.drv), Windows only.
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Text;
