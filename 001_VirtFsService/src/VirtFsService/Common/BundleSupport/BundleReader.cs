@@ -55,35 +55,42 @@ namespace VirtFsService.Common.BundleSupport
             // The footer takes up exactly the last Marshal.SizeOf(BundleFooter) bytes of a plain
             // bundle.
             bundleFile.Seek(-1 * size, SeekOrigin.End);
-            // This unmanaged buffer is never freed on any path in this method.
+            // This unmanaged buffer is freed once the footer has been read.
             IntPtr ptr = Marshal.AllocHGlobal(size);
             byte[] bytes = new byte[size];
-            // A single Read call can return fewer bytes than asked on some streams, and the count
-            // is not checked.
-            bundleFile.Read(bytes, 0, size);
-            Marshal.Copy(bytes, 0, ptr, size);
-            footer = (BundleFooter)Marshal.PtrToStructure(ptr, typeof(BundleFooter));
-
-            // A footer that is not at the very end, for example with trailing data after it, is
-            // searched for near the end instead.
-            if (footer.Magic != 1279544898)
+            try
             {
-                FooterFinder footerUtil = new FooterFinder();
-                int footerOffset = footerUtil.FindOffset(bundleFile);
-
-                // FindOffset returns 0 when it finds nothing, never -1, so this throw is
-                // unreachable and a missing magic falls through to the second check.
-                if (footerOffset == -1)
-                    throw new ArgumentException("Given file is not a valid bundle file.");
-
-                // The offset is counted from the end of the stream back to where the magic starts.
-                bundleFile.Seek(-1 * footerOffset, SeekOrigin.End);
+                // A single Read call can return fewer bytes than asked on some streams, and the count
+                // is not checked.
                 bundleFile.Read(bytes, 0, size);
                 Marshal.Copy(bytes, 0, ptr, size);
                 footer = (BundleFooter)Marshal.PtrToStructure(ptr, typeof(BundleFooter));
 
+                // A footer that is not at the very end, for example with trailing data after it, is
+                // searched for near the end instead.
                 if (footer.Magic != 1279544898)
-                    throw new ArgumentException("Unable to locate valid bundle footer in given stream even after signature consideration.");
+                {
+                    FooterFinder footerUtil = new FooterFinder();
+                    int footerOffset = footerUtil.FindOffset(bundleFile);
+
+                    // FindOffset returns 0 when it finds nothing, never -1, so this throw is
+                    // unreachable and a missing magic falls through to the second check.
+                    if (footerOffset == -1)
+                        throw new ArgumentException("Given file is not a valid bundle file.");
+
+                    // The offset is counted from the end of the stream back to where the magic starts.
+                    bundleFile.Seek(-1 * footerOffset, SeekOrigin.End);
+                    bundleFile.Read(bytes, 0, size);
+                    Marshal.Copy(bytes, 0, ptr, size);
+                    footer = (BundleFooter)Marshal.PtrToStructure(ptr, typeof(BundleFooter));
+
+                    if (footer.Magic != 1279544898)
+                        throw new ArgumentException("Unable to locate valid bundle footer in given stream even after signature consideration.");
+                }
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(ptr);
             }
 
             // The bound checked is DictionaryOffset, yet the seek below uses XmlOffset.
