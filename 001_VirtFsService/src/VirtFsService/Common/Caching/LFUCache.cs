@@ -54,8 +54,8 @@ namespace VirtFsService.Common.Caching
         public ulong MaxSizeBytes => _maxSizeBytes;
 
         /// <summary>
-        /// Priorities are captured at enqueue time; later hit counts in GetBlock change the shared
-        /// object but the heap is not re-sorted, so eviction order can lag behind real use.
+        /// Priorities are captured at enqueue time; a hit in GetBlock gives the node a new priority
+        /// object and queues it again, and entries whose priority is no longer current are skipped.
         /// </summary>
         private PriorityQueue<BlockNode, BlockNodePriority> _minHeap =
             new(new BlockNodePriorityComparer());
@@ -90,8 +90,16 @@ namespace VirtFsService.Common.Caching
                 _rwLock.EnterWriteLock();
                 try
                 {
-                    node.Priority.Frequency++;
-                    node.Priority.LastAccess = DateTime.UtcNow;
+                    node.Priority = new BlockNodePriority
+                    {
+                        Frequency = node.Priority.Frequency + 1,
+                        LastAccess = DateTime.UtcNow,
+                    };
+                    _minHeap.Enqueue(node, node.Priority);
+                    if (_minHeap.Count > 2 * _cache.Count)
+                    {
+                        RebuildHeap();
+                    }
                     return node.Block;
                 }
                 finally
@@ -117,6 +125,11 @@ namespace VirtFsService.Common.Caching
                     throw new Exception("Block size is larger than the total cache size.");
                 }
 
+                if (_cache.Remove(blockId, out var existing))
+                {
+                    _currentSizeInBytes -= (ulong)existing.Block.Data.Length;
+                }
+
                 // Evicts until the new block fits; if the heap empties first, RemoveLFUBlock
                 // returns and the loop repeats.
                 while (_currentSizeInBytes + (ulong)block.Data.Length > _maxSizeBytes)
@@ -135,7 +148,7 @@ namespace VirtFsService.Common.Caching
                     }
                 };
 
-                // An existing id keeps its old node, yet the new node is still queued and counted
+                // An existing id was removed above, so the new node replaces it and is counted once
                 // in the size.
                 _cache.TryAdd(blockId, newNode);
                 _minHeap.Enqueue(newNode, newNode.Priority);
@@ -151,11 +164,31 @@ namespace VirtFsService.Common.Caching
         {
             if (_minHeap.Count == 0) return;
 
-            // The node is removed by id, so a duplicate queued node can remove the entry that
-            // replaced it.
-            var nodeToRemove = _minHeap.Dequeue();
-            _cache.Remove(nodeToRemove.BlockId, out _);
-            _currentSizeInBytes -= (ulong)nodeToRemove.Block.Data.Length;
+            // Queued entries that are no longer the current node or priority for their id are
+            // skipped.
+            while (_minHeap.TryDequeue(out var nodeToRemove, out var priority))
+            {
+                if (!ReferenceEquals(priority, nodeToRemove.Priority) ||
+                    !_cache.TryGetValue(nodeToRemove.BlockId, out var current) ||
+                    !ReferenceEquals(current, nodeToRemove))
+                {
+                    continue;
+                }
+
+                _cache.Remove(nodeToRemove.BlockId, out _);
+                _currentSizeInBytes -= (ulong)nodeToRemove.Block.Data.Length;
+                return;
+            }
+        }
+
+        private void RebuildHeap()
+        {
+            var heap = new PriorityQueue<BlockNode, BlockNodePriority>(new BlockNodePriorityComparer());
+            foreach (var cached in _cache.Values)
+            {
+                heap.Enqueue(cached, cached.Priority);
+            }
+            _minHeap = heap;
         }
     }
 }
