@@ -23,11 +23,11 @@ public interface IArgFileArgs<T> where T : class, new()
     /// </summary>
     T Parse(string[] args)
     {
-        // The path is only given to the loader for the "ArgFile" command, so other commands are
-        // never merged with a file. The transform decrypts the file text either with the current
+        // The path is given to the loader for every command except "ArgFile", whose path names
+        // the file to be written. The transform decrypts the file text either with the current
         // Windows user's protection or with FpCrypto and Key. No Crypto value means the text is
         // read as plain text.
-        return garretec.arg_parser.ArgFile.Load<T>(args, o => (o is not IArgFileArgs<T> a ? throw new Exception("input arguments cannot be null") : !a.GetReadFile() ? a.ArgFile : null), o => (o is not IArgFileArgs<T> a ? throw new Exception("input arguments cannot be null") : a.Crypto switch
+        return garretec.arg_parser.ArgFile.Load<T>(args, o => (o is not IArgFileArgs<T> a ? throw new Exception("input arguments cannot be null") : a.GetReadFile() ? a.ArgFile : null), o => (o is not IArgFileArgs<T> a ? throw new Exception("input arguments cannot be null") : a.Crypto switch
         {
             CryptoType.CurrentUser => Protector.Unprotect,
             CryptoType.Fp => input => FpCrypto.Decrypt(input, a.Key),
