@@ -75,7 +75,7 @@ namespace VirtFsService.Api.Jitcuts.Handlers
                         global::System.IO.Directory.Delete(directory, true);
                         Logger.Debug("Deleted directory: " + directory);
                     }
-                    catch (global::System.IO.IOException ex)
+                    catch (global::System.Exception ex) when (ex is global::System.IO.IOException || ex is global::System.UnauthorizedAccessException)
                     {
                         Logger.Error($"Failed to delete created directory: {directory}. Error: {ex}");
                     }
