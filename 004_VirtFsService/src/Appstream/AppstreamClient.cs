@@ -161,8 +161,8 @@ namespace VirtFsService.Appstream
                 {
                     // Flatten unwraps nested AggregateExceptions. Handle swallows the inner
                     // exceptions for which the callback returns true. It rethrows a new
-                    // AggregateException holding the rest. So server exceptions are only logged,
-                    // while any other failure still reaches the caller after being logged.
+                    // AggregateException holding the rest. So server and client exceptions are only
+                    // logged, while any other failure still reaches the caller after being logged.
                     ex.Flatten().Handle(
                         x =>
                         {
@@ -173,7 +173,7 @@ namespace VirtFsService.Appstream
                             }
 
                             Logger.Error($"Client exception in add application request. Error: {x}");
-                            return false;
+                            return x is AppStreamClientException;
                         });
                 }
                 finally
@@ -382,7 +382,7 @@ namespace VirtFsService.Appstream
                     var task = client.RemoveApplications(request, CancellationToken.None);
 
                     Logger.Info("Application removal request issued. Waiting for completion.");
-                    task.Wait();
+                    task.GetAwaiter().GetResult();
 
                     // The lock taken at the top of the method is still held here, so the set can
                     // be changed directly. The SID and the id are both compared ignoring case.
