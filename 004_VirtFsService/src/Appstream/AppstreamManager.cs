@@ -217,7 +217,16 @@ namespace VirtFsService.Appstream
 					continue;
 				}
 
-				var result = RemoveApps(client, group.Key, apps);
+				bool result;
+				try
+				{
+					result = RemoveApps(client, group.Key, apps);
+				}
+				catch (Exception exception)
+				{
+					Logger.Error($"Appstream removal failed during cleanup for SID: {group.Key}. Exception: {exception}");
+					result = false;
+				}
 				// One failed group makes the overall result false, but every remaining group is
 				// still attempted.
 				successfulCleanup &= result;
