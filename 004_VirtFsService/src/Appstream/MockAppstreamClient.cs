@@ -268,11 +268,12 @@ public class MockAppstreamClient : IAppstreamClient
 
     public static Bitmap BytesToIcon(byte[] bytes)
     {
-        // The stream is disposed right after construction; the returned Bitmap keeps no dependency
-        // on it only if it copied the data, which this code relies on.
+        // The stream is disposed right after construction; the returned Bitmap is a copy of the
+        // decoded image, so it keeps no dependency on the stream.
         using (var ms = new MemoryStream(bytes))
+        using (var source = new Bitmap(ms))
         {
-            return new Bitmap(ms);
+            return new Bitmap(source);
         }
     }
 }
