@@ -34,8 +34,8 @@ namespace VirtFsService.CapSupport
         /// <summary>
         /// Entries are written in a fixed group order (maps, registry, services, printer drivers,
         /// printers), and the directory lists them in that same order. The map, service, driver and
-        /// printer lists may be null, but the footer count dereferences every list, so all five
-        /// must be non-null here.
+        /// printer lists may be null and count as empty; the registry list is sorted here, so it
+        /// must be non-null.
         /// </summary>
         public MemoryStream CreateFromEntries(List<RegistryEntry> regEntries, List<MapEntry> mapEntries, List<ServiceEntry> serviceEntries, List<PrinterEntry> printerEntries, List<PrinterDriverEntry> printerDriverEntries)
         {
@@ -75,7 +75,7 @@ namespace VirtFsService.CapSupport
             // The operation count is the sum of all five lists, which matches the number of
             // headers collected. Fresh, empty metadata is written; it can be replaced later with
             // UpdateCapMetadata.
-            WriteFooter(writer, dirOffset, (ulong)(mapEntries.Count + regEntries.Count + serviceEntries.Count + printerDriverEntries.Count + printerEntries.Count), new CapMetadata());
+            WriteFooter(writer, dirOffset, (ulong)((mapEntries?.Count ?? 0) + regEntries.Count + (serviceEntries?.Count ?? 0) + (printerDriverEntries?.Count ?? 0) + (printerEntries?.Count ?? 0)), new CapMetadata());
             writer.Flush();
             // Rewound so the caller can read the package from the start. The stream is handed to
             // the caller and is not disposed here.
