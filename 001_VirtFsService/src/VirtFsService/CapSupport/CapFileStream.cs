@@ -662,7 +662,8 @@ namespace VirtFsService.CapSupport
                 var entry = GetStruct<EntryHeader>(buf);
                 while (entry.Offset != 0) {
                     entries.Add(entry);
-                    Read(buf, 0, buf.Length);
+                    if (Read(buf, 0, buf.Length) < buf.Length)
+                        break;
                     entry = GetStruct<EntryHeader>(buf);
                 }
             }
