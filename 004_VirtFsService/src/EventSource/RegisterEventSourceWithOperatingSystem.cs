@@ -53,10 +53,10 @@ namespace VirtFsService.EventSource
                 // The resource and message file is expected to be the .dll beside the manifest
                 // with the same base name.
                 string executableName = Path.Combine(destFolder, Path.GetFileNameWithoutExtension(filePath) + ".dll");
-                string args = $"im {filePath} /rf:\"{executableName}\" /mf:\"{executableName}\"";
+                string args = $"im \"{filePath}\" /rf:\"{executableName}\" /mf:\"{executableName}\"";
                 // The um variant is built from the same args, first unregistering the manifest so
                 // the install that follows does not hit an existing registration.
-                var startInfo = new ProcessStartInfo("wevtutil.exe", "um" + args.Substring(2)) { Verb = "runAs" };
+                var startInfo = new ProcessStartInfo("wevtutil.exe", "um" + args.Substring(2)) { Verb = "runAs", UseShellExecute = true };
                 Process p = Process.Start(startInfo);
                 // Each wevtutil call is waited on so unregister completes before install. Exit
                 // codes are not checked, so a failed registration goes unreported here.
@@ -68,7 +68,7 @@ namespace VirtFsService.EventSource
 
                 Logger.Debug("  wevtutil " + args);
                 // runAs requests elevation, which registering a manifest requires.
-                startInfo = new ProcessStartInfo("wevtutil.exe", args) { Verb = "runAs" };
+                startInfo = new ProcessStartInfo("wevtutil.exe", args) { Verb = "runAs", UseShellExecute = true };
                 p = Process.Start(startInfo);
                 p.WaitForExit();
             };
@@ -98,9 +98,9 @@ namespace VirtFsService.EventSource
             // at files inside it.
             foreach (string filePath in Directory.GetFiles(destFolder, "*.etwManifest.man"))
             {
-                string args = $"um {filePath}";
+                string args = $"um \"{filePath}\"";
                 Logger.Debug("    wevtutil " + args);
-                var startInfo = new ProcessStartInfo("wevtutil.exe", args) { Verb = "runAs" };
+                var startInfo = new ProcessStartInfo("wevtutil.exe", args) { Verb = "runAs", UseShellExecute = true };
                 Process p = Process.Start(startInfo);
                 p.WaitForExit();
             };
