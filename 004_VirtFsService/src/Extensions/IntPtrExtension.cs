@@ -76,8 +76,10 @@ namespace VirtFsService.Extensions
             do
             {
                 // GetString decodes the whole remainder, embedded nulls included, so tempString
-                // spans every remaining segment rather than a single one.
+                // is cut at its first null to keep a single segment.
                 tempString = System.Text.Encoding.Unicode.GetString(strData, (int)offsetPointerValue, (int)(strData.Length - offsetPointerValue));
+                int nullIndex = tempString.IndexOf('\0');
+                if (nullIndex >= 0) tempString = tempString.Substring(0, nullIndex);
 
                 if (string.IsNullOrEmpty(tempString)) break;
 
