@@ -29,9 +29,9 @@ namespace VirtFsService.Extensions
             Logger.Debug($"Locating child registry entries for key: {oldPath}.");
             foreach (var r in collection)
             {
-                // This is a plain prefix match without a separator check, so a sibling whose path
-                // merely starts with oldPath is treated as a child too.
-                if (!r.Value.PathKey.Equals(oldPath, StringComparison.OrdinalIgnoreCase) && r.Value.PathKey.StartsWith(oldPath, StringComparison.OrdinalIgnoreCase))
+                // The prefix match includes the path separator, so a sibling whose name merely
+                // starts with the same characters is not treated as a child.
+                if (!r.Value.PathKey.Equals(oldPath, StringComparison.OrdinalIgnoreCase) && r.Value.PathKey.StartsWith(oldPath.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
                 {
                     childKeys.Add(r.Value);
                 }
