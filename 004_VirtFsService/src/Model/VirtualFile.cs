@@ -4,8 +4,8 @@ using System.Reflection;
 using log4net;
 namespace VirtFsService.Model;
    /// <summary>
-   /// A file kept in memory, counted by references. Reads and writes go to targetStream, which is
-   /// never assigned in this class.
+   /// A file kept in memory, counted by references. Reads and writes go to the memory stream
+   /// mStream.
    /// </summary>
    public class VirtualFile
    {
@@ -67,21 +67,21 @@ namespace VirtFsService.Model;
 
         public void Write(byte[] WriteBuf, long Position, int BytesToWrite, ref int BytesWritten)
         {
-            targetStream.Seek(Position, SeekOrigin.Begin);
+            mStream.Seek(Position, SeekOrigin.Begin);
             // EndOfFile only grows: writing 10 bytes at 100 into a 50-byte file sets it to 110.
             if (EndOfFile - Position < BytesToWrite)
                 EndOfFile = Position + BytesToWrite;
 
-            var target = targetStream.Position;
-            targetStream.Write(WriteBuf, 0, BytesToWrite);
+            var target = mStream.Position;
+            mStream.Write(WriteBuf, 0, BytesToWrite);
 
             // The count of bytes written is measured from the change in stream position.
-            BytesWritten = (int) (targetStream.Position - target);
+            BytesWritten = (int) (mStream.Position - target);
         }
 
         public void Read(byte[] ReadBuf, long Position, int BytesToRead, ref int BytesRead)
         {
-            targetStream.Seek(Position, SeekOrigin.Begin);
-            BytesRead = targetStream.Read(ReadBuf, 0, BytesToRead);
+            mStream.Seek(Position, SeekOrigin.Begin);
+            BytesRead = mStream.Read(ReadBuf, 0, BytesToRead);
         }
     }
