@@ -101,6 +101,8 @@ namespace VirtFsService.Notification
                 DriverUtility.LogDriverVersion(Logger, driverVersion, "CBFS Process driver version:");
                 // Handlers are attached before the filter starts, so no event raised after
                 // StartFilter is missed.
+                _callback.OnProcessCreation -= OnProcessCreation;
+                _callback.OnProcessTermination -= OnProcessTermination;
                 _callback.OnProcessCreation += OnProcessCreation;
                 _callback.OnProcessTermination += OnProcessTermination;
                 Logger.Debug("Checking and updating the driver configuration...");
