@@ -345,11 +345,9 @@ namespace VirtFsService.Notification
         {
             try
             {
-                // The return value of DebugActiveProcess is not checked and it does not throw, so
-                // this reports true even when the attach fails. Attaching as a debugger suspends
-                // the target until DebugActiveProcessStop.
-                DebugActiveProcess(processId);
-                return true;
+                // The result of DebugActiveProcess is returned, so a failed attach reports false.
+                // Attaching as a debugger suspends the target until DebugActiveProcessStop.
+                return DebugActiveProcess(processId);
             }
             catch
             {
@@ -695,7 +693,8 @@ namespace VirtFsService.Notification
                 // Passes the native overlapped copy, not the managed object. That buffer must stay
                 // allocated until GetOverlappedResult returns, which is why it is freed only in
                 // finally.
-                if (!DeviceIoControl(driverHandle, IOCTL_PROCOBSRV_GET_PROCINFO, inputBuffer, Marshal.SizeOf(typeof(uint)), outputBuffer, Marshal.SizeOf(typeof(ClientInfo)), ref bytesReturned, overlappedBuffer))
+                const int ERROR_IO_PENDING = 997;
+                if (!DeviceIoControl(driverHandle, IOCTL_PROCOBSRV_GET_PROCINFO, inputBuffer, Marshal.SizeOf(typeof(uint)), outputBuffer, Marshal.SizeOf(typeof(ClientInfo)), ref bytesReturned, overlappedBuffer) && Marshal.GetLastWin32Error() != ERROR_IO_PENDING)
                 {
                     Win32Exception lastError = new Win32Exception(Marshal.GetLastWin32Error());
                     throw new Exception("Failed to submit information request." + " Error: " + lastError.Message);
@@ -780,7 +779,6 @@ namespace VirtFsService.Notification
             {
                 _logManager.Debug($"ProcessMonitorManager.Listen exception");
                 _logManager.Error("Error listening for process change events.", ex);
-                throw;
             }
             finally
             {
