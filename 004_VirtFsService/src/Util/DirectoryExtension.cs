@@ -50,6 +50,8 @@ namespace VirtFsService.Util
                 });
             } while (Kernel32Wrap.FindNextFile(handle, ref data));
 
+            handle.Dispose();
+
             return returnList;
         }
     }
