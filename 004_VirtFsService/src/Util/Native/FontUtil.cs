@@ -78,12 +78,12 @@ namespace VirtFsService.Util.Native
             var fontName = Path.GetFileNameWithoutExtension(contentFontName);
             Logger.Debug("Initial font name: " + fontName + ".");
 
-            // For .ttf files the value name is read from the font family, matching what
-            // RegisterFont wrote. Other files keep the file name without its extension.
-            if (contentFontName.EndsWith(".ttf", StringComparison.OrdinalIgnoreCase))
+            // The value name is read from the font family, matching what RegisterFont wrote.
+            // A file with no readable family keeps the file name without its extension.
+            var pfc2 = new PrivateFontCollection();
+            pfc2.AddFontFile(pathToFont);
+            if (pfc2.Families.Length > 0)
             {
-                var pfc2 = new PrivateFontCollection();
-                pfc2.AddFontFile(pathToFont);
                 fontName = pfc2.Families[0].Name;
             }
 
