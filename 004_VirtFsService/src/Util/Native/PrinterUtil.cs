@@ -675,7 +675,15 @@ namespace VirtFsService.Util.Native
             // The flag 0x4 asks the spooler to delete the driver's files as well, and a version
             // flag of 0 applies to all versions. The result is false if the driver is still in use
             // or missing.
-            return DeletePrinterDriverEx(IntPtr.Zero, IntPtr.Zero, driverName, 0x4, 0);
+            IntPtr pEnvironment = Marshal.StringToHGlobalUni(environment);
+            try
+            {
+                return DeletePrinterDriverEx(IntPtr.Zero, pEnvironment, driverName, 0x4, 0);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(pEnvironment);
+            }
         }
 
 
@@ -834,7 +842,7 @@ namespace VirtFsService.Util.Native
             {
                 monitorName = "Local Port";
             }
-            else if (monitorName.Equals("tcpmon.dll", StringComparison.OrdinalIgnoreCase))
+            else if (monitorName.Equals("tcpmon.dll", StringComparison.OrdinalIgnoreCase) || monitorName.Equals("Standard TCP/IP Port", StringComparison.OrdinalIgnoreCase))
             {
                 Logger.Debug("Detected standard TCP monitor. Setting monitor name to be: Standard TCP/IP Port");
                 monitorName = "Standard TCP/IP Port";
@@ -1254,7 +1262,7 @@ namespace VirtFsService.Util.Native
             }
         }
         /// <summary>
-        /// Applies the whole PRINTER_INFO_2 with command 2, not only the port. Every field passed
+        /// Applies the whole PRINTER_INFO_2 with command 0, not only the port. Every field passed
         /// in replaces the current setting, so the caller should start from the values the printer
         /// already has.
         /// </summary>
@@ -1276,7 +1284,7 @@ namespace VirtFsService.Util.Native
                 }
 
                 // The level must match the struct passed in.
-                if (!SetPrinter(hPrinter, 2, ref printerInfo, 2))
+                if (!SetPrinter(hPrinter, 2, ref printerInfo, 0))
                 {
                     Logger.Error($"Failed to set printer info: {Marshal.GetLastWin32Error()}");
                     return false;
