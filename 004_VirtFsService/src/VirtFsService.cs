@@ -295,9 +295,17 @@ namespace VirtFsService
           client.RemoveApps(item1,
                             new List<AppStream.ApplicationCatalogService.Model.Application> { item2 });
         _logger.Debug($"Waiting for result of removal of application: {item2.DisplayName} for user SID: {item1}.");
-        // Wait throws an AggregateException if removal faults; nothing here catches it, so the
-        // rest of OnStop would be skipped.
-        removeAppsTask.Wait();
+        // Wait throws an AggregateException if removal faults; it is logged and the loop moves on
+        // so the rest of OnStop still runs.
+        try
+        {
+          removeAppsTask.Wait();
+        }
+        catch (AggregateException ex)
+        {
+          _logger.Error($"Error removing application: {item2.DisplayName} for user SID: {item1}. Error: {ex}");
+          continue;
+        }
         if(!removeAppsTask.Result)
         {
           _logger.Error($"Failed to remove application: {item2.DisplayName} for user SID: {item1}.");
