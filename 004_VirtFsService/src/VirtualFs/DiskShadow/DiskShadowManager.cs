@@ -40,9 +40,9 @@ namespace VirtFsService.VirtualFs.DiskShadow
         private readonly ConcurrentDictionary<string, IDiskShadow> _diskShadows = new ConcurrentDictionary<string, IDiskShadow>(StringComparer.OrdinalIgnoreCase);
         private readonly CBFilter _filter = new CBFilter();
         /// <summary>
-        /// This named mutex is machine-wide and is acquired but never released here. Construction
-        /// blocks until the driver-install holder lets go, and it stays held for the life of this
-        /// instance.
+        /// This named mutex is machine-wide. Construction blocks until the driver-install holder lets
+        /// go, and holds it until the filter has started; a mutex is released only by the thread that
+        /// acquired it, so the constructor releases it.
         /// </summary>
         private readonly Mutex _installMutex = new Mutex(false, "BrisatecDriverInstall");
         private readonly VirtFsService.Configuration.IConfigurationManager _configManager;
@@ -75,6 +75,7 @@ namespace VirtFsService.VirtualFs.DiskShadow
 
             // Start listening to local files.
             _filter.StartFilter(5000);
+            _installMutex.ReleaseMutex();
         }
 
         /// <inheritdoc/>
@@ -153,6 +154,8 @@ namespace VirtFsService.VirtualFs.DiskShadow
                 Delete(shadow.LocalPath);
                 Logger.Debug("Shadow deleted.");
             }
+
+            _filter.StopFilter();
         }
 
         /// <inheritdoc/>
@@ -218,7 +221,14 @@ namespace VirtFsService.VirtualFs.DiskShadow
             // empty read returns without changing ProcessRequest, so the request goes on to the
             // local stub.
             Task<ShadowIoResults> readTask = shadow.ReadAsync(offset, (int)length);
-            readTask.Wait();
+            try
+            {
+                readTask.Wait();
+            }
+            catch (AggregateException)
+            {
+                // Reported through readTask.Exception below.
+            }
 
             if (readTask.Exception != null)
             {
