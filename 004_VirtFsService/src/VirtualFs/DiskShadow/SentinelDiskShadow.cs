@@ -337,9 +337,16 @@ public partial class SentinelDiskShadow : IDiskShadow
                     SentinelProcess.Dispose();
                     SentinelProcess = null;
                     RespawnCount++;
-                    // A replacement that fails to start throws inside this event handler, not back
-                    // to any caller.
-                    RunSentinel();
+                    // A replacement that fails to start is logged here, since this event handler
+                    // has no caller to pass the exception to.
+                    try
+                    {
+                        RunSentinel();
+                    }
+                    catch (Exception e)
+                    {
+                        Logger.Error("Failed to respawn sentinel for disk shadow: " + LocalPath, e);
+                    }
                 }
             };
         }
