@@ -24,6 +24,8 @@ public class SentinelDiskShadowManager : IDiskShadowManager, IDisposable
     private readonly ReaderWriterLockSlim _sentinelLock = new();
     private readonly ConcurrentDictionary<string, IDiskShadow> _diskShadows =
         new(StringComparer.OrdinalIgnoreCase);
+    private readonly ConcurrentDictionary<object, bool> _countedJobs =
+        new(ReferenceEqualityComparer.Instance);
     /// <summary>
     /// Keyed by local path ignoring case, so only one tracked job per path is kept at a time.
     /// </summary>
@@ -99,10 +101,14 @@ public class SentinelDiskShadowManager : IDiskShadowManager, IDisposable
             try
             {
                 shadow = new SentinelDiskShadow(spec, _advancedStreamContextHandling);
-                // The dictionary key is the local path of the spec that started the sentinel.
-                // Later paths served by the same sentinel are found only through
+                // The dictionary key is the local path of the spec that started the sentinel, or
+                // that path with the sentinel PID appended when it is still the key of an older
+                // sentinel. Later paths served by the same sentinel are found only through
                 // AssociatedShadowSpecs.
-                _diskShadows.TryAdd(shadow.LocalPath, shadow);
+                if (!_diskShadows.TryAdd(shadow.LocalPath, shadow))
+                {
+                    _diskShadows.TryAdd($"{shadow.LocalPath}|{shadow.SentinelPid}", shadow);
+                }
             }
             catch (Exception e)
             {
@@ -259,9 +265,10 @@ public class SentinelDiskShadowManager : IDiskShadowManager, IDisposable
                 sentinel?.Dispose();
 
                 Logger.Debug($"Shadow disposed. Removing from list.");
-                // The sentinel is removed using its own LocalPath, the path it was created with,
-                // which may differ from the path just deleted.
-                var result = _diskShadows.TryRemove(sentinel.LocalPath, out var shadow);
+                // The sentinel is removed under the key it was stored with, which may differ from
+                // the path just deleted.
+                var key = _diskShadows.FirstOrDefault(kv => ReferenceEquals(kv.Value, sentinel)).Key;
+                var result = key != null && _diskShadows.TryRemove(key, out _);
                 
                 Logger.Debug($"Removal from shadow list result: {result}.");
             }
@@ -388,6 +395,7 @@ public class SentinelDiskShadowManager : IDiskShadowManager, IDisposable
         var client = BuildSentinelClient(procId);
         // newJobCount stays at the current count unless this job is counted as rate-limited below.
         int newJobCount = _numPreCacheJobs;
+        bool counted = false;
 
         // spec.RateLimitKbps of ulong.MaxValue opts a job out of the shared limit. Otherwise a
         // nonzero global limit replaces the requested value.
@@ -395,6 +403,7 @@ public class SentinelDiskShadowManager : IDiskShadowManager, IDisposable
         { 
             Logger.Debug($"Rate limit enabled for cache job. Setting rate limit to be: {RateLimitKbps} Kbps.");
             spec.RateLimitKbps = RateLimitKbps;
+            counted = true;
         }
         else
         {
@@ -423,24 +432,33 @@ public class SentinelDiskShadowManager : IDiskShadowManager, IDisposable
             Logger.Error($"Failed to pre-cache blocks for path: {spec.LocalPath}. Error: {initialResponse.ErrorMessage}.");
             return initialResponse;
         }
-        // A job is counted as limited only when its limit differs from the global value. The
-        // completion check in MonitorPreCacheJobAsync uses the same comparison, so increments and
-        // decrements stay paired.
-        if(spec.RateLimitKbps != RateLimitKbps)
+        // A job is counted as limited when the global limit was applied to it above. Counted specs
+        // are recorded so the completion check in MonitorPreCacheJobAsync keeps increments and
+        // decrements paired.
+        if(counted)
         {
             // There's a rate limit in effect. We need to account for this by decrementing bandwidth
             // once this job has completed.
+            _countedJobs.TryAdd(spec, true);
             newJobCount = Interlocked.Increment(ref _numPreCacheJobs);
             Logger.Debug($"Updated number of pre-cache jobs to: {newJobCount}.");
             // UpdateRateLimits overwrites spec.RateLimitKbps with the per-job share, such as 1000
-            // Kbps over 4 jobs giving 250. That is why the two values differ later when the job
-            // completes.
+            // Kbps over 4 jobs giving 250. The completion check therefore does not compare the two
+            // values.
             UpdateRateLimits(spec, newJobCount);
         }
 
         // Periodically update from the cache job in the background, tracking statistics
         // and progress.
-        MonitorPreCacheJobAsync(spec, initialResponse.JobId, client);
+        _ = MonitorPreCacheJobAsync(spec, initialResponse.JobId, client).ContinueWith(t =>
+        {
+            Logger.Error($"Monitoring pre-cache job for path: {spec.LocalPath} failed. Error: {t.Exception?.GetBaseException().Message}");
+            RunningCacheJobs.TryRemove(spec.LocalPath, out _);
+            if (_countedJobs.TryRemove(spec, out _))
+            {
+                DecrementAndUpdateRateLimits(new CacheRequestSpec { LocalPath = spec.LocalPath });
+            }
+        }, TaskContinuationOptions.OnlyOnFaulted);
         return initialResponse;
     }
 
@@ -506,7 +524,7 @@ public class SentinelDiskShadowManager : IDiskShadowManager, IDisposable
         // Job is no longer running.
 
         // Do we need to decrement the rate limit?
-        if (cacheSpec.RateLimitKbps != RateLimitKbps)
+        if (_countedJobs.TryRemove(cacheSpec, out _))
         {
             Logger.Info($"Pre-cache job completed for path: {cacheSpec.LocalPath}. Decrementing job count.");
             DecrementAndUpdateRateLimits(new CacheRequestSpec { LocalPath = cacheSpec.LocalPath });
