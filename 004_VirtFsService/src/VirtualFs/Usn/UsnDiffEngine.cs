@@ -192,7 +192,8 @@ namespace VirtFsService.VirtualFs.Usn
                     Path = parentPath,
                     TargetPath = VirtualFsEntry.GetRedirectPath(RedirectPath, parentPath),
                     Directory = entry.IsFolder,
-                    Unreparsed = true
+                    Unreparsed = true,
+                    SecurityInfoUpdated = entry.Reason == (int)UsnReasonCode.USN_REASON_SECURITY_CHANGE
                 };
 
                 // The first record for a path decides the entry. A later security-change record
