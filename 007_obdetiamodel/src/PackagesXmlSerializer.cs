@@ -70,10 +70,10 @@ public static class PackagesXmlSerializer
             File.Move(xmlFile, xmlFile + ".old");
         }
 
-        // A bare file name gives an empty directory. CreateDirectory("") throws, so such a path
-        // fails at this point.
+        // A bare file name gives an empty directory, which means the current directory and
+        // needs no creation.
         var f = Path.GetDirectoryName(xmlFile) ?? "";
-        if (!Directory.Exists(f)) { Directory.CreateDirectory(f); }
+        if (f.Length > 0 && !Directory.Exists(f)) { Directory.CreateDirectory(f); }
 
         Serialize(packagesXml, xmlFile);
 
