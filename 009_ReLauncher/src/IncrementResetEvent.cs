@@ -65,17 +65,29 @@ namespace ReLauncher
         public void WaitAll()
         {
             _manualResetEvent.WaitOne();
-            // Resetting after the wait makes each WaitAll consume the signal, so the next call
-            // blocks until a new Set.
-            _manualResetEvent.Reset();
+            // Resetting only while work is pending keeps the signal set when the count is zero,
+            // so later or concurrent waiters are not blocked.
+            lock (this)
+            {
+                if (_count > 0)
+                {
+                    _manualResetEvent.Reset();
+                }
+            }
         }
 
         public void WaitAll(int millisecondsTimeout)
         {
-            // On timeout the event is still reset, and the caller cannot tell a timeout from a
-            // signal.
+            // The caller cannot tell a timeout from a signal; as in WaitAll, the event is reset
+            // only while work is pending.
             _manualResetEvent.WaitOne(millisecondsTimeout);
-            _manualResetEvent.Reset();
+            lock (this)
+            {
+                if (_count > 0)
+                {
+                    _manualResetEvent.Reset();
+                }
+            }
         }
     }
 }
