@@ -165,9 +165,11 @@ public static class Copier {
                     proprtyAValue = proprtyBValue;
                 }
 
-                // SetValue is called for every matched property, even when it only writes back the
-                // value b already had, so a matched property of b without a public setter throws.
-                propertyInfoB.SetValue(c, proprtyAValue);
+                // SetValue is called for every matched property that has a setter, even when it only
+                // writes back the value b already had; a matched property of b without a setter is left as is.
+                if (propertyInfoB.CanWrite) {
+                    propertyInfoB.SetValue(c, proprtyAValue);
+                }
             }
 
             return c;
@@ -207,7 +209,9 @@ public static class Copier {
                 // "y" the result has "y", while a non-null value in b is never replaced.
                 proprtyBValue = proprtyBValue ?? proprtyAValue;
 
-                propertyInfoB.SetValue(c, proprtyBValue);
+                if (propertyInfoB.CanWrite) {
+                    propertyInfoB.SetValue(c, proprtyBValue);
+                }
             }
 
             return c;
@@ -218,11 +222,11 @@ public static class Copier {
                 return null;
             }
 
-            var clone = new T();
+            var clone = obj.GetType() == typeof(T) ? new T() : (T)Activator.CreateInstance(obj.GetType(), true)!;
 
             // The walk runs from the runtime type up through every base type so that private
-            // fields declared in base classes are copied too; the clone is built as T, so when obj
-            // is a subtype of T, setting those fields on the clone throws.
+            // fields declared in base classes are copied too; the clone is built as the runtime
+            // type of obj, so every such field exists on the clone.
             for (Type? fields = obj.GetType(); fields != null; fields = fields.BaseType) {
                 foreach (var fInfo in fields.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)) {
                     // Field values are copied as they are, so reference fields such as lists are
@@ -260,7 +264,9 @@ public static class Copier {
                 // Unlike Coalesce, a null in a is written too, so it clears the value in b.
                 var proprtyAValue = propertyInfoA.GetValue(a);
 
-                propertyInfoB.SetValue(c, proprtyAValue);
+                if (propertyInfoB.CanWrite) {
+                    propertyInfoB.SetValue(c, proprtyAValue);
+                }
             }
 
             return c;
