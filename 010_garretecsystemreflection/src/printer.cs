@@ -46,7 +46,7 @@ public static class Printer {
                 ignore = p.GetCustomAttributes(typeof(PrintIgnoreAttribute)).FirstOrDefault() as PrintIgnoreAttribute,
                 mask = p.GetCustomAttributes(typeof(PrintMaskAttribute)).FirstOrDefault() as PrintMaskAttribute
             })
-            .Where(p => p.ignore == null)
+            .Where(p => p.ignore == null && p.property.GetIndexParameters().Length == 0)
             .ToList();
 
         if (properties.Count == 0) {
