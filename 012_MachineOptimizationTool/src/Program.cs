@@ -213,10 +213,15 @@ namespace MachineOptimizationTool
         /// </summary>
         public static void ParseForExecution(XmlNode node, int timeout, ILogManager logger)
         {
-            // Casting every child to XmlElement throws InvalidCastException if a group contains a
-            // comment or text node.
-            foreach (XmlElement e in node)
+            // Children that are not elements, such as comments or text nodes, are skipped.
+            foreach (XmlNode child in node)
             {
+                XmlElement e = child as XmlElement;
+                if (e == null)
+                {
+                    continue;
+                }
+
                 if (e.Name.Equals("group", StringComparison.InvariantCultureIgnoreCase))
                 {
                     ParseForExecution(e, timeout, logger);
