@@ -28,8 +28,8 @@ namespace MachineOptimizationTool.Template.Conditions
                 {
                     case "WMI query":
                         return new WmiQueryCondition(condition, logger);
-                    // This label starts with a space, so " System environment" only matches if the
-                    // XML text has that leading space too.
+                    // Both "System environment" and the form with a leading space are accepted.
+                    case "System environment":
                     case " System environment":
                         return new SystemEnvCondition(condition, logger);
                     case "Registry value":
