@@ -71,8 +71,11 @@ namespace MachineOptimizationTool.Template
                         foreach (var drive in drives)
                         {
                             // DriveInfo.TotalSize throws for drives that are not ready, such as an
-                            // empty optical drive; nothing here catches it, so the exception
-                            // reaches Main.
+                            // empty optical drive, so those drives are skipped.
+                            if (!drive.IsReady)
+                            {
+                                continue;
+                            }
                             tds += drive.TotalSize;
                         }
 
