@@ -57,8 +57,7 @@ namespace MachineOptimizationTool.Template
             try
             {
                 ChangeServiceStartMode(ServiceName, StartMode);
-                // SUCCESS is logged whatever ChangeStartMode returned; a nonzero ReturnValue only
-                // shows up in debug logging.
+                // A nonzero ReturnValue from ChangeStartMode throws and is logged as FAILURE below.
                 Logger.WriteInfo("SUCCESS:\t" + Name + "\t" + Description + "\t");
             }
             catch (Exception ex)
@@ -90,9 +89,10 @@ namespace MachineOptimizationTool.Template
                 mp["StartMode"] = startMode;
 
                 var ret = mo.InvokeMethod("ChangeStartMode", mp, null);
-                // ReturnValue 0 means success in Win32_Service; any other code is only visible at
-                // debug level.
+                // ReturnValue 0 means success in Win32_Service; any other code throws.
                 Logger.WriteDebug(ret != null ? $"Service Action return value: {ret["ReturnValue"]}" : "Service Action return value: unknown");
+                if (ret != null && Convert.ToUInt32(ret["ReturnValue"]) != 0)
+                    throw new InvalidOperationException($"ChangeStartMode returned {ret["ReturnValue"]}");
             }
         }
 
