@@ -13,14 +13,15 @@ using garretec.system.text.json;
 namespace primary_service.Internal;
 
 /// <summary>
-/// Static store of agents kept in one JSON file under ProgramData; callers share one list, so there
-/// is no locking here.
+/// Static store of agents kept in one JSON file under ProgramData; changes are made under a lock and
+/// replace the shared list, so lists already handed out are not modified.
 /// </summary>
 internal class AgentDb
 {
   internal const string JsonFile = "primary-service.agents.json";
   internal static readonly string Folder = OperatingSystem.IsWindows() ? @"%ProgramData%\Renvetor Labs\FlexApp Packaging Automation" : Path.Combine(Environment.GetEnvironmentVariable("ProgramData") ?? Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Renvetor Labs", "FlexApp Packaging Automation");
   private static List<Agent> _agents;
+  private static readonly object _lock = new();
 
   /// <summary>
   /// Loads lazily on first access; later reads return the same list instance until reassigned.
@@ -29,10 +30,13 @@ internal class AgentDb
   {
     get
     {
-      if (_agents == null)
-        Load();
+      lock (_lock)
+      {
+        if (_agents == null)
+          Load();
 
-      return _agents;
+        return _agents;
+      }
     }
     set => _agents = value;
   }
@@ -53,11 +57,14 @@ internal class AgentDb
 
     // Addresses match case-insensitively, so re-adding an agent replaces the stored one instead of
     // duplicating it.
-    if (Agents.Any(x => x.AgentAddress.Equals(agent.AgentAddress, StringComparison.InvariantCultureIgnoreCase)))
-      Delete(agent);
+    lock (_lock)
+    {
+      if (Agents.Any(x => x.AgentAddress.Equals(agent.AgentAddress, StringComparison.InvariantCultureIgnoreCase)))
+        Delete(agent);
 
-    Agents.Add(agent);
-    Save();
+      Agents = [.. Agents, agent];
+      Save();
+    }
 
     Log.Debug($"   Agents.Count : {Agents.Count}");
   }
@@ -66,14 +73,21 @@ internal class AgentDb
   {
     Log.MethodParams(agent.AgentAddress);
 
-    var delete = Agents.FirstOrDefault(x => x.AgentAddress.Equals(agent.AgentAddress, StringComparison.InvariantCultureIgnoreCase));
+    lock (_lock)
+    {
+      var delete = Agents.FirstOrDefault(x => x.AgentAddress.Equals(agent.AgentAddress, StringComparison.InvariantCultureIgnoreCase));
 
-    if (delete != null)
-      Agents.Remove(delete);
-    else
-      Log.Warn($"   did not find agent to remove");
+      if (delete != null)
+      {
+        var agents = new List<Agent>(Agents);
+        agents.Remove(delete);
+        Agents = agents;
+      }
+      else
+        Log.Warn($"   did not find agent to remove");
 
-    Save();
+      Save();
+    }
 
     Log.Debug($"   Agents.Count : {Agents.Count}");
   }
@@ -82,8 +96,11 @@ internal class AgentDb
   {
     Log.MethodParams();
 
-    Agents.Clear();
-    Save();
+    lock (_lock)
+    {
+      Agents = [];
+      Save();
+    }
 
     Log.Debug($"   Agents.Count : {Agents.Count}");
   }
