@@ -205,7 +205,7 @@ internal partial class EmailSender
     };
 
     // Recipients may be separated by commas or semicolons.
-    var mailTo = mailInfo.MailTo.Split([',', ';']);
+    var mailTo = mailInfo.MailTo.Split([',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
     foreach (var to in mailTo)
     {
       smtpMessage.To.Add(to);
