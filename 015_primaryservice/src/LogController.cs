@@ -18,11 +18,14 @@ public class LogController : ControllerBase
 
   public static void Add(string id, string log)
   {
-    // Remove before Add so a repeated id replaces the log instead of throwing.
-    if (Data.ContainsKey(id))
-      Data.Remove(id);
-    
-    Data.Add(id, log);
+    lock (Data)
+    {
+      // Remove before Add so a repeated id replaces the log instead of throwing.
+      if (Data.ContainsKey(id))
+        Data.Remove(id);
+      
+      Data.Add(id, log);
+    }
   }
   
 
@@ -33,10 +36,13 @@ public class LogController : ControllerBase
   public string? Get(string id)
   {
     Log.MethodParams(id);
-    // An unknown id returns null.
-    if (!Data.ContainsKey(id))
-      return null;
+    lock (Data)
+    {
+      // An unknown id returns null.
+      if (!Data.ContainsKey(id))
+        return null;
 
-    return Data[id];
+      return Data[id];
+    }
   }
 }
