@@ -314,7 +314,7 @@ namespace cs_cap
             }
 
             //Replace if target is from different CAP REDIR folder than source
-            if (_sourceMatch != _targetMatch)
+            if (_targetMatch != System.String.Empty && _sourceMatch != _targetMatch)
             {
                 mapEntry.target_path = mapEntry.target_path.Replace(_targetMatch, _sourceMatch);
                 // target_size is kept as the UTF-16 byte count of the rewritten path. A
