@@ -93,7 +93,7 @@ public class VirtualFsEntry : IComparable<VirtualFsEntry>
     {
         get
         {
-            return Directory ? ShortPath + "\\*" : ShortPath;
+            return Directory && !string.IsNullOrEmpty(ShortPath) ? ShortPath + "\\*" : ShortPath;
         }
     }
 
