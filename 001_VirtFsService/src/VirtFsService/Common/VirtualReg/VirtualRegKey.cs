@@ -104,7 +104,7 @@ public class VirtualRegKey
     
     /// <summary>
     /// The result is cached after the first call, even on failure. Access or disposal errors count
-    /// as existing but leave Exists false, so a later call returns false.
+    /// as existing and set Exists, so a later call also returns true.
     /// </summary>
     public bool ExistsInRegistry()
     {
@@ -130,10 +130,12 @@ public class VirtualRegKey
         }
         catch (ObjectDisposedException)
         {
+            Exists = true;
             return true;
         }
         catch (System.Security.SecurityException)
         {
+            Exists = true;
             return true;
         }
         finally
