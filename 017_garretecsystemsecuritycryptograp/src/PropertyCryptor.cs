@@ -161,6 +161,11 @@ public static class PropertyCryptor
 			{
 				foreach (object item in list)
 				{
+					if (item is string)
+					{
+						continue;
+					}
+
 					EncryptFieldsOfObject(item, encryptor, useEncryptPrefix, useDecryptPrefix);
 				}
 			}
@@ -242,6 +247,11 @@ public static class PropertyCryptor
 			{
 				foreach (object item in list)
 				{
+					if (item is string)
+					{
+						continue;
+					}
+
 					DecryptFieldsOfObject(item, decryptor, useEncryptPrefix, useDecryptPrefix);
 				}
 			}
