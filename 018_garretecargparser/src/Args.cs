@@ -248,8 +248,8 @@ public static class Args
       }).Where(p => p.cmdAttribute == null)
       .ToList();
 
-    // With no non-command properties the result is empty even when command values were appended.
-    if (properties.Count == 0) return "";
+    // With no non-command properties only the command values are returned.
+    if (properties.Count == 0) return builder.ToString();
     foreach (var pa in properties)
     {
       var name = pa.property.Name;
@@ -264,13 +264,13 @@ public static class Args
         // bare flag as true.
         if (pa.property.PropertyType == typeof(bool))
         {
-          if (bool.Parse(value))
+          if (bool.TryParse(value, out var flagValue) && flagValue)
             builder.Append($"{(first ? "" : " ")}/{name}");
         }
         else if (pa.property.PropertyType == typeof(bool?))
         {
-          // A masked bool? reaches bool.Parse as "xxx", which throws.
-          if (bool.Parse(value))
+          // A masked bool? prints with its masked value.
+          if (bool.TryParse(value, out var flagValue) && flagValue)
             builder.Append($"{(first ? "" : " ")}/{name}");
           else
             builder.Append($"{(first ? "" : " ")}/{name} \"{value}\"");
@@ -335,12 +335,12 @@ public static class Args
       {
         if (pa.property.PropertyType == typeof(bool))
         {
-          if (bool.Parse(value))
+          if (bool.TryParse(value, out var flagValue) && flagValue)
             result.Add("/"+name);
         }
         else if (pa.property.PropertyType == typeof(bool?))
         {
-          if (bool.Parse(value))
+          if (bool.TryParse(value, out var flagValue) && flagValue)
             result.Add("/"+name);
           else
           {
