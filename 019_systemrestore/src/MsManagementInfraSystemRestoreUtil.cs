@@ -19,14 +19,14 @@ namespace system_restore {
 			// WQL for every restore point on this machine.
 			foreach (var o in CimSession.Create(ComputerName, options).QueryInstances(NamespaceName, "WQL", "SELECT * FROM SystemRestore")) {
 				var creationTimeString = o.CimInstanceProperties["CreationTime"].Value.ToString();
-				// 20250924110000.000000+(-)(420) === 20250924110000.000000+(-)420 === 20250924110000.000000+(-)07
-				var tzHours = Math.Abs(int.Parse(creationTimeString?[22..25] ?? "0")) / 60;
-				// Because of the integer division, minutes past a whole hour are dropped: 330
-				// becomes "05".
-				var fixedTimeZoneString = tzHours.ToString("D2");
+				// 20250924110000.000000+(-)(420) === 20250924110000.000000+(-)420 === 20250924110000.000000+(-)07:00
+				var tzMinutes = Math.Abs(int.Parse(creationTimeString?[22..25] ?? "0"));
+				// The offset in minutes is split into hours and minutes: 330
+				// becomes "05:30".
+				var fixedTimeZoneString = (tzMinutes / 60).ToString("D2") + ":" + (tzMinutes % 60).ToString("D2");
 
 				var cultureInfo = CultureInfo.InvariantCulture;
-				var creationTime = DateTime.ParseExact(creationTimeString?[..22] + fixedTimeZoneString, "yyyyMMddHHmmss.ffffffzz", cultureInfo);
+				var creationTime = DateTime.ParseExact(creationTimeString?[..22] + fixedTimeZoneString, "yyyyMMddHHmmss.ffffffzzz", cultureInfo);
 				rv.Add(new RestorePoint {
 					Description = (string)o.CimInstanceProperties["Description"].Value,
 					RestoreType = Enum.Parse<RestoreType>(o.CimInstanceProperties["RestorePointType"].Value?.ToString() ?? ""),
