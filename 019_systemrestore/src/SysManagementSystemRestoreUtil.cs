@@ -15,15 +15,15 @@ namespace system_restore {
 			var searcher = new ManagementObjectSearcher(@"root\DEFAULT", "SELECT * FROM SystemRestore");
 			foreach (var o in searcher.Get()) {
 				// The format is the same CIM datetime handled in the other backend: the last three
-				// characters are offset minutes, converted to whole hours for "zz".
+				// characters are offset minutes, converted to hours and minutes for "zzz".
 				var creationTimeString = o["CreationTime"]?.ToString(); // 20250924110000.000000+(-)(420) ===
 				// 20250924110000.000000+(-)420
-				// 20250924110000.000000+(-)07
-				var tzHours = Math.Abs(int.Parse(creationTimeString?[22..25] ?? "0")) / 60;
-				var fixedTimeZoneString = tzHours.ToString("D2");
+				// 20250924110000.000000+(-)07:00
+				var tzMinutes = Math.Abs(int.Parse(creationTimeString?[22..25] ?? "0"));
+				var fixedTimeZoneString = (tzMinutes / 60).ToString("D2") + ":" + (tzMinutes % 60).ToString("D2");
 
 				var cultureInfo = CultureInfo.InvariantCulture;
-				var creationTime = DateTime.ParseExact(creationTimeString?[..22] + fixedTimeZoneString, "yyyyMMddHHmmss.ffffffzz", cultureInfo);
+				var creationTime = DateTime.ParseExact(creationTimeString?[..22] + fixedTimeZoneString, "yyyyMMddHHmmss.ffffffzzz", cultureInfo);
 				rv.Add(new RestorePoint {
 					Description = (string)o["Description"],
 					RestoreType = Enum.Parse<RestoreType>(o["RestorePointType"]?.ToString() ?? ""),
