@@ -95,15 +95,19 @@ namespace PelteTia.Processor.Util
             string xmlNS = "http://schemas.microsoft.com/appv/2010/userconfiguration";
             XmlNamespaceManager xmlnsManager = new XmlNamespaceManager(configDoc.CreateReader().NameTable);
             xmlnsManager.AddNamespace("ns", xmlNS);
-            // Throws a NullReferenceException on the next line if the Shortcuts element is absent.
+            // An empty list is returned if the Shortcuts element is absent.
             XElement shortcutElement = configDoc.XPathSelectElement("./ns:UserConfiguration/ns:Subsystems/ns:Shortcuts", xmlnsManager);
+            if (shortcutElement == null)
+            {
+                return lnkList;
+            }
             IEnumerable<XElement> shortcutList = shortcutElement.XPathSelectElements("./ns:Extensions/ns:Extension[@Category='AppV.Shortcut']/ns:Shortcut", xmlnsManager);
             foreach (XElement shortcutRoot in shortcutList)
             {
                 // App-V shortcut settings carry no icon index here, so it stays 0; Hotkey is not
                 // read either.
                 Lnk shortcutData = new Lnk { IconIndex = 0 };
-                foreach (XElement shortcutItem in shortcutRoot.Nodes())
+                foreach (XElement shortcutItem in shortcutRoot.Elements())
                 {
                     // Element names match case-insensitively, so "Target" and "target" both fill
                     // Target.
