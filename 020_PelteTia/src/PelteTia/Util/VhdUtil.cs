@@ -41,7 +41,7 @@ namespace PelteTia.Util
                 var partitionTable = GuidPartitionTable.Initialize(vhdx);
                 var volumeManager = new VolumeManager(vhdx);
                 var numOfSectors = diskSizeBytes / vhdx.SectorSize;
-                var startBlock = (long)1024 * 1024;
+                var startBlock = (long)1024 * 1024 / vhdx.SectorSize;
 
                 var partitionIndex =
                     partitionTable.Create(
