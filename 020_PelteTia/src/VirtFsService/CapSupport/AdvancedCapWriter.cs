@@ -86,6 +86,8 @@ namespace VirtFsService.CapSupport
                 // Within equal key name sizes, the lower operation value goes first.
                 if (entry.operation < registryEntry.operation)
                     return -1;
+                if (entry.operation > registryEntry.operation)
+                    return 1;
                 // Any other pair counts as equal, and List.Sort is not stable, so their relative
                 // order is not kept.
                 return 0;
@@ -101,7 +103,7 @@ namespace VirtFsService.CapSupport
             this.WriteDirectory(writer, allHeaders, out dirOffset);
             // The operation count is the sum of the five list counts. For example, 2 maps, 5
             // registry entries and 1 service with no printers gives 8.
-            this.WriteFooter(writer, dirOffset, (ulong)(mapEntries.Count + regEntries.Count + serviceEntries.Count + printerDriverEntries.Count + printerEntries.Count), new CapMetadata());
+            this.WriteFooter(writer, dirOffset, (ulong)(mapEntries.Count + regEntries.Count + (serviceEntries == null ? 0 : serviceEntries.Count) + (printerDriverEntries == null ? 0 : printerDriverEntries.Count) + (printerEntries == null ? 0 : printerEntries.Count)), new CapMetadata());
             // Flush first so every buffered byte reaches memStream before it is rewound.
             writer.Flush();
             // Rewound so the caller can read the package from its first byte.
