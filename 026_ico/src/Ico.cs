@@ -16,7 +16,7 @@ public static class Ico
    /// Empty entries are dropped and names trimmed, so "a.ico, ,b.ico" yields two sources.
    /// </summary>
    public static void CreateResourceDll(string sourceFilesCommaDelimited, string icoFile) =>
-      CreateResourceDll(sourceFilesCommaDelimited.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim()).ToList(), icoFile);
+      CreateResourceDll(sourceFilesCommaDelimited.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(x => x.Trim()).ToList(), icoFile);
 
    /// <summary>
    /// Create resource dll that contains a group icon
