@@ -13,7 +13,7 @@ namespace pu_mock
     {
         /// <summary>
         /// Static so packages survive across requests for the process lifetime; held only in memory
-        /// and not locked, so concurrent requests share it unguarded.
+        /// and locked on every access, since concurrent requests share it.
         /// </summary>
         static readonly Dictionary<string, FlexAppPackage> Data = new Dictionary<string, FlexAppPackage>();
 
@@ -23,7 +23,11 @@ namespace pu_mock
             Log.Debug($"GET api/FlexAppPackage/{id}");
 
 			// An unknown id yields Type error with an HTTP success status.
-			if (!Data.ContainsKey(id))
+			FlexAppPackage package;
+			bool found;
+			lock (Data)
+				found = Data.TryGetValue(id, out package);
+			if (!found)
 			{
 				Log.Debug($"   get not found");
                 return new ProUWebResponse<FlexAppPackage>() { Type = ProUWebResponse<FlexAppPackage>.TypeValue.error.ToString(), Message = "not found" };
@@ -32,7 +36,7 @@ namespace pu_mock
             ProUWebResponse<FlexAppPackage> resp = new ProUWebResponse<FlexAppPackage>()
             {
                 Type = ProUWebResponse<FlexAppPackage>.TypeValue.success.ToString(),
-                Tag =  Data[id]
+                Tag =  package
             };
 
             Log.Debug($"   get successful");
@@ -48,12 +52,16 @@ namespace pu_mock
         {
             Log.Debug($"GET api/FlexAppPackage");
 
+            List<FlexAppPackage> rows;
+            lock (Data)
+                rows = Data.Select(x => x.Value).ToList();
+
             ProUWebResponse<DataResults<FlexAppPackage>> resp = new ProUWebResponse<DataResults<FlexAppPackage>>()
             {
                 Type = ProUWebResponse<FlexAppPackage>.TypeValue.success.ToString(),
                 Tag = new DataResults<FlexAppPackage>()
                 {
-                    Rows = Data.Select(x => x.Value).ToList()
+                    Rows = rows
                 }
             };
 
@@ -76,10 +84,13 @@ namespace pu_mock
             Console.WriteLine($"   Id   : {flexAppPackage.Id}");
 
             // A new GUID is unlikely to collide; the removal keeps Add from throwing if it does.
-            if (Data.ContainsKey(flexAppPackage.Id))
-                Data.Remove(flexAppPackage.Id);
+            lock (Data)
+            {
+                if (Data.ContainsKey(flexAppPackage.Id))
+                    Data.Remove(flexAppPackage.Id);
 
-            Data.Add(flexAppPackage.Id, flexAppPackage);
+                Data.Add(flexAppPackage.Id, flexAppPackage);
+            }
 
             ProUWebResponse<FlexAppPackage> resp = new ProUWebResponse<FlexAppPackage>()
             {
@@ -101,14 +112,17 @@ namespace pu_mock
 
             // Missing ids are checked before the force flag, so an unknown id reports "not found"
             // even when forced.
-            if (!Data.ContainsKey(id))
-				return new ProUWebResponse<FlexAppPackage>() { Type = ProUWebResponse<FlexAppPackage>.TypeValue.error.ToString(), Message = "not found" };
+            lock (Data)
+            {
+                if (!Data.ContainsKey(id))
+                    return new ProUWebResponse<FlexAppPackage>() { Type = ProUWebResponse<FlexAppPackage>.TypeValue.error.ToString(), Message = "not found" };
 
-            // Exact, case-sensitive match; "True", "1" or an absent flag all refuse the delete.
-            if (force != "true")
-                return new ProUWebResponse<FlexAppPackage>() { Type = ProUWebResponse<FlexAppPackage>.TypeValue.error.ToString(), Message = "not forced" };
+                // Exact, case-sensitive match; "True", "1" or an absent flag all refuse the delete.
+                if (force != "true")
+                    return new ProUWebResponse<FlexAppPackage>() { Type = ProUWebResponse<FlexAppPackage>.TypeValue.error.ToString(), Message = "not forced" };
 
-            Data.Remove(id);
+                Data.Remove(id);
+            }
 
             Log.Debug($"   delete successful");
 
