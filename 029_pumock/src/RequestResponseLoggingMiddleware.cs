@@ -41,6 +41,8 @@ namespace pu_mock
                 // real stream.
                 await using var responseBody = new MemoryStream();
                 context.Response.Body = responseBody;
+                try
+                {
 
                 await this._next(context);
 
@@ -51,6 +53,11 @@ namespace pu_mock
                 // Rewind again after logging, or the copy would send nothing.
                 context.Response.Body.Seek(0, SeekOrigin.Begin);
                 await responseBody.CopyToAsync(originalBodyStream);
+                }
+                finally
+                {
+                    context.Response.Body = originalBodyStream;
+                }
 
 
                 Log.Debug($"finished handling request: {context.Request.Method} {context.Request.Path}");
