@@ -47,30 +47,33 @@ public class SimpleLog : ILog
             // time-stamped one.
             if (value == _logPath) return;
 
-            // Clearing the cached name makes LogName build a fresh time-stamped name under the new
-            // path.
-            _logName = null;
-            _logPath = value;
+            lock (_locker)
+            {
+                // Clearing the cached name makes LogName build a fresh time-stamped name under the new
+                // path.
+                _logName = null;
+                _logPath = value;
 
-            LogWriter.Flush();
-            ConsoleWriter.Flush();
-            DebugWriter.Flush();
-            InfoWriter.Flush();
-            WarnWriter.Flush();
-            ErrorWriter.Flush();
-            FatalWriter.Flush();
-            AlwaysWriter.Flush();
+                LogWriter.Flush();
+                ConsoleWriter.Flush();
+                DebugWriter.Flush();
+                InfoWriter.Flush();
+                WarnWriter.Flush();
+                ErrorWriter.Flush();
+                FatalWriter.Flush();
+                AlwaysWriter.Flush();
 
-            // CreateLogStream disposes the previous stream before opening the new one, so the
-            // flushes above must come first or buffered text is lost.
-            LogWriter = new LoggingTextWriter(CreateLogStream(LogName), System.Console.Error);
-            ConsoleWriter = new LeveledTextWriter(LogLevel.Console, LogWriter, Format);
-            DebugWriter = new LeveledTextWriter(LogLevel.Debug, LogWriter, Format);
-            InfoWriter = new LeveledTextWriter(LogLevel.Info, LogWriter, Format);
-            WarnWriter = new LeveledTextWriter(LogLevel.Warn, LogWriter, Format);
-            ErrorWriter = new LeveledTextWriter(LogLevel.Error, LogWriter, Format);
-            FatalWriter = new LeveledTextWriter(LogLevel.Fatal, LogWriter, Format);
-            AlwaysWriter = new LeveledTextWriter(LogLevel.Always, LogWriter, Format);
+                // CreateLogStream disposes the previous stream before opening the new one, so the
+                // flushes above must come first or buffered text is lost.
+                LogWriter = new LoggingTextWriter(CreateLogStream(LogName), System.Console.Error);
+                ConsoleWriter = new LeveledTextWriter(LogLevel.Console, LogWriter, Format);
+                DebugWriter = new LeveledTextWriter(LogLevel.Debug, LogWriter, Format);
+                InfoWriter = new LeveledTextWriter(LogLevel.Info, LogWriter, Format);
+                WarnWriter = new LeveledTextWriter(LogLevel.Warn, LogWriter, Format);
+                ErrorWriter = new LeveledTextWriter(LogLevel.Error, LogWriter, Format);
+                FatalWriter = new LeveledTextWriter(LogLevel.Fatal, LogWriter, Format);
+                AlwaysWriter = new LeveledTextWriter(LogLevel.Always, LogWriter, Format);
+            }
         }
     }
 
@@ -359,14 +362,19 @@ public class SimpleLog : ILog
         // pass at every threshold.
         if (logLevel < LogLevel) return;
         var formatted = Format(msg, logLevel);
-        if (line)
-            writer?.WriteLine(formatted);
-        else
-            writer?.Write(formatted);
+        lock (_locker)
+        {
+            // A file writer replaced while this call waited is swapped for the current one.
+            if (writer is LoggingTextWriter && writer != LogWriter) writer = LogWriter;
+            if (line)
+                writer?.WriteLine(formatted);
+            else
+                writer?.Write(formatted);
 
-        // Each message is flushed at once so entries reach the file even if the process stops
-        // abruptly.
-        writer?.Flush();
+            // Each message is flushed at once so entries reach the file even if the process stops
+            // abruptly.
+            writer?.Flush();
+        }
     }
 
     #endregion
