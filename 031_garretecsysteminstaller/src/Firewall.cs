@@ -53,7 +53,7 @@ namespace garretec.system.installer
       var ret = ProcessRun("netsh.exe", $"advfirewall firewall delete rule name=\"{SafeName(name)}\" protocol=TCP localport={port}");
       if (ret != 0)
       {
-        throw new Exception($"error closing port '{port}', exitCode '{ret}'");
+        Log.Debug($"   no rule with name '{name}' deleted for port '{port}', exitCode '{ret}'");
       }
     }
 
