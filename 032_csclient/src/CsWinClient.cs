@@ -276,7 +276,7 @@ public static class CsWinClient
         // Reads the block index from a cache file name: a word prefix and dash, up to nineteen
         // leading zeros that are dropped, the digits, then a dash, more digits and ".dat". For
         // example "...-0000000000000000042-7.dat" gives block 42.
-        var filePattern = $@"(?:\w*\-)(0{{0,19}})(?<block>\d*)(\-\d*\.dat)";
+        var filePattern = $@"(?:\w*\-)(0{{0,19}})(?<block>\d+)(\-\d*\.dat)";
         // Only files named with the hash key, a dash and a ".dat" ending are considered, and
         // subfolders are not searched.
         var files = Directory.GetFiles(cachePath ?? "", $"{diskShadowHashKey}-*.dat", SearchOption.TopDirectoryOnly);
