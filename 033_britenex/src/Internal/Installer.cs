@@ -87,7 +87,7 @@ internal static class Installer
 				else
 				{
 					Log.Debug($"   copying remoteInstaller to localInstaller");
-					File.Copy(remoteInstaller, localInstaller);
+					File.Copy(remoteInstaller, localInstaller, true);
 					Log.Debug($"   done copying remoteInstaller to localInstaller");
 				}
 			}
