@@ -24,8 +24,8 @@ internal static class Scripts
         Log.MethodParams(packageFolder, sourceFile, relativeDestinationPath);
         // setup
         var destimationFolder = Path.Combine(packageFolder, relativeDestinationPath);
-        var name = Path.GetDirectoryName(sourceFile);
-        var destinationFile = sourceFile.Replace(name!, destimationFolder);
+        var name = Path.GetFileName(sourceFile);
+        var destinationFile = Path.Combine(destimationFolder, name);
         // copy the file
         if (!Directory.Exists(destimationFolder)) Directory.CreateDirectory(destimationFolder);
         File.Copy(sourceFile, destinationFile);
