@@ -261,7 +261,7 @@ public static class Packager
             Log.Error($"inner : {e.InnerException?.GetType().Name} {e.InnerException?.Message} {e.InnerException?.StackTrace}");
             // Each undo step ignores its own errors, so cleanup continues as far as it can however
             // far Create got.
-            CreateUndo(packageXml, pp.StagingSubPath, pp.InstallerTempPath, pp.StagingVhdFile, pp.StagingXmlFile, pp.StagingIcoFile, pp.FinalSubPath, pp.MountFolder, args.PuAddress, args.PuUsername, args.PuPassword);
+            CreateUndo(packageXml, pp.StagingSubPath, pp.InstallerTempPath, pp.StagingVhdFile, pp.StagingXmlFile, pp.StagingIcoFile, extend ? "" : pp.FinalSubPath, pp.MountFolder, args.PuAddress, args.PuUsername, args.PuPassword);
 
             // A timeout and an unexpected installer exit code are turned into return codes. All
             // other errors reach the caller with the machine name attached.
@@ -698,7 +698,7 @@ public static class Packager
 
     /// <summary>
     /// A new package must not overwrite an existing final folder. An extend needs the final folder
-    /// and its description file to exist, plus either the disk or both .fa1 outputs.
+    /// and its description file to exist, plus either the disk or both v2 .fa1 outputs.
     /// </summary>
     private static void PreValidateFinalPathsAndFiles(PackagePaths pp, ICloudFileSystem cfs, bool extend)
     {
@@ -723,8 +723,8 @@ public static class Packager
                 throw new FileNotFoundException("FinalXmlFile: '" + pp.FinalXmlFile + "' does not exist");
             }
 
-            if (!cfs.File.Exists(pp.FinalVhdFile) && !cfs.File.Exists(pp.FinalFA1V2File) &&
-                !cfs.File.Exists(pp.FinalFA1ExeV2File))
+            if (!cfs.File.Exists(pp.FinalVhdFile) && (!cfs.File.Exists(pp.FinalFA1V2File) ||
+                !cfs.File.Exists(pp.FinalFA1ExeV2File)))
             {
                 throw new FileNotFoundException($"FinalVhdFile does not exist AND neither does FinalFA1V2File, FinalFA1ExeV2File!");
             }
@@ -1521,7 +1521,8 @@ public static class Packager
         TryEat(() => TryDirectoryDelete(stagingSubPath));
         TryEat(() => TryDirectoryDelete(installerTempPath));
         TryEat(() => TryDirectoryDelete(mountFolder));
-        // Deletes the final folder as well, which for an extend holds the earlier package.
+        // Deletes the final folder as well. For an extend the caller passes an empty path, so the
+        // earlier package is kept.
         TryEat(() => TryDirectoryDelete(finalSubPath));
 
         TryEat(() =>
