@@ -23,21 +23,23 @@ namespace agent_service.Internal
 
         public static void VerifyRestore()
         {
-            // The service reports busy while checking. Afterwards only the agent-service result
-            // decides the busy state.
+            // The service reports busy while checking. Afterwards either result can keep the
+            // service busy.
             StatusController.SetIsBusy(true);
 
-            // The packager check runs first and deletes the shared token in its finally block. The
-            // second check therefore finds no token unless a retry has written one again.
+            // The packager check runs first and deletes the shared token, except the one its retry
+            // writes for the check after the restart; the second check, which reads the same file,
+            // therefore runs only when the packager check did not report busy.
             var hasPackageCreateResult = SystemRestoreVerifier.VerifyPackageCreateRestore();
-            var hasAgentServiceResult = SystemRestoreVerifier.VerifyAgentServiceRestore();
-            var isBusy = hasAgentServiceResult;
+            var hasAgentServiceResult = !hasPackageCreateResult && SystemRestoreVerifier.VerifyAgentServiceRestore();
+            var isBusy = hasPackageCreateResult || hasAgentServiceResult;
             StatusController.SetIsBusy(isBusy);
         }
 
         public static bool VerifyPackageCreateRestore()
         {
             var file = PackagerRestoreTokenFile;
+            var keepRetryToken = false;
             try
             {
                 Log.MethodParams();
@@ -71,6 +73,7 @@ namespace agent_service.Internal
                 // the next check sees a token and checks the status once more.
                 SystemRestoreVerifier.CreateRestoreTokenFile(PackagerRestoreTokenFile, content);
                 SystemRestoreUtil.SysRestore(noSystemRestore: false, SystemRestoreUtil.SystemRestoreDescription, SystemRestoreUtil.SystemRestoreRestartWaitSec);
+                keepRetryToken = true;
                 // Thread.Sleep takes milliseconds, so this waits 15 ms and not 15 seconds.
                 Thread.Sleep(15);
                 Log.Warn($"VerifyPackageCreateRestore SHOULD NEVER GET HERE BECAUSE SYSTEM SHOULD RESTART");
@@ -87,9 +90,9 @@ namespace agent_service.Internal
             }
             finally
             {
-                // The finally block runs even on the retry path, so the token written for the
-                // retry is deleted again here.
-                SystemRestoreVerifier.DeleteRestoreTokenFile(file);
+                // The token written for the retry is kept, so that it is checked after the
+                // restart.
+                if (!keepRetryToken) SystemRestoreVerifier.DeleteRestoreTokenFile(file);
             }
         }
 
