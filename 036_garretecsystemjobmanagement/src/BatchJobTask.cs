@@ -21,8 +21,9 @@ public class BatchJobTask<TInputData, TResource>
     public int? MaxTries { get; set; }
 
     /// <summary>
-    /// Returns at once with the batch in Pending; the work runs on batchJob.Task. Passing an
-    /// existing batchJob reuses its Id but replaces its child list.
+    /// Returns at once with the batch in Pending; batchJob.Task ends once the work, the final
+    /// status and After are done. Passing an existing batchJob reuses its Id but replaces its child
+    /// list.
     /// </summary>
     public BatchJob RunAsync(List<TInputData> inputDatas, CancellationTokenSource? cancellationTokenSource = null, BatchJob? batchJob = null)
     {
@@ -113,7 +114,7 @@ public class BatchJobTask<TInputData, TResource>
 
         // Final status is set here rather than inside the task: Failed outranks Cancelled, and a
         // cancelled batch token outranks both. A status already set by the catch blocks is kept.
-        task.ContinueWith(x =>
+        var continuation = task.ContinueWith(x =>
         {
             try
             {
@@ -145,7 +146,7 @@ public class BatchJobTask<TInputData, TResource>
         });
 
         // Task is assigned before Start so callers can always await it.
-        batchJob.Task = task;
+        batchJob.Task = continuation;
 
         task.Start();
 
