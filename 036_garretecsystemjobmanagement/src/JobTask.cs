@@ -52,6 +52,7 @@ public class JobTask<TInputData,TResource>
                     // Retries counts attempts from 0. The loop repeats while Retries < MaxRetries,
                     // but a successful attempt breaks out, so only failed attempts repeat.
                     outerJob.Retries++;
+                    resource = null;
                     resource = WaitForResource(inputData!, cancellationToken, outerJob);
 
                     // A configured acquirer that gives no resource fails this attempt. continue
@@ -89,6 +90,7 @@ public class JobTask<TInputData,TResource>
                     
                     // Undo receives the inner job, which may be null if Action itself threw.
                     UndoAction?.Invoke(resource!, inputData!, outerJob.InnerJob);
+                    break;
                 }
                 catch (Exception e)
                 {
@@ -101,7 +103,10 @@ public class JobTask<TInputData,TResource>
                     // never overlap across all JobTask instances of the same type arguments.
                     lock (ResourceLock)
                     {
-                        ReleaseResource?.Invoke(resource!);
+                        if (resource != null)
+                        {
+                            ReleaseResource?.Invoke(resource);
+                        }
                     }
                 }
             } while (outerJob.Retries < MaxRetries);
@@ -110,12 +115,22 @@ public class JobTask<TInputData,TResource>
         // After runs whatever the result, including when the task was cancelled before it started.
         task.ContinueWith(x =>
         {
+            if (x.IsCanceled)
+            {
+                JobTask<TInputData, TResource>.SetJobStatus(outerJob, JobStatus.Cancelled, "cancelled");
+            }
             After?.Invoke(resource!, inputData!, outerJob);
         });
 
         outerJob.Task = task;
         
-        task.Start();
+        try
+        {
+            task.Start();
+        }
+        catch (InvalidOperationException) when (task.IsCanceled)
+        {
+        }
 
         return outerJob;
     }
