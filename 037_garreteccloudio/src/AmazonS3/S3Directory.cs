@@ -372,8 +372,8 @@ public class S3Directory : IS3Directory
 
     try
     {
-      _readWriteTimeout = new TimeSpan(0, 0, 0, _configuration.ReadWriteTimeoutMs);
-      _timeout = new TimeSpan(0, 0, 0, _configuration.TimeoutMs);
+      _readWriteTimeout = new TimeSpan(0, 0, 0, 0, _configuration.ReadWriteTimeoutMs);
+      _timeout = new TimeSpan(0, 0, 0, 0, _configuration.TimeoutMs);
       
       // Without an access key, AmazonS3Client falls back to the SDK's default credential chain.
       // The configured timeouts are not applied on this branch.
@@ -551,7 +551,11 @@ public class S3Directory : IS3Directory
     if (key == "")
       return true;
 
-    ListObjectsResponse result = await client.ListObjectsAsync(bucket);
+    ListObjectsV2Response result = await client.ListObjectsV2Async(new ListObjectsV2Request()
+    {
+      BucketName = bucket,
+      Prefix = $"{key}/"
+    });
 
     // Matches on objects under the prefix, so a folder counts as existing whenever it has at least
     // one such object.
