@@ -61,6 +61,7 @@ public class S3File : IS3File
     S3Util.ParseKey(destFileName, out _, out var dbucket, out var dkey);
     dkey = dkey.ToAmazonPath();
     dbucket = string.IsNullOrEmpty(dbucket) ? _defaultBucket : dbucket;
+    if (!overwrite && Exists(destFileName)) throw new IOException($"The file '{destFileName}' already exists.");
 
     // AsyncContext.Run blocks the caller until the lambda completes and rethrows any exception it
     // raised, so these methods stay synchronous.
@@ -84,6 +85,7 @@ public class S3File : IS3File
     S3Util.ParseKey(sourceFileName, out _, out var bucket, out var key);
     key = key.ToAmazonPath();
     bucket = string.IsNullOrEmpty(bucket) ? _defaultBucket : bucket;
+    if (!overwrite && System.IO.File.Exists(destFileName)) throw new IOException($"The file '{destFileName}' already exists.");
     try
     { using (var transfer = new TransferUtility(_client)) transfer.Download(destFileName, bucket, key); }
     catch (AmazonS3Exception ex) when (ex.StatusCode != HttpStatusCode.OK)
@@ -98,6 +100,7 @@ public class S3File : IS3File
     S3Util.ParseKey(destFileName, out _, out var bucket, out var key);
     key = key.ToAmazonPath();
     bucket = string.IsNullOrEmpty(bucket) ? _defaultBucket : bucket;
+    if (!overwrite && Exists(destFileName)) throw new IOException($"The file '{destFileName}' already exists.");
 
     try
     { using (var transfer = new TransferUtility(_client)) transfer.Upload(sourceFileName, bucket, key); }
@@ -280,12 +283,12 @@ public class S3File : IS3File
         {
           var o = await _client.GetObjectMetadataAsync(new GetObjectMetadataRequest { BucketName = bucket, Key = key });
           // S3 keeps only a last-modified time, so both timestamps come from it.
-          result = new FsFileInfo { CreationTimeUtc = o.LastModified.ToLocalTime(), LastWriteTimeUtc = o.LastModified.ToLocalTime(), FullName = fileName, Length = o.ContentLength };
+          result = new FsFileInfo { CreationTimeUtc = o.LastModified.ToUniversalTime(), LastWriteTimeUtc = o.LastModified.ToUniversalTime(), FullName = fileName, Length = o.ContentLength };
         }
         catch (AmazonS3Exception ex) when (ex.StatusCode != HttpStatusCode.OK)
         {
           var o = await _clientPathStyle.GetObjectMetadataAsync(new GetObjectMetadataRequest { BucketName = bucket, Key = key });
-          result = new FsFileInfo { CreationTimeUtc = o.LastModified.ToLocalTime(), LastWriteTimeUtc = o.LastModified.ToLocalTime(), FullName = fileName, Length = o.ContentLength };
+          result = new FsFileInfo { CreationTimeUtc = o.LastModified.ToUniversalTime(), LastWriteTimeUtc = o.LastModified.ToUniversalTime(), FullName = fileName, Length = o.ContentLength };
         }
       }
     );
@@ -498,8 +501,8 @@ public class S3File : IS3File
 
     try
     {
-      _readWriteTimeout = new TimeSpan(0, 0, 0, _configuration.ReadWriteTimeoutMs);
-      _timeout = new TimeSpan(0, 0, 0, _configuration.TimeoutMs);
+      _readWriteTimeout = TimeSpan.FromMilliseconds(_configuration.ReadWriteTimeoutMs);
+      _timeout = TimeSpan.FromMilliseconds(_configuration.TimeoutMs);
 
       // With no access key, the SDK resolves credentials itself. In this branch the configured
       // timeouts are not applied. An empty service URL is passed as null so that the SDK picks its
