@@ -136,8 +136,9 @@ namespace garretec.cloud.io.AmazonS3
         public static S3Protocol GetS3Protocol(string path)
         {
             // Throws when the path has no colon, because IndexOf returns -1. An unrecognised
-            // scheme leaves protocol at its default, Https, not Unknown.
-            Enum.TryParse<S3Protocol>(path.Substring(0, path.IndexOf(':')), true, out var protocol);
+            // scheme gives Unknown.
+            if (!Enum.TryParse<S3Protocol>(path.Substring(0, path.IndexOf(':')), true, out var protocol))
+                return S3Protocol.Unknown;
             return protocol;
         }
 
