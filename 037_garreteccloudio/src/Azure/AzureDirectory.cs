@@ -218,9 +218,11 @@ namespace garretec.cloud.io.Azure
 				if (key.Contains("/"))
 				{
 					// Only the folder part of the key is kept, including its trailing slash; for
-					// example "a/b/c.txt" becomes "a/b/", and a key without "/" stays as it is.
+					// example "a/b/c.txt" becomes "a/b/", and a key without "/" is a root file and is skipped.
 					key = key.Substring(0, key.LastIndexOf("/") + 1);
 				}
+				else
+					continue;
 				// convert azure path to normal file system path
 				key = AzureUtil.ToWinRelativePath(key);
 				rs.Add(key);
@@ -337,8 +339,8 @@ namespace garretec.cloud.io.Azure
 
 			AzureUtil.ParseKey(path, out string protocol, out string container, out string keyPath);
 			keyPath = AzureUtil.ToAzurePath(keyPath);
-			// Path.Combine uses the platform separator, so the key may hold a backslash before the
-			// marker name; both forms are stripped when the name is built below.
+			// ToAzurePath ends the key with "/", so Path.Combine adds no separator of its own and
+			// the key holds "/" on every system; both forms are stripped when the name is built below.
 			keyPath = Path.Combine(keyPath, _crumbFile);
 			var azureConnString = AzureUtil.BuildConnectionString(_credential, _configuration);
 			container = string.IsNullOrEmpty(container) ? this._defaultContainer : container;
@@ -354,7 +356,7 @@ namespace garretec.cloud.io.Azure
 
 			return new FsDirectoryInfo()
 			{
-				CreationTimeUtc = blobProps.CreatedOn.DateTime.ToUniversalTime(),
+				CreationTimeUtc = blobProps.CreatedOn.UtcDateTime,
 				FullName = name
 			};
 		}
