@@ -55,7 +55,9 @@ namespace garretec.cloud.io.Azure
             // it does not wait for the copy to finish. A large blob can still be copying when this
             // method returns. The source and destination resolve separately, and each falls back
             // to the default container on its own.
-            destBlobClient.StartCopyFromUriAsync(sourceBlobClient.Uri).Wait();
+            BlobCopyFromUriOptions copyOptions = new BlobCopyFromUriOptions();
+            if (!overwrite) copyOptions.DestinationConditions = new BlobRequestConditions { IfNoneMatch = global::Azure.ETag.All };
+            destBlobClient.StartCopyFromUriAsync(sourceBlobClient.Uri, copyOptions).Wait();
         }
 
         public virtual void Download(string sourceFileName, string destFileName, bool overwrite)
@@ -136,6 +138,7 @@ namespace garretec.cloud.io.Azure
                     MaximumTransferSize = this._configuration.MaximumTransferSizeMb > 0 ? this._configuration.MaximumTransferSizeMb * 1024 * 1024 : null,
                 };
 
+                if (!overwrite) options.Conditions = new BlobRequestConditions { IfNoneMatch = global::Azure.ETag.All };
                 Task<Response<BlobContentInfo>> task = blobClient.UploadAsync(fsRead, options);
                 try
                 {
@@ -200,7 +203,7 @@ namespace garretec.cloud.io.Azure
             Pageable<BlobItem> pageable = new BlobContainerClient(connectionString, containerName).GetBlobs(BlobTraits.None, BlobStates.None, subkey);
             try
             {
-                return pageable.Count() > 0;
+                return pageable.Any(b => b.Name == subkey);
             }
             catch (RequestFailedException ex)
             {
@@ -245,8 +248,8 @@ namespace garretec.cloud.io.Azure
             BlobProperties properties = blobClient.GetProperties().Value;
 
             FsFileInfo info = new FsFileInfo();
-            info.CreationTimeUtc = properties.CreatedOn.DateTime.ToUniversalTime();
-            info.LastWriteTimeUtc = properties.LastModified.DateTime.ToUniversalTime();
+            info.CreationTimeUtc = properties.CreatedOn.UtcDateTime;
+            info.LastWriteTimeUtc = properties.LastModified.UtcDateTime;
             info.FullName = AzureUtil.WinPathToAzurePath(AzureUtil.ToWinRelativePath(blobClient.Name), fileName);
             info.Length = properties.ContentLength;
             return info;
