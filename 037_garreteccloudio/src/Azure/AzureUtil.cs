@@ -343,7 +343,7 @@ namespace garretec.cloud.io.Azure
                 // The paths are joined with '\', which only Windows reads as a separator.
                 outQuery = inQuery.Where(x => ((OperatingSystem.IsWindows() ? System.IO.Path.GetFileName(x) : x.Substring(x.LastIndexOf('\\') + 1)) ?? "").StartsWith(strippedSearchPattern));
             else if (searchPattern.Contains("*") == false)
-                outQuery = new string[] { };
+                outQuery = inQuery.Where(x => ((OperatingSystem.IsWindows() ? System.IO.Path.GetFileName(x) : x.Substring(x.LastIndexOf('\\') + 1)) ?? "") == searchPattern);
             else
                 outQuery = inQuery.ToArray();
 
