@@ -300,13 +300,26 @@ public class Arguments
     }
 
 
+    private string MaskSecrets(string arg)
+    {
+        foreach (string secret in new[] { S3SecretKey, AzAccountKey, AzSasUri })
+        {
+            if (arg != null && !string.IsNullOrEmpty(secret) && arg.Contains(secret))
+            {
+                arg = arg.Replace(secret, "xxxxx");
+            }
+        }
+
+        return arg;
+    }
+
     /// <summary>
     /// Writes only options that were set; zeros and false are treated as unset.
     /// </summary>
     public void Print(TextWriter writer)
     {
-        // RawArgs is printed unmasked, so any key passed on the command line shows here in full.
-        writer.WriteLine($"args        : " + string.Join(" ", RawArgs));
+        // RawArgs is printed with the parsed key and SAS values replaced by a placeholder.
+        writer.WriteLine($"args        : " + string.Join(" ", RawArgs.Select(MaskSecrets)));
         writer.WriteLine($"command     : {Command}");
 
         if (!(String.IsNullOrEmpty(File)))
