@@ -17,8 +17,8 @@ namespace garretec.cloud.io.Program
         private readonly ILog _log;
 
         /// <summary>
-        /// With this constructor _log stays null, so the Exists, GetInfo and GetRegion branches
-        /// would throw on their _log.Debug calls; only ValidateArg checks for null.
+        /// With this constructor _log stays null, so every log call is skipped and only console
+        /// output is written.
         /// </summary>
         public CommandDirectory()
         {
@@ -87,7 +87,7 @@ namespace garretec.cloud.io.Program
                     // The exit code carries the answer as well as stdout, so callers can test it
                     // without parsing output.
                     resultCode = exists ? 1 : 0;
-                    _log.Debug($"result: {exists}");
+                    _log?.Debug($"result: {exists}");
                     System.Console.Write(exists);
                     break;
 
@@ -120,9 +120,9 @@ namespace garretec.cloud.io.Program
                 case Subcommand.GetInfo:
                     var dirInfo = _cloudFileSystem.Directory.GetInfo(arguments.Folder);
 
-                    _log.Debug("result:");
-                    _log.Debug(dirInfo.CreationTimeUtc);
-                    _log.Debug(dirInfo.FullName);
+                    _log?.Debug("result:");
+                    _log?.Debug(dirInfo.CreationTimeUtc);
+                    _log?.Debug(dirInfo.FullName);
 
                     System.Console.WriteLine(dirInfo.CreationTimeUtc);
                     System.Console.WriteLine(dirInfo.FullName);
@@ -132,7 +132,7 @@ namespace garretec.cloud.io.Program
                 case Subcommand.GetRegion:
                     var region = _cloudFileSystem.Directory.GetRegion(arguments.Folder);
 
-                    _log.Debug("result: " + region);
+                    _log?.Debug("result: " + region);
 
                     System.Console.Write(region);
                     break;
