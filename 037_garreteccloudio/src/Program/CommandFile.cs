@@ -17,7 +17,7 @@ namespace garretec.cloud.io.Program
         private readonly ILog _log;
 
         /// <summary>
-        /// With no log, the Exists, GetInfo, ReadBytes and ReadText branches would throw on their
+        /// With no log, the Exists, GetInfo, ReadBytes and ReadText branches skip their
         /// _log.Debug calls.
         /// </summary>
         public CommandFile()
@@ -108,7 +108,7 @@ namespace garretec.cloud.io.Program
                     // Exists reports its result both as the exit code (1 or 0) and as True or
                     // False on stdout.
                     resultCode = exists ? 1 : 0;
-                    _log.Debug($"result: {exists}");
+                    _log?.Debug($"result: {exists}");
                     System.Console.Write(exists);
                     break;
                 case Subcommand.Delete:
@@ -117,10 +117,10 @@ namespace garretec.cloud.io.Program
                 case Subcommand.GetInfo:
                     var fileInfo = _cloudFileSystem.File.GetInfo(arguments.File);
 
-                    _log.Debug("result:");
-                    _log.Debug(fileInfo.CreationTimeUtc);
-                    _log.Debug(fileInfo.FullName);
-                    _log.Debug(fileInfo.Length);
+                    _log?.Debug("result:");
+                    _log?.Debug(fileInfo.CreationTimeUtc);
+                    _log?.Debug(fileInfo.FullName);
+                    _log?.Debug(fileInfo.Length);
 
                     System.Console.WriteLine(fileInfo.CreationTimeUtc);
                     System.Console.WriteLine(fileInfo.FullName);
@@ -134,14 +134,14 @@ namespace garretec.cloud.io.Program
                     // 3-byte file becomes 4 characters.
                     var bytesRead = Convert.ToBase64String(_cloudFileSystem.File.ReadAllBytes(arguments.File));
 
-                    _log.Debug("result: " + bytesRead);
+                    _log?.Debug("result: " + bytesRead);
 
                     System.Console.Write(bytesRead);
                     break;
                 case Subcommand.ReadText:
                     var textReadLines = arguments.Encoding == null ? _cloudFileSystem.File.ReadAllText(arguments.File) : _cloudFileSystem.File.ReadAllText(arguments.File, arguments.Encoding);
 
-                    _log.Debug("result: " + textReadLines);
+                    _log?.Debug("result: " + textReadLines);
 
                     System.Console.Write(textReadLines);
                     break;
