@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.IO.MemoryMappedFiles;
 using System.Text;
@@ -13,6 +14,9 @@ namespace garretec.cloud.io.Program
     {
         static readonly string MemPathToken = "mem:";
 
+        // Maps written through WriteAllTextTo stay open here so readers can still find them.
+        static readonly Dictionary<string, MemoryMappedFile> KeptMaps = new Dictionary<string, MemoryMappedFile>();
+
         public static void WriteAllTextTo(string path, string content)
         {
             if (!(path.StartsWith(MemPathToken, System.StringComparison.OrdinalIgnoreCase)))
@@ -20,7 +24,12 @@ namespace garretec.cloud.io.Program
                 File.WriteAllText(path, content); return;
             }
 
-            WriteAllText(path.Substring(MemPathToken.Length), content);
+            string name = path.Substring(MemPathToken.Length);
+            lock (KeptMaps)
+            {
+                if (KeptMaps.TryGetValue(name, out var old)) old.Dispose();
+                KeptMaps[name] = WriteAllText(name, content);
+            }
         }
 
         public static string ReadAllTextFrom(string path)
