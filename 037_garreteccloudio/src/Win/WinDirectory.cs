@@ -19,14 +19,14 @@ public class WinDirectory : IWinDirectory
     {
         foreach (var directoryPath in Directory.GetDirectories(sourcePath, "*", SearchOption.AllDirectories))
         {
-            // Replace swaps every occurrence of sourcePath in the string, not just the leading
-            // one, so a source name repeated deeper in the tree is rewritten too.
-            Directory.CreateDirectory(directoryPath.Replace(sourcePath, destPath));
+            // Only the leading sourcePath is swapped, so a source name repeated deeper in the
+            // tree is kept as is.
+            Directory.CreateDirectory(destPath + directoryPath.Substring(sourcePath.Length));
         }
 
         foreach (var filePath in Directory.GetFiles(sourcePath, "*", SearchOption.AllDirectories))
         {
-            var destFileName = filePath.Replace(sourcePath, destPath);
+            var destFileName = destPath + filePath.Substring(sourcePath.Length);
 
             // Parent is created again per file in case a file's folder was not produced by the
             // first pass.
