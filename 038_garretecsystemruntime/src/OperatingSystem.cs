@@ -124,14 +124,14 @@ public static class OperatingSystem
         //win server 2016(14393) ou 2019(17763) ou 2022(20348)
         else if(currentVersion == "6.3" &&
                 currentMajorVersion == "10" &&
-                installationType == "Server" &&
+                installationType is "Server" or "Server Core" &&
                 currentBuild < 17763)
         {
             _osVersion = OsVersion.Win2016;
         }
         else if(currentVersion == "6.3" &&
                 currentMajorVersion == "10" &&
-                installationType == "Server" &&
+                installationType is "Server" or "Server Core" &&
                 currentBuild >= 17763 &&
                 currentBuild < 20348)
         {
@@ -139,7 +139,7 @@ public static class OperatingSystem
         }
         else if(currentVersion == "6.3" &&
                 currentMajorVersion == "10" &&
-                installationType == "Server" &&
+                installationType is "Server" or "Server Core" &&
                 currentBuild >= 20348)
         {
             _osVersion = OsVersion.Win2022;
