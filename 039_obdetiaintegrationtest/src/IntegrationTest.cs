@@ -47,7 +47,15 @@ public static class IntegrationTest
         }
         finally
         {
-            TearDown();
+            try
+            {
+                TearDown();
+            }
+            catch (Exception ex)
+            {
+                Log.Warn($"tear down error {ex.GetType().Name} {ex.Message} {ex.StackTrace}");
+            }
+
             // Cleanup stops the services a second time; TearDown alone throws on the first
             // failure, while Cleanup keeps going.
             Cleanup(rootTestFolder, noTestCleanup == true);
