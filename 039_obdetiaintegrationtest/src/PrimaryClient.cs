@@ -95,17 +95,17 @@ internal static class PrimaryClient
         var unparse = Args.Unparse(commandsArgs, false) + " " +
                       Args.Unparse(args, false);
         var argStrings = CommandLine.Split(unparse);
-        // Installer arguments are appended by hand and wrapped in quotes, so the whole value
+        // Installer arguments are appended by hand as a single list entry, so the whole value
         // reaches the client as one argument.
         if (installerArgs != null)
         {
             var list = argStrings.ToList();
             list.Add("/InstallerArgs");
-            list.Add("\"" + installerArgs + "\"");
+            list.Add(installerArgs);
             argStrings = list.ToArray();
         }
 
-        var exitCode = Util.RunSync(PrimaryClientExe, string.Join(' ', argStrings));
+        var exitCode = Util.RunSync(PrimaryClientExe, argStrings.ToList());
         Util.AssertAreEqual(0, exitCode);
         // A zero exit code alone is not enough; the packages file must also exist on disk.
         Util.AssertIsTrue(File.Exists(packagesFile), "packagesFile : " + packagesFile);
