@@ -373,7 +373,7 @@ namespace garretec.system.directory_services
 			System.Console.WriteLine("LookupAccountName domainName: " + domainName);
 			if (!result)
 			{
-				winErrorCode = GetLastError();
+				winErrorCode = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
 				IfErrorThrowErrorMessage(winErrorCode, "LookupAccountName failed: " + winErrorCode);
 				return winErrorCode;
 			}
@@ -459,7 +459,7 @@ namespace garretec.system.directory_services
 
 			if (!LookupAccountName(string.Empty, accountName, sid, ref sidSize, domainName, ref nameSize, ref accountType))
 			{
-				ntStatus = GetLastError();
+				ntStatus = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
 				errorMessage = "LookupAccountName failed: " + ntStatus;
 				throw new System.ComponentModel.Win32Exception((int)ntStatus, errorMessage);
 			}
@@ -608,7 +608,7 @@ namespace garretec.system.directory_services
 			out System.IntPtr policyHandle);
 
 		[DllImport("advapi32.dll", EntryPoint = "LsaAddAccountRights", SetLastError = true)]
-		private static extern uint LsaAddAccountRights(System.IntPtr policyHandle, System.IntPtr accountSid, LSA_UNICODE_STRING[] userRights, long countOfRights);
+		private static extern uint LsaAddAccountRights(System.IntPtr policyHandle, System.IntPtr accountSid, LSA_UNICODE_STRING[] userRights, uint countOfRights);
 		
 		[DllImport(@"advapi32", EntryPoint = @"FreeSid")]
 		private static extern void FreeSid(System.IntPtr pSid);
@@ -639,7 +639,7 @@ namespace garretec.system.directory_services
 
 		[DllImport(@"advapi32.dll", EntryPoint = @"LsaNtStatusToWinError")]
 		static extern int LsaNtStatusToWinError(
-			long status
+			uint status
 		);
 
 		[DllImport(@"advapi32.dll", EntryPoint = @"LsaEnumerateAccountRights", SetLastError=true)]
