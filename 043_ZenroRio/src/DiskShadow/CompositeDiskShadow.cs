@@ -230,7 +230,28 @@ namespace ZenroRio.DiskShadow
 
                 try
                 {
-                    return await readSelector.WriteAsync(writeBuffer, position, bytesToWrite);
+                    var result = await readSelector.WriteAsync(writeBuffer, position, bytesToWrite);
+                    // Copy the write to every other healthy backing so later failover reads stay consistent.
+                    foreach (var backing in Backings.ToList())
+                    {
+                        if (backing == readSelector || _failedIoShadows.ContainsKey(backing))
+                        {
+                            continue;
+                        }
+
+                        try
+                        {
+                            await backing.WriteAsync(writeBuffer, position, bytesToWrite);
+                        }
+                        catch (Exception mirrorEx)
+                        {
+                            Logger.Error($"Failed to write to backing: [{backing.Kind}] [{backing.RemotePath}]. " +
+                                             $"It will not be used for further i/o. Error: {mirrorEx}");
+                            _failedIoShadows.TryAdd(backing, backing);
+                        }
+                    }
+
+                    return result;
                 }
                 catch (Exception ex)
                 {
