@@ -68,7 +68,7 @@ public class SentinelService(IDiskShadowManager manager, IFileCacheManager cache
             Logger.Info($"Caching the entire disk: {request.LocalPath}. Size (bytes): {shadow.RemoteSize}.");
 
             //Pad the blocks offset list out to get the entire disk.
-            for (ulong x = 0; x <= (ulong) shadow.RemoteSize; x += (ulong) shadow.BlockSize)
+            for (ulong x = 0; x < (ulong) shadow.RemoteSize; x += (ulong) shadow.BlockSize)
             {
                 blockIds.Add(x);
             }
