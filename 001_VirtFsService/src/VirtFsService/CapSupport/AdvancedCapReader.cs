@@ -514,10 +514,10 @@ public class AdvancedCapReader
 
         }
         
-        // If both roots are empty or equal, the target path is left unchanged. Otherwise, every
-        // occurrence of the old root in the path is replaced with the new one, and target_size
-        // follows the new path.
-        if(_sourceMatch != _targetMatch)
+        // If the old root is empty, or both roots are equal, the target path is left unchanged.
+        // Otherwise, every occurrence of the old root in the path is replaced with the new one,
+        // and target_size follows the new path.
+        if(_targetMatch != string.Empty && _sourceMatch != _targetMatch)
         {
             me.target_path = me.target_path.Replace(_targetMatch, _sourceMatch);
             me.target_size = (uint)Encoding.Unicode.GetByteCount(me.target_path);
