@@ -111,7 +111,7 @@ namespace VirtFsService.Model
         {
             get
             {
-                if (!Directory)
+                if (!Directory || string.IsNullOrEmpty(ShortPath))
                 {
                     return ShortPath;
                 }
