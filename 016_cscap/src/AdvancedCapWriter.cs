@@ -93,10 +93,10 @@ namespace cs_cap
             // CAP directory
             WriteDirectory(writer, headerList, out dirOffset);
 
-            // The op count is the sum of all list counts, so a null list here throws even though
-            // the Write methods tolerate null; the footer count must match the number of directory
-            // entries written.
-            WriteFooter(writer, dirOffset, (ulong)(mapEntries.Count + regEntries.Count + serviceEntries.Count + printerDriverEntries.Count + printerEntries.Count), new CapMetadata());
+            // The op count is the sum of all list counts, a null list counting as empty as the
+            // Write methods take it; the footer count must match the number of directory entries
+            // written.
+            WriteFooter(writer, dirOffset, (ulong)((mapEntries?.Count ?? 0) + regEntries.Count + (serviceEntries?.Count ?? 0) + (printerDriverEntries?.Count ?? 0) + (printerEntries?.Count ?? 0)), new CapMetadata());
 
             writer.Flush();
 
