@@ -1108,7 +1108,8 @@ namespace PelteTia.Processor
             // Select all of the extensions that contain Shortcut elements.
             var configElements =
                 configDoc.XPathSelectElement("./ns:UserConfiguration/ns:Subsystems/ns:Shortcuts", ns)
-                    .XPathSelectElements("./ns:Extensions/ns:Extension[@Category='AppV.Shortcut']/ns:Shortcut", ns);
+                    ?.XPathSelectElements("./ns:Extensions/ns:Extension[@Category='AppV.Shortcut']/ns:Shortcut", ns)
+                ?? Enumerable.Empty<XElement>();
 
             foreach (var extension in configElements)
             {
@@ -1120,7 +1121,7 @@ namespace PelteTia.Processor
                 // Element names are compared in lower case and unknown elements are ignored.
                 // Path-like values get registry and FS substitution. Arguments and Description are
                 // taken verbatim.
-                foreach (XElement element in extension.Nodes())
+                foreach (XElement element in extension.Elements())
                 {
                     switch (element.Name.LocalName.ToLower())
                     {
