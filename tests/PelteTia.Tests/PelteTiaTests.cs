@@ -136,6 +136,28 @@ public class PelteTiaTests : IDisposable
     }
 
     [Fact]
+    public void AppV_UserConfigWithACommentInAShortcutStillWritesIt()
+    {
+        var appv = Path.Combine(_dir, "note.appv");
+        using (var zip = ZipFile.Open(appv, ZipArchiveMode.Create))
+        {
+            using var s = zip.CreateEntry("AppxManifest.xml").Open();
+            s.Write(Encoding.UTF8.GetBytes("<Package xmlns=\"http://schemas.microsoft.com/appx/2010/manifest\" xmlns:appv=\"http://schemas.microsoft.com/appv/2010/manifest\">"
+                + "<Properties><DisplayName>Note</DisplayName></Properties></Package>"));
+        }
+
+        File.WriteAllText(Path.Combine(_dir, "note_UserConfig.xml"),
+            "<UserConfiguration xmlns=\"http://schemas.microsoft.com/appv/2010/userconfiguration\"><Subsystems><Shortcuts><Extensions>"
+            + "<Extension Category=\"AppV.Shortcut\"><Shortcut><!-- desktop link --><File>[{Common Desktop}]\\Note.lnk</File><Target>[{ProgramFilesX86}]\\Note\\note.exe</Target>"
+            + "<Icon>[{ProgramFilesX86}]\\Note\\note.exe</Icon><WorkingDirectory>[{ProgramFilesX86}]\\Note</WorkingDirectory><Arguments>-n</Arguments></Shortcut></Extension></Extensions></Shortcuts></Subsystems></UserConfiguration>");
+
+        var (code, output) = Run("-i", appv, "-o", Path.Combine(_dir, "out"), "-v", "1");
+
+        Assert.True(code == 0, output);
+        Assert.Contains(ReadOutput(Path.Combine(_dir, "out")).Files.Keys, f => f.EndsWith(@"\Volumes\C\Users\Public\Desktop\Note.lnk"));
+    }
+
+    [Fact]
     public void AppVolumes_BecomesPackageFolderWithCapAndPackageXml()
     {
         var package = Directory.CreateDirectory(Path.Combine(_dir, "av", "{AEC0EA3D-A403-4E64-BD7D-58269C312C80}")).FullName;
