@@ -71,6 +71,21 @@ public sealed class AppstreamTests : IDisposable
         Assert.False(AppstreamManager.SubmitPendingApplications(_client, _sid));
     }
 
+    [Fact]
+    public void StopGoesOnToTheNextUserWhenTheCatalogKeepsRefusingOneUsersRemoval()
+    {
+        AppstreamManager.ActiveSessionResolver = _ => true;
+        var other = $"S-1-5-21-{Random.Shared.Next()}-1002";
+        AppstreamManager.AddApplication(_client, _sid, "app-1", "Calc", @"C:\calc.exe", "", "", "");
+        AppstreamManager.AddApplication(_client, other, "app-2", "Paint", @"C:\paint.exe", "", "", "");
+
+        // The catalog answers every removal for _sid with an error, past the retries: the stop's
+        // clean-up says it failed and still removes the other user's application.
+        Assert.False(AppstreamManager.ClearTrackedApplications(new RefusingRemovals(_client, _sid)));
+        AgentPrinted($"RemoveApplications {other}: app-2; 1 removed, the user has 0");
+        Assert.Equal("app-1", Assert.Single(Published()).Item2.Id);
+    }
+
     private List<Tuple<string, Application>> Published() =>
         _client.GetCurrentApplications().Where(a => a.Item1 == _sid).ToList();
 
@@ -79,6 +94,27 @@ public sealed class AppstreamTests : IDisposable
         for (var i = 0; i < 100 && !_agent.Output.Contains(line); i++) Thread.Sleep(100);
         Assert.True(_agent.Output.Contains(line), $"The agent did not print: {line}\nIt printed:\n{_agent.Output}");
     }
+}
+
+/// <summary>
+/// The catalog through the real client, but one user's removals are answered with a server error.
+/// </summary>
+internal sealed class RefusingRemovals(AppstreamClient client, string refusedSid) : IAppstreamClient
+{
+    public void AddApp(string appId, string userSid, string displayName, string launchPath, string launchParams,
+        string workingDirectory, string iconData) =>
+        client.AddApp(appId, userSid, displayName, launchPath, launchParams, workingDirectory, iconData);
+
+    public Task<bool> AddApps(string userSid, List<Application> appList) => client.AddApps(userSid, appList);
+
+    public List<Tuple<string, Application>> GetCurrentApplications() => client.GetCurrentApplications();
+
+    public void RemoveApp(string userSid, string appId) => client.RemoveApp(userSid, appId);
+
+    public Task<bool> RemoveApps(string userSid, List<Application> appList) =>
+        userSid == refusedSid
+            ? Task.FromException<bool>(new AppStreamServerException("The catalog is busy.", default))
+            : client.RemoveApps(userSid, appList);
 }
 
 /// <summary>
