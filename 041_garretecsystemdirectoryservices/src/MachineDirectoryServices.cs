@@ -161,9 +161,9 @@ namespace garretec.system.directory_services
 			// machine.
 			if (!DeleteProfile(sid, null, null))
 			{
-				// The error is read straight after the failed call, before anything else can
-				// change the last-error value.
-				throw new Exception($"could not delete profile for sid '{sid}'. " + new Win32Exception(GetLastError()).Message);
+				// The error is the one the runtime saved right after the failed call; the runtime
+				// itself may change the thread's last-error value before a later read.
+				throw new Exception($"could not delete profile for sid '{sid}'. " + new Win32Exception(Marshal.GetLastWin32Error()).Message);
 			}
 		}
 	}
