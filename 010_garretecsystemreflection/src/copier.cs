@@ -145,7 +145,7 @@ public static class Copier {
             // values and only the clone is written; with false b itself is changed and returned.
             TB c = newInstanceOfB ? ShallowClone(b) : b;
 
-            var proprtyA = a.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public);
+            var proprtyA = a.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public).Where(p => p.GetIndexParameters().Length == 0);
             var proprtyB = c.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public);
             foreach (var propertyInfoA in proprtyA) {
                 // Properties are paired by name only, so a property of a whose name b lacks is
@@ -194,7 +194,7 @@ public static class Copier {
 
             TB c = newInstanceOfB ? ShallowClone(b) : b;
 
-            var proprtyA = a.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public);
+            var proprtyA = a.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public).Where(p => p.GetIndexParameters().Length == 0);
             var proprtyB = c.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public);
             foreach (var propertyInfoA in proprtyA) {
                 var propertyInfoB = proprtyB.FirstOrDefault(p => p.Name == propertyInfoA.Name);
@@ -253,7 +253,7 @@ public static class Copier {
 
             TB c = newInstanceOfB ? ShallowClone(b) : b;
 
-            var proprtyA = a.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public);
+            var proprtyA = a.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public).Where(p => p.GetIndexParameters().Length == 0);
             var proprtyB = c.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public);
             foreach (var propertyInfoA in proprtyA) {
                 var propertyInfoB = proprtyB.FirstOrDefault(p => p.Name == propertyInfoA.Name);
