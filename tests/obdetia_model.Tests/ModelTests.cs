@@ -68,6 +68,26 @@ public class ModelTests
         Assert.Equal(["p1", "p2"], PackagesXmlSerializer.Load(file).Select(x => x.Id));
         Assert.Equal(2, PackagesXmlSerializer.LoadFromString(PackagesXmlSerializer.SaveToString(PackagesXmlSerializer.Load(file))).Count);
     }
+
+    [Fact]
+    public void PackagesXmlAddTakesABareFileNameInTheCurrentFolder()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var before = Directory.GetCurrentDirectory();
+        Directory.SetCurrentDirectory(dir);
+        try
+        {
+            PackagesXmlSerializer.Add(Sample(), "packages.xml");
+            var second = Sample(); second.Id = "p2";
+            PackagesXmlSerializer.Add(second, "packages.xml");
+        }
+        finally
+        {
+            Directory.SetCurrentDirectory(before);
+        }
+        Assert.Equal(["p1", "p2"], PackagesXmlSerializer.Load(Path.Combine(dir, "packages.xml")).Select(x => x.Id));
+        Assert.False(File.Exists(Path.Combine(dir, "packages.xml.old")));
+    }
 }
 
 public class FactoryTests
