@@ -53,4 +53,37 @@ public class LogTests
         Assert.Contains("Fatal - fatal error : System.InvalidOperationException: boom", text);
         Assert.Contains("Debug - user", text);
     }
+
+    [Fact]
+    public void LogPathChangesWhileThreadsLog_KeepEveryLineWhole()
+    {
+        var error = Console.Error;
+        Console.SetError(TextWriter.Null);
+        var dirs = new List<string> { Directory.CreateTempSubdirectory("log").FullName };
+        var level = Log.LogLevel;
+        Log.LogLevel = LogLevel.Info;
+        try
+        {
+            Log.LogPath = dirs[0];
+            var writers = Enumerable.Range(0, 4).Select(t => Task.Run(() =>
+            {
+                for (var i = 0; i < 2000; i++) Log.Info($"t{t}-{i}");
+            })).ToArray();
+            while (!writers.All(w => w.IsCompleted))
+            {
+                dirs.Add(Directory.CreateTempSubdirectory("log").FullName);
+                Log.LogPath = dirs[^1];
+            }
+            Task.WaitAll(writers);
+        }
+        finally
+        {
+            Log.LogPath = null;
+            Log.LogLevel = level;
+            Console.SetError(error);
+        }
+        var lines = dirs.SelectMany(Directory.GetFiles).SelectMany(File.ReadAllLines).ToList();
+        Assert.All(lines, line => Assert.Matches(@"^\d\d:\d\d:\d\d\.\d{3} \[\d+\] Info - t\d-\d+$", line));
+        Assert.Equal(4 * 2000, lines.Select(line => line[line.IndexOf(" - ")..]).Distinct().Count());
+    }
 }
