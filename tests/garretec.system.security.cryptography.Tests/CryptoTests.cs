@@ -15,6 +15,12 @@ public class Secret
     public List<Secret>? Children { get; set; }
 }
 
+public class Tagged
+{
+    [Crypted] public string? Password { get; set; }
+    public List<string>? Tags { get; set; }
+}
+
 public class CryptoTests
 {
     [Fact]
@@ -51,6 +57,17 @@ public class CryptoTests
 
         PropertyCryptor.Decrypt(s, CryptoType.Aes, "key", true, true);
         Assert.Equal(("pw-1", "pw-2", "pw-3", "tk-1"), (s.Password, s.Inner.Password, s.Children[0].Password, new NetworkCredential("", s.Token).Password));
+    }
+
+    [Fact]
+    public void PropertyCryptor_PassesOverListsOfStrings()
+    {
+        var t = new Tagged { Password = "pw-1", Tags = ["a", "b"] };
+        PropertyCryptor.Encrypt(t, CryptoType.Aes, "key", true, true);
+        Assert.DoesNotContain("pw-1", t.Password);
+        PropertyCryptor.Decrypt(t, CryptoType.Aes, "key", true, true);
+        Assert.Equal("pw-1", t.Password);
+        Assert.Equal(["a", "b"], t.Tags);
     }
 
     [Fact]
