@@ -18,11 +18,14 @@ namespace agent_service
 
         public static void Add(string id, string log)
         {
-            if (Data.ContainsKey(id))
+            lock (Data)
             {
-                Data.Remove(id);
+                if (Data.ContainsKey(id))
+                {
+                    Data.Remove(id);
+                }
+                Data.Add(id, log);
             }
-            Data.Add(id, log);
         }
 
         [HttpGet("{id}")]
@@ -30,12 +33,15 @@ namespace agent_service
         {
             Log.MethodParams(id);
 
-            if (!Data.ContainsKey(id))
+            lock (Data)
             {
-                return null;
-            }
+                if (!Data.ContainsKey(id))
+                {
+                    return null;
+                }
 
-            return Data[id];
+                return Data[id];
+            }
         }
     }
 }
