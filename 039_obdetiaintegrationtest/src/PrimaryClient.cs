@@ -25,12 +25,12 @@ internal static class PrimaryClient
             PrimaryAddress = primaryAddress
         };
 
-        // The two unparsed parts are split and re-joined with spaces; the string overload of
-        // RunSync passes them on as a single command line.
+        // The two unparsed parts are split and passed on as a list, so each value stays one
+        // argument.
         var unparse = Args.Unparse(commandArgs, false) + " " +
                       Args.Unparse(args, false);
         var argStrings = CommandLine.Split(unparse);
-        var exitCode = Util.RunSync(PrimaryClientExe, string.Join(' ', argStrings));
+        var exitCode = Util.RunSync(PrimaryClientExe, argStrings.ToList());
         Util.AssertAreEqual(0, exitCode);
     }
 
@@ -55,7 +55,7 @@ internal static class PrimaryClient
         var unparse = Args.Unparse(commandArgs, false) + " " +
                       Args.Unparse(args, false);
          var argStrings = CommandLine.Split(unparse);
-         var exitCode = Util.RunSync(PrimaryClientExe, string.Join(' ', argStrings));
+         var exitCode = Util.RunSync(PrimaryClientExe, argStrings.ToList());
         Util.AssertAreEqual(0, exitCode);
     }
 
@@ -191,7 +191,7 @@ internal static class PrimaryClient
         var unparse = Args.Unparse(commandsArgs, false) + " " +
                       Args.Unparse(args, false);
         var argStrings = CommandLine.Split(unparse);
-        var exitCode = Util.RunSync(PrimaryClientExe, string.Join(' ', argStrings));
+        var exitCode = Util.RunSync(PrimaryClientExe, argStrings.ToList());
         // Unlike the other calls, the expected code can be nonzero, and the full command line is
         // added to the failure message.
         Util.AssertAreEqual(expectedCreatePackagesExitCode, exitCode, $"primary-client.exe " + string.Join(' ', argStrings));
