@@ -85,6 +85,37 @@ public class JobTaskTests
         Assert.Equal(JobStatus.Cancelled, waiting.JobStatus);
     }
 
+    [Fact]
+    public async Task ActionTimeout_CancelsTheJobWithoutRunningTheActionAgain()
+    {
+        int attempts = 0;
+        var jobTask = new JobTask<Item, Slot>
+        {
+            Action = (_, _, _) => { Interlocked.Increment(ref attempts); return new Job { Id = Guid.NewGuid() }; },
+            ActionStatus = (_, _, o) => new Job { Id = o.InnerJob!.Id, JobStatus = JobStatus.Running },
+            PollActionStatusIntervalMs = 10,
+            ActionTimeoutMs = 200,
+            MaxRetries = 2,
+        };
+
+        var job = jobTask.RunAsync(new Item(), new CancellationTokenSource());
+        await job.Task!;
+
+        Assert.Equal(JobStatus.Cancelled, job.JobStatus);
+        Assert.Equal(1, attempts);
+    }
+
+    [Fact]
+    public void AlreadyCancelledSource_EndsTheJobCancelled()
+    {
+        var cts = new CancellationTokenSource();
+        cts.Cancel();
+        var job = new JobTask<Item, Slot>().RunAsync(new Item(), cts);
+
+        WaitDone(job);
+        Assert.Equal(JobStatus.Cancelled, job.JobStatus);
+    }
+
     [Theory]
     [InlineData(JobStatus.Complete, JobStatus.Successful)]
     [InlineData(JobStatus.Error, JobStatus.Failed)]
@@ -148,5 +179,21 @@ public class JobTaskTests
         var report = failed.BatchReport(new System.Text.StringBuilder(), "Success").ToString();
         Assert.Contains("Total:3 Pending:0 Running:0 Successful:2 Failed:1 Cancelled:0", report);
         Assert.Equal(2, report.Split("Primary Job").Length - 1);
+    }
+
+    [Fact]
+    public async Task Batch_TaskEndsAfterTheFinalStatusAndAfter()
+    {
+        var afterRan = false;
+        var batchJobTask = new BatchJobTask<Item, Slot>
+        {
+            After = _ => { Thread.Sleep(300); afterRan = true; },
+        };
+
+        var batch = batchJobTask.RunAsync([new Item { Name = "a" }]);
+        await batch.Task!;
+
+        Assert.Equal(JobStatus.Successful, batch.JobStatus);
+        Assert.True(afterRan);
     }
 }
