@@ -82,6 +82,35 @@ public class AgentServiceTests
     }
 
     [Fact]
+    public async Task Package_WhileBusy_FailsAndLeavesTheAgentBusy()
+    {
+        var dir = SuiteProgram.NewTempFolder();
+        var port = SuiteProgram.FreePort();
+        var address = $"https://localhost:{port}";
+        using var service = SuiteProgram.Start("agent-service", dir, "Run", "/Mock", "/Port", port.ToString(),
+            "/CertificateFile", LocalhostCertificate.PfxPath, "/CertificatePassword", LocalhostCertificate.Password,
+            "/ReleaseResourceDelayMs", "100", "/LogPath", dir, "/LogLevel", "Info");
+        await LocalhostCertificate.WaitForPing(address, service);
+
+        using var client = LocalhostCertificate.Client();
+        Assert.True((await client.PutAsync($"{address}/api/status", new StringContent("true", Encoding.UTF8, "application/json"))).IsSuccessStatusCode);
+
+        // The job gets no hold on the busy agent, so it fails, and it has nothing to give back.
+        var create = SuiteProgram.Run("agent-client", dir, "Create", "Package", "/AgentAddress", address, "/Name", "app1", "/Installer", "/tmp/setup.exe", "/LogPath", dir);
+        var id = System.Text.RegularExpressions.Regex.Match(create.Output, "\"Id\": \"([0-9a-f-]+)\"").Groups[1].Value;
+        string job = "";
+        for (var i = 0; i < 30 && !job.Contains("\"JobStatus\": \"Failed\""); i++)
+        {
+            await Task.Delay(500);
+            job = SuiteProgram.Run("agent-client", dir, "Get", "Job", "/Id", id, "/AgentAddress", address, "/LogPath", dir).Output;
+        }
+        Assert.Contains("could not acquire resource", job);
+
+        await Task.Delay(1000);
+        Assert.Equal(1, SuiteProgram.Run("agent-client", dir, "Get", "Status", "/AgentAddress", address, "/LogPath", dir).ExitCode);
+    }
+
+    [Fact]
     public void Help_PrintsUsage()
     {
         var (code, output) = SuiteProgram.Run("agent-service", SuiteProgram.NewTempFolder(), "Help");
