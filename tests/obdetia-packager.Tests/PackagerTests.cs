@@ -124,4 +124,33 @@ public class PackagerTests(PuMock pu) : IClassFixture<PuMock>
         Assert.False(Directory.Exists(Path.Combine(folder, "out", full)));
         Assert.Empty(Directory.GetDirectories(Path.Combine(folder, "tmp", "obdetia")));
     }
+
+    [Fact]
+    public void AnExtendThatFailsKeepsTheEarlierPackage()
+    {
+        var folder = SuiteProgram.NewTempFolder();
+        File.WriteAllText(Path.Combine(folder, "VirtFsService.dll.config"), $"""
+            <?xml version="1.0" encoding="utf-8"?>
+            <configuration>
+              <userSettings><VirtFsService.Properties.Settings>
+                <setting name="SiteUrl" serializeAs="String"><value>http://127.0.0.1:{Packager.ClosedPort()}</value></setting>
+              </VirtFsService.Properties.Settings></userSettings>
+            </configuration>
+            """);
+        // An earlier package: its disk and description in its final folder.
+        var final = Directory.CreateDirectory(Path.Combine(folder, "out", "app_20260101000000")).FullName;
+        var disk = Path.Combine(final, "app_20260101000000.vhd");
+        vhd_df.Vhd.Create(disk, "app_20260101000000", 1, false, false);
+        File.WriteAllText(Path.Combine(final, "app_20260101000000.package.xml"), "<PackageXml />");
+
+        var (code, output) = Packager.Run(folder, "Package", "/Name", "app", "/Type", "vhd", "/Path", disk,
+            "/NoSystemRestore", "/Installer", Packager.SampleInstaller, "/InstallerArgs", "install /DoNothing");
+
+        // The extend ends at the container service's restart here, as a new package does; its undo
+        // leaves the earlier package where it was.
+        Assert.NotEqual(0, code);
+        Assert.Contains("PlatformNotSupportedException ServiceController", output);
+        Assert.True(File.Exists(disk), output);
+        Assert.True(File.Exists(Path.Combine(final, "app_20260101000000.package.xml")), output);
+    }
 }
