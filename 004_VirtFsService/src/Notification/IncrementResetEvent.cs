@@ -55,19 +55,32 @@ namespace VirtFsService.Notification
         }
 
         /// <summary>
-        /// Blocks until the count reaches zero, then resets so the next wait blocks again.
+        /// Blocks until the count reaches zero; the event is reset only while work is pending, so
+        /// later or concurrent waiters are not blocked when the count is zero.
         /// </summary>
         public void WaitAll()
         {
             _manualResetEvent.WaitOne();
-            _manualResetEvent.Reset();
+            lock (this)
+            {
+                if (_count > 0)
+                {
+                    _manualResetEvent.Reset();
+                }
+            }
         }
 
         public void WaitAll(int millisecondsTimeout)
         {
             // The timeout result is ignored, so a caller cannot tell a timeout from completion.
             _manualResetEvent.WaitOne(millisecondsTimeout);
-            _manualResetEvent.Reset();
+            lock (this)
+            {
+                if (_count > 0)
+                {
+                    _manualResetEvent.Reset();
+                }
+            }
         }
     }
 }
