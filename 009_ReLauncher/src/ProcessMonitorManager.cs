@@ -191,15 +191,13 @@ namespace ReLauncher
 
 		/// <summary>
 		/// Attaching as a debugger suspends every thread of the target. The P/Invoke reports
-		/// failure through its return value rather than by throwing, so this returns true even when
-		/// the attach fails.
+		/// failure through its return value rather than by throwing, so that value is returned.
 		/// </summary>
 		public bool PauseProcess(int processId)
 		{
 			try
 			{
-				DebugActiveProcess(processId);
-				return true;
+				return DebugActiveProcess(processId);
 			}
 			catch
 			{
@@ -491,8 +489,9 @@ namespace ReLauncher
 				uint bytesTransferred = 0;
 
 				// If the driver completes the request asynchronously, this returns false with
-				// ERROR_IO_PENDING, and that case is thrown as a failure here.
-				if (!DeviceIoControl(driverHandle, IOCTL_PROCOBSRV_GET_PROCINFO, clientIndexPtr, Marshal.SizeOf(typeof(uint)), clientInfoPtr, Marshal.SizeOf(typeof(ClientInfo)), ref bytesTransferred, overlappedPtr))
+				// ERROR_IO_PENDING, and GetOverlappedResult below waits for it.
+				const int ERROR_IO_PENDING = 997;
+				if (!DeviceIoControl(driverHandle, IOCTL_PROCOBSRV_GET_PROCINFO, clientIndexPtr, Marshal.SizeOf(typeof(uint)), clientInfoPtr, Marshal.SizeOf(typeof(ClientInfo)), ref bytesTransferred, overlappedPtr) && Marshal.GetLastWin32Error() != ERROR_IO_PENDING)
 				{
 					throw new Exception("Failed to submit information request. Error: " + new Win32Exception(Marshal.GetLastWin32Error()).Message);
 				}
@@ -565,7 +564,6 @@ namespace ReLauncher
 			{
 				_logManager.WriteDebug("ProcessMonitorManager.Listen exception");
 				_logManager.WriteError(ex);
-				throw;
 			}
 			finally
 			{
