@@ -81,6 +81,33 @@ public class MachineOptimizationToolTests
     }
 
     [Fact]
+    public void CommentInAGroup_IsPassedOver()
+    {
+        var file = Template(
+            Step("first", "<type>ShellExecute</type><command>touch {dir}/first.txt</command>") +
+            "<!-- the second step writes its own file -->" +
+            Step("second", "<type>ShellExecute</type><command>touch {dir}/second.txt</command>"));
+
+        var output = Run("-norestart", file);
+
+        Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(file)!, "second.txt")), output);
+        Assert.Contains("Machine Optimization processing complete.", output);
+    }
+
+    [Fact]
+    public void SystemEnvironmentCondition_SkipsItsStep()
+    {
+        var file = Template(
+            Step("env", "<type>ShellExecute</type><command>touch {dir}/env.txt</command>",
+                "<conditions><condition><type>System environment</type></condition></conditions>"));
+
+        var output = Run("-norestart", file);
+
+        Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(file)!, "env.txt")));
+        Assert.Contains("SKIPPED\tCannot execute ShellExecute action: env; Blocked by the defined condition.", output);
+    }
+
+    [Fact]
     public void WindowsStepKinds_ReportFailureHere()
     {
         var file = Template(
