@@ -20,7 +20,7 @@ public class ObdetiaController : ControllerBase
         Log.Debug("POST Obdetia");
         Log.Debug("   InstallerName : " + obdetiaDataImport.InstallerName);
         Log.Debug("   Args          : " + obdetiaDataImport.Args);
-        Data.Add(obdetiaDataImport);
+        lock (Data) Data.Add(obdetiaDataImport);
 
         // A null ErrorMsg is the success answer. Posts are always accepted.
         ObdetiaStatsResponse response = new ObdetiaStatsResponse
