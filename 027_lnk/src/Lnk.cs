@@ -53,7 +53,7 @@ public static class Lnk
     public static List<WinLink> GetAll(string lnkFiles,
                                        GetShortcutMode mode = GetShortcutMode.Wsh)
     {
-        return GetAll(lnkFiles.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim()).ToList(), mode);
+        return GetAll(lnkFiles.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(x => x.Trim()).ToList(), mode);
     }
 
     public static List<WinLink>? GetAll(List<string> lnkFiles,
