@@ -11,9 +11,11 @@ namespace cs_mock
 	{
 		/// <summary>
 		/// Static so definitions survive across requests, since a controller instance is created
-		/// per request; contents are lost on restart.
+		/// per request; contents are lost on restart. Locked on every access, since concurrent
+		/// requests share it.
 		/// </summary>
 		static List<DiskShadowSpec> diskShadowSpecs = new List<DiskShadowSpec>();
+		static readonly object diskShadowSpecsLock = new object();
 
 		// POST api/diskshadows
 		[HttpPost]
@@ -25,7 +27,8 @@ namespace cs_mock
 			Log.Debug($"   RemotePath : " + diskShadowSpec.RemotePath);
 
 			// Duplicates are kept; nothing checks for an existing LocalPath.
-			diskShadowSpecs.Add(diskShadowSpec);
+			lock (diskShadowSpecsLock)
+				diskShadowSpecs.Add(diskShadowSpec);
 		}
 
 		// GET api/diskshadows
@@ -33,7 +36,8 @@ namespace cs_mock
 		public List<DiskShadowSpec> Get()
 		{
 			Log.Debug("GET api/diskshadows");
-			return diskShadowSpecs;
+			lock (diskShadowSpecsLock)
+				return diskShadowSpecs.ToList();
 		}
 
 		// DELETE api/diskshadows
@@ -46,7 +50,8 @@ namespace cs_mock
 
 			// Matches on LocalPath only, removing every entry with that path; an unknown path
 			// leaves the list unchanged.
-			diskShadowSpecs = diskShadowSpecs.Where(x => x.LocalPath != diskShadowSpec.LocalPath).ToList();
+			lock (diskShadowSpecsLock)
+				diskShadowSpecs = diskShadowSpecs.Where(x => x.LocalPath != diskShadowSpec.LocalPath).ToList();
 		}
 	}
 }
