@@ -35,6 +35,7 @@ namespace garretec.cloud.io.Google
             GoogleUtil.Log(_log, "GoogleFile.Copy", true, sourceFileName, destFileName, overwrite);
             var (sBucket, sName) = Resolve(sourceFileName);
             var (dBucket, dName) = Resolve(destFileName);
+            if (!overwrite && Exists(destFileName)) throw new IOException($"The file '{destFileName}' already exists.");
             GoogleUtil.CreateClient(_credential).CopyObject(sBucket, sName, dBucket, dName);
         }
 
@@ -61,6 +62,7 @@ namespace garretec.cloud.io.Google
         {
             GoogleUtil.Log(_log, "GoogleFile.Upload", false, sourceFileName, destFileName, overwrite);
             var (bucket, name) = Resolve(destFileName);
+            if (!overwrite && Exists(destFileName)) throw new IOException($"The file '{destFileName}' already exists.");
             using (var fsRead = new FileStream(sourceFileName, FileMode.Open, FileAccess.Read))
             {
                 GoogleUtil.CreateClient(_credential).UploadObject(bucket, name, null, fsRead);
