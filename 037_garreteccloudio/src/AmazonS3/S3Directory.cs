@@ -684,8 +684,8 @@ public class S3Directory : IS3Directory
 
       foreach (S3Object s3Object in response.S3Objects.Where(s3 => s3.Key.StartsWith(key)))
       {
-        if (s3Object.LastModified > result.CreationTimeUtc)
-          result.CreationTimeUtc = s3Object.LastModified;
+        if (s3Object.LastModified.ToUniversalTime() > result.CreationTimeUtc)
+          result.CreationTimeUtc = s3Object.LastModified.ToUniversalTime();
       }
 
       startAfter = response.S3Objects.Last().Key;
