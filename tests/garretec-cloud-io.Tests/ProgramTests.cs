@@ -1,3 +1,4 @@
+using System.Globalization;
 using Xunit;
 
 namespace garretec_cloud_io.Tests;
@@ -48,7 +49,83 @@ public class ProgramTests
     public void Directory_GetRegion_on_S3() =>
         Assert.Equal((0, "us-east-1"), Run(_stores.S3Args, "Directory", "GetRegion", "/Folder", "S3://bkt/dir"));
 
+    [Fact]
+    public void Copy_and_Upload_without_Overwrite_keep_the_file_on_S3() => OverwriteOff("S3://bkt/keep", _stores.S3Args);
+
+    [Fact]
+    public void Copy_and_Upload_without_Overwrite_keep_the_file_on_Azure() => OverwriteOff("AZ://ctr/keep", _stores.AzureArgs);
+
+    [Fact]
+    public void Copy_and_Upload_without_Overwrite_keep_the_file_on_Google() => OverwriteOff("GS://gb/keep", _stores.GoogleArgs);
+
+    [Fact]
+    public void File_Exists_on_Azure_needs_the_whole_name()
+    {
+        Assert.Equal(0, Run(_stores.AzureArgs, "File", "WriteText", "/File", "AZ://ctr/names/report.txt", "/Contents", "r").Code);
+        Assert.Equal((0, "False"), Run(_stores.AzureArgs, "File", "Exists", "/File", "AZ://ctr/names/report"));
+    }
+
+    [Fact]
+    public void Directory_Download_on_Azure_takes_the_files_at_the_container_root()
+    {
+        Assert.Equal(0, Run(_stores.AzureArgs, "File", "WriteText", "/File", "AZ://ctr2/root.txt", "/Contents", "root").Code);
+        string local = Path.Combine(_stores.Dir("download"), Guid.NewGuid().ToString("N"));
+        Assert.Equal(0, Run(_stores.AzureArgs, "Directory", "Download", "/Source", "AZ://ctr2", "/Destination", local).Code);
+        Assert.Equal("root", File.ReadAllText(Path.Combine(local, "root.txt")));
+    }
+
+    [Fact]
+    public void Directory_Download_on_the_local_disk_keeps_names_that_repeat_the_source()
+    {
+        // Relative paths, taken from the program's working folder, where "tree" also names what lies below it.
+        Directory.CreateDirectory(Path.Combine(_stores.Temp, "tree", "tree"));
+        File.WriteAllText(Path.Combine(_stores.Temp, "tree", "tree", "tree.txt"), "t");
+        Assert.Equal(0, _stores.Run("Directory", "Download", "/Source", "tree", "/Destination", "copy").Code);
+        Assert.Equal("t", File.ReadAllText(Path.Combine(_stores.Temp, "copy", "tree", "tree.txt")));
+    }
+
+    [Fact]
+    public void GetInfo_gives_UTC_times_outside_the_UTC_zone()
+    {
+        // A zone far from UTC, with no summer time.
+        var tokyo = new Dictionary<string, string> { ["TZ"] = "Asia/Tokyo" };
+        DateTime from = DateTime.UtcNow.AddMinutes(-5);
+        foreach (var (folder, credentials) in new[] { ("S3://bkt/zone", _stores.S3Args), ("AZ://ctr/zone", _stores.AzureArgs) })
+        {
+            Assert.Equal(0, Run(credentials, "Directory", "Create", "/Folder", folder).Code);
+            Assert.Equal(0, Run(credentials, "File", "WriteText", "/File", folder + "/f.txt", "/Contents", "f").Code);
+            foreach (var args in new[] { new[] { "File", "GetInfo", "/File", folder + "/f.txt" }, new[] { "Directory", "GetInfo", "/Folder", folder } })
+            {
+                var (code, output, _) = _stores.Run(tokyo, args.Concat(credentials).ToArray());
+                Assert.Equal(0, code);
+                Assert.InRange(DateTime.Parse(output.Split(Environment.NewLine)[0], CultureInfo.CurrentCulture), from, DateTime.UtcNow.AddMinutes(5));
+            }
+        }
+    }
+
+    [Fact]
+    public void The_log_hides_the_Azure_SAS_given_on_the_command_line()
+    {
+        var (code, output, log) = _stores.Run(new Dictionary<string, string>(), new[] { "File", "Exists", "/File", "AZ://ctr/none.txt" }.Concat(_stores.AzureArgs).ToArray());
+        Assert.Equal((0, "False"), (code, output));
+        Assert.Contains("args        : File Exists", log);
+        Assert.DoesNotContain(Stores.AzureSas, log);
+    }
+
     private (int Code, string Output) Run(string[] credentials, params string[] args) => _stores.Run(args.Concat(credentials).ToArray());
+
+    private void OverwriteOff(string folder, string[] credentials)
+    {
+        string source = folder + "/new.txt", existing = folder + "/old.txt";
+        string local = Path.Combine(_stores.Dir("upload"), "new.txt");
+        File.WriteAllText(local, "new");
+        Assert.Equal(0, Run(credentials, "File", "WriteText", "/File", source, "/Contents", "new").Code);
+        Assert.Equal(0, Run(credentials, "File", "WriteText", "/File", existing, "/Contents", "old").Code);
+
+        Assert.NotEqual(0, Run(credentials, "File", "Copy", "/Source", source, "/Destination", existing).Code);
+        Assert.NotEqual(0, Run(credentials, "File", "Upload", "/Source", local, "/Destination", existing).Code);
+        Assert.Equal("old", Run(credentials, "File", "ReadText", "/File", existing).Output);
+    }
 
     private void FileCommands(string folder, string otherFolder, string[] credentials)
     {
@@ -93,6 +170,7 @@ public class ProgramTests
             Lines(Run(credentials, "Directory", "GetFiles", "/Folder", dir, "/SearchOption", "AllDirectories")));
         Assert.Equal(new[] { dir + "/sub/b.txt" },
             Lines(Run(credentials, "Directory", "GetFiles", "/Folder", dir, "/SearchPattern", "b*", "/SearchOption", "AllDirectories")));
+        Assert.Equal(new[] { dir + "/a.txt" }, Lines(Run(credentials, "Directory", "GetFiles", "/Folder", dir, "/SearchPattern", "a.txt")));
         Assert.Equal(new[] { dir + "/sub" }, Lines(Run(credentials, "Directory", "GetFolders", "/Folder", dir)));
         Assert.Equal(buckets, Lines(Run(credentials, "Directory", "GetBuckets", "/Folder", folder)));
 

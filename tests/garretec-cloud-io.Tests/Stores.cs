@@ -47,20 +47,30 @@ public sealed class Stores : IDisposable
     /// </summary>
     public (int Code, string Output) Run(params string[] args)
     {
+        var (code, output, _) = Run(new Dictionary<string, string>(), args);
+        return (code, output);
+    }
+
+    /// <summary>
+    /// Runs garretec-cloud-io with the arguments and these environment variables added; returns its
+    /// exit code, what it wrote to stdout and its log (stderr).
+    /// </summary>
+    public (int Code, string Output, string Log) Run(Dictionary<string, string> environment, params string[] args)
+    {
         var psi = new ProcessStartInfo(Path.Combine(Root, "bin", "garretec-cloud-io.exe"))
         {
             RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, WorkingDirectory = Temp
         };
         foreach (var a in args) psi.ArgumentList.Add(a);
         psi.Environment["STORAGE_EMULATOR_HOST"] = GoogleHost;
+        foreach (var (name, value) in environment) psi.Environment[name] = value;
 
         using var p = Process.Start(psi)!;
         p.StandardInput.Close();
         var stderr = p.StandardError.ReadToEndAsync();
         string output = p.StandardOutput.ReadToEnd();
         if (!p.WaitForExit(120_000)) { p.Kill(true); throw new TimeoutException(string.Join(" ", args)); }
-        _ = stderr.Result;
-        return (p.ExitCode, output);
+        return (p.ExitCode, output, stderr.Result);
     }
 
     public string Dir(string name) => Directory.CreateDirectory(Path.Combine(Temp, name)).FullName;
