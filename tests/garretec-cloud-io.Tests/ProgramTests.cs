@@ -59,6 +59,17 @@ public class ProgramTests
     public void Copy_and_Upload_without_Overwrite_keep_the_file_on_Google() => OverwriteOff("GS://gb/keep", _stores.GoogleArgs);
 
     [Fact]
+    public void Directory_Exists_on_S3_finds_a_folder_past_the_first_thousand_keys()
+    {
+        // One list call answers with at most 1000 keys; "many/..." sorts before "zzz/".
+        using (var http = new HttpClient())
+            Parallel.For(0, 1001, new ParallelOptions { MaxDegreeOfParallelism = 8 },
+                i => http.PutAsync($"{_stores.S3Args[5]}/bkt2/many/{i:0000}.txt", new StringContent("x")).Result.EnsureSuccessStatusCode());
+        Assert.Equal(0, Run(_stores.S3Args, "File", "WriteText", "/File", "S3://bkt2/zzz/f.txt", "/Contents", "f").Code);
+        Assert.Equal((1, "True"), Run(_stores.S3Args, "Directory", "Exists", "/Folder", "S3://bkt2/zzz"));
+    }
+
+    [Fact]
     public void File_Exists_on_Azure_needs_the_whole_name()
     {
         Assert.Equal(0, Run(_stores.AzureArgs, "File", "WriteText", "/File", "AZ://ctr/names/report.txt", "/Contents", "r").Code);
