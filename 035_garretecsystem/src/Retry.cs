@@ -107,7 +107,7 @@ public static class Retry
 		stopwatch.Start();
 		// Elapsed time is checked only before each try, so one slow action can run well past
 		// durationInMs; a duration of zero or less runs no try and returns false.
-		for (long num = stopwatch.ElapsedMilliseconds; num < durationInMs; num = stopwatch.ElapsedMilliseconds)
+		for (long elapsedMs = stopwatch.ElapsedMilliseconds; elapsedMs < durationInMs; elapsedMs = stopwatch.ElapsedMilliseconds)
 		{
 			try
 			{
