@@ -43,7 +43,6 @@ namespace agent_client.Internal
 
 		public Job CreatePackage(PackageCreateArgs packageCreateArgs)
 		{
-			const string method = nameof(CreatePackage);
 			try
 			{
 				Log.MethodParams(packageCreateArgs.Name);
@@ -61,7 +60,6 @@ namespace agent_client.Internal
 
 		public void AddJob(Job job)
 		{
-			const string method = nameof(AddJob);
 			try
 			{
 				Log.MethodParams(job.Id);
@@ -75,7 +73,6 @@ namespace agent_client.Internal
 
 		public void DeleteJob(string id)
 		{
-			const string method = nameof(DeleteJob);
 			try
 			{
 				Log.MethodParams(id);
@@ -90,7 +87,6 @@ namespace agent_client.Internal
 
 		public void ClearJob()
 		{
-			const string method = nameof(ClearJob);
 			try
 			{
 				Log.MethodParams();
@@ -105,7 +101,6 @@ namespace agent_client.Internal
 
 		public List<Job> ListJob()
 		{
-			const string method = nameof(ListJob);
 			try
 			{
 				Log.MethodParams();
@@ -125,7 +120,6 @@ namespace agent_client.Internal
 
 		public Job GetJob(string id)
 		{
-			const string method = nameof(GetJob);
 			try
 			{
 				Log.MethodParams(id);
@@ -156,7 +150,7 @@ namespace agent_client.Internal
 				element = (JsonElement)job.InputData;
 				try
 				{
-					job.InputData = JsonSerializerUtil.DeserializeString(((JsonElement?)element).ToString(), typeof(CreatePackageArgs));
+					job.InputData = JsonSerializerUtil.DeserializeString(element.ToString(), typeof(CreatePackageArgs));
 				}
 				catch (Exception ex)
 				{
@@ -169,7 +163,6 @@ namespace agent_client.Internal
 
 		public bool GetStatus()
 		{
-			const string method = nameof(GetStatus);
 			try
 			{
 				Log.MethodParams();
@@ -185,7 +178,6 @@ namespace agent_client.Internal
 
 		public void SetStatus(bool busy)
 		{
-			const string method = nameof(SetStatus);
 			try
 			{
 				Log.MethodParams(busy);
@@ -199,7 +191,6 @@ namespace agent_client.Internal
 
 		public string GetLog(string id)
 		{
-			const string method = nameof(GetLog);
 			try
 			{
 				Log.MethodParams(id);
@@ -215,7 +206,6 @@ namespace agent_client.Internal
 
 		public string GetVersion()
 		{
-			const string method = nameof(GetVersion);
 			try
 			{
 				Log.MethodParams();
