@@ -166,9 +166,8 @@ internal static class FileSystemContent
 		}
 		foreach (var dllFile in dllFiles)
 		{
-			var d = dllFile;
 			// Overwrite is on so that installing again over an existing folder does not fail.
-			File.Copy(d, Path.Combine(path, Path.GetFileName(dllFile)), true);
+			File.Copy(dllFile, Path.Combine(path, Path.GetFileName(dllFile)), true);
 		}
 	}
 
