@@ -68,11 +68,11 @@ namespace obdetia_installer.Internal
                     // no switch at all rather than an empty one.
                     if (!string.IsNullOrEmpty(keyValuePair.Value))
                     {
-                        var isSecretWithExcSecret = keyValuePair.Key.Contains("password", StringComparison.InvariantCultureIgnoreCase);
+                        var isSecret = keyValuePair.Key.Contains("password", StringComparison.InvariantCultureIgnoreCase);
                         // Only the masked string is passed on for logging, so any key containing
                         // "password" (any case) is written as "xxx" there; the real value stays
                         // only in args, which goes to the process.
-                        argsFormattedError += isSecretWithExcSecret ? $" /{keyValuePair.Key} \"xxx\"" : $" /{keyValuePair.Key} \"{keyValuePair.Value}\"";
+                        argsFormattedError += isSecret ? $" /{keyValuePair.Key} \"xxx\"" : $" /{keyValuePair.Key} \"{keyValuePair.Value}\"";
                         args               += $" /{keyValuePair.Key} \"{keyValuePair.Value}\"";
                     }
                 }
@@ -147,8 +147,8 @@ namespace obdetia_installer.Internal
                     {
                         // Same masking rule as the primary install: keys containing "password" in
                         // any case are shown as "xxx" in the logged string.
-                        var isSecretWithExcSecret = keyValuePair.Key.Contains("password", StringComparison.InvariantCultureIgnoreCase);
-                        argsFormattedError += isSecretWithExcSecret ? $" /{keyValuePair.Key} \"xxx\"" : $" /{keyValuePair.Key} \"{keyValuePair.Value}\"";
+                        var isSecret = keyValuePair.Key.Contains("password", StringComparison.InvariantCultureIgnoreCase);
+                        argsFormattedError += isSecret ? $" /{keyValuePair.Key} \"xxx\"" : $" /{keyValuePair.Key} \"{keyValuePair.Value}\"";
                         args               += $" /{keyValuePair.Key} \"{keyValuePair.Value}\"";
                     }
 
