@@ -354,7 +354,7 @@ internal class Program
 
         // Precedence is command line, then the defaults file, then the local manager address. The
         // username and password have no final fallback and may reach the client as null.
-        var primaryAddress = arguments.PrimaryAddress ?? defaults?.PrimaryAddress ?? "https://localhost:9075";
+        var primaryAddress = arguments.PrimaryAddress ?? defaults?.PrimaryAddress ?? CommandArgs.DefaultPrimaryAddress;
         var primaryUsername = arguments.PrimaryUsername ?? defaults?.PrimaryUsername;
         var primaryPassword = arguments.PrimaryPassword ?? defaults?.PrimaryPassword;
 
@@ -381,7 +381,7 @@ internal class Program
             Printer.Print(defaults, Log.DebugWriter, "ArgumentsFile");
         }
 
-        var primaryAddress = arguments.PrimaryAddress ?? defaults?.PrimaryAddress ?? "https://localhost:9075";
+        var primaryAddress = arguments.PrimaryAddress ?? defaults?.PrimaryAddress ?? CommandArgs.DefaultPrimaryAddress;
         var primaryUsername = arguments.PrimaryUsername ?? defaults?.PrimaryUsername;
         var primaryPassword = arguments.PrimaryPassword ?? defaults?.PrimaryPassword;
 
@@ -407,7 +407,7 @@ internal class Program
             Printer.Print(defaults, Log.DebugWriter, "ArgumentsFile");
         }
 
-        var primaryAddress = arguments.PrimaryAddress ?? defaults?.PrimaryAddress ?? "https://localhost:9075";
+        var primaryAddress = arguments.PrimaryAddress ?? defaults?.PrimaryAddress ?? CommandArgs.DefaultPrimaryAddress;
         var primaryUsername = arguments.PrimaryUsername ?? defaults?.PrimaryUsername;
         var primaryPassword = arguments.PrimaryPassword ?? defaults?.PrimaryPassword;
 
@@ -434,7 +434,7 @@ internal class Program
             Printer.Print(defaults, Log.DebugWriter, "ArgumentsFile");
         }
 
-        var primaryAddress = arguments.PrimaryAddress ?? defaults?.PrimaryAddress ?? "https://localhost:9075";
+        var primaryAddress = arguments.PrimaryAddress ?? defaults?.PrimaryAddress ?? CommandArgs.DefaultPrimaryAddress;
         var primaryUsername = arguments.PrimaryUsername ?? defaults?.PrimaryUsername;
         var primaryPassword = arguments.PrimaryPassword ?? defaults?.PrimaryPassword;
 
@@ -622,7 +622,7 @@ internal class Program
         if (arguments.Id == null)
         {
             response = PackageCreator.Status(
-                arguments.PrimaryAddress ?? defaults?.PrimaryAddress ?? "https://localhost:9075",
+                arguments.PrimaryAddress ?? defaults?.PrimaryAddress ?? CommandArgs.DefaultPrimaryAddress,
                 arguments.PrimaryUsername ?? defaults?.PrimaryUsername,
                 arguments.PrimaryPassword ?? defaults?.PrimaryPassword,
                 arguments.JobFilter);
@@ -630,7 +630,7 @@ internal class Program
         else
         {
             var oneResponse = PackageCreator.Status(
-                arguments.PrimaryAddress ?? defaults?.PrimaryAddress ?? "https://localhost:9075",
+                arguments.PrimaryAddress ?? defaults?.PrimaryAddress ?? CommandArgs.DefaultPrimaryAddress,
                 arguments.PrimaryUsername ?? defaults?.PrimaryUsername,
                 arguments.PrimaryPassword ?? defaults?.PrimaryPassword,
                 arguments.Id,
@@ -679,7 +679,7 @@ internal class Program
         var died = new HashSet<string>();
 
         if (!PackageCreator.Wait(
-                arguments.PrimaryAddress ?? defaults?.PrimaryAddress ?? "https://localhost:9075",
+                arguments.PrimaryAddress ?? defaults?.PrimaryAddress ?? CommandArgs.DefaultPrimaryAddress,
                 arguments.PrimaryUsername ?? defaults?.PrimaryUsername,
                 arguments.PrimaryPassword ?? defaults?.PrimaryPassword,
                 arguments.Id,
