@@ -163,7 +163,7 @@ internal static class Test
     /// </summary>
     private static string CaptureStdOut(Action action)
     {
-        var out1 = Console.Out;
+        var lastStdOut = Console.Out;
         try
         {
             var sb = new StringBuilder();
@@ -173,7 +173,7 @@ internal static class Test
         }
         finally
         {
-            Console.SetOut(out1);
+            Console.SetOut(lastStdOut);
         }
     }
 }
