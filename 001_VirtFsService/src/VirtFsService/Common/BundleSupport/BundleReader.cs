@@ -20,8 +20,7 @@ namespace VirtFsService.Common.BundleSupport
         private static readonly ILog Logger = LogManager.GetLogger(MethodBase.GetCurrentMethod()!.DeclaringType);
 
         /// <summary>
-        /// The same value is written in decimal in the footer checks and in FooterFinder; all of
-        /// them must match.
+        /// FooterFinder writes the same value in decimal; the two must match.
         /// </summary>
         public const int BundleMagic = 0x4C444E42;
 
@@ -68,7 +67,7 @@ namespace VirtFsService.Common.BundleSupport
 
                 // A footer that is not at the very end, for example with trailing data after it, is
                 // searched for near the end instead.
-                if (footer.Magic != 1279544898)
+                if (footer.Magic != BundleMagic)
                 {
                     FooterFinder footerUtil = new FooterFinder();
                     int footerOffset = footerUtil.FindOffset(bundleFile);
@@ -84,7 +83,7 @@ namespace VirtFsService.Common.BundleSupport
                     Marshal.Copy(bytes, 0, ptr, size);
                     footer = (BundleFooter)Marshal.PtrToStructure(ptr, typeof(BundleFooter));
 
-                    if (footer.Magic != 1279544898)
+                    if (footer.Magic != BundleMagic)
                         throw new ArgumentException("Unable to locate valid bundle footer in given stream even after signature consideration.");
                 }
             }
