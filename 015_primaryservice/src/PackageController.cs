@@ -160,7 +160,7 @@ public class PackageController : ControllerBase
         {
           // Defaults to 20000 ms when unset. The sleep blocks this thread before the agent goes
           // back to the pool.
-          int delayBeforeReleasing = _appSettings.ReleaseResourceDelayMs ?? 20000;
+          int delayBeforeReleasing = _appSettings.ReleaseResourceDelayMs ?? Program.DefaultReleaseResourceDelayMs;
           Log.Debug($"primary_service.PackageController.Post.ReleaseResource sleeping before releasing resource for '{delayBeforeReleasing}'ms");
           System.Threading.Thread.Sleep(delayBeforeReleasing);
           _agentLocker.Release(agent);

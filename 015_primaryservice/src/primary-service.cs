@@ -73,7 +73,7 @@ internal static class PrimaryService
 
             garretec.system.installer.Firewall.OpenPort(
                 FirewallRuleName,
-                port: port ?? 9075
+                port: port ?? Program.DefaultPort
             );
 
             // With no service user given, no account is configured and the service is installed
@@ -143,7 +143,7 @@ internal static class PrimaryService
     {
         Log.MethodParams(sleepTimeInMs, timeoutInMs, port);
         Service.Uninstall(ServiceName, sleepTimeInMs, timeoutInMs);
-        garretec.system.installer.Firewall.ClosePort(FirewallRuleName, port ?? 9075);
+        garretec.system.installer.Firewall.ClosePort(FirewallRuleName, port ?? Program.DefaultPort);
     }
 
     /// <summary>

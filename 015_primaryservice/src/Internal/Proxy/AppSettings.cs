@@ -18,16 +18,16 @@ public class AppSettings : IAppSettings
   /// <summary>
   /// Both polling intervals default to 5000 ms, five seconds.
   /// </summary>
-  public int CreatePackagesPollResourceIntervalMs => primary_service.Program.AppSettings?.CreatePackagesPollResourceIntervalMs ?? 5000;
+  public int CreatePackagesPollResourceIntervalMs => primary_service.Program.AppSettings?.CreatePackagesPollResourceIntervalMs ?? primary_service.Program.DefaultCreatePackagesPollResourceIntervalMs;
 
-  public int CreatePackagesPollActionStatusIntervalMs => primary_service.Program.AppSettings?.CreatePackagesPollActionStatusIntervalMs ?? 5000;
+  public int CreatePackagesPollActionStatusIntervalMs => primary_service.Program.AppSettings?.CreatePackagesPollActionStatusIntervalMs ?? primary_service.Program.DefaultCreatePackagesPollActionStatusIntervalMs;
 
   /// <summary>
   /// Null has no default here; callers decide what no delay means.
   /// </summary>
   public int? ReleaseResourceDelayMs => primary_service.Program.AppSettings?.ReleaseResourceDelayMs;
 
-  public  int CreatePackagesMaxIdleTimeMs => primary_service.Program.AppSettings?.CreatePackagesMaxIdleTimeMs ?? 7_200_000;// two hours
+  public  int CreatePackagesMaxIdleTimeMs => primary_service.Program.AppSettings?.CreatePackagesMaxIdleTimeMs ?? primary_service.Program.DefaultCreatePackagesMaxIdleTimeMs;// two hours
 
-  public int CreatePackagesMaxJobTimeMs => primary_service.Program.AppSettings?.CreatePackagesMaxJobTimeMs ?? 3_600_000; // one hour
+  public int CreatePackagesMaxJobTimeMs => primary_service.Program.AppSettings?.CreatePackagesMaxJobTimeMs ?? primary_service.Program.DefaultCreatePackagesMaxJobTimeMs; // one hour
 }
