@@ -79,7 +79,7 @@ namespace agent_service
 
                 // 9074 is the fallback port used here and in every registration and uninstall
                 // path, so they all agree when no port is given.
-                Firewall.OpenPort(FirewallRuleName, port ?? 9074, true);
+                Firewall.OpenPort(FirewallRuleName, port ?? Program.DefaultPort, true);
 
                 // With no username given, the default account is deleted and recreated, so each
                 // install gets a fresh account and profile.
@@ -133,7 +133,7 @@ namespace agent_service
                         var agentHostname = System.Net.Dns.GetHostEntry(System.Net.Dns.GetHostName()).HostName;
                         // The address sent to the primary uses the machine's DNS host name and the
                         // same port the firewall rule opened.
-                        var agentAddress = $"https://{agentHostname}:{port ?? 9074}";
+                        var agentAddress = $"https://{agentHostname}:{port ?? Program.DefaultPort}";
                         Log.Debug("agentAddress : " + agentAddress);
                         PrimaryClient.AddAgent(primaryAddress, primaryUsername, primaryPassword, agentAddress, authUsername, authPassword);
                     }
@@ -219,7 +219,7 @@ namespace agent_service
                 DeleteUserAndProfile(service);
             }
 
-            Firewall.ClosePort(FirewallRuleName, port ?? 9074);
+            Firewall.ClosePort(FirewallRuleName, port ?? Program.DefaultPort);
 
             // Deregistration is best effort and computes the address the same way as install, so
             // it needs the same port.
@@ -228,7 +228,7 @@ namespace agent_service
                 try
                 {
                     var agentHostname = System.Net.Dns.GetHostEntry(System.Net.Dns.GetHostName()).HostName;
-                    var agentAddress = $"https://{agentHostname}:{port ?? 9074}";
+                    var agentAddress = $"https://{agentHostname}:{port ?? Program.DefaultPort}";
                     PrimaryClient.DeleteAgent(primaryAddress, primaryUsername, primaryPassword, agentAddress);
                 }
                 catch (Exception e)

@@ -86,7 +86,7 @@ namespace agent_service
                 {
                     // Waits before clearing busy, 15000 ms by default, so a new job does not start
                     // right after one ends.
-                    var sleepMs = Program.AppSettings?.ReleaseResourceDelayMs ?? 15000;
+                    var sleepMs = Program.AppSettings?.ReleaseResourceDelayMs ?? Program.DefaultReleaseResourceDelayMs;
 
                     Log.Debug($"agent_service.{nameof (PackageController)}.{nameof (Post)}.{nameof (JobTask<PackageCreateArgs, object>.ReleaseResource)} sleeping before releasing resource for '{sleepMs}'ms");
                     System.Threading.Thread.Sleep(sleepMs);
