@@ -13,44 +13,44 @@ namespace agent_service.Configuration
       // fallback for some keys.
       Log.MethodParams();
 
-      var config1 = new ConfigurationBuilder()
+      var config = new ConfigurationBuilder()
       .SetBasePath(AppDomain.CurrentDomain.BaseDirectory)
       .AddJsonFile("appsettings.json", optional: true)
       .Build();
 
-      var config2 = new ConfigurationBuilder()
+      var localConfig = new ConfigurationBuilder()
       .SetBasePath(AppDomain.CurrentDomain.BaseDirectory)
       .AddJsonFile(typeof(AppSettings).Assembly.GetName().Name + ".appsettings.json", optional: true)
       .Build();
 
       // When no path is configured it stays null, and the console host's default folder is used.
-      string? logPath = config2["Logging:LogPath"] ?? config1["Logging:LogPath"];
-      string? logLevel = config2["Logging:LogLevel:Default"] ?? config1["Logging:LogLevel:Default"];
+      string? logPath = localConfig["Logging:LogPath"] ?? config["Logging:LogPath"];
+      string? logLevel = localConfig["Logging:LogLevel:Default"] ?? config["Logging:LogLevel:Default"];
 
       // Port, swagger flag and release delay are read only from the assembly-prefixed file;
       // unparsable values stay null.
       int? port = null;
-      if (int.TryParse(config2["Port"], out int portValue))
+      if (int.TryParse(localConfig["Port"], out int portValue))
       {
         port = portValue;
       }
 
       bool? enableSwagger = null;
-      if (bool.TryParse(config2["EnableSwagger"], out bool enableSwaggerValue))
+      if (bool.TryParse(localConfig["EnableSwagger"], out bool enableSwaggerValue))
       {
         enableSwagger = enableSwaggerValue;
       }
 
       int? releaseResourceDelayMs = null;
-      if (int.TryParse(config2["ReleaseResourceDelayMs"], out int releaseResourceDelayMsValue))
+      if (int.TryParse(localConfig["ReleaseResourceDelayMs"], out int releaseResourceDelayMsValue))
       {
         releaseResourceDelayMs = releaseResourceDelayMsValue;
       }
 
-      var authUsername = config2["AuthUsername"] ?? config1["AuthUsername"];
-      var authPassword = config2["AuthPassword"] ?? config1["AuthPassword"];
-      var certificateFile = config2["CertificateFile"] ?? config1["CertificateFile"];
-      var certificateFilePassword = config2["CertificatePassword"] ?? config1["CertificatePassword"];
+      var authUsername = localConfig["AuthUsername"] ?? config["AuthUsername"];
+      var authPassword = localConfig["AuthPassword"] ?? config["AuthPassword"];
+      var certificateFile = localConfig["CertificateFile"] ?? config["CertificateFile"];
+      var certificateFilePassword = localConfig["CertificatePassword"] ?? config["CertificatePassword"];
 
       var appSettings = new AppSettings
       {
