@@ -85,11 +85,11 @@ namespace agent_service.Internal.Authorization
         return Task.FromResult(AuthenticateResult.Fail("invalid authorization header"));
       }
 
-      var claims2 = new[] { new Claim(ClaimTypes.Name, username) };
-      var identity2 = new ClaimsIdentity(claims2, Scheme.Name);
-      var principal2 = new ClaimsPrincipal(identity2);
-      var ticket2 = new AuthenticationTicket(principal2, Scheme.Name);
-      return Task.FromResult(AuthenticateResult.Success(ticket2));
+      var userClaims = new[] { new Claim(ClaimTypes.Name, username) };
+      var userIdentity = new ClaimsIdentity(userClaims, Scheme.Name);
+      var userPrincipal = new ClaimsPrincipal(userIdentity);
+      var userTicket = new AuthenticationTicket(userPrincipal, Scheme.Name);
+      return Task.FromResult(AuthenticateResult.Success(userTicket));
     }
   }
 }
