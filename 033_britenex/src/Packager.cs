@@ -268,7 +268,7 @@ public static class Packager
             switch (e)
             {
                 case InstallerTimeoutException _:
-                    return -202983453;
+                    return Program.TimeoutErrorCode;
                 case InstallerExitCodeException iece:
                     return iece.ActualExitCode;
                 default:
@@ -290,64 +290,29 @@ public static class Packager
     {
         Log.MethodParams();
 
-        var argsCreateType = args.Type ?? PackageType.Composite;
-        args.Type = argsCreateType;
-        var sizeGb = args.SizeGb ?? 20;
-        args.SizeGb = sizeGb;
-        var waitAfterInstallerExitsMs =
-            args.WaitAfterInstallerExitsMs ?? 0;
-        args.WaitAfterInstallerExitsMs = waitAfterInstallerExitsMs;
-        var installerTimeoutMs = args.InstallerTimeoutMs ?? PackageCreateArgs.DefaultInstallerTimeoutMs;
-        args.InstallerTimeoutMs = installerTimeoutMs;
-        var installerExitCode = args.InstallerExitCode ?? 0;
-        args.InstallerExitCode = installerExitCode;
-        var argsFixed = args.Fixed ?? false;
-        args.Fixed = argsFixed;
-        var argsTest = args.Test ?? false;
-        args.Test = argsTest;
-        var argsNoHCCapture = args.NoHCCapture ?? false;
-        args.NoHCCapture = argsNoHCCapture;
-        var argsNoSystemRestore = args.NoSystemRestore ?? false;
-        args.NoSystemRestore = argsNoSystemRestore;
-        var argsDontCopyInstallerLocal = args.DontCopyInstallerLocal ?? false;
-        args.DontCopyInstallerLocal = argsDontCopyInstallerLocal;
-        var argsCopyInstallerFolderLocal =
-            args.CopyInstallerFolderLocal ?? false;
-        args.CopyInstallerFolderLocal = argsCopyInstallerFolderLocal;
-        var argsNoCallToHome = args.NoCallToHome ?? false;
-        args.NoCallToHome = argsNoCallToHome;
-        var argsDontCreateFlexAppOne =
-            args.DontCreateFlexAppOne ?? false;
-        args.DontCreateFlexAppOne = argsDontCreateFlexAppOne;
-        var argsDontCreateFlexAppOneV1 =
-            args.DontCreateFlexAppOneV1 ?? false;
-        args.DontCreateFlexAppOneV1 = argsDontCreateFlexAppOneV1;
-        var argsDontCreateFlexAppOneV2 =
-            args.DontCreateFlexAppOneV2 ?? false;
-        args.DontCreateFlexAppOneV2 = argsDontCreateFlexAppOneV2;
-        var argsRunNGen =
-            args.RunNGen ?? false;
-        args.RunNGen = argsRunNGen;
-        var argsNGenForce =
-            args.NGenForce ?? false;
-        args.NGenForce = argsNGenForce;
-        var argsDontCaptureUserProfileData =
-            args.DontCaptureUserProfileData ?? false;
-        args.DontCaptureUserProfileData = argsDontCaptureUserProfileData;
-        var argsDontCaptureUserRegistry =
-            args.DontCaptureUserRegistry ?? false;
-        args.DontCaptureUserRegistry = argsDontCaptureUserRegistry;
-        var argsDontCapture = args.DontCapture ?? false;
-        args.DontCapture = argsDontCapture;
-        var argsAzureMaximumConcurrency =
-            args.AzureMaximumConcurrency ?? 64;
-        args.AzureMaximumConcurrency = argsAzureMaximumConcurrency;
-        var argsAzureInitialTransferSizeMb =
-            args.AzureInitialTransferSizeMb ?? 1;
-        args.AzureInitialTransferSizeMb = argsAzureInitialTransferSizeMb;
-        var argsAzureMaximumTransferSizeMb =
-            args.AzureMaximumTransferSizeMb ?? 1;
-        args.AzureMaximumTransferSizeMb = argsAzureMaximumTransferSizeMb;
+        args.Type ??= PackageType.Composite;
+        args.SizeGb ??= PackageCreateArgs.DefaultSizeGb;
+        args.WaitAfterInstallerExitsMs ??= PackageCreateArgs.DefaultWaitAfterInstallerExitsMs;
+        args.InstallerTimeoutMs ??= PackageCreateArgs.DefaultInstallerTimeoutMs;
+        args.InstallerExitCode ??= PackageCreateArgs.DefaultInstallerExitCode;
+        args.Fixed ??= false;
+        args.Test ??= false;
+        args.NoHCCapture ??= false;
+        args.NoSystemRestore ??= false;
+        args.DontCopyInstallerLocal ??= false;
+        args.CopyInstallerFolderLocal ??= false;
+        args.NoCallToHome ??= false;
+        args.DontCreateFlexAppOne ??= false;
+        args.DontCreateFlexAppOneV1 ??= false;
+        args.DontCreateFlexAppOneV2 ??= false;
+        args.RunNGen ??= false;
+        args.NGenForce ??= false;
+        args.DontCaptureUserProfileData ??= false;
+        args.DontCaptureUserRegistry ??= false;
+        args.DontCapture ??= false;
+        args.AzureMaximumConcurrency ??= PackageCreateArgs.DefaultAzureMaximumConcurrency;
+        args.AzureInitialTransferSizeMb ??= PackageCreateArgs.DefaultAzureInitialTransferSizeMb;
+        args.AzureMaximumTransferSizeMb ??= PackageCreateArgs.DefaultAzureMaximumTransferSizeMb;
     }
 
 
