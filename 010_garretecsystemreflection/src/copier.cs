@@ -145,30 +145,30 @@ public static class Copier {
             // values and only the clone is written; with false b itself is changed and returned.
             TB c = newInstanceOfB ? ShallowClone(b) : b;
 
-            var proprtyA = a.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public).Where(p => p.GetIndexParameters().Length == 0);
-            var proprtyB = c.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public);
-            foreach (var propertyInfoA in proprtyA) {
+            var propertiesA = a.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public).Where(p => p.GetIndexParameters().Length == 0);
+            var propertiesB = c.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public);
+            foreach (var propertyInfoA in propertiesA) {
                 // Properties are paired by name only, so a property of a whose name b lacks is
                 // skipped; the types are not compared, and SetValue throws when the value of a
                 // cannot be assigned to the property of b.
-                var propertyInfoB = proprtyB.FirstOrDefault(p => p.Name == propertyInfoA.Name);
+                var propertyInfoB = propertiesB.FirstOrDefault(p => p.Name == propertyInfoA.Name);
                 if (propertyInfoB == null) {
                     continue;
                 }
 
-                var proprtyAValue = propertyInfoA.GetValue(a);
-                var proprtyBValue = propertyInfoB.GetValue(c);
+                var propertyAValue = propertyInfoA.GetValue(a);
+                var propertyBValue = propertyInfoB.GetValue(c);
 
                 // A null in a keeps the current value of b, so with a.Name null and b.Name "x" the
                 // result still has "x".
-                if (proprtyAValue == null) {
-                    proprtyAValue = proprtyBValue;
+                if (propertyAValue == null) {
+                    propertyAValue = propertyBValue;
                 }
 
                 // SetValue is called for every matched property that has a setter, even when it only
                 // writes back the value b already had; a matched property of b without a setter is left as is.
                 if (propertyInfoB.CanWrite) {
-                    propertyInfoB.SetValue(c, proprtyAValue);
+                    propertyInfoB.SetValue(c, propertyAValue);
                 }
             }
 
@@ -194,23 +194,23 @@ public static class Copier {
 
             TB c = newInstanceOfB ? ShallowClone(b) : b;
 
-            var proprtyA = a.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public).Where(p => p.GetIndexParameters().Length == 0);
-            var proprtyB = c.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public);
-            foreach (var propertyInfoA in proprtyA) {
-                var propertyInfoB = proprtyB.FirstOrDefault(p => p.Name == propertyInfoA.Name);
+            var propertiesA = a.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public).Where(p => p.GetIndexParameters().Length == 0);
+            var propertiesB = c.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public);
+            foreach (var propertyInfoA in propertiesA) {
+                var propertyInfoB = propertiesB.FirstOrDefault(p => p.Name == propertyInfoA.Name);
                 if (propertyInfoB == null) {
                     continue;
                 }
 
-                var proprtyAValue = propertyInfoA.GetValue(a);
-                var proprtyBValue = propertyInfoB.GetValue(c);
+                var propertyAValue = propertyInfoA.GetValue(a);
+                var propertyBValue = propertyInfoB.GetValue(c);
 
                 // The value of a is used only where b holds null, so with b.Name null and a.Name
                 // "y" the result has "y", while a non-null value in b is never replaced.
-                proprtyBValue = proprtyBValue ?? proprtyAValue;
+                propertyBValue = propertyBValue ?? propertyAValue;
 
                 if (propertyInfoB.CanWrite) {
-                    propertyInfoB.SetValue(c, proprtyBValue);
+                    propertyInfoB.SetValue(c, propertyBValue);
                 }
             }
 
@@ -253,19 +253,19 @@ public static class Copier {
 
             TB c = newInstanceOfB ? ShallowClone(b) : b;
 
-            var proprtyA = a.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public).Where(p => p.GetIndexParameters().Length == 0);
-            var proprtyB = c.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public);
-            foreach (var propertyInfoA in proprtyA) {
-                var propertyInfoB = proprtyB.FirstOrDefault(p => p.Name == propertyInfoA.Name);
+            var propertiesA = a.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public).Where(p => p.GetIndexParameters().Length == 0);
+            var propertiesB = c.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public);
+            foreach (var propertyInfoA in propertiesA) {
+                var propertyInfoB = propertiesB.FirstOrDefault(p => p.Name == propertyInfoA.Name);
                 if (propertyInfoB == null) {
                     continue;
                 }
 
                 // Unlike Coalesce, a null in a is written too, so it clears the value in b.
-                var proprtyAValue = propertyInfoA.GetValue(a);
+                var propertyAValue = propertyInfoA.GetValue(a);
 
                 if (propertyInfoB.CanWrite) {
-                    propertyInfoB.SetValue(c, proprtyAValue);
+                    propertyInfoB.SetValue(c, propertyAValue);
                 }
             }
 
