@@ -775,50 +775,50 @@ public static class Packager
     private static void GetConfigureCaptureData(PackageCreateArgs args, out List<string>? ignoredFsPaths,
         out List<string>? ignoredRegPaths, out List<string>? differentialPaths)
     {
-        var collectionsMarshalListIgnoredFsPaths = new List<string>(2);
-        CollectionsMarshal.SetCount(collectionsMarshalListIgnoredFsPaths, 2);
-        var collectionsMarshalListIgnoredFsPathsAsSpan =
-            CollectionsMarshal.AsSpan(collectionsMarshalListIgnoredFsPaths);
-        collectionsMarshalListIgnoredFsPathsAsSpan[0] = Environment.ExpandEnvironmentVariables(@"%userprofile%\*.*");
-        collectionsMarshalListIgnoredFsPathsAsSpan[1] = @"c:\obdetia\*.*";
-        ignoredFsPaths = collectionsMarshalListIgnoredFsPaths;
+        var ignoredFsPathList = new List<string>(2);
+        CollectionsMarshal.SetCount(ignoredFsPathList, 2);
+        var ignoredFsPathSpan =
+            CollectionsMarshal.AsSpan(ignoredFsPathList);
+        ignoredFsPathSpan[0] = Environment.ExpandEnvironmentVariables(@"%userprofile%\*.*");
+        ignoredFsPathSpan[1] = @"c:\obdetia\*.*";
+        ignoredFsPaths = ignoredFsPathList;
 
-        List<string>? collectionsMarshalListIgnoredRegPaths;
+        List<string>? ignoredRegPathList;
         // Written as != false, so a null value also excludes the user registry.
         if (args.DontCaptureUserRegistry != false)
         {
-            collectionsMarshalListIgnoredRegPaths = new List<string>(2);
-            CollectionsMarshal.SetCount(collectionsMarshalListIgnoredRegPaths, 2);
-            var collectionsMarshalListIgnoredRegPathsAsSpan =
-                CollectionsMarshal.AsSpan(collectionsMarshalListIgnoredRegPaths);
-            collectionsMarshalListIgnoredRegPathsAsSpan[0] = @"Registry.User";
-            collectionsMarshalListIgnoredRegPathsAsSpan[1] = @"HKCU";
+            ignoredRegPathList = new List<string>(2);
+            CollectionsMarshal.SetCount(ignoredRegPathList, 2);
+            var ignoredRegPathSpan =
+                CollectionsMarshal.AsSpan(ignoredRegPathList);
+            ignoredRegPathSpan[0] = @"Registry.User";
+            ignoredRegPathSpan[1] = @"HKCU";
         }
         else
         {
-            collectionsMarshalListIgnoredRegPaths = null;
+            ignoredRegPathList = null;
         }
 
-        ignoredRegPaths = collectionsMarshalListIgnoredRegPaths;
+        ignoredRegPaths = ignoredRegPathList;
 
-        List<string>? collectionsMarshalListDifferentialPaths;
+        List<string>? differentialPathList;
         // Written as != true, so a null value keeps the profile folders as differential paths.
         if (args.DontCaptureUserProfileData != true)
         {
-            collectionsMarshalListDifferentialPaths = new List<string>(2);
-            CollectionsMarshal.SetCount(collectionsMarshalListDifferentialPaths, 2);
-            var collectionsMarshalListDifferentialPathsAsSpan =
-                CollectionsMarshal.AsSpan(collectionsMarshalListDifferentialPaths);
+            differentialPathList = new List<string>(2);
+            CollectionsMarshal.SetCount(differentialPathList, 2);
+            var differentialPathSpan =
+                CollectionsMarshal.AsSpan(differentialPathList);
             // A missing variable becomes an empty string, so the list always has two entries.
-            collectionsMarshalListDifferentialPathsAsSpan[0] = Environment.GetEnvironmentVariable("APPDATA") ?? "";
-            collectionsMarshalListDifferentialPathsAsSpan[1] = Environment.GetEnvironmentVariable("LOCALAPPDATA") ?? "";
+            differentialPathSpan[0] = Environment.GetEnvironmentVariable("APPDATA") ?? "";
+            differentialPathSpan[1] = Environment.GetEnvironmentVariable("LOCALAPPDATA") ?? "";
         }
         else
         {
-            collectionsMarshalListDifferentialPaths = null;
+            differentialPathList = null;
         }
 
-        differentialPaths = collectionsMarshalListDifferentialPaths;
+        differentialPaths = differentialPathList;
     }
 
     internal static void UnConfigureCapture(PackageCreateArgs args)
