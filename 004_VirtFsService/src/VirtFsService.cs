@@ -287,14 +287,13 @@ namespace VirtFsService
       _logger.Debug($"Tracked Appstream cleanup completed. Success: {cleanupResult}");
       var appList = client.GetCurrentApplications();
       _logger.Debug($"Currently there are: {appList.Count} Appstream applications deployed.");
-      foreach(var (item1, item2) in appList)
+      foreach(var (userSid, application) in appList)
       {
-        // item1 is the SID, item2 is the Application object
-        _logger.Debug($"Issuing request to clear application: {item2.DisplayName} for user SID: {item1}.");
+        _logger.Debug($"Issuing request to clear application: {application.DisplayName} for user SID: {userSid}.");
         var removeAppsTask =
-          client.RemoveApps(item1,
-                            new List<AppStream.ApplicationCatalogService.Model.Application> { item2 });
-        _logger.Debug($"Waiting for result of removal of application: {item2.DisplayName} for user SID: {item1}.");
+          client.RemoveApps(userSid,
+                            new List<AppStream.ApplicationCatalogService.Model.Application> { application });
+        _logger.Debug($"Waiting for result of removal of application: {application.DisplayName} for user SID: {userSid}.");
         // Wait throws an AggregateException if removal faults; it is logged and the loop moves on
         // so the rest of OnStop still runs.
         try
@@ -303,16 +302,16 @@ namespace VirtFsService
         }
         catch (AggregateException ex)
         {
-          _logger.Error($"Error removing application: {item2.DisplayName} for user SID: {item1}. Error: {ex}");
+          _logger.Error($"Error removing application: {application.DisplayName} for user SID: {userSid}. Error: {ex}");
           continue;
         }
         if(!removeAppsTask.Result)
         {
-          _logger.Error($"Failed to remove application: {item2.DisplayName} for user SID: {item1}.");
+          _logger.Error($"Failed to remove application: {application.DisplayName} for user SID: {userSid}.");
         }
         else
         {
-          _logger.Debug($"Application: {item2.DisplayName} removed for SID: {item1}.");
+          _logger.Debug($"Application: {application.DisplayName} removed for SID: {userSid}.");
         }
       }
     }
