@@ -182,21 +182,21 @@ namespace VirtFsService
 
             break;
           case SessionChangeReason.ConsoleConnect:
-            _sidCache.TryGetValue (changeDescription.SessionId, out var sid2);
+            _sidCache.TryGetValue (changeDescription.SessionId, out var consoleSid);
             // Only queries the session when the cache has no SID, such as for a session that
             // logged on before the service started.
-            if (string.IsNullOrEmpty (sid2))
+            if (string.IsNullOrEmpty (consoleSid))
             {
-              sid2 = SessionUtil.GetUserSid((uint) changeDescription.SessionId);
-              if (sid2 == LOCAL_SYSTEM_SID)
+              consoleSid = SessionUtil.GetUserSid((uint) changeDescription.SessionId);
+              if (consoleSid == LOCAL_SYSTEM_SID)
               { 
                 _logger.Debug ($"Could not lookup user's SID for session: {changeDescription.SessionId}.");
               }
             }
             
-            if (!string.IsNullOrEmpty (sid2))
+            if (!string.IsNullOrEmpty (consoleSid))
             {
-              _logger.Debug ("Got console connect for user: " + sid2 + ".");
+              _logger.Debug ("Got console connect for user: " + consoleSid + ".");
             }
             
             break;
