@@ -104,14 +104,14 @@ namespace VirtFsService.Util
 
         private static IEnumerable<string> GatherLinksFrom(Environment.SpecialFolder specialFolder)
         {
-            return GetAccessableFiles(Environment.GetFolderPath(specialFolder), "*.lnk", true);
+            return GetAccessibleFiles(Environment.GetFolderPath(specialFolder), "*.lnk", true);
         }
 
         /// <summary>
         /// A path that is an existing file is returned as is, whatever the search pattern. A
         /// missing path yields an empty sequence rather than an exception.
         /// </summary>
-        private static IEnumerable<string> GetAccessableFiles(string path, string searchPattern, bool recurse)
+        private static IEnumerable<string> GetAccessibleFiles(string path, string searchPattern, bool recurse)
         {
             IEnumerable<string> emptyList = new string[0];
             // If path is a file and exsts, return it in an array
@@ -171,7 +171,7 @@ namespace VirtFsService.Util
             {
                 try
                 {
-                    return GetAccessableFiles(dirs.ElementAt(i).FullName, searchPattern, true);
+                    return GetAccessibleFiles(dirs.ElementAt(i).FullName, searchPattern, true);
 
                 }
                 catch (DirectoryNotFoundException)
