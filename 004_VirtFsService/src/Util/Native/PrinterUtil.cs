@@ -299,7 +299,7 @@ namespace VirtFsService.Util.Native
         public struct PortData
         {
             // Port name (required)
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 64)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = MAX_PORTNAME_LEN)]
             public string sztPortName;
 
             // Port version (must be 1)
@@ -315,26 +315,26 @@ namespace VirtFsService.Util.Native
             public UInt32 dwReserved;
 
             // IP address or hostname (for TCP/IP)
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 49)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = MAX_NETWORKNAME_LEN)]
             public string sztHostAddress;
 
             // SNMP community name (e.g., "public")
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 33)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = MAX_SNMP_COMMUNITY_STR_LEN)]
             public string sztSNMPCommunity;
 
             // Whether this port uses double-spool (0 = no, 1 = yes)
             public UInt32 dwDoubleSpool;
 
             // LPR queue name (used if protocol is LPR)
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 33)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = MAX_QUEUENAME_LEN)]
             public string sztQueue;
 
             // IP address
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = MAX_IPADDR_STR_LEN)]
             public string sztIPAddress;
 
             // Reserved block (must be 540 bytes)
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 540)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = RESERVED_BYTE_ARRAY_SIZE)]
             public byte[] Reserved;
 
             // TCP port number (typically 9100 for RAW)
