@@ -11,8 +11,7 @@ namespace VirtFsService.Extensions
         /// </summary>
         public static string NewId(this IDiskShadow diskShadow)
         {
-            string r = Guid.NewGuid().ToString();
-            return r;
+            return Guid.NewGuid().ToString();
         }        
     }
 }
