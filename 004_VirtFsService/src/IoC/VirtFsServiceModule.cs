@@ -43,9 +43,7 @@ namespace VirtFsService.IoC
             
             var fsExclusions = Settings.Default.FsMicroIsolationExcludedPaths;
             var regCreateExclusions = Settings.Default.IgnoredRegCreatePaths;
-            // This list comes from IgnoredRegCreatePaths despite its name and is passed on as
-            // IgnoredRegCreatePaths below.
-            var fsExclusionsList = (regCreateExclusions == null ? new List<string>() : regCreateExclusions.Cast<string>().ToList());
+            var ignoredRegCreatePaths = (regCreateExclusions == null ? new List<string>() : regCreateExclusions.Cast<string>().ToList());
             var regExclusions = Settings.Default.RegMicroIsolationExcludedPaths;
             // A missing setting becomes an empty list, so the managers always get a non-null
             // collection.
@@ -174,7 +172,7 @@ namespace VirtFsService.IoC
                 .To<VirtualRegManager>()
                 .InSingletonScope()
                 .WithPropertyValue("IgnoredRegPaths", ignoredRegPaths)
-                .WithPropertyValue("IgnoredRegCreatePaths", fsExclusionsList)
+                .WithPropertyValue("IgnoredRegCreatePaths", ignoredRegCreatePaths)
                 .WithPropertyValue("IgnoredProcesses", ignoredProcesses)
                 .WithPropertyValue("IncludedProcesses", includedProcesses)
                 .WithPropertyValue("StartedServices", startedServicesList)
