@@ -132,13 +132,13 @@ namespace VirtFsService.Appstream
 					// A fresh GUID is used on each call, so the Id is not part of the duplicate
 					// key. Duplicates are detected by launch path, parameters and working
 					// directory only.
-					var n = new Application(Guid.NewGuid().ToString(), displayName, lnkInfo.Target, icon64)
+					var candidate = new Application(Guid.NewGuid().ToString(), displayName, lnkInfo.Target, icon64)
 					{
 							WorkingDirectory = lnkInfo.WorkingDirectory,
 							LaunchParams = lnkInfo.Arguments
 					};
 					Logger.Debug($"Adding application candidate to the list to be sent to Appstream.");
-					appList.Add(n);
+					appList.Add(candidate);
 				}
 			}
 
