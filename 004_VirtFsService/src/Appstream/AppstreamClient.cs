@@ -387,8 +387,8 @@ namespace VirtFsService.Appstream
                     // The lock taken at the top of the method is still held here, so the set can
                     // be changed directly. The SID and the id are both compared ignoring case.
                     // Zero matches is a normal outcome and is only logged.
-                    var removedOccurred = _addedApplications.RemoveWhere(a => a.Item1.Equals(userSid, StringComparison.OrdinalIgnoreCase) && string.Equals(a.Item2.Id, appId, StringComparison.OrdinalIgnoreCase));
-                    Logger.Info($"Removed: {removedOccurred} items from global added application list matching sid: {userSid} and app id: {appId}.");
+                    var removedCount = _addedApplications.RemoveWhere(a => a.Item1.Equals(userSid, StringComparison.OrdinalIgnoreCase) && string.Equals(a.Item2.Id, appId, StringComparison.OrdinalIgnoreCase));
+                    Logger.Info($"Removed: {removedCount} items from global added application list matching sid: {userSid} and app id: {appId}.");
 
                     Logger.Info($"Add application request completed for user: {userSid}. App Id: {appId}"
                                 + $"Elapsed milliseconds: {(DateTime.Now - start).TotalMilliseconds}");
