@@ -31,7 +31,7 @@ namespace VirtFsService.Common.BundleSupport
 
             // Example: a match at buffer index 10,000 gives 10040 - 10000 = 40 bytes back from the
             // end.
-            return (int)BufferSize - offset;
+            return BufferSize - offset;
         }
 
         private int searchFor(byte[] src, byte[] pattern)
