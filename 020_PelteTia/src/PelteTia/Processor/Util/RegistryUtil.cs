@@ -326,22 +326,22 @@ namespace PelteTia.Processor.Util
 
             // These values are matched as whole strings against target file names. A value that
             // contains a directory will not match and is kept as it is.
-            driverEntry.driver_path = GetFileFullPath(fsEntries, driverEntry.driver_path, out var tempMap1);
-            driverEntry.data_file = GetFileFullPath(fsEntries, driverEntry.data_file, out var tempMap2);
-            driverEntry.config_file = GetFileFullPath(fsEntries, driverEntry.config_file, out var tempMap3);
-            driverEntry.help_file = GetFileFullPath(fsEntries, driverEntry.help_file, out var tempMap4);
+            driverEntry.driver_path = GetFileFullPath(fsEntries, driverEntry.driver_path, out var driverPathEntry);
+            driverEntry.data_file = GetFileFullPath(fsEntries, driverEntry.data_file, out var dataFileEntry);
+            driverEntry.config_file = GetFileFullPath(fsEntries, driverEntry.config_file, out var configFileEntry);
+            driverEntry.help_file = GetFileFullPath(fsEntries, driverEntry.help_file, out var helpFileEntry);
 
-            if (!string.IsNullOrEmpty(tempMap1.orig_path))
-                fsEntries.Remove(tempMap1);
+            if (!string.IsNullOrEmpty(driverPathEntry.orig_path))
+                fsEntries.Remove(driverPathEntry);
 
-            if (!string.IsNullOrEmpty(tempMap2.orig_path))
-                fsEntries.Remove(tempMap2);
+            if (!string.IsNullOrEmpty(dataFileEntry.orig_path))
+                fsEntries.Remove(dataFileEntry);
 
-            if (!string.IsNullOrEmpty(tempMap3.orig_path))
-                fsEntries.Remove(tempMap3);
+            if (!string.IsNullOrEmpty(configFileEntry.orig_path))
+                fsEntries.Remove(configFileEntry);
 
-            if (!string.IsNullOrEmpty(tempMap4.orig_path))
-                fsEntries.Remove(tempMap4);
+            if (!string.IsNullOrEmpty(helpFileEntry.orig_path))
+                fsEntries.Remove(helpFileEntry);
 
             // A missing Version falls back to four zero bytes, so the result is 0. Data shorter
             // than 4 bytes throws.
