@@ -664,7 +664,7 @@ internal class AppVolumesProcessor : IProcessor
             // that represent FS entries for the diff disk.
             var targetOrigPath = RedirectUtil.GetOriginalPath(targetPath);
             // Sizes are byte counts of the path strings, not of file contents.
-            var targetSize = targetOrigPath.GetByteCount();
+            var targetOrigPathSize = targetOrigPath.GetByteCount();
             // Remove the C:\Windows\Temp\{package}-1 prefix from the target path in the mapentry, because the URI of 
             // target_path points to the VHD and the driver will know where to redirect it.
             if (targetPath.StartsWith(targetBasePath, StringComparison.OrdinalIgnoreCase))
@@ -674,7 +674,7 @@ internal class AppVolumesProcessor : IProcessor
 
             var fileTarget = targetBasePath + targetPath;
             var fileId = targetOrigPath;
-            var targetSize2 = fileTarget.GetByteCount();
+            var fileTargetSize = fileTarget.GetByteCount();
             // The entry is keyed by its original path, and ParentId is the original parent; the
             // tree builder links entries through these two values.
             var parentId = RedirectUtil.GetParentPath(targetOrigPath);
@@ -684,9 +684,9 @@ internal class AppVolumesProcessor : IProcessor
                 Id = fileId,
                 ParentId = parentId,
                 orig_path = targetOrigPath,
-                orig_path_size = targetSize,
+                orig_path_size = targetOrigPathSize,
                 target_path = fileTarget,
-                target_size = targetSize2,
+                target_size = fileTargetSize,
                 link_kind = 1u,
                 kind = entryKind
             };
