@@ -12,18 +12,18 @@ namespace PelteTia.Extensions
         /// <summary>
         ///     Convert ByteArray to String
         /// </summary>
-        /// <param name="inputPtr">Byte Array</param>
+        /// <param name="inputBytes">Byte Array</param>
         /// <returns>String</returns>
-        public static string ToDoubleNull(this byte[] inputPtr)
+        public static string ToDoubleNull(this byte[] inputBytes)
         {
             // Despite the name, this decodes the whole UTF-16LE buffer, so embedded and trailing
             // null characters stay in the string.
-            if (inputPtr == null || inputPtr.Length == 0)
+            if (inputBytes == null || inputBytes.Length == 0)
             {
                 return String.Empty;
             }
 
-            return Encoding.Unicode.GetString(inputPtr);
+            return Encoding.Unicode.GetString(inputBytes);
         }
 
         /// <summary>
