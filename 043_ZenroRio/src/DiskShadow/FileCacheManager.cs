@@ -15,7 +15,7 @@ namespace ZenroRio.DiskShadow
     {
         public bool CheckShadowCache(IDiskShadow inputShadow)
         {
-            var modificationDetected = false;
+            var cacheUnchanged = false;
 
             // Zero ticks means no modification time is known, so the cache is left as is and true
             // is returned without recording anything.
@@ -74,7 +74,7 @@ namespace ZenroRio.DiskShadow
                 else
                 {
                     Logger.Debug("No modification detected. Last modified ticks match.");
-                    modificationDetected = true;
+                    cacheUnchanged = true;
                 }
             }
             else
@@ -94,7 +94,7 @@ namespace ZenroRio.DiskShadow
 
 
 
-            return modificationDetected;
+            return cacheUnchanged;
         }
 
 
