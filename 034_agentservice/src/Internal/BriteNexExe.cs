@@ -56,9 +56,9 @@ namespace agent_service.Internal
                 throw new ArgumentException($"file: '{file}' does not exist");
             }
 
-            var out2 = BriteNexExe.ProcessRun(file: file, args: args, out stdOut, out stdErr);
-            Log.Debug($"   installerExitCode : {out2}");
-            return out2;
+            var exitCode = BriteNexExe.ProcessRun(file: file, args: args, out stdOut, out stdErr);
+            Log.Debug($"   installerExitCode : {exitCode}");
+            return exitCode;
         }
 
         /// <summary>

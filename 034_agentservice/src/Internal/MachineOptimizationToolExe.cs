@@ -34,8 +34,8 @@ namespace agent_service.Internal
             // Example: the default template, norestart true and timeout 120 give
             // "\"...\\WinDefault.xml\" -norestart -t 120 ", which ends in a trailing space.
             var args = $"\"{templateXmlFile}\" {(norestart.Value ? "-norestart " : "")}{(timeOut > 0 ? $"-t {timeOut} " : "")}";
-            var out2 = MachineOptimizationToolExe.RunInternal(args);
-            MachineOptimizationToolExe.WarnIfError(out2, "error running machine optimization tool");
+            var exitCode = MachineOptimizationToolExe.RunInternal(args);
+            MachineOptimizationToolExe.WarnIfError(exitCode, "error running machine optimization tool");
         }
 
         private static int RunInternal(string? args)

@@ -18,8 +18,8 @@ namespace agent_service.Internal
             Log.MethodParams();
             // PackageRuntimeTool.exe RuntimeInstaller.exe
             string? args = "";
-            var out2 = RuntimeInstallerExe.RunInternal(args);
-            RuntimeInstallerExe.WarnIfError(out2, "error running runtime installer tool");
+            var exitCode = RuntimeInstallerExe.RunInternal(args);
+            RuntimeInstallerExe.WarnIfError(exitCode, "error running runtime installer tool");
         }
 
         private static int RunInternal(string? args)
