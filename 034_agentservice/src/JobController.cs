@@ -69,20 +69,20 @@ namespace agent_service
             Log.MethodParams();
 
             // Jobs are returned as JSON deep copies so masking never changes the stored jobs.
-            var t = DeepCopy(JobDb.Get());
+            var jobs = DeepCopy(JobDb.Get());
 
             // Returns an empty list rather than null.
-            if (t == null)
+            if (jobs == null)
             {
                 return new List<Job>();
             }
 
-            foreach (var job in t)
+            foreach (var job in jobs)
             {
                 Masker.Mask(job);
             }
 
-            return t;
+            return jobs;
         }
 
         [HttpGet("{id}")]
@@ -90,12 +90,12 @@ namespace agent_service
         {
             Log.MethodParams(id);
 
-            var t = DeepCopy(JobDb.Get(id));
-            Log.Debug(t?.Report(0));
+            var job = DeepCopy(JobDb.Get(id));
+            Log.Debug(job?.Report(0));
             // A missing id returns null.
-            Masker.Mask(t);
+            Masker.Mask(job);
 
-            return t;
+            return job;
         }
 
         #region json deep copy
