@@ -65,28 +65,28 @@ public class Job
         // the first field.
         var headerIndentString = "".PadRight(header.Length);
 
-        string? st = null;
+        string? summary = null;
         // A Retries value of 0 or -1 is left out of the report below.
-        if (!string.IsNullOrEmpty(header)) st = (st == null ? "" : " ")+header;
-        if (Name != null) st = st + (st == null ? "" : " ") + "Name:'" + Name + "'";
-        st = st + (st == null ? "" : " ") + "Id:'" + idShort + "'";
-        st = st + (st == null ? "" : " ") + $"Status:'{JobStatus}'";
-        if (Retries > 0) st = st + (st == null ? "" : " ") + $"Retries:'{Retries}'";
+        if (!string.IsNullOrEmpty(header)) summary = (summary == null ? "" : " ")+header;
+        if (Name != null) summary = summary + (summary == null ? "" : " ") + "Name:'" + Name + "'";
+        summary = summary + (summary == null ? "" : " ") + "Id:'" + idShort + "'";
+        summary = summary + (summary == null ? "" : " ") + $"Status:'{JobStatus}'";
+        if (Retries > 0) summary = summary + (summary == null ? "" : " ") + $"Retries:'{Retries}'";
         
-        string? st2 = null;
-        if (Start != null) st2 = st2 + (st2 == null ? "" : " ") + $"Start:'{Start}'";
-        if (End != null) st2 = st2 + (st2 == null ? "" : " ") + $"End:'{End}'";
+        string? times = null;
+        if (Start != null) times = times + (times == null ? "" : " ") + $"Start:'{Start}'";
+        if (End != null) times = times + (times == null ? "" : " ") + $"End:'{End}'";
 
-        string? st3 = null;
-        if (ExitCode != null) st3 = st3 + (st3 == null ? "" : " ") + $"ExitCode:'{ExitCode}'";
-        if (Message != null) st3 = st3 + (st3 == null ? "" : " ") + "Message:'" + Message + "'";
-        if (RunLocation != null) st3 = st3 + (st3 == null ? "" : " ") + "RunLocation:'" + RunLocation + "'";
+        string? details = null;
+        if (ExitCode != null) details = details + (details == null ? "" : " ") + $"ExitCode:'{ExitCode}'";
+        if (Message != null) details = details + (details == null ? "" : " ") + "Message:'" + Message + "'";
+        if (RunLocation != null) details = details + (details == null ? "" : " ") + "RunLocation:'" + RunLocation + "'";
             
         string report = "";
-        if (!string.IsNullOrEmpty(st)) report = report + indentString + st;
+        if (!string.IsNullOrEmpty(summary)) report = report + indentString + summary;
         // report starts as "" and is never null, so the lines are always joined with CRLF.
-        if (!string.IsNullOrEmpty(st2)) report = report + (report == null ? "" : "\r\n") + indentString + headerIndentString + " " + st2;
-        if (!string.IsNullOrEmpty(st3)) report = report + (report == null ? "" : "\r\n") + indentString + headerIndentString + " " + st3;
+        if (!string.IsNullOrEmpty(times)) report = report + (report == null ? "" : "\r\n") + indentString + headerIndentString + " " + times;
+        if (!string.IsNullOrEmpty(details)) report = report + (report == null ? "" : "\r\n") + indentString + headerIndentString + " " + details;
         return report;
     }
 }
