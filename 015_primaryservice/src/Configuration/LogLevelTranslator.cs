@@ -120,15 +120,15 @@ public class LogLevelTranslator
     public static LogLevel? ConvertToBrisatec(string? inMsLogLevel)
     {
         Microsoft.Extensions.Logging.LogLevel? logLevel = ParseToMs(inMsLogLevel);
-        garretec.log.LogLevel? msLogLevel = TranslateToBrisatec(logLevel);
-        return msLogLevel;
+        garretec.log.LogLevel? brisatecLogLevel = TranslateToBrisatec(logLevel);
+        return brisatecLogLevel;
     }
 
     /// <summary>Convert from a string to a MS log level</summary>
     public static Microsoft.Extensions.Logging.LogLevel? ConvertToMs(string? inBrisatecLogLevel)
     {
-        LogLevel? lwLogLevel = ParseToBrisatec(inBrisatecLogLevel);
-        Microsoft.Extensions.Logging.LogLevel? logLevel = TranslateToMs(lwLogLevel);
+        LogLevel? brisatecLogLevel = ParseToBrisatec(inBrisatecLogLevel);
+        Microsoft.Extensions.Logging.LogLevel? logLevel = TranslateToMs(brisatecLogLevel);
         return logLevel;
     }
 }
