@@ -76,14 +76,12 @@ public static class IntegrationTest
         const LogLevel logLevel = LogLevel;
         var logPath = testFolder;
         var packagesFile = Path.Combine(testFolder, @"PackagesFile.json");
-        // Passed into the expected installer exit code position of Test, so the expected code here
-        // is 0.
-        const int groupsFilter = 0;
-        const int expectedInstallerExitCode = 0;
+        const int expectInstallerExitCode = 0;
+        const int installerWillReturnExitCode = 0;
         const int installerTimeoutMs = 30000;
         const bool installerDoNothing = false;
         // The sample installer is told which exit code to return and whether to skip its work.
-        var installerArgs = Installer.InstallArgs(expectedInstallerExitCode, installerDoNothing);
+        var installerArgs = Installer.InstallArgs(installerWillReturnExitCode, installerDoNothing);
         const bool waitForDone = true;
         const bool validatePackage = true;
         const int expectedCreatePackagesExitCode = 0;
@@ -103,9 +101,9 @@ public static class IntegrationTest
             "test1",
             20,
             "sample-installer.exe",
-            groupsFilter,
+            expectInstallerExitCode,
             installerTimeoutMs,
-            expectedInstallerExitCode,
+            installerWillReturnExitCode,
             installerDoNothing,
             installerArgs,
             waitForDone,
@@ -128,11 +126,11 @@ public static class IntegrationTest
         const LogLevel logLevel = LogLevel;
         var logPath = testFolder;
         var packagesFile = Path.Combine(testFolder, @"PackagesFile.json");
-        const int groupsFilter = 0;
-        const int expectedInstallerExitCode = 0;
+        const int expectInstallerExitCode = 0;
+        const int installerWillReturnExitCode = 0;
         const int installerTimeoutMs = 30000;
         const bool installerDoNothing = false;
-        var installerArgs = Installer.InstallArgs(expectedInstallerExitCode, installerDoNothing);
+        var installerArgs = Installer.InstallArgs(installerWillReturnExitCode, installerDoNothing);
         const bool waitForDone = true;
         const int expectedCreatePackagesExitCode = 0;
 
@@ -168,7 +166,7 @@ public static class IntegrationTest
                 "test1",
                 20,
                 "sample-installer.exe",
-                groupsFilter,
+                expectInstallerExitCode,
                 installerTimeoutMs,
                 installerArgs,
                 logLevel,
@@ -205,11 +203,11 @@ public static class IntegrationTest
         const LogLevel logLevel = LogLevel;
         var logPath = testFolder;
         var packagesFile = Path.Combine(testFolder, @"PackagesFile.json");
-        const int groupsFilter = 0;
-        const int expectedInstallerExitCode = 0;
+        const int expectInstallerExitCode = 0;
+        const int installerWillReturnExitCode = 0;
         const int installerTimeoutMs = 30000;
         const bool installerDoNothing = false;
-        var installerArgs = Installer.InstallArgs(expectedInstallerExitCode, installerDoNothing);
+        var installerArgs = Installer.InstallArgs(installerWillReturnExitCode, installerDoNothing);
         const bool waitForDone = true;
         const bool validatePackage = true;
         const int expectedCreatePackagesExitCode = 0;
@@ -229,9 +227,9 @@ public static class IntegrationTest
             "test1",
             20,
             "sample-installer.exe",
-            groupsFilter,
+            expectInstallerExitCode,
             installerTimeoutMs,
-            expectedInstallerExitCode,
+            installerWillReturnExitCode,
             installerDoNothing,
             installerArgs,
             waitForDone,
