@@ -835,9 +835,9 @@ public static class Packager
     {
         Log.MethodParams();
 
-        var startingSpeciaFolders = Lnk.DefaultSpecialFolders();
+        var startingSpecialFolders = Lnk.DefaultSpecialFolders();
 
-        var initialLnkFiles = Lnk.Find(startingSpeciaFolders)!;
+        var initialLnkFiles = Lnk.Find(startingSpecialFolders)!;
 
         Log.Debug("   initialLnkFiles:");
         initialLnkFiles.ForEach(lnk => Log.Debug("      " + lnk));
@@ -854,9 +854,9 @@ public static class Packager
     {
         Log.MethodParams();
 
-        var startingSpeciaFolders = Lnk.DefaultSpecialFolders();
+        var startingSpecialFolders = Lnk.DefaultSpecialFolders();
 
-        netNewLnkFiles = Lnk.FindExcept(initialLnkFiles, startingSpeciaFolders) ?? new List<string>();
+        netNewLnkFiles = Lnk.FindExcept(initialLnkFiles, startingSpecialFolders) ?? new List<string>();
         var netNewWinLinks = Lnk.GetAll(netNewLnkFiles, GetShortcutMode.ForceLoadIcon) ?? new List<WinLink>();
         netNewPackageLinks = LnkUtil.ToPackageLink(netNewWinLinks) ?? new List<PackageLink>();
 

@@ -23,11 +23,11 @@ internal static class Scripts
         if (string.IsNullOrEmpty(sourceFile)) return;
         Log.MethodParams(packageFolder, sourceFile, relativeDestinationPath);
         // setup
-        var destimationFolder = Path.Combine(packageFolder, relativeDestinationPath);
+        var destinationFolder = Path.Combine(packageFolder, relativeDestinationPath);
         var name = Path.GetFileName(sourceFile);
-        var destinationFile = Path.Combine(destimationFolder, name);
+        var destinationFile = Path.Combine(destinationFolder, name);
         // copy the file
-        if (!Directory.Exists(destimationFolder)) Directory.CreateDirectory(destimationFolder);
+        if (!Directory.Exists(destinationFolder)) Directory.CreateDirectory(destinationFolder);
         File.Copy(sourceFile, destinationFile);
         // sign it
         Sign(null, destinationFile);
