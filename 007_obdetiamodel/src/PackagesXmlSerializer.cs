@@ -72,8 +72,8 @@ public static class PackagesXmlSerializer
 
         // A bare file name gives an empty directory, which means the current directory and
         // needs no creation.
-        var f = Path.GetDirectoryName(xmlFile) ?? "";
-        if (f.Length > 0 && !Directory.Exists(f)) { Directory.CreateDirectory(f); }
+        var localDir = Path.GetDirectoryName(xmlFile) ?? "";
+        if (localDir.Length > 0 && !Directory.Exists(localDir)) { Directory.CreateDirectory(localDir); }
 
         Serialize(packagesXml, xmlFile);
 
