@@ -354,20 +354,19 @@ namespace cs_client.Internal
 
 
         /// <summary>
-        /// Despite its name, the flag parameter sets EnableDynamicPriorityManagement. A null path
-        /// is a no-op.
+        /// A null path is a no-op.
         /// </summary>
-        public static void SetEnableDynamicPriorityManagement(bool recordFlexappData, string? configFile)
+        public static void SetEnableDynamicPriorityManagement(bool enableDynamicPriorityManagement, string? configFile)
         {
             if (configFile == null)
                 return;
 
             var xml = XDocument.Load(configFile);
-            var xmlRecordFlexappData = GetEnableDynamicPriorityManagementElement(xml);
-            if (xmlRecordFlexappData == null)
+            var xmlPriorityManagement = GetEnableDynamicPriorityManagementElement(xml);
+            if (xmlPriorityManagement == null)
                 return;
 
-            xmlRecordFlexappData.Value = recordFlexappData.ToString();
+            xmlPriorityManagement.Value = enableDynamicPriorityManagement.ToString();
             xml.Save(configFile);
         }
 
@@ -381,12 +380,12 @@ namespace cs_client.Internal
             if (xmlVirtFsProps == null)
                 return null;
 
-            var xmlRecordFlexappData = xmlVirtFsProps.Descendants("setting")
+            var xmlPriorityManagement = xmlVirtFsProps.Descendants("setting")
                 .FirstOrDefault(x => x.Attribute("name") != null && x.Attribute("name")?.Value == "EnableDynamicPriorityManagement");
-            if (xmlRecordFlexappData == null)
+            if (xmlPriorityManagement == null)
                 return null;
 
-            var priorityManagementVal = xmlRecordFlexappData.Descendants("value").FirstOrDefault();
+            var priorityManagementVal = xmlPriorityManagement.Descendants("value").FirstOrDefault();
             return priorityManagementVal;
         }
 
