@@ -35,7 +35,7 @@ namespace MachineOptimizationTool.Template.Conditions
                     case "Registry value":
                         return new RegistryCondition(condition, logger);
                     case "Command":
-                        return new CommmandCondition(condition, logger);
+                        return new CommandCondition(condition, logger);
                     default:
                         break;
                 }

@@ -6,9 +6,9 @@ namespace MachineOptimizationTool.Template.Conditions
     /// <summary>
     /// Always denies, so any step gated by a Command condition never runs.
     /// </summary>
-    class CommmandCondition : ActionCondition
+    class CommandCondition : ActionCondition
     {
-        public CommmandCondition(XmlNode node, ILogManager logger) : base(node, logger)
+        public CommandCondition(XmlNode node, ILogManager logger) : base(node, logger)
         {
             ConditionType = StepConditionType.Command;
         }
