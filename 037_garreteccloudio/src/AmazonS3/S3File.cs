@@ -316,20 +316,20 @@ public class S3File : IS3File
         try
         {
           var request = new GetObjectRequest { BucketName = bucket, Key = key };
-          var object1 = await _client.GetObjectAsync(request);
+          var response = await _client.GetObjectAsync(request);
           using (var memStream = new MemoryStream())
           {
-            object1.ResponseStream.CopyTo(memStream);
+            response.ResponseStream.CopyTo(memStream);
             result = memStream.ToArray();
           }
         }
         catch (AmazonS3Exception ex) when (ex.StatusCode != HttpStatusCode.OK)
         {
           var request = new GetObjectRequest { BucketName = bucket, Key = key };
-          var object2 = await _clientPathStyle.GetObjectAsync(request);
+          var response = await _clientPathStyle.GetObjectAsync(request);
           using (var memStream = new MemoryStream())
           {
-            object2.ResponseStream.CopyTo(memStream);
+            response.ResponseStream.CopyTo(memStream);
             result = memStream.ToArray();
           }
         }

@@ -543,12 +543,12 @@ namespace garretec.cloud.io.Azure
             // concurrency-major order.
             double optimumAverage = results.Select(x => { return x.Average; }).Min();
             TuneResult optimumResult = results.Where(x => x.Average == optimumAverage).FirstOrDefault();
-            string speedDescriptor2 = optimumAverage <= defaultAverage ? "faster" : "slower";
+            string speedDescriptor = optimumAverage <= defaultAverage ? "faster" : "slower";
             // The percentage is the tuned time as a share of the default time. For example, a
             // default of 2000 ms and a best of 1500 ms gives 75.
             double speedTimes = optimumAverage <= defaultAverage ? optimumAverage / defaultAverage * 100.0 : defaultAverage / optimumAverage * 100.0;
             sbReport.AppendLine($"tuned Concurrency: {optimumResult.Concurrency} TransferSize: {optimumResult.TransferSize}");
-            sbReport.AppendLine($"tuned settings are {speedTimes}% {speedDescriptor2} than default.");
+            sbReport.AppendLine($"tuned settings are {speedTimes}% {speedDescriptor} than default.");
             sbReport.AppendLine("");
             sbReport.AppendLine("---------------------------------------------------------------------------");
             Console.WriteLine(sbReport.ToString());
@@ -681,10 +681,10 @@ namespace garretec.cloud.io.Azure
             }
             double optimumAverage = results.Select(x => { return x.Average; }).Min();
             TuneResult optimumResult = results.Where(x => x.Average == optimumAverage).FirstOrDefault();
-            string speedDescriptor2 = optimumAverage <= defaultAverage ? "faster" : "slower";
+            string speedDescriptor = optimumAverage <= defaultAverage ? "faster" : "slower";
             double speedTimes = optimumAverage <= defaultAverage ? optimumAverage / defaultAverage * 100.0 : defaultAverage / optimumAverage * 100.0;
             sbReport.AppendLine($"tuned Concurrency: {optimumResult.Concurrency} TransferSize: {optimumResult.TransferSize}");
-            sbReport.AppendLine($"tuned settings are {speedTimes}% {speedDescriptor2} than default.");
+            sbReport.AppendLine($"tuned settings are {speedTimes}% {speedDescriptor} than default.");
             sbReport.AppendLine("");
             sbReport.AppendLine("---------------------------------------------------------------------------");
             Console.WriteLine(sbReport.ToString());
