@@ -111,9 +111,9 @@ internal class Program
                     }
 
                     // The package is echoed as JSON even when /File also saved it to disk.
-                    var jason = JsonSerializerUtil.SerializeToString(flexAppPackage);
-                    Log.Debug($"{jason}");
-                    Console.WriteLine($"{jason}");
+                    var json = JsonSerializerUtil.SerializeToString(flexAppPackage);
+                    Log.Debug($"{json}");
+                    Console.WriteLine($"{json}");
                     break;
                 }
             case Command.GetPackages:
@@ -124,9 +124,9 @@ internal class Program
                         return -1;
                     }
 
-                    var jason = JsonSerializerUtil.SerializeToString(flexAppPackages);
-                    Log.Debug($"{jason}");
-                    Console.WriteLine($"{jason}");
+                    var json = JsonSerializerUtil.SerializeToString(flexAppPackages);
+                    Log.Debug($"{json}");
+                    Console.WriteLine($"{json}");
                     break;
                 }
             case Command.LicenseInfo:
@@ -139,9 +139,9 @@ internal class Program
                         return -1;
                     }
 
-                    var jason = JsonSerializerUtil.SerializeToString(all);
-                    Log.Debug($"{jason}");
-                    Console.WriteLine($"{jason}");
+                    var json = JsonSerializerUtil.SerializeToString(all);
+                    Log.Debug($"{json}");
+                    Console.WriteLine($"{json}");
                     break;
                 }
             case Command.LicenseInfo2:
@@ -152,9 +152,9 @@ internal class Program
                         return -1;
                     }
 
-                    var jason = JsonSerializerUtil.SerializeToString(all);
-                    Log.Debug($"{jason}");
-                    Console.WriteLine($"{jason}");
+                    var json = JsonSerializerUtil.SerializeToString(all);
+                    Log.Debug($"{json}");
+                    Console.WriteLine($"{json}");
                     break;
                 }
             case Command.AddFlexAppToConfig:
