@@ -45,9 +45,9 @@ public static class CsWinClient
 
         if (ignoredRegPaths != null)
         {
-            ignoredRegPaths.ForEach(ignoreFsPath =>
+            ignoredRegPaths.ForEach(ignoreRegPath =>
             {
-                VirtFsServiceExeConfig.AddIgnoredRegPaths(ignoreFsPath, configFile);
+                VirtFsServiceExeConfig.AddIgnoredRegPaths(ignoreRegPath, configFile);
             });
         }
 
@@ -103,9 +103,9 @@ public static class CsWinClient
 
         if (ignoredRegPaths != null)
         {
-            ignoredRegPaths.ForEach(ignoreFsPath =>
+            ignoredRegPaths.ForEach(ignoreRegPath =>
             {
-                VirtFsServiceExeConfig.RemoveIgnoredRegPaths(ignoreFsPath, configFile);
+                VirtFsServiceExeConfig.RemoveIgnoredRegPaths(ignoreRegPath, configFile);
             });
         }
 
