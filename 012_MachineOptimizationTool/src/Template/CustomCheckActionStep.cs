@@ -67,7 +67,7 @@ namespace MachineOptimizationTool.Template
                         var drives = DriveInfo.GetDrives();
 
                         // Add the total sizes of all drives
-                        long tds = 0;
+                        long totalDiskSize = 0;
                         foreach (var drive in drives)
                         {
                             // DriveInfo.TotalSize throws for drives that are not ready, such as an
@@ -76,14 +76,14 @@ namespace MachineOptimizationTool.Template
                             {
                                 continue;
                             }
-                            tds += drive.TotalSize;
+                            totalDiskSize += drive.TotalSize;
                         }
 
                         // convert bytes to GB
-                        long tdsg = tds / 1024 / 1024 / 1024;
+                        long totalDiskSizeGb = totalDiskSize / 1024 / 1024 / 1024;
 
                         // Write the values to the log file
-                        Logger.WriteInfo($"{Name}\t{Description}\tExpected Result: No Less Than {_noLess} GB and No Greater Than {_noGreater} GB\tActualResult:{tdsg} GB");
+                        Logger.WriteInfo($"{Name}\t{Description}\tExpected Result: No Less Than {_noLess} GB and No Greater Than {_noGreater} GB\tActualResult:{totalDiskSizeGb} GB");
                         break;
                     }
 
