@@ -673,10 +673,10 @@ namespace ReLauncher
 			public ulong ProcessNameLength;
 			public ulong ParentNameLength;
 
-			[MarshalAs(UnmanagedType.ByValArray, SizeConst = 260)]
+			[MarshalAs(UnmanagedType.ByValArray, SizeConst = MAX_PROC)]
 			public char[] ProcessName;
 
-			[MarshalAs(UnmanagedType.ByValArray, SizeConst = 260)]
+			[MarshalAs(UnmanagedType.ByValArray, SizeConst = MAX_PROC)]
 			public char[] ParentName;
 			public bool bCreate;
 		}
