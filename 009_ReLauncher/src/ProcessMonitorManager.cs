@@ -436,10 +436,10 @@ namespace ReLauncher
 					_logManager.WriteDebug("ProcessMonitorManager.MonitorThreadOnDoWork unknown waitResult: " + waitResult);
 					continue;
 				}
-				catch (Exception ex1)
+				catch (Exception ex)
 				{
 					_logManager.WriteDebug("ProcessMonitorManager.MonitorThreadOnDoWork exception");
-					_logManager.WriteError(ex1);
+					_logManager.WriteError(ex);
 				}
 			}
 
