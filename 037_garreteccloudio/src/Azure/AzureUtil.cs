@@ -433,8 +433,8 @@ namespace garretec.cloud.io.Azure
                 (!string.IsNullOrEmpty(credential.AzureSasUri) && string.IsNullOrEmpty(credential.AccountName) && string.IsNullOrEmpty(credential.AccountKey)))
             {
                 AzureUtil.ParseSasUri(credential.AzureSasUri, out var blobEndPoint, out var sharedAccessSignature);
-                string endpoint1 = "BlobEndpoint=" + blobEndPoint + ";SharedAccessSignature=" + sharedAccessSignature;
-                return endpoint1;
+                string sasConnectionString = "BlobEndpoint=" + blobEndPoint + ";SharedAccessSignature=" + sharedAccessSignature;
+                return sasConnectionString;
             }
 
             //
@@ -446,9 +446,9 @@ namespace garretec.cloud.io.Azure
             string protocol = configuration?.EndpointProtocol ?? "https"; // { "https", "http" }
             string suffix = configuration?.EndpointSuffix ?? "core.windows.net"; // { "core.windows.net", "core.chinacloudapi.cn" }
 
-            string endpoint2 =
+            string accountConnectionString =
                 $@"DefaultEndpointsProtocol={protocol};AccountName={accountName};AccountKey={accountKey};EndpointSuffix={suffix}";
-            return endpoint2;
+            return accountConnectionString;
         }
 
         //
