@@ -29,7 +29,7 @@ namespace garretec.cloud.io.Azure
                 // would be written.
                 this.Position = 0;
 
-                BlobUploadOptions bluo = new BlobUploadOptions()
+                BlobUploadOptions options = new BlobUploadOptions()
                 {
                     TransferValidation = new UploadTransferValidationOptions()
                     {
@@ -37,7 +37,7 @@ namespace garretec.cloud.io.Azure
                     }
                 };
 
-                _blobClient.Upload(this, bluo);
+                _blobClient.Upload(this, options);
                 // Set only after a successful upload, so a failed upload is tried again on a
                 // second dispose.
                 _disposed = true;
