@@ -57,7 +57,7 @@ public static class SystemRestore {
         // The value is read as text and parsed, so a missing key, a missing value or a non-numeric
         // value all give null.
         if (Int32.TryParse(key?.GetValue("SystemRestorePointCreationFrequency")?.ToString(), out var value)) {
-            return (int?)value;
+            return value;
         }
         return null;
     }
@@ -80,7 +80,7 @@ public static class SystemRestore {
         Log.MethodParams();
         using var key = Registry.LocalMachine.OpenSubKey(@"software\policies\microsoft\windows nt\SystemRestore");
         if (Int32.TryParse(key?.GetValue("DisableSR")?.ToString(), out var value)) {
-            return (int?)value;
+            return value;
         }
         return null;
     }
