@@ -37,9 +37,9 @@ namespace garretec.system.installer
         File.Delete(tempBatFilePath);
       }
 
-      var cleaupBat = BuildCleanupBat(path, waitInMs ?? 5000);
+      var cleanupBat = BuildCleanupBat(path, waitInMs ?? 5000);
 
-      File.WriteAllText(tempBatFilePath, cleaupBat);
+      File.WriteAllText(tempBatFilePath, cleanupBat);
 
       // The "> file.log 2>&1" text is passed as a process argument, not interpreted by a shell,
       // because UseShellExecute is false.
