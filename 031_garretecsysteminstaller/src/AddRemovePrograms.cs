@@ -196,12 +196,12 @@ namespace garretec.system.installer
       var combinedExeAssemblyName = exePath == null ? null : Path.Combine(path, Path.GetFileName(exePath));
       if (!File.Exists(combinedExeAssemblyName)) combinedExeAssemblyName = null;
 
-      var exDir = combinedExeAssemblyName ?? exePath;
-      if (exDir == null)
+      var exeFile = combinedExeAssemblyName ?? exePath;
+      if (exeFile == null)
         Log.Warn("unable to find exe");
 
       // ReSharper disable once AssignNullToNotNullAttribute
-      if (Path.GetDirectoryName(exDir) == null)
+      if (Path.GetDirectoryName(exeFile) == null)
       {
         Log.Warn("unable to find location");
       }
@@ -218,17 +218,17 @@ namespace garretec.system.installer
       var estimatedSize = GetDirectorySize(directoryInfo) / 1024;
 
       comment ??= entryAssemblyName;
-      displayIcon ??= exDir;
+      displayIcon ??= exeFile;
       displayIconIndex ??= 0;
       displayName ??= name;
       displayVersion ??= version ?? "";
       noModify ??= 1;
       noRepair ??= 1;
       publisher ??= "Renvetor Labs";
-      // Quoting exDir keeps paths with spaces intact, and InstalledPath depends on that quote to
-      // recover the exe path. If exDir is null, the command still reads as two empty quotes plus
+      // Quoting exeFile keeps paths with spaces intact, and InstalledPath depends on that quote to
+      // recover the exe path. If exeFile is null, the command still reads as two empty quotes plus
       // the arguments.
-      uninstallString ??= "\"" + exDir + "\"" + @" uninstall /logpath " + "\"%temp%\"";
+      uninstallString ??= "\"" + exeFile + "\"" + @" uninstall /logpath " + "\"%temp%\"";
 
       Log.Debug("AddRemovePrograms.Add");
       Log.Debug("   path             : " + path);
