@@ -227,8 +227,8 @@ public static class Copier {
             // The walk runs from the runtime type up through every base type so that private
             // fields declared in base classes are copied too; the clone is built as the runtime
             // type of obj, so every such field exists on the clone.
-            for (Type? fields = obj.GetType(); fields != null; fields = fields.BaseType) {
-                foreach (var fInfo in fields.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)) {
+            for (Type? type = obj.GetType(); type != null; type = type.BaseType) {
+                foreach (var fInfo in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)) {
                     // Field values are copied as they are, so reference fields such as lists are
                     // shared between the original and the clone.
                     fInfo.SetValue(clone, fInfo.GetValue(obj));
