@@ -124,7 +124,7 @@ public static class Args
                            pa.property.PropertyType == typeof(bool?);
               object value = next;
               // Quotes are trimmed from the next token, so "\"abc\"" yields abc.
-              var cleanNext = next?.ToString()?.TrimStart('"').TrimEnd('"');
+              var cleanNext = next?.TrimStart('"').TrimEnd('"');
               var handled = false;
 
               // A bool flag takes the next token only when it reads true, false or null; otherwise

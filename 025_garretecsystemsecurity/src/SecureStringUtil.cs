@@ -11,7 +11,7 @@ public static class SecureStringUtil
         {
             // NetworkCredential copies the plain string into a SecureString; the empty user name
             // is required by the constructor but unused.
-            return new NetworkCredential("", value.ToString()).SecurePassword;
+            return new NetworkCredential("", value).SecurePassword;
         }
         return null;
     }
