@@ -365,9 +365,7 @@ namespace garretec.system.net
             serializer.Converters.Add(new JsonStringEnumConverter());
 
             // A body of "null" also deserialises to null.
-            var tmp = JsonSerializer.Deserialize<T>(data, serializer);
-
-            return tmp;
+            return JsonSerializer.Deserialize<T>(data, serializer);
         }
 
         /// <summary>
