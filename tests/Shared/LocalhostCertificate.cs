@@ -50,6 +50,18 @@ public static class LocalhostCertificate
     }
 
     /// <summary>
+    /// Starts a service of the suite (its Run command) on the given loopback port with this
+    /// certificate, logging to its folder, and waits until it answers.
+    /// </summary>
+    public static async Task<RunningProgram> StartService(string program, string dir, int port, params string[] extra)
+    {
+        var service = SuiteProgram.Start(program, dir, new[] { "Run", "/Port", port.ToString(),
+            "/CertificateFile", PfxPath, "/CertificatePassword", Password, "/LogPath", dir }.Concat(extra).ToArray());
+        await WaitForPing($"https://localhost:{port}", service);
+        return service;
+    }
+
+    /// <summary>
     /// Waits until a service answers on its ping route.
     /// </summary>
     public static async Task WaitForPing(string address, RunningProgram service)

@@ -33,9 +33,7 @@ public class AgentClientTests
         var dir = SuiteProgram.NewTempFolder();
         var port = SuiteProgram.FreePort();
         var address = $"https://localhost:{port}";
-        using var service = SuiteProgram.Start("agent-service", dir, "Run", "/Mock", "/Port", port.ToString(),
-            "/CertificateFile", LocalhostCertificate.PfxPath, "/CertificatePassword", LocalhostCertificate.Password, "/LogPath", dir);
-        await LocalhostCertificate.WaitForPing(address, service);
+        using var service = await LocalhostCertificate.StartService("agent-service", dir, port, "/Mock");
         var file = Path.Combine(dir, "f.json");
         Assert.Equal(0, Run(dir, "Create", "ArgFile", "/ArgFile", file, "/Name", "fromfile", "/Installer", "/tmp/setup.exe", "/AgentAddress", "https://localhost:1").ExitCode);
 

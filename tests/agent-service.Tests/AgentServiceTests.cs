@@ -12,10 +12,7 @@ public class AgentServiceTests
         var dir = SuiteProgram.NewTempFolder();
         var port = SuiteProgram.FreePort();
         var address = $"https://localhost:{port}";
-        using var service = SuiteProgram.Start("agent-service", dir, "Run", "/Mock", "/Port", port.ToString(),
-            "/CertificateFile", LocalhostCertificate.PfxPath, "/CertificatePassword", LocalhostCertificate.Password,
-            "/ReleaseResourceDelayMs", "100", "/LogPath", dir, "/LogLevel", "Info");
-        await LocalhostCertificate.WaitForPing(address, service);
+        using var service = await LocalhostCertificate.StartService("agent-service", dir, port, "/Mock", "/ReleaseResourceDelayMs", "100", "/LogLevel", "Info");
 
         var status = SuiteProgram.Run("agent-client", dir, "Get", "Status", "/AgentAddress", address, "/LogPath", dir);
         Assert.Equal(0, status.ExitCode);
@@ -46,9 +43,7 @@ public class AgentServiceTests
         var dir = SuiteProgram.NewTempFolder();
         var port = SuiteProgram.FreePort();
         var address = $"https://localhost:{port}";
-        using var service = SuiteProgram.Start("agent-service", dir, "Run", "/Port", port.ToString(),
-            "/CertificateFile", LocalhostCertificate.PfxPath, "/CertificatePassword", LocalhostCertificate.Password, "/LogPath", dir);
-        await LocalhostCertificate.WaitForPing(address, service);
+        using var service = await LocalhostCertificate.StartService("agent-service", dir, port);
 
         // The packager runs sample-installer without capturing; the job succeeds on the exit code it expects.
         var create = SuiteProgram.Run("agent-client", dir, "Create", "Package", "/AgentAddress", address, "/Name", "app2",
@@ -71,9 +66,7 @@ public class AgentServiceTests
         var dir = SuiteProgram.NewTempFolder();
         var port = SuiteProgram.FreePort();
         var address = $"https://localhost:{port}";
-        using var service = SuiteProgram.Start("agent-service", dir, "Run", "/Mock", "/Port", port.ToString(),
-            "/CertificateFile", LocalhostCertificate.PfxPath, "/CertificatePassword", LocalhostCertificate.Password, "/LogPath", dir);
-        await LocalhostCertificate.WaitForPing(address, service);
+        using var service = await LocalhostCertificate.StartService("agent-service", dir, port, "/Mock");
 
         using var client = LocalhostCertificate.Client();
         var put = await client.PutAsync($"{address}/api/status", new StringContent("true", Encoding.UTF8, "application/json"));
@@ -87,10 +80,7 @@ public class AgentServiceTests
         var dir = SuiteProgram.NewTempFolder();
         var port = SuiteProgram.FreePort();
         var address = $"https://localhost:{port}";
-        using var service = SuiteProgram.Start("agent-service", dir, "Run", "/Mock", "/Port", port.ToString(),
-            "/CertificateFile", LocalhostCertificate.PfxPath, "/CertificatePassword", LocalhostCertificate.Password,
-            "/ReleaseResourceDelayMs", "100", "/LogPath", dir, "/LogLevel", "Info");
-        await LocalhostCertificate.WaitForPing(address, service);
+        using var service = await LocalhostCertificate.StartService("agent-service", dir, port, "/Mock", "/ReleaseResourceDelayMs", "100", "/LogLevel", "Info");
 
         using var client = LocalhostCertificate.Client();
         Assert.True((await client.PutAsync($"{address}/api/status", new StringContent("true", Encoding.UTF8, "application/json"))).IsSuccessStatusCode);

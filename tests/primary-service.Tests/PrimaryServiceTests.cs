@@ -22,12 +22,8 @@ public class PrimaryServiceTests
     private async Task<(RunningProgram Service, string Address)> StartService(string program, params string[] extra)
     {
         var port = SuiteProgram.FreePort();
-        var address = $"https://localhost:{port}";
-        var service = SuiteProgram.Start(program, _dir, new[] { "Run", "/Port", port.ToString(),
-            "/CertificateFile", LocalhostCertificate.PfxPath, "/CertificatePassword", LocalhostCertificate.Password,
-            "/ReleaseResourceDelayMs", "100", "/LogPath", _dir }.Concat(extra).ToArray());
-        await LocalhostCertificate.WaitForPing(address, service);
-        return (service, address);
+        var service = await LocalhostCertificate.StartService(program, _dir, port, new[] { "/ReleaseResourceDelayMs", "100" }.Concat(extra).ToArray());
+        return (service, $"https://localhost:{port}");
     }
 
     private string PackagesFile(params (string Name, string ExitCode)[] entries)
