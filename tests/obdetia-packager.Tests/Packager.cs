@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Net;
 using System.Net.Sockets;
 using suite.tests;
 
@@ -27,14 +26,18 @@ public static class Packager
         return (process.ExitCode, stdout + stderr.Result);
     }
 
-    public static int ClosedPort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
+    /// <summary>
+    /// The container service's settings, found in the current folder; nothing listens at its address.
+    /// </summary>
+    public static void WriteUnreachableServiceSettings(string folder) =>
+        File.WriteAllText(Path.Combine(folder, "VirtFsService.dll.config"), $"""
+            <?xml version="1.0" encoding="utf-8"?>
+            <configuration>
+              <userSettings><VirtFsService.Properties.Settings>
+                <setting name="SiteUrl" serializeAs="String"><value>http://127.0.0.1:{SuiteProgram.FreePort()}</value></setting>
+              </VirtFsService.Properties.Settings></userSettings>
+            </configuration>
+            """);
 
     public static string SampleInstaller => Path.Combine(SuiteProgram.Bin, "sample-installer.exe");
 }
@@ -47,7 +50,7 @@ public sealed class PuMock : IDisposable
 
     public PuMock()
     {
-        var port = Packager.ClosedPort();
+        var port = SuiteProgram.FreePort();
         Address = $"http://127.0.0.1:{port}";
         var psi = new ProcessStartInfo(Path.Combine(SuiteProgram.Bin, "pu-mock"), ["/LogPath", SuiteProgram.NewTempFolder()])
         {

@@ -90,15 +90,7 @@ public class PackagerTests(PuMock pu) : IClassFixture<PuMock>
     public void PackageNamesItsFilesAndDiskAndUndoesWhatItMadeWhenAStepFails()
     {
         var folder = SuiteProgram.NewTempFolder();
-        // The container service's settings, found in the current folder; nothing listens at its address.
-        File.WriteAllText(Path.Combine(folder, "VirtFsService.dll.config"), $"""
-            <?xml version="1.0" encoding="utf-8"?>
-            <configuration>
-              <userSettings><VirtFsService.Properties.Settings>
-                <setting name="SiteUrl" serializeAs="String"><value>http://127.0.0.1:{Packager.ClosedPort()}</value></setting>
-              </VirtFsService.Properties.Settings></userSettings>
-            </configuration>
-            """);
+        Packager.WriteUnreachableServiceSettings(folder);
         // 40 characters with characters no file name may hold.
         const string name = "Sample/Application Name For Tests 123456";
         var (code, output) = Packager.Run(folder, "Package", "/Name", name, "/Type", "vhd", "/Path", Path.Combine(folder, "out"),
@@ -129,14 +121,7 @@ public class PackagerTests(PuMock pu) : IClassFixture<PuMock>
     public void AnExtendThatFailsKeepsTheEarlierPackage()
     {
         var folder = SuiteProgram.NewTempFolder();
-        File.WriteAllText(Path.Combine(folder, "VirtFsService.dll.config"), $"""
-            <?xml version="1.0" encoding="utf-8"?>
-            <configuration>
-              <userSettings><VirtFsService.Properties.Settings>
-                <setting name="SiteUrl" serializeAs="String"><value>http://127.0.0.1:{Packager.ClosedPort()}</value></setting>
-              </VirtFsService.Properties.Settings></userSettings>
-            </configuration>
-            """);
+        Packager.WriteUnreachableServiceSettings(folder);
         // An earlier package: its disk and description in its final folder.
         var final = Directory.CreateDirectory(Path.Combine(folder, "out", "app_20260101000000")).FullName;
         var disk = Path.Combine(final, "app_20260101000000.vhd");
