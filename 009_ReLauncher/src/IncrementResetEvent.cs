@@ -64,30 +64,15 @@ namespace ReLauncher
 
         public void WaitAll()
         {
+            // Increment resets the event when work starts and Set signals it when the count returns
+            // to zero, so the wait leaves it as it is and later or concurrent waiters are not blocked.
             _manualResetEvent.WaitOne();
-            // Resetting only while work is pending keeps the signal set when the count is zero,
-            // so later or concurrent waiters are not blocked.
-            lock (this)
-            {
-                if (_count > 0)
-                {
-                    _manualResetEvent.Reset();
-                }
-            }
         }
 
         public void WaitAll(int millisecondsTimeout)
         {
-            // The caller cannot tell a timeout from a signal; as in WaitAll, the event is reset
-            // only while work is pending.
+            // The caller cannot tell a timeout from a signal; as in WaitAll, the event is left as it is.
             _manualResetEvent.WaitOne(millisecondsTimeout);
-            lock (this)
-            {
-                if (_count > 0)
-                {
-                    _manualResetEvent.Reset();
-                }
-            }
         }
     }
 }

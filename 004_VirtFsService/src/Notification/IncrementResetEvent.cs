@@ -55,32 +55,19 @@ namespace VirtFsService.Notification
         }
 
         /// <summary>
-        /// Blocks until the count reaches zero; the event is reset only while work is pending, so
-        /// later or concurrent waiters are not blocked when the count is zero.
+        /// Blocks until the count reaches zero. Increment resets the event when work starts and Set
+        /// signals it at zero, so the wait leaves it as it is and later or concurrent waiters are
+        /// not blocked.
         /// </summary>
         public void WaitAll()
         {
             _manualResetEvent.WaitOne();
-            lock (this)
-            {
-                if (_count > 0)
-                {
-                    _manualResetEvent.Reset();
-                }
-            }
         }
 
         public void WaitAll(int millisecondsTimeout)
         {
             // The timeout result is ignored, so a caller cannot tell a timeout from completion.
             _manualResetEvent.WaitOne(millisecondsTimeout);
-            lock (this)
-            {
-                if (_count > 0)
-                {
-                    _manualResetEvent.Reset();
-                }
-            }
         }
     }
 }
