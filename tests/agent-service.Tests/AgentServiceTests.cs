@@ -101,6 +101,22 @@ public class AgentServiceTests
     }
 
     [Fact]
+    public async Task Start_ChecksTheRestoreTokenTheAgentServiceLeft()
+    {
+        var dir = SuiteProgram.NewTempFolder();
+        var port = SuiteProgram.FreePort();
+        // Off Windows the token's Windows path is a file name in the service's working folder.
+        var token = Path.Combine(dir, @"c:\windows\temp\obdetia\agent-service.restore.token");
+        File.WriteAllText(token, "restore");
+        using var service = await LocalhostCertificate.StartService("agent-service", dir, port, "/Mock");
+
+        for (var i = 0; i < 60 && File.Exists(token); i++) await Task.Delay(250);
+        Assert.False(File.Exists(token));
+        // The last restore's status cannot be read here (no WMI), so the check leaves the agent busy.
+        Assert.Equal(1, SuiteProgram.Run("agent-client", dir, "Get", "Status", "/AgentAddress", $"https://localhost:{port}", "/LogPath", dir).ExitCode);
+    }
+
+    [Fact]
     public void Help_PrintsUsage()
     {
         var (code, output) = SuiteProgram.Run("agent-service", SuiteProgram.NewTempFolder(), "Help");

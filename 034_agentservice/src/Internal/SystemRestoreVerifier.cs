@@ -15,11 +15,7 @@ namespace agent_service.Internal
     public class SystemRestoreVerifier
     {
         private const string PackagerRestoreTokenFile = @"c:\windows\temp\obdetia\obdetia-packager.restore.token";
-        /// <summary>
-        /// Both constants point to the same path, so the two checks below read and delete one
-        /// shared file.
-        /// </summary>
-        private const string AgentServiceRestoreTokenFile = @"c:\windows\temp\obdetia\obdetia-packager.restore.token";
+        private const string AgentServiceRestoreTokenFile = @"c:\windows\temp\obdetia\agent-service.restore.token";
 
         public static void VerifyRestore()
         {
@@ -27,11 +23,10 @@ namespace agent_service.Internal
             // service busy.
             StatusController.SetIsBusy(true);
 
-            // The packager check runs first and deletes the shared token, except the one its retry
-            // writes for the check after the restart; the second check, which reads the same file,
-            // therefore runs only when the packager check did not report busy.
+            // Each check reads and deletes its own token, except the one the packager check's retry
+            // writes for the check after the restart.
             var hasPackageCreateResult = SystemRestoreVerifier.VerifyPackageCreateRestore();
-            var hasAgentServiceResult = !hasPackageCreateResult && SystemRestoreVerifier.VerifyAgentServiceRestore();
+            var hasAgentServiceResult = SystemRestoreVerifier.VerifyAgentServiceRestore();
             var isBusy = hasPackageCreateResult || hasAgentServiceResult;
             StatusController.SetIsBusy(isBusy);
         }
