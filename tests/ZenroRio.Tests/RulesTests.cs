@@ -50,6 +50,24 @@ public class RulesTests
     }
 
     [Fact]
+    public void Cifs_shadow_reads_at_the_same_time_get_their_own_blocks()
+    {
+        var remote = Sentinel.TempFile(16 * Block);
+        var data = File.ReadAllBytes(remote);
+        var cacheManager = NewCacheManager();
+        var shadow = new CifsDiskShadow(cacheManager, remote, "x");
+        for (var round = 0; round < 60; round++)
+        {
+            Parallel.For(0, 16, new ParallelOptions { MaxDegreeOfParallelism = 16 }, i =>
+                Assert.Equal(data.AsSpan(i * Block, 4096).ToArray(), shadow.Read((long)i * Block, 4096).Data));
+            // Emptied, so every read of the next round goes to the file.
+            cacheManager.Cache.Clear();
+        }
+
+        File.Delete(remote);
+    }
+
+    [Fact]
     public void Shadow_cache_is_kept_while_the_last_modified_ticks_match_and_cleared_when_they_change()
     {
         var cacheManager = NewCacheManager();

@@ -61,8 +61,7 @@ namespace ZenroRio.DiskShadow
                 var data = new byte[Properties.Settings.Default.DiskShadowBlockSizeBytes];
                 try
                 {
-                    _remoteStream.Value.Seek(rangeStart, SeekOrigin.Begin);
-                    _remoteStream.Value.Read(data, 0, data.Length);
+                    RandomAccess.Read(_remoteStream.Value.SafeFileHandle, data, rangeStart);
                 }
                 catch (IOException ex)
                 {
@@ -74,8 +73,7 @@ namespace ZenroRio.DiskShadow
                         Logger.Warn($"Detected closed handle for file: {RemotePath}. Attempting to re-open the file.");
                         _remoteStream = new Lazy<FileStream>(() => new FileStream(RemotePath, FileMode.Open, FileAccess.Read, FileShare.Read));
                         Logger.Info("Opened the remote file again.");
-                        _remoteStream.Value.Seek(rangeStart, SeekOrigin.Begin);
-                        _remoteStream.Value.Read(data, 0, data.Length);
+                        RandomAccess.Read(_remoteStream.Value.SafeFileHandle, data, rangeStart);
                     }
                     else
                     {
@@ -113,9 +111,8 @@ namespace ZenroRio.DiskShadow
         {
             return await Task.Run(() => ShadowBlockFetcher.ReadRemoteBlock(_fileCacheManager, (rangeStart, rangeEnd) =>
             {
-                _remoteStream.Value.Seek(rangeStart, SeekOrigin.Begin);
                 var data = new byte[Properties.Settings.Default.DiskShadowBlockSizeBytes];
-                _remoteStream.Value.Read(data, 0, data.Length);
+                RandomAccess.Read(_remoteStream.Value.SafeFileHandle, data, rangeStart);
 
                 return data;
 
