@@ -31,6 +31,12 @@ public class ProgramTests
         using var sentinel = new Sentinel();
         Assert.StartsWith("error:", sentinel.Ask(Sentinel.CifsSpec("/nonexistent/" + Guid.NewGuid(), "x")));
         Assert.StartsWith("error:", sentinel.Ask("{not json"));
+        // A backing of an unknown kind is left out of a composite; the others serve it.
+        var remote = Sentinel.TempFile(3_000_000);
+        var backing = Newtonsoft.Json.JsonConvert.DeserializeObject<DiskShadowSpec>(Sentinel.CifsSpec(remote, "c.vhd"))!;
+        var composite = new DiskShadowSpec { Kind = "composite", LocalPath = "c.vhd", LastModifiedTicks = 42, BackingList = [backing, new DiskShadowSpec { Kind = "nfs", RemotePath = remote }] };
+        Assert.Equal("Remote path read was: .", sentinel.Ask(Newtonsoft.Json.JsonConvert.SerializeObject(composite)));
+        Assert.Equal("3000000", sentinel.Ask("size:c.vhd"));
 
         sentinel.Process.StandardInput.WriteLine("{\"Kind\":\"s3\",\"LocalPath\":\"x\"}");
         Assert.True(sentinel.Process.WaitForExit(30_000));

@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.Caching;
 using System.Text;
+using ZenroRio.Exceptions;
 
 namespace ZenroRio.DiskShadow
 {
@@ -45,7 +46,7 @@ namespace ZenroRio.DiskShadow
                         try
                         {
                             var shadow = CreateDiskShadow(cacheManager, backing);
-                            shadows.Add(shadow);
+                            shadows.Add(shadow ?? throw new ZenroRioException($"Unknown disk shadow kind: {backing.Kind}."));
                         }
                         catch (Exception ex)
                         {
