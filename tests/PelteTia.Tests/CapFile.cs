@@ -13,7 +13,7 @@ public class CapFile
 {
     public List<(string Key, string Value, uint Type, byte[] Data)> Registry { get; } = new();
     public List<(string Orig, string Target, uint Kind)> Maps { get; } = new();
-    public List<(string Name, string DisplayName, string BinaryPath, uint Start)> Services { get; } = new();
+    public List<(string Name, string DisplayName, string BinaryPath, uint Start, string Dependencies)> Services { get; } = new();
     public List<(string Name, string DriverPath, string DependentFiles)> PrinterDrivers { get; } = new();
     public List<string> Printers { get; } = new();
 
@@ -72,9 +72,9 @@ public class CapFile
                     reader.ReadUInt32();
                     var start = reader.ReadUInt32();
                     reader.ReadUInt32();
-                    var sizes = Enumerable.Range(0, 3).Select(_ => reader.ReadUInt32()).ToArray();
-                    reader.ReadBytes(16);
-                    result.Services.Add((Str(sizes[0]), Str(sizes[1]), Str(sizes[2]), start));
+                    var sizes = Enumerable.Range(0, 7).Select(_ => reader.ReadUInt32()).ToArray();
+                    var strings = sizes.Take(5).Select(s => Str(s)).ToArray();
+                    result.Services.Add((strings[0], strings[1], strings[2], start, strings[4]));
                     break;
                 }
                 case 5:

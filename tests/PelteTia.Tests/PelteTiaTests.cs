@@ -64,7 +64,7 @@ public class PelteTiaTests : IDisposable
             new Key("SOFTWARE", [], new Key("Demo", [("InstallDir", 1, Sz(@"[{ProgramFilesX64}]\Demo")), ("Level", 4, Dword(3))])),
             Services("CurrentControlSet",
                 new Key("DemoSvc", [("Type", 4, Dword(16)), ("Start", 4, Dword(2)), ("DisplayName", 1, Sz("Demo Service")),
-                    ("ImagePath", 2, Sz(@"[{ProgramFilesX64}]\Demo\svc.exe"))]),
+                    ("ImagePath", 2, Sz(@"[{ProgramFilesX64}]\Demo\svc.exe")), ("DependOnService", 7, Multi("RpcSs", "Tcpip"))]),
                 new Key("NoImage", [("Start", 4, Dword(3))]))))));
         var msix = Path.Combine(_dir, "demo.msix");
         using (var zip = ZipFile.Open(msix, ZipArchiveMode.Create))
@@ -90,7 +90,7 @@ public class PelteTiaTests : IDisposable
         Assert.Equal(@"C:\Program Files\Demo", Encoding.Unicode.GetString(installDir.Data).TrimEnd('\0'));
         Assert.Equal(BitConverter.GetBytes(3u), cap.Registry.Single(r => r.Value == "Level").Data);
         var service = Assert.Single(cap.Services);
-        Assert.Equal(("DemoSvc", "Demo Service", @"C:\Program Files\Demo\svc.exe", 2u), service);
+        Assert.Equal(("DemoSvc", "Demo Service", @"C:\Program Files\Demo\svc.exe", 2u, "RpcSs\0Tcpip\0"), service);
         // The children of the well-known folders are mapped, each once.
         Assert.Contains(cap.Maps, m => m.Orig == @"C:\Program Files\Demo" && m.Target.EndsWith(@"\Volumes\C\Program Files\Demo"));
         Assert.Contains(cap.Maps, m => m.Orig == @"C:\ProgramData\Demo");
@@ -180,7 +180,7 @@ public class PelteTiaTests : IDisposable
             new Key("Environments", [], new Key("Windows x64", [], new Key("Drivers", [], new Key("Version-3", [],
                 new Key("Demo Driver", [("Driver", 1, Sz("demodrv.dll")), ("Dependent Files", 7, Multi("demo.ini")), ("Version", 4, Dword(3))])))))));
         var system = Services("ControlSet001",
-            new Key("DemoAVSvc", [("Start", 4, Dword(3)), ("ImagePath", 2, Sz(@"C:\Program Files\DemoAV\svc.exe"))]));
+            new Key("DemoAVSvc", [("Start", 4, Dword(3)), ("ImagePath", 2, Sz(@"C:\Program Files\DemoAV\svc.exe")), ("DependOnService", 7, Multi("RpcSs"))]));
         system.SubKeys[0] = system.SubKeys[0] with { SubKeys = [.. system.SubKeys[0].SubKeys, print] };
         Directory.CreateDirectory(Path.Combine(package, "AvReg"));
         File.WriteAllBytes(Path.Combine(package, "AvReg", "Snapvol.dat"), HiveWriter.Write(new Key("SnapVolumesRoot", [], new Key("MACHINE", [],
@@ -197,7 +197,8 @@ public class PelteTiaTests : IDisposable
         Assert.All(cap.Maps, m => Assert.StartsWith($"{_dir}/tmp/", m.Target));
         Assert.Contains(cap.Registry, r => r.Key == @"hklm\SOFTWARE\DemoAV" && r.Value == "Level");
         Assert.Contains(cap.Registry, r => r.Key == @"hklm\SYSTEM\CurrentControlSet\Services\DemoAVSvc" && r.Value == "ImagePath");
-        Assert.Equal("DemoAVSvc", Assert.Single(cap.Services).Name);
+        var service = Assert.Single(cap.Services);
+        Assert.Equal(("DemoAVSvc", "RpcSs\0"), (service.Name, service.Dependencies));
         Assert.Equal("Demo Printer", Assert.Single(cap.Printers));
         Assert.Equal(("Demo Driver", "demodrv.dll", "demo.ini\0\0"), Assert.Single(cap.PrinterDrivers));
         Assert.Equal("Demo AV", packageXml.DisplayName);

@@ -297,12 +297,11 @@ namespace PelteTia.Processor
 
                     // Dependencies
                     Logger.Debug("Filling dependencies.");
-                    var dependencies = this.TryGetValue(sub, "DependOnService");
+                    var dependencies = sub.Values.FirstOrDefault(v => v.ValueName.Equals("DependOnService", StringComparison.OrdinalIgnoreCase))?.ValueDataRaw;
                     if (dependencies != null)
                     {
-                        // The registry viewer we use for decoding registry hives makes this a string array.
-                        // We need to convert it to a null-separated multi-string.
-                        serviceEntry.dependencies = StringArrayToMultiString(dependencies as string[]);
+                        // The raw REG_MULTI_SZ data holds the names, each ended by '\0'.
+                        serviceEntry.dependencies = StringArrayToMultiString(Encoding.Unicode.GetString(dependencies).Split('\0', StringSplitOptions.RemoveEmptyEntries));
                         serviceEntry.dependencies_size =
                             Convert.ToUInt32(Encoding.Unicode.GetByteCount(serviceEntry.dependencies));
                     }

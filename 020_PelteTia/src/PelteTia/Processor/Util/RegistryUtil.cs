@@ -539,13 +539,12 @@ namespace PelteTia.Processor.Util
                     entry.load_order_group = (string)TryGetValue(sub, "Group") ?? string.Empty;
                     entry.load_order_group_size = Convert.ToUInt32(Encoding.Unicode.GetByteCount(entry.load_order_group));
                     Logger.Debug("Filling dependencies.");
-                    var deps = TryGetValue(sub, "DependOnService");
+                    var deps = sub.Values.FirstOrDefault(v => v.ValueName.Equals("DependOnService", StringComparison.InvariantCultureIgnoreCase))?.ValueDataRaw;
 
                     if (deps != null)
                     {
-                        // A DependOnService that is not a string array turns into null through the
-                        // as cast, which yields an empty string.
-                        entry.dependencies = StringArrayToMultiString(deps as string[]);
+                        // The raw REG_MULTI_SZ data holds the names, each ended by '\0'.
+                        entry.dependencies = StringArrayToMultiString(Encoding.Unicode.GetString(deps).Split('\0', StringSplitOptions.RemoveEmptyEntries));
                         entry.dependencies_size = Convert.ToUInt32(Encoding.Unicode.GetByteCount(entry.dependencies));
                     }
 
@@ -658,14 +657,12 @@ namespace PelteTia.Processor.Util
                     keyPath = rootedKernelPath.Substring(rootKeyIndex + 10);
                 
                 // Also strips a leading "REGISTRY\" with no backslash before it, which is how hive
-                // root paths without the kernel prefix look. Both searches index into
-                // rootedKernelPath, not the already-trimmed keyPath, so the offset is taken
-                // against the untouched input each time. Example: "\REGISTRY\MACHINE\Software"
-                // becomes "MACHINE\Software".
+                // root paths without the kernel prefix look. Example: "\REGISTRY\MACHINE\Software"
+                // and "REGISTRY\MACHINE\Software" both become "MACHINE\Software".
                 rootKeyIndex = keyPath.IndexOf("REGISTRY\\", StringComparison.InvariantCultureIgnoreCase);
                 
-                if (rootKeyIndex >= 0)
-                    keyPath = rootedKernelPath.Substring(rootKeyIndex + 9);
+                if (rootKeyIndex == 0)
+                    keyPath = keyPath.Substring(rootKeyIndex + 9);
                 
                 // replace machine with hklm
                 if (keyPath[0] == 'M')
