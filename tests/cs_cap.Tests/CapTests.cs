@@ -74,6 +74,20 @@ public class CapTests
     private static string NewFolder() => Directory.CreateTempSubdirectory("cs_cap-tests-").FullName;
 
     [Fact]
+    public async Task ReaderWaitsForACapAnotherProgramHoldsForAMoment()
+    {
+        var file = Path.Combine(NewFolder(), "appinstall.cap");
+        Write(file, [Reg(@"HKLM\Software\Held", "", "", 0)]);
+        var held = new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+        var release = Task.Delay(1500).ContinueWith(_ => held.Dispose());
+
+        new AdvancedCapReader(file).GetEntriesByType(out var regs, out _, out _, out _, out _);
+
+        await release;
+        Assert.Equal(@"HKLM\Software\Held", regs.Single().key_name);
+    }
+
+    [Fact]
     public void ReaderReadsWhatTheWriterWrote()
     {
         var file = Path.Combine(NewFolder(), "appinstall.cap");

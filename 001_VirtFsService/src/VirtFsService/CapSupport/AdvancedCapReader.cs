@@ -166,8 +166,8 @@ public class AdvancedCapReader
         try
         {
             // Ten delays allow up to eleven attempts, with about 19 seconds of waiting in total.
-            // Only thrown exceptions are retried. GetFileBuffer reports most failures by returning
-            // null, and a null is turned into a CapException just below.
+            // Only thrown exceptions, such as GetFileBuffer's I/O errors, are retried. Its other
+            // failures return null, and a null is turned into a CapException just below.
             byte[] capBuffer = Policy
                 .Handle<Exception>()
                 .WaitAndRetry(new[]
@@ -280,9 +280,10 @@ public class AdvancedCapReader
     }
 
     /// <summary>
-    /// Reads the whole file, or returns null on failure. When managed access is denied, it falls
-    /// back to a native handle opened through NativeMethods.CreateFile. The buffer must hold the
-    /// full file length, and a short read counts as a failure.
+    /// Reads the whole file, or returns null on failure; an I/O error (a file locked or missing)
+    /// is rethrown, so that the callers' retry policies try again. When managed access is denied,
+    /// it falls back to a native handle opened through NativeMethods.CreateFile. The buffer must
+    /// hold the full file length, and a short read counts as a failure.
     /// </summary>
     protected byte[] GetFileBuffer()
     {
@@ -325,7 +326,7 @@ public class AdvancedCapReader
         catch (IOException ioException)
         {
             Logger.Error($"IO error when reading CAP file: {_filePath}. Error: {ioException}");
-            return null;
+            throw;
         }
         catch (Exception ex)
         {
@@ -343,8 +344,8 @@ public class AdvancedCapReader
     {
         metadata = null;
         CapFooter footer;
-        // The size comes from the file on disk named by capFilePath, not from sourceStream.Length.
-        var capSize = new FileInfo(capFilePath).Length;
+        // The size is the stream's, which for an OPT file is the decompressed CAP's.
+        var capSize = sourceStream.Length;
         if (capSize == 0)
         {
             Logger.Debug($"Unable to determine the size of the file at path: {capFilePath}. Unable to retreive footer and metadata.");
