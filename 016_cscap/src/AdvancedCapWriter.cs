@@ -731,9 +731,8 @@ namespace cs_cap
 
             foreach (var character in multiSz)
             {
-                // Convert.ToByte throws OverflowException for any character above 255, so only
-                // single-byte characters are accepted; a null string throws on enumeration.
-                multiSzBytes.Add(Convert.ToByte(character));
+                // Each character as UTF-16, two bytes; a null string throws on enumeration.
+                multiSzBytes.AddRange(BitConverter.GetBytes(character));
             }
 
             return multiSzBytes.ToArray();

@@ -622,14 +622,14 @@ namespace VirtFsService.CapSupport
             }
         }
         /// <summary>
-        /// Writes one byte per character; Convert.ToByte throws for any character above 255.
+        /// Writes each character as UTF-16, two bytes, as registry multi-strings are stored.
         /// </summary>
         public byte[] GetMultiSzBytes(string multiSz)
         {
             List<byte> bytes = new List<byte>();
             foreach (var ch in multiSz)
             {
-                bytes.Add(Convert.ToByte(ch));
+                bytes.AddRange(BitConverter.GetBytes(ch));
             }
 
             return bytes.ToArray();

@@ -622,9 +622,9 @@ namespace VirtFsService.CapSupport
             // Begin with a blank list
             List<byte> byteList = new List<byte>();
 
-            // Walk the multiSz string and append all the bytes in turn.
+            // Walk the multiSz string and append each character's UTF-16 bytes in turn.
             foreach (Char c in multiSz)
-                byteList.Add(Convert.ToByte(c));
+                byteList.AddRange(BitConverter.GetBytes(c));
 
             // Return the properly multi string
             return byteList.ToArray();
