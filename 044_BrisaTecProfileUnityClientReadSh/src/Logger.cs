@@ -208,8 +208,8 @@ namespace BrisaTec.ProfileUnity.Client.ReadShadow
         private enum LogLevelType
         {
             Debug,
-            Warning,
             Info,
+            Warning,
             Fatal
         }
     }

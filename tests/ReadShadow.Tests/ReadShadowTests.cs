@@ -18,7 +18,7 @@ public class ReadShadowTests
     }
 
     /// <summary>The program copied into its own folder, with its settings changed as a user would in ReadShadow.dll.config, and the shared config naming the log folder.</summary>
-    private static (string exe, string logs) Install(Dictionary<string, string> settings)
+    private static (string exe, string logs) Install(Dictionary<string, string> settings, string logLevel = "Debug")
     {
         var dir = Directory.CreateTempSubdirectory("readshadow").FullName;
         foreach (var f in Directory.GetFiles(Bin, "ReadShadow*").Append(Path.Combine(Bin, "System.Configuration.ConfigurationManager.dll")))
@@ -29,7 +29,7 @@ public class ReadShadowTests
         File.WriteAllText(Path.Combine(dir, "ReadShadow.dll.config"), config);
         var logs = Path.Combine(dir, "logs");
         File.WriteAllText(Path.Combine(dir, "BrisaTec.ProfileUnity.Client.Common.config"),
-            $"<?xml version=\"1.0\" encoding=\"utf-8\"?><ConfigFile><LogLevel>Debug</LogLevel><LogPath>{logs}</LogPath></ConfigFile>");
+            $"<?xml version=\"1.0\" encoding=\"utf-8\"?><ConfigFile><LogLevel>{logLevel}</LogLevel><LogPath>{logs}</LogPath></ConfigFile>");
         return (Path.Combine(dir, "ReadShadow.exe"), logs);
     }
 
@@ -69,6 +69,18 @@ public class ReadShadowTests
 
         Assert.Contains("FATAL - FormatException", Run(exe, disk, "0,x"));
         Assert.Contains("Parameters are missing", Run(exe, disk));
+    }
+
+    [Fact]
+    public void AWarningThresholdLeavesOutInfoLines()
+    {
+        var disk = Path.GetTempFileName();
+        File.WriteAllBytes(disk, new byte[4096]);
+        var (exe, _) = Install(new(), "Warning");
+
+        var output = Run(exe, disk, "0,-5");
+        Assert.DoesNotContain("INFO", output);
+        Assert.Contains("FATAL - the following blocks failed: -5", output);
     }
 
     [Fact]
