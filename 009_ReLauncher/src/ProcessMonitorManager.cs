@@ -452,6 +452,7 @@ namespace ReLauncher
 			IntPtr clientInfoPtr = IntPtr.Zero;
 			IntPtr clientIndexPtr = IntPtr.Zero;
 			IntPtr overlappedPtr = IntPtr.Zero;
+			IntPtr eventHandle = IntPtr.Zero;
 
 			// Incremented before any work starts, so a Stop that begins now still waits for this
 			// thread.
@@ -467,7 +468,7 @@ namespace ReLauncher
 
 				// The handle was opened for overlapped I/O, so the request needs its own
 				// manual-reset event that GetOverlappedResult can wait on.
-				var overlapped = new Overlapped { hEvent = CreateEvent(IntPtr.Zero, true, false, null) };
+				var overlapped = new Overlapped { hEvent = eventHandle = CreateEvent(IntPtr.Zero, true, false, null) };
 
 				if (overlapped.hEvent == IntPtr.Zero)
 				{
@@ -582,6 +583,9 @@ namespace ReLauncher
 
 				if (overlappedPtr != IntPtr.Zero)
 					Marshal.FreeHGlobal(overlappedPtr);
+
+				if (eventHandle != IntPtr.Zero)
+					CloseHandle(eventHandle);
 			}
 		}
 
