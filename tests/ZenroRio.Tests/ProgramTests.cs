@@ -23,6 +23,7 @@ public class ProgramTests
         sentinel.Process.StandardInput.WriteLine("quit");
         Assert.True(sentinel.Process.WaitForExit(30_000));
         Assert.Equal(0, sentinel.Process.ExitCode);
+        Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), $"CoreFxPipe_ZenroRio_{sentinel.Process.Id}")));
     }
 
     [Fact]

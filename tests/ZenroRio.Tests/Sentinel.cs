@@ -34,7 +34,9 @@ internal sealed class Sentinel : IDisposable
     {
         if (!Process.HasExited)
         {
-            Process.Kill();
+            // The end of its input ends the program, which then removes its pipe's socket.
+            Process.StandardInput.Close();
+            if (!Process.WaitForExit(30_000)) Process.Kill();
         }
         Process.Dispose();
     }

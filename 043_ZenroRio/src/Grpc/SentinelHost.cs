@@ -37,6 +37,8 @@ public static class SentinelHost
                 var socketPath = Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + PipeName);
                 // A socket left by an earlier process with the same id would block the bind.
                 File.Delete(socketPath);
+                // Removed when the process exits; one that is killed leaves it to the next with its id.
+                AppDomain.CurrentDomain.ProcessExit += (_, _) => File.Delete(socketPath);
                 kestrel.ListenUnixSocket(socketPath, o => o.Protocols = HttpProtocols.Http2);
             }
         });
